@@ -1,0 +1,462 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data.SQLite;
+
+namespace BackupLibrary
+{
+    public partial class DBMergeTool
+    {
+        private static Dictionary<int, int> InsertBookmarkRecord(int item, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIOSVersion)
+        {
+            int rowid = -1;
+            Dictionary<int, int> updateRecordMap = new Dictionary<int, int>();
+            string sourceSQLQueryIOS8 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks where id=@id";
+            string sourceSQLQueryIOS6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks where id=@id";
+            string sourceSQLQueryIOS5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks where id=@id";
+
+            //insert ios 7 & 8 & 9
+            string targetSQLQueryIOS8 = @"insert into bookmarks( special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status )
+                                        values( @special_id, @parent, @type, @title, @url, @num_children, @editable, @deletable, @hidden, 
+                                        @hidden_ancestor_count, @order_index, @external_uuid, @read, @last_modified, @server_id, @sync_key, 
+                                        @sync_data, @added, @deleted, @extra_attributes, @local_attributes, @fetched_icon, @icon, 
+                                        @dav_generation, @locally_added, @archive_status, @syncable, @web_filter_status )";
+
+            //insert ios 6
+            string targetSQLQueryIOS6 = @"insert into bookmarks( special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status )
+                                        values( @special_id, @parent, @type, @title, @url, @num_children, @editable, @deletable, @hidden, 
+                                        @hidden_ancestor_count, @order_index, @external_uuid, @read, @last_modified, @server_id, @sync_key, 
+                                        @sync_data, @added, @deleted, @extra_attributes, @local_attributes, @fetched_icon, @icon, 
+                                        @dav_generation, @locally_added, @archive_status)";
+
+            //insert ios 5
+            string targetSQLQueryIOS5 = @"insert into bookmarks( special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes,fetched_icon, icon, dav_generation)
+                                        values( @special_id, @parent, @type, @title, @url, @num_children, @editable, @deletable, @hidden, 
+                                        @hidden_ancestor_count, @order_index, @external_uuid, @read, @last_modified, @server_id, @sync_key, 
+                                        @sync_data, @added, @deleted, @extra_attributes, @fetched_icon, @icon, @dav_generation)";
+
+            string querrBookmarksRecords = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks";
+            string querrBookmarksRecordsy6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks";
+            string querrBookmarksRecordsy5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
+
+            #region set ios version command
+
+            if (minIOSVersion == "8" || minIOSVersion == "9")
+            {
+                sourceCmd.CommandText = sourceSQLQueryIOS8;
+                targetCmd.CommandText = targetSQLQueryIOS8;
+            }
+            if (minIOSVersion == "6")
+            {
+                sourceCmd.CommandText = sourceSQLQueryIOS6;
+                targetCmd.CommandText = targetSQLQueryIOS6;
+            }
+            if (minIOSVersion == "7")
+            {
+                sourceCmd.CommandText = sourceSQLQueryIOS8;
+                targetCmd.CommandText = targetSQLQueryIOS8;
+            }
+            if (minIOSVersion == "5")
+            {
+                sourceCmd.CommandText = sourceSQLQueryIOS5;
+                targetCmd.CommandText = targetSQLQueryIOS5;
+            }
+
+            #endregion
+
+            #region jduge title in root folder
+
+            Dictionary<int, string> sourceFolderMap = new Dictionary<int, string>();
+            Dictionary<int, string> targetFolderMap = new Dictionary<int, string>();
+            if (minIOSVersion == "8" || minIOSVersion == "9")
+            {
+                sourceCmd.CommandText = querrBookmarksRecords;
+                targetCmd.CommandText = querrBookmarksRecords;
+            }
+            if (minIOSVersion == "6")
+            {
+                sourceCmd.CommandText = querrBookmarksRecordsy6;
+                targetCmd.CommandText = querrBookmarksRecordsy6;
+            }
+            if (minIOSVersion == "7")
+            {
+                sourceCmd.CommandText = querrBookmarksRecords;
+                targetCmd.CommandText = querrBookmarksRecords;
+            }
+            if (minIOSVersion == "5")
+            {
+                sourceCmd.CommandText = querrBookmarksRecordsy5;
+                targetCmd.CommandText = querrBookmarksRecordsy5;
+            }
+
+            sourceCmd.CommandText += string.Format(" where title not in('Root')");
+            targetCmd.CommandText += string.Format(" where title not in('Root')");
+
+            using (SQLiteDataReader targetCmdReader = targetCmd.ExecuteReader())
+            {
+                while (targetCmdReader.Read())
+                {
+                    if (targetCmdReader["parent"] != DBNull.Value && System.Convert.ToInt32(targetCmdReader["type"])==1 && System.Convert.ToInt32(targetCmdReader["parent"])==0)
+                    {
+                        targetFolderMap.Add(Convert.ToInt32(targetCmdReader["id"]), targetCmdReader["title"].ToString());
+                    }
+                }
+            }
+
+            using (SQLiteDataReader cmdReader = sourceCmd.ExecuteReader())
+            {
+                while (cmdReader.Read())
+                {
+                    if (cmdReader["parent"] != DBNull.Value && System.Convert.ToInt32(cmdReader["type"])==1 && System.Convert.ToInt32(cmdReader["parent"])==0)
+                    {
+                        sourceFolderMap.Add(Convert.ToInt32(cmdReader["id"]), cmdReader["title"].ToString());
+                    }
+                }
+            }
+
+            #endregion
+            {
+                #region merge different title in two database
+
+                Dictionary<int,int> itemUpdateMap=new Dictionary<int, int>();
+                foreach (KeyValuePair<int, string> compireTile in sourceFolderMap)
+                {
+                    KeyValuePair<int, string> isFoundTitle = targetFolderMap.FirstOrDefault(w => w.Value == compireTile.Value);
+                    if (isFoundTitle.Value != null)
+                    {
+                        itemUpdateMap.Add(compireTile.Key, isFoundTitle.Key);
+                    }
+                }
+                string portion="";
+                Dictionary<int, int> fUrlChildren = new Dictionary<int, int>();
+                Dictionary<int, int> fUrlUpdate = new Dictionary<int, int>();
+                if(itemUpdateMap.Count>0)
+                {
+                    Dictionary<int, int> fUrlNotSameChildren=new Dictionary<int, int>();
+                    sourceCmd.CommandText += " and parent={0}";
+                    targetCmd.CommandText += " and parent={0}";
+                    string sourceChildrenQuery = sourceCmd.CommandText;
+                    string targetChildrenQuery = targetCmd.CommandText;
+                    foreach (KeyValuePair<int, int> find in itemUpdateMap)
+                    {
+                        sourceCmd.CommandText = string.Format(sourceChildrenQuery, find.Key);
+                        targetCmd.CommandText = string.Format(targetChildrenQuery, find.Value);
+                        //fetch target record childrens
+                        Dictionary<int, string> childrens = new Dictionary<int, string>();
+                        using (SQLiteDataReader targetReader = targetCmd.ExecuteReader())
+                        {
+                            while (targetReader.Read())
+                            {
+                                childrens.Add(Convert.ToInt32(targetReader["id"]), targetReader["url"].ToString());
+                            }
+                        }
+
+                        using (SQLiteDataReader updateItemReader = sourceCmd.ExecuteReader())
+                        {
+                            while (updateItemReader.Read())
+                            {
+                                string purl = updateItemReader["url"].ToString();
+                                foreach (KeyValuePair<int, string> childItem in childrens)
+                                {
+                                    //find same url(string) and not in fUrlNotSameChildren
+                                    if (childItem.Value == purl)
+                                    {
+                                        if (!fUrlNotSameChildren.ContainsKey(Convert.ToInt32(updateItemReader["id"])))
+                                        {
+                                            fUrlNotSameChildren.Add(Convert.ToInt32(updateItemReader["id"]), childItem.Key);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+                    if(itemUpdateMap.Count>0)
+                    {
+                        foreach (int i in itemUpdateMap.Keys)
+                        {
+                            portion = portion + i;
+                            portion = portion + ",";
+                        }
+                    }
+
+                    if(fUrlNotSameChildren.Count>0)
+                    {
+                        foreach(int i in fUrlNotSameChildren.Keys)
+                        {
+                            portion=portion+i;
+                            portion=portion+",";
+                        }
+                    }
+
+                    if(portion!=null)
+                        portion=portion.Substring(0,portion.LastIndexOf(","));
+                    if (minIOSVersion == "8" || minIOSVersion == "9")
+                    {
+                        sourceCmd.CommandText = querrBookmarksRecords;
+                        targetCmd.CommandText = querrBookmarksRecords;
+                    }
+                    if (minIOSVersion == "6")
+                    {
+                        sourceCmd.CommandText = querrBookmarksRecordsy6;
+                        targetCmd.CommandText = querrBookmarksRecordsy6;
+                    }
+                    if (minIOSVersion == "7")
+                    {
+                        sourceCmd.CommandText = querrBookmarksRecords;
+                        targetCmd.CommandText = querrBookmarksRecords;
+                    }
+                    if (minIOSVersion == "5")
+                    {
+                        sourceCmd.CommandText = querrBookmarksRecordsy5;
+                        targetCmd.CommandText = querrBookmarksRecordsy5;
+                    }
+                    sourceCmd.CommandText += string.Format(" where title not in('Root')");
+                    targetCmd.CommandText += string.Format(" where title not in('Root')");
+                    sourceCmd.CommandText += " and id not in({0})";
+                    sourceCmd.CommandText = string.Format(sourceCmd.CommandText, portion);
+                    int count=0;
+                    using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            if (minIOSVersion == "8" || minIOSVersion == "9")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS8;
+                            }
+                            if (minIOSVersion == "6")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS6;
+                            }
+                            if (minIOSVersion == "7")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS8;
+                            }
+                            if (minIOSVersion == "5")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS5;
+                            }
+                            #region special process parent
+
+                            targetCmd.Parameters.AddWithValue("@parent", reader["parent"]);
+                            foreach (KeyValuePair<int, int> find in itemUpdateMap)
+                            {
+                                if (find.Key == Convert.ToInt32(reader["parent"]))
+                                {
+
+                                    targetCmd.Parameters.AddWithValue("@parent", find.Value);
+                                    count++;
+                                    fUrlUpdate.Add(count, find.Value);
+                                    break;
+                                }
+                            }
+
+                            #endregion
+
+                            targetCmd.Parameters.AddWithValue("@special_id", reader["special_id"]);
+                            targetCmd.Parameters.AddWithValue("@type", reader["type"]);
+                            targetCmd.Parameters.AddWithValue("@title", reader["title"]);
+                            targetCmd.Parameters.AddWithValue("@url", reader["url"]);
+                            targetCmd.Parameters.AddWithValue("@num_children", reader["num_children"]);
+                            targetCmd.Parameters.AddWithValue("@editable", reader["editable"]);
+                            targetCmd.Parameters.AddWithValue("@deletable", reader["deletable"]);
+                            targetCmd.Parameters.AddWithValue("@hidden", reader["hidden"]);
+                            targetCmd.Parameters.AddWithValue("@hidden_ancestor_count", reader["hidden_ancestor_count"]);
+                            targetCmd.Parameters.AddWithValue("@order_index", reader["order_index"]);
+                            targetCmd.Parameters.AddWithValue("@external_uuid", reader["external_uuid"]);
+                            targetCmd.Parameters.AddWithValue("@read", reader["read"]);
+                            targetCmd.Parameters.AddWithValue("@last_modified",
+                                reader.GetValue(13) == DBNull.Value ? reader.GetValue(13) : reader.GetDouble(13));
+                            targetCmd.Parameters.AddWithValue("@server_id", reader["server_id"]);
+                            targetCmd.Parameters.AddWithValue("@sync_key", reader["sync_key"]);
+                            targetCmd.Parameters.AddWithValue("@sync_data", reader["sync_data"]);
+                            targetCmd.Parameters.AddWithValue("@added", reader["added"]);
+                            targetCmd.Parameters.AddWithValue("@deleted", reader["deleted"]);
+                            targetCmd.Parameters.AddWithValue("@extra_attributes", reader["extra_attributes"]);
+                            if (minIOSVersion != "5")
+                            {
+                                targetCmd.Parameters.AddWithValue("@local_attributes", reader["local_attributes"]);
+                            }
+                            targetCmd.Parameters.AddWithValue("@fetched_icon", reader["fetched_icon"]);
+                            targetCmd.Parameters.AddWithValue("@icon", reader["icon"]);
+                            targetCmd.Parameters.AddWithValue("@dav_generation", reader["dav_generation"]);
+                            if (minIOSVersion != "5")
+                            {
+                                targetCmd.Parameters.AddWithValue("@locally_added", reader["locally_added"]);
+                                targetCmd.Parameters.AddWithValue("@archive_status", reader["archive_status"]);
+                            }
+                            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                            {
+                                targetCmd.Parameters.AddWithValue("@syncable", reader["syncable"]);
+                                targetCmd.Parameters.AddWithValue("@web_filter_status", reader["web_filter_status"]);
+                            }
+                            targetCmd.ExecuteNonQuery();
+                            targetCmd.CommandText = "select id from bookmarks where external_uuid=@external_uuid";
+                            targetCmd.Parameters.AddWithValue("@external_uuid", reader["external_uuid"]);
+                            object tmpRowId = targetCmd.ExecuteScalar();
+                            if (tmpRowId != DBNull.Value)
+                            {
+                                rowid = Convert.ToInt32(tmpRowId);
+                            }
+                            #region 过滤source重复的foldder id
+                            if (Convert.ToInt32(reader["type"]) == 1 && !fUrlChildren.ContainsKey(Convert.ToInt32(reader["id"])))
+                            {
+                                fUrlChildren.Add(Convert.ToInt32(reader["id"]), rowid);
+                            }
+                            #endregion
+                            if (!updateRecordMap.ContainsKey(rowid))
+                                updateRecordMap.Add(rowid, Convert.ToInt32(reader["parent"]));
+                        }
+                    }
+                    foreach (KeyValuePair<int, int> update in fUrlUpdate)
+                    {
+                        targetCmd.CommandText = "update bookmarks set num_children=@num_children where id=@id";
+                        targetCmd.Parameters.AddWithValue("@id", update.Value);
+                        targetCmd.Parameters.AddWithValue("@num_children", update.Key);
+                        targetCmd.ExecuteNonQuery();
+                    }
+                }
+                else
+                {
+                    using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            if (minIOSVersion == "8" || minIOSVersion == "9")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS8;
+                            }
+                            if (minIOSVersion == "6")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS6;
+                            }
+                            if (minIOSVersion == "7")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS8;
+                            }
+                            if (minIOSVersion == "5")
+                            {
+                                targetCmd.CommandText = targetSQLQueryIOS5;
+                            }
+                            targetCmd.Parameters.AddWithValue("@special_id", reader["special_id"]);
+                            targetCmd.Parameters.AddWithValue("@parent", reader["parent"]);
+                            targetCmd.Parameters.AddWithValue("@type", reader["type"]);
+                            targetCmd.Parameters.AddWithValue("@title", reader["title"]);
+                            targetCmd.Parameters.AddWithValue("@url", reader["url"]);
+                            targetCmd.Parameters.AddWithValue("@num_children", reader["num_children"]);
+                            targetCmd.Parameters.AddWithValue("@editable", reader["editable"]);
+                            targetCmd.Parameters.AddWithValue("@deletable", reader["deletable"]);
+                            targetCmd.Parameters.AddWithValue("@hidden", reader["hidden"]);
+                            targetCmd.Parameters.AddWithValue("@hidden_ancestor_count", reader["hidden_ancestor_count"]);
+                            targetCmd.Parameters.AddWithValue("@order_index", reader["order_index"]);
+                            targetCmd.Parameters.AddWithValue("@external_uuid", reader["external_uuid"]);
+                            targetCmd.Parameters.AddWithValue("@read", reader["read"]);
+                            targetCmd.Parameters.AddWithValue("@last_modified",
+                                reader.GetValue(13) == DBNull.Value ? reader.GetValue(13) : reader.GetDouble(13));
+                            targetCmd.Parameters.AddWithValue("@server_id", reader["server_id"]);
+                            targetCmd.Parameters.AddWithValue("@sync_key", reader["sync_key"]);
+                            targetCmd.Parameters.AddWithValue("@sync_data", reader["sync_data"]);
+                            targetCmd.Parameters.AddWithValue("@added", reader["added"]);
+                            targetCmd.Parameters.AddWithValue("@deleted", reader["deleted"]);
+                            targetCmd.Parameters.AddWithValue("@extra_attributes", reader["extra_attributes"]);
+                            if (minIOSVersion != "5")
+                            {
+                                targetCmd.Parameters.AddWithValue("@local_attributes", reader["local_attributes"]);
+                            }
+                            targetCmd.Parameters.AddWithValue("@fetched_icon", reader["fetched_icon"]);
+                            targetCmd.Parameters.AddWithValue("@icon", reader["icon"]);
+                            targetCmd.Parameters.AddWithValue("@dav_generation", reader["dav_generation"]);
+                            if (minIOSVersion != "5")
+                            {
+                                targetCmd.Parameters.AddWithValue("@locally_added", reader["locally_added"]);
+                                targetCmd.Parameters.AddWithValue("@archive_status", reader["archive_status"]);
+                            }
+                            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                            {
+                                targetCmd.Parameters.AddWithValue("@syncable", reader["syncable"]);
+                                targetCmd.Parameters.AddWithValue("@web_filter_status", reader["web_filter_status"]);
+                            }
+                            targetCmd.ExecuteNonQuery();
+                            targetCmd.CommandText = "select id from bookmarks where external_uuid=@external_uuid";
+                            targetCmd.Parameters.AddWithValue("@external_uuid", reader["external_uuid"]);
+                            object tmpRowId = targetCmd.ExecuteScalar();
+                            if (tmpRowId != DBNull.Value)
+                            {
+                                rowid = Convert.ToInt32(tmpRowId);
+                            }
+                            if (Convert.ToInt32(reader["type"]) == 1)
+                            {
+                                fUrlChildren.Add(Convert.ToInt32(reader["id"]), rowid);
+                            }
+                            updateRecordMap.Add(rowid, Convert.ToInt32(reader["parent"]));
+                        }
+                    }
+                }
+                if(fUrlChildren.Count>0)
+                {
+                    foreach (KeyValuePair<int, int> record in updateRecordMap)
+                    {
+                        KeyValuePair<int, int> itemid = fUrlChildren.FirstOrDefault(i => i.Key == record.Value);
+                        if (itemid.Key != 0)
+                        {
+                            targetCmd.CommandText = "update bookmarks set parent=@newID where parent=@id";
+                            targetCmd.Parameters.AddWithValue("@newID", itemid.Value);
+                            targetCmd.Parameters.AddWithValue("@id", itemid.Key);
+                            targetCmd.ExecuteNonQuery();
+                        }
+                    }
+                }
+                #endregion
+            }
+            return updateRecordMap;
+        }
+
+        private static bool CompireBookMarksTitle(string sourceTitle, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
+        {
+            rowId = -1;
+            string querrBookmarksRecords = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks";
+            string querrBookmarksRecordsy6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks";
+            string querrBookmarksRecordsy5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
+            
+            bool isFind=false;
+            if (minIOSVersion == "8" || minIOSVersion == "9")
+            {
+                targetCmd.CommandText = querrBookmarksRecords;
+            }
+            if (minIOSVersion == "6")
+            {
+                targetCmd.CommandText = querrBookmarksRecordsy6;
+            }
+            if (minIOSVersion == "7")
+            {
+                targetCmd.CommandText = querrBookmarksRecords;
+            }
+            if (minIOSVersion == "5")
+            {
+                targetCmd.CommandText = querrBookmarksRecordsy5;
+            }
+            targetCmd.CommandText += string.Format(" where title not in('Root')");
+
+            using (SQLiteDataReader targetCmdReader = targetCmd.ExecuteReader())
+            {
+                while (targetCmdReader.Read())
+                {
+                    string compireTitle = targetCmdReader["title"].ToString();
+                    if (compireTitle != sourceTitle)
+                    {
+                        isFind = false;
+                        continue;
+                    }
+                    else
+                    {
+                        isFind = true;
+                        rowId = Convert.ToInt32(targetCmdReader["id"]);
+                        break;
+                    }
+                }
+            }
+
+            return isFind;
+        }
+    }
+}

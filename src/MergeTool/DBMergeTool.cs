@@ -1,0 +1,515 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using ToolsHelper.SysLog;
+using System.Linq;
+
+namespace BackupLibrary
+{
+    public partial class DBMergeTool
+    {
+        private static Dictionary<int, int> InsertCalendarTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> sourceTagetStoreIDs, string minIOSVersion)
+        {
+            Dictionary<int, int> o_SourceToTargetCalendarIDs = new Dictionary<int, int>();
+            string sourceCommandText8_9 = @"SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest FROM Calendar;";
+            string sourceCommandText6 = @"SELECT ROWID, store_id, title, flags, color,  color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email FROM Calendar;";
+            string sourceCommandText5 = @"SELECT ROWID, store_id, title, flags, color,  color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status FROM Calendar;";
+            string commandText8_9 = @"insert into Calendar ( store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest)
+                                        values( @store_id, @title, @flags, @color, @symbolic_color_name, @color_is_display, @type, @supported_entity_types, 
+                                        @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status, 
+                                        @sharing_invitation_response, @published_URL, @is_published, @invitation_status, @sync_token, @self_identity_id, @self_identity_email, @owner_identity_id, 
+                                        @owner_identity_email, @notes, @bulk_requests, @subcal_account_id, @push_key, @digest)";
+            string commandText6 = @"insert into Calendar ( store_id, title, flags, color, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email)
+                                        values( @store_id, @title, @flags, @color, @color_is_display, @type, @supported_entity_types, 
+                                        @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status, 
+                                        @sharing_invitation_response, @published_URL, @is_published, @invitation_status, @sync_token, @self_identity_id, @self_identity_email, @owner_identity_id, 
+                                        @owner_identity_email)";
+            string commandText5 = @"insert into Calendar ( store_id, title, flags, color, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status)
+                                        values( @store_id, @title, @flags, @color, @color_is_display, @type, @supported_entity_types, 
+                                        @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status)";
+            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+            {
+                sourceCmd.CommandText = sourceCommandText8_9;
+            }
+            if (minIOSVersion == "6")
+            {
+                sourceCmd.CommandText = sourceCommandText6;
+            }
+            if (minIOSVersion == "5")
+            {
+                sourceCmd.CommandText = sourceCommandText5;
+            }
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    targetCmd.CommandText = "select rowid from calendar where title=@title and flags=@flags ";
+                    targetCmd.Parameters.AddWithValue("@title",reader["title"]);
+                    targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
+                    object rowid= targetCmd.ExecuteScalar();
+                    if (rowid != null)
+                    {
+                        o_SourceToTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(rowid));
+                    }
+                    else
+                    {
+                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        {
+                            targetCmd.CommandText = commandText8_9;
+                        }
+                        if (minIOSVersion == "6")
+                        {
+                            targetCmd.CommandText = commandText6;
+                        }
+                        if (minIOSVersion == "5")
+                        {
+                            targetCmd.CommandText = commandText5;
+                        }
+                        int store_id = Convert.ToInt32(reader["store_id"]);
+                        targetCmd.Parameters.AddWithValue("@store_id", sourceTagetStoreIDs[store_id]);
+                        targetCmd.Parameters.AddWithValue("@title", reader["title"]);
+                        targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
+                        targetCmd.Parameters.AddWithValue("@color", reader["color"]);
+                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        {
+                            targetCmd.Parameters.AddWithValue("@symbolic_color_name", reader["symbolic_color_name"]);
+                        }
+                        targetCmd.Parameters.AddWithValue("@color_is_display", reader["color_is_display"]);
+                        targetCmd.Parameters.AddWithValue("@type", reader["type"]);
+                        targetCmd.Parameters.AddWithValue("@supported_entity_types", reader["supported_entity_types"]);
+                        targetCmd.Parameters.AddWithValue("@external_id", reader["external_id"]);
+                        targetCmd.Parameters.AddWithValue("@external_mod_tag", reader["external_mod_tag"]);
+                        targetCmd.Parameters.AddWithValue("@external_id_tag", reader["external_id_tag"]);
+                        targetCmd.Parameters.AddWithValue("@external_rep", reader["external_rep"]);
+                        targetCmd.Parameters.AddWithValue("@display_order", reader["display_order"]);
+                        targetCmd.Parameters.AddWithValue("@UUID", reader["UUID"]);
+                        targetCmd.Parameters.AddWithValue("@shared_owner_name", reader["shared_owner_name"]);
+                        targetCmd.Parameters.AddWithValue("@shared_owner_email", reader["shared_owner_email"]);
+                        targetCmd.Parameters.AddWithValue("@sharing_status", reader["sharing_status"]);
+                        if (minIOSVersion != "5")
+                        {
+                            targetCmd.Parameters.AddWithValue("@sharing_invitation_response", reader["sharing_invitation_response"]);
+                            targetCmd.Parameters.AddWithValue("@published_URL", reader["published_URL"]);
+                            targetCmd.Parameters.AddWithValue("@is_published", reader["is_published"]);
+                            targetCmd.Parameters.AddWithValue("@invitation_status", reader["invitation_status"]);
+                            targetCmd.Parameters.AddWithValue("@sync_token", reader["sync_token"]);
+                            targetCmd.Parameters.AddWithValue("@self_identity_id", reader["self_identity_id"]);
+                            targetCmd.Parameters.AddWithValue("@self_identity_email", reader["self_identity_email"]);
+                            targetCmd.Parameters.AddWithValue("@owner_identity_id", reader["owner_identity_id"]);
+                            targetCmd.Parameters.AddWithValue("@owner_identity_email", reader["owner_identity_email"]);
+                        }
+                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        {
+                            targetCmd.Parameters.AddWithValue("@notes", reader["notes"]);
+                            targetCmd.Parameters.AddWithValue("@bulk_requests", reader["bulk_requests"]);
+                            targetCmd.Parameters.AddWithValue("@subcal_account_id", reader["subcal_account_id"]);
+                            targetCmd.Parameters.AddWithValue("@push_key", reader["push_key"]);
+                            targetCmd.Parameters.AddWithValue("@digest", reader["digest"]);
+
+                        }
+                        targetCmd.ExecuteNonQuery();
+                        targetCmd.CommandText = "select rowid from calendar where title=@title and supported_entity_types=@supported_entity_types";
+                        targetCmd.Parameters.AddWithValue("@title", reader["title"]);
+                        targetCmd.Parameters.AddWithValue("@supported_entity_types", reader["supported_entity_types"]);
+                        object object_id = targetCmd.ExecuteScalar();
+                        if (object_id != null)
+                        {
+                            o_SourceToTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(object_id));
+                        }
+
+                    }
+                }
+            }
+            return o_SourceToTargetCalendarIDs;
+        }
+        private static Dictionary<int, int> InsertStoreTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion  )
+        {
+            string sourceCommandText = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value FROM Store;";
+            string sourceCommandText8_9 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;"; 
+            string sourceCommandText7 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";            
+            string commandText = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value) 
+                                     values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag ,@preferred_event_private_value,@strictest_event_private_value)";
+            string commandText8_9 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) 
+                                     values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
+            string commandText7 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) 
+                                     values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags)";
+            Dictionary<int, int> sourceToTargetStoreIDs = new Dictionary<int, int>();       
+            if (minIosVersion == "8" || minIosVersion == "9")
+            {
+                sourceCmd.CommandText = sourceCommandText;
+            }
+            if (minIosVersion == "7")
+            {
+                sourceCmd.CommandText = sourceCommandText8_9;
+            }
+            if (minIosVersion == "5" || minIosVersion == "6")
+            {
+                sourceCmd.CommandText = sourceCommandText7;
+            }
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    targetCmd.CommandText = "select rowid from store where name=@name";
+                    targetCmd.Parameters.AddWithValue("@name",reader["name"]);
+                    object rowid = targetCmd.ExecuteScalar();
+                    if (rowid != null)
+                    {
+                        sourceToTargetStoreIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(rowid));
+                    }
+                    else
+                    {
+                        if (minIosVersion == "8" || minIosVersion == "9")
+                        {
+                            targetCmd.CommandText = commandText;
+                        }
+                        if (minIosVersion == "7")
+                        {
+                            targetCmd.CommandText = commandText8_9;
+                        }
+                        if (minIosVersion == "5" || minIosVersion == "6")
+                        {
+                            targetCmd.CommandText = commandText7;
+                        }
+                        targetCmd.Parameters.AddWithValue("@name", reader["name"]);
+                        targetCmd.Parameters.AddWithValue("@default_alarm_offset", reader["default_alarm_offset"]);
+                        targetCmd.Parameters.AddWithValue("@type", reader["type"]);
+                        targetCmd.Parameters.AddWithValue("@constraint_path", reader["constraint_path"]);
+                        targetCmd.Parameters.AddWithValue("@disabled", reader["disabled"]);
+                        targetCmd.Parameters.AddWithValue("@external_id", reader["external_id"]);
+                        targetCmd.Parameters.AddWithValue("@persistent_id", reader["persistent_id"]);
+                        targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
+                        if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+                        {
+                            targetCmd.Parameters.AddWithValue("@creator_bundle_id", reader["creator_bundle_id"]);
+                            targetCmd.Parameters.AddWithValue("@creator_code_signing_identity", reader["creator_code_signing_identity"]);
+                            targetCmd.Parameters.AddWithValue("@only_creator_can_modify", reader["only_creator_can_modify"]);
+                            targetCmd.Parameters.AddWithValue("@external_mod_tag", reader["external_mod_tag"]);
+                            if (minIosVersion == "8" || minIosVersion == "9")
+                            {
+                                targetCmd.Parameters.AddWithValue("@preferred_event_private_value", reader["preferred_event_private_value"]);
+                                targetCmd.Parameters.AddWithValue("@strictest_event_private_value", reader["strictest_event_private_value"]);
+                            }
+                        }                       
+                        targetCmd.ExecuteNonQuery();
+
+                        targetCmd.CommandText = "select rowid from store where name=@name";
+                        targetCmd.Parameters.AddWithValue("@name", reader["name"]);
+                        object oObjectID = targetCmd.ExecuteScalar();
+                        if (oObjectID != null)
+                        {
+                            sourceToTargetStoreIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(oObjectID));
+                        }       
+                    }
+                }
+            }
+            return sourceToTargetStoreIDs  ;
+        }
+        private static void MergeNoteRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion,string sourcePath,string targetPath)
+        {
+            bool is_upgradeDB_source = false;
+            bool is_upgradeDB_target = false;
+            if (new Version(sIOSVersion) >= new Version("9.0"))
+            {
+                using (SQLiteCommand sourceQueryCmd=new SQLiteCommand(sourceConn))
+                {
+
+                    is_upgradeDB_source = VerifyIsUpgrade(sourceQueryCmd);
+
+                }
+                if(is_upgradeDB_source)
+                {
+                    if (new Version(tIOSVersion) >= new Version("9.0"))
+                    {                       
+                        using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+                        {
+                            sourceQueryCmd.CommandText = "SELECT z_pk FROM ZICCLOUDSYNCINGOBJECT where z_ent in(4,8,5,9)";
+                            using (SQLiteDataReader reader = sourceQueryCmd.ExecuteReader())
+                            {
+                                while (reader.Read())
+                                {
+                                    sourceTableKeyList.Add(reader.GetInt32(0));
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+                        {
+                            sourceQueryCmd.CommandText = "SELECT z_pk FROM ZICCLOUDSYNCINGOBJECT where z_ent=9";
+                            using (SQLiteDataReader reader = sourceQueryCmd.ExecuteReader())
+                            {
+                                while (reader.Read())
+                                {
+                                    sourceTableKeyList.Add(reader.GetInt32(0));
+                                }
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+                    {
+                        sourceQueryCmd.CommandText = "select z_pk from znote";
+                        using (SQLiteDataReader reader = sourceQueryCmd.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                sourceTableKeyList.Add(reader.GetInt32(0));
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+                {
+                    sourceQueryCmd.CommandText = "select z_pk from znote";
+                    using (SQLiteDataReader reader = sourceQueryCmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            sourceTableKeyList.Add(reader.GetInt32(0));
+                        }
+                    }
+                }
+            }
+            {
+                int localAccountID = 0, defaultfolderID = 0;
+                {
+                    Dictionary<int, List<int>> attachmentImages = new Dictionary<int, List<int>>();
+                    if (new Version(tIOSVersion) >= new Version("9.0"))
+                    {
+                            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(targetConn))
+                            {
+                                is_upgradeDB_target = VerifyIsUpgrade(sourceQueryCmd);
+
+                                
+                            }
+                            if (is_upgradeDB_target)
+                            {
+                                string localAccountSql = "SELECT Z_PK,ZIDENTIFIER FROM ZICCLOUDSYNCINGOBJECT WHERE ZIDENTIFIER = 'LocalAccount' OR ZIDENTIFIER='DefaultFolder-LocalAccount'";
+                                using (SQLiteCommand sqliteCmd = new SQLiteCommand(targetConn))
+                                {
+                                    sqliteCmd.CommandText = localAccountSql;
+                                    using (SQLiteDataReader sqlReader = sqliteCmd.ExecuteReader())
+                                    {
+
+                                        while (sqlReader.Read())
+                                        {
+                                            int z_pk = sqlReader["Z_PK"] != null ? Convert.ToInt32(sqlReader["Z_PK"]) : 0;
+                                            string zIDENTIFIER = sqlReader["ZIDENTIFIER"] != null ? sqlReader["ZIDENTIFIER"].ToString() : "";
+                                            if (zIDENTIFIER == "LocalAccount")
+                                            {
+                                                localAccountID = z_pk;
+                                            }
+                                            else if (zIDENTIFIER == "DefaultFolder-LocalAccount")
+                                            {
+                                                defaultfolderID = z_pk;
+                                            }
+                                        }
+                                    }
+                                }
+                                {      //get pic datas                                   
+                                    string attachmentImagesSql = "SELECT Z_4ATTACHMENTS,Z_5PREVIEWIMAGES FROM Z_4PREVIEWIMAGES";
+                                    using (SQLiteCommand sqliteCmd = new SQLiteCommand(attachmentImagesSql, sourceConn))
+                                    {
+                                        using (SQLiteDataReader sqlReader = sqliteCmd.ExecuteReader())
+                                        {
+                                            if (sqlReader.HasRows)
+                                            {
+                                                while (sqlReader.Read())
+                                                {
+
+                                                    int attachmentID = sqlReader["Z_4ATTACHMENTS"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_4ATTACHMENTS"]) : 0;
+                                                    int attachiamgID = sqlReader["Z_5PREVIEWIMAGES"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_5PREVIEWIMAGES"]) : 0;
+                                                    if (attachmentID != 0 && attachiamgID != 0)
+                                                    {
+                                                        if (!attachmentImages.Keys.Contains(attachmentID))
+                                                        {
+                                                            List<int> imageIDList = new List<int>();
+                                                            imageIDList.Add(attachiamgID);
+                                                            attachmentImages.Add(attachmentID, imageIDList);
+                                                        }
+                                                        else
+                                                        {
+                                                            List<int> imageIDList = attachmentImages[attachmentID];
+                                                            imageIDList.Add(attachiamgID);
+                                                            attachmentImages.Remove(attachmentID);
+                                                            attachmentImages.Add(attachmentID, imageIDList);
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }                         
+                                }
+                            }
+                    }
+                    if (sourceTableKeyList != null)
+                    {
+                        LogMessager.WriteInfo("----Step----:Merge Note start");
+                        if (new Version(sIOSVersion) >= new Version("9.0"))
+                        {
+                            if (new Version(tIOSVersion) >= new Version("9.0"))
+                            {
+                                if (is_upgradeDB_target)
+                                {
+                                    MergeNoteHightToHight(sourceConn, targetConn, sourceTableKeyList, localAccountID, defaultfolderID, attachmentImages, sourcePath, targetPath);
+                                }
+                                else
+                                {
+                                    MergeNoteHightToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                }
+                            }
+                            else
+                            {
+                                if(is_upgradeDB_source)
+                                {
+                                    MergeNoteHightToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                }
+                                else
+                                {
+                                    MergeNoteLowToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            if (new Version(tIOSVersion) >= new Version("9.0"))
+                            {
+                                if(is_upgradeDB_target)
+                                {
+                                    MergeNoteLowToHight(sourceConn, targetConn, sourceTableKeyList, minIosVersion, localAccountID, defaultfolderID);
+                                }
+                                else
+                                {
+                                    MergeNoteLowToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                }
+                            }
+                            else
+                            {
+                                MergeNoteLowToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                            }
+                        }
+                        LogMessager.WriteInfo("----Step----:Merge Note finished");
+                    }
+                }
+            }
+        }
+        private static void MergeNoteHightToHight(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, int localAccountID, int defaultfolderID, Dictionary<int, List<int>> attachmentImages, string sourcePath, string targetPath)
+        {
+            Dictionary<int, int> sourceStoreIdsToTargetStoreIds = new Dictionary<int, int>();
+            Dictionary<int, int> sourceCalendarIdsToTargetStoreIds = new Dictionary<int, int> ();
+            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn)) 
+            {
+                using (SQLiteCommand targetUpdateCmd = new SQLiteCommand(targetConn))
+                {
+                    using (SQLiteTransaction sqliteTransaction = targetUpdateCmd.Connection.BeginTransaction())
+                    {
+                        foreach (int tableKey in sourceTableKeyList)
+                        {
+                            InsertZICCLOUDSYNCINGOBJECTRecords(localAccountID, defaultfolderID, tableKey, attachmentImages, sourceStoreIdsToTargetStoreIds, sourceCalendarIdsToTargetStoreIds, sourceQueryCmd, targetUpdateCmd,sourcePath,targetPath);
+                        }
+                        sqliteTransaction.Commit();
+                    }
+                }
+
+
+            }
+        }
+        private static void MergeNoteHightToLow(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion)
+        {
+
+            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+            {
+                using (SQLiteCommand targetUpdateCmd = new SQLiteCommand(targetConn))
+                {
+
+                    using (SQLiteTransaction sqliteTransaction = targetUpdateCmd.Connection.BeginTransaction())
+                    {
+
+                        foreach (int tableKey in sourceTableKeyList)
+                        {
+                            try
+                            {
+                                
+                                InsertAvove9ToZNOTERecords(tableKey, sourceQueryCmd, targetUpdateCmd, minIosVersion);
+                            }
+                            catch(Exception ex)
+                            {
+                                LogMessager.WriteInfo("----Error----:Merge insert note error:" + ex.StackTrace.ToString() + ex.Message);
+                                sqliteTransaction.Rollback();
+                            }
+
+                        }
+                        sqliteTransaction.Commit();
+                    }
+                }
+            }
+        }
+        private static void MergeNoteLowToHight(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion, int localAccountID, int defaultfolderID)
+        {
+            
+            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+            {
+                using (SQLiteCommand targetUpdateCmd = new SQLiteCommand(targetConn))
+                {
+
+                    using (SQLiteTransaction sqliteTransaction = targetUpdateCmd.Connection.BeginTransaction())
+                    {
+   
+                        foreach (int tableKey in sourceTableKeyList)
+                        {                           
+                            int insertedkey = InsertLowToZICCLOUDSYNCINGOBJECTRecords(localAccountID, tableKey,sourceQueryCmd, targetUpdateCmd,minIosVersion);
+                            if (insertedkey > 0)
+                            {
+                                Insert12NOTESRecord(defaultfolderID, insertedkey, targetUpdateCmd);
+                            }
+                        }
+                        sqliteTransaction.Commit();
+                    }
+                }
+            }
+            
+        }
+        private static void MergeNoteLowToLow(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList,string minIosVersion)
+        {
+
+            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
+            {
+                using (SQLiteCommand targetUpdateCmd = new SQLiteCommand(targetConn))
+                {
+
+                    using (SQLiteTransaction sqliteTransaction = targetUpdateCmd.Connection.BeginTransaction())
+                    {
+
+                        foreach (int tableKey in sourceTableKeyList)
+                        {
+                            try
+                            {
+                                int insertedkey = InsertZNOTERecords(tableKey, sourceQueryCmd, targetUpdateCmd,minIosVersion);
+                                if (insertedkey > 0)
+                                {
+                                    InsertZNOTEBODYRecords(tableKey, insertedkey, sourceQueryCmd, targetUpdateCmd,minIosVersion);
+                                }
+                            }
+                            catch(Exception ex)
+                            {
+                                LogMessager.WriteInfo("----Error----:Merge insert note error:" + ex.StackTrace.ToString() + ex.Message);
+                                sqliteTransaction.Rollback();
+                            }
+
+                        }
+                        
+                        sqliteTransaction.Commit();
+                    }
+                }
+            }
+        }
+
+    }
+}

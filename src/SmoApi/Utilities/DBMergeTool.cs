@@ -1,0 +1,610 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Data.SQLite;
+using System.IO;
+using ToolsHelper.SysLog;
+using ToolsHelper;
+using System.Linq;
+
+namespace BackupLibrary
+{
+    public partial class DBMergeTool
+    {
+        #region CreateTrigger
+
+        private static int UpdatePersonUponLinkInsertionTrigger_Trigger(SQLiteCommand targetCmd, bool isRemove)
+        {
+            int result = 0;
+            StringBuilder sbSql = new StringBuilder();
+            if (isRemove)
+            {
+                sbSql.Append("DROP TRIGGER UpdatePersonUponLinkInsertion");
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            else
+            {
+                sbSql.Append("CREATE TRIGGER UpdatePersonUponLinkInsertion AFTER INSERT ON ABPersonLink BEGIN UPDATE ABPerson SET IsPreferredName = ab_update_value_from_trigger(ROWID = NEW.PreferredNamePersonID, 'IsPreferredName', ROWID) WHERE PersonLink = NEW.ROWID; END;");
+                //检测PersonLink挂在哪个Person下，如果找到则设置为其Preferred Name ，将IsPreferredName置为0
+                //Example：update ABPerson set IsPreferredName=case(ROWID=10) when 'true' then 0 else 1 end   where PersonLink=34;
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            try
+            {
+                result = targetCmd.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                result = -1;
+                LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
+            }
+            return result;
+        }
+
+        private static int UpdatePersonUponLinkUpdateTrigger_Trigger(SQLiteCommand targetCmd, bool isRemove)
+        {
+            int result = 0;
+            StringBuilder sbSql = new StringBuilder();
+            if (isRemove)
+            {
+                sbSql.Append("DROP TRIGGER UpdatePersonUponLinkUpdate");
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            else
+            {
+                sbSql.Append("CREATE TRIGGER UpdatePersonUponLinkUpdate AFTER UPDATE ON ABPersonLink BEGIN UPDATE ABPerson SET IsPreferredName = ab_update_value_from_trigger(ROWID = NEW.PreferredNamePersonID, 'IsPreferredName', ROWID) WHERE PersonLink = NEW.ROWID; END;");
+                //检测PersonLink挂在哪个Person下，如果找到则设置为其Preferred Name ，将IsPreferredName置为0
+                //Example：update ABPerson set IsPreferredName=case(ROWID=10) when 'true' then 0 else 1 end   where PersonLink=34;
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            try
+            {
+                result = targetCmd.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                result = -1;
+                LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
+            }
+            return result;
+        }
+
+        private static int InitializePersonLinkField_Trigger(SQLiteCommand targetCmd, bool isRemove)
+        {
+            int result = 0;
+            StringBuilder sbSql = new StringBuilder();
+            if (isRemove)
+            {
+                sbSql.Append("DROP TRIGGER InitializePersonLinkField");
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            else
+            {
+                sbSql.Append("CREATE TRIGGER InitializePersonLinkField AFTER INSERT ON ABPerson BEGIN UPDATE ABPerson SET IsPreferredName = ab_update_value_from_trigger((NEW.PersonLink = -1 OR ROWID = (SELECT PreferredNamePersonID FROM ABPersonLink abl WHERE abl.ROWID = NEW.PersonLink)), 'IsPreferredName', ROWID)  WHERE ROWID = NEW.ROWID; END;");
+                //在AddressBook中，每一个Person配一个Link。
+                //在AddressBook中添加Person后激发此触发器，遍历相应的Link，设置IsPreferredName字段。
+
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            try
+            {
+                result = targetCmd.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                result = -1;
+                LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
+            }
+            return result;
+        }
+
+        private static int UpdatePersonLinkField_Trigger(SQLiteCommand targetCmd, bool isRemove)
+        {
+            int result = 0;
+            StringBuilder sbSql = new StringBuilder();
+            if (isRemove)
+            {
+                sbSql.Append("DROP TRIGGER UpdatePersonLinkField");
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            else
+            {
+                sbSql.Append("CREATE TRIGGER UpdatePersonLinkField AFTER UPDATE OF PersonLink ON ABPerson WHEN OLD.PersonLink != NEW.PersonLink BEGIN UPDATE ABPerson SET IsPreferredName = ab_update_value_from_trigger((NEW.PersonLink = -1 OR ROWID = (SELECT PreferredNamePersonID FROM ABPersonLink abl WHERE abl.ROWID = NEW.PersonLink)), 'IsPreferredName', ROWID) WHERE ROWID = NEW.ROWID; END;");
+                //用于更新PersonLink字段的Trigger。
+
+                targetCmd.CommandText = sbSql.ToString();
+            }
+            try
+            {
+                result = targetCmd.ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                result = -1;
+                LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
+            }
+            return result;
+        }
+
+        #endregion
+
+        #region compire target contact value and source.
+
+        private static bool CompireContactName(string sourceName, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
+        {
+            rowId = -1;
+            bool isExisted = false;
+            KeyValuePair<int, string> targerowIdNamePair = targetNameDic.ToList().Find(name => name.Value == sourceName);
+            if (!string.IsNullOrEmpty(targerowIdNamePair.Value))
+            {
+                isExisted = true;
+                rowId = targerowIdNamePair.Key;
+            }
+            return isExisted;
+        }
+
+        private static void GetTargetNameData(SQLiteCommand targetCmd, string minIOSVersion)
+        {
+            targetNameDic.Clear();
+            string sql = "SELECT rowid,IFNULL(First,'')||IFNULL(Middle,'')||IFNULL(Last,'') as Name FROM ABPerson";
+            targetCmd.CommandText = sql;
+            using (SQLiteDataReader drSourceData = targetCmd.ExecuteReader())
+            {
+                while (drSourceData.Read())
+                {
+                    int iRowId = Convert.ToInt32(drSourceData["rowid"]);
+                    string name = drSourceData["Name"].ToString();
+                    if (!targetNameDic.ContainsKey(iRowId))
+                    {
+                        targetNameDic.Add(iRowId, name);
+                    }
+                }
+            }
+        }
+
+        private static void GetTargetPhoneNum(SQLiteCommand targetCmd, string minIOSVersion)
+        {
+            targetPhoneNumDic.Clear();
+            string sql = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue";
+            targetCmd.CommandText = sql;
+            using (SQLiteDataReader drSourceData = targetCmd.ExecuteReader())
+            {
+                while (drSourceData.Read())
+                {
+                    int iRowId = Convert.ToInt32(drSourceData["UID"]);
+                    string phoneNumber = drSourceData["value"].ToString();
+                    if (!targetPhoneNumDic.ContainsKey(iRowId))
+                    {
+                        targetPhoneNumDic.Add(iRowId, phoneNumber);
+                    }
+                }
+            }
+        }
+
+        private static bool CompireContactValue(string sourcePhoneNum, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
+        {
+            rowId = -1;
+            bool isExisted = false;
+            foreach (KeyValuePair<int, string> item in targetPhoneNumDic)
+            {
+                if (item.Value.Replace('-', ' ').Replace('(', ' ').Replace(')', ' ').Trim() == sourcePhoneNum.Replace('-', ' ').Replace('(', ' ').Replace(')', ' ').Trim())
+                {
+                    isExisted = true;
+                    rowId = item.Key;
+                    break;
+                }
+            }
+            return isExisted;
+        }
+
+        #endregion
+
+
+        /// <summary>
+        /// Get the same key-string between source database and target database.
+        /// </summary>
+        private static Dictionary<int, int> InsertABMutiValueEntryKeyTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        {
+            Dictionary<int, string> sourceRow_keystrPair = new Dictionary<int, string>();
+            Dictionary<int, int> targetRow_keystrPair = new Dictionary<int, int>();
+            sourceCmd.CommandText = "select rowid,value from ABMultiValueEntryKey";
+            using (SQLiteDataReader drSourceData = sourceCmd.ExecuteReader())
+            {
+                while (drSourceData.Read())
+                {
+                    sourceRow_keystrPair.Add(Convert.ToInt32(drSourceData["rowid"]), drSourceData["value"].ToString());
+                }
+            }
+            object t_obj1, t_obj2;
+            foreach (KeyValuePair<int, string> kvp in sourceRow_keystrPair)
+            {
+                targetCmd.CommandText = "select rowid from ABMultiValueEntryKey where value=@value";
+                targetCmd.Parameters.AddWithValue("@value", kvp.Value);
+                t_obj1 = targetCmd.ExecuteScalar();
+                if (t_obj1 != null)
+                {
+                    targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj1));
+                }
+                else
+                {
+                    targetCmd.CommandText = "insert into ABMultiValueEntryKey(value)values(@value)";
+                    targetCmd.Parameters.AddWithValue("@value", kvp.Value);
+                    targetCmd.ExecuteNonQuery();
+                    targetCmd.CommandText = "select rowid from ABMultiValueEntryKey where value=@value";
+                    targetCmd.Parameters.AddWithValue("@value", kvp.Value);
+                    t_obj2 = targetCmd.ExecuteScalar();
+                    if (t_obj2 != null)
+                    {
+                        targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj2));
+                    }
+                }
+            }
+            return targetRow_keystrPair;
+        }
+
+        private static Dictionary<int, int> InsertABMutiValueLableTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        {
+            Dictionary<int, string> sourceRow_keystrPair = new Dictionary<int, string>();
+            Dictionary<int, int> targetRow_keystrPair = new Dictionary<int, int>();
+            sourceCmd.CommandText = "select rowid,value from ABMultiValueLabel";
+            using (SQLiteDataReader drSourceData = sourceCmd.ExecuteReader())
+            {
+                while (drSourceData.Read())
+                {
+                    sourceRow_keystrPair.Add(Convert.ToInt32(drSourceData["rowid"]), drSourceData["value"].ToString());
+                }
+            }
+            object t_obj1, t_obj2;
+            foreach (KeyValuePair<int, string> kvp in sourceRow_keystrPair)
+            {
+                targetCmd.CommandText = "select rowid from ABMultiValueLabel where value=@value";
+                targetCmd.Parameters.AddWithValue("@value", kvp.Value);
+                t_obj1 = targetCmd.ExecuteScalar();
+                if (t_obj1 != null)
+                {
+                    targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj1));
+                }
+                else
+                {
+                    targetCmd.CommandText = "insert into ABMultiValueLabel(value)values(@value)";
+                    targetCmd.Parameters.AddWithValue("@value", kvp.Value);
+                    targetCmd.ExecuteNonQuery();
+                    targetCmd.CommandText = "select rowid from ABMultiValueLabel where value=@value";
+                    targetCmd.Parameters.AddWithValue("@value", kvp.Value);
+                    t_obj2 = targetCmd.ExecuteScalar();
+                    if (t_obj2 != null)
+                    {
+                        targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj2));
+                    }
+                }
+            }
+            return targetRow_keystrPair;
+        }
+
+        private static void TransferABPersonFullTextSearch_docsizeTable(int contactid, int targetRowid, bool isNew, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        {
+            if (isNew)
+            {
+                sourceCmd.CommandText = "SELECT docid, size FROM ABPersonFullTextSearch_docsize where docid=@docid";
+                targetCmd.CommandText = "insert into ABPersonFullTextSearch_docsize(docid, size) values(@docid, @size )";
+                sourceCmd.Parameters.AddWithValue("@docid", contactid);
+                try
+                {
+                    using (SQLiteDataReader drSource = sourceCmd.ExecuteReader())
+                    {
+                        while (drSource.Read())
+                        {
+                            targetCmd.Parameters.AddWithValue("@docid", targetRowid);
+                            targetCmd.Parameters.AddWithValue("@size", drSource["size"]);
+                            targetCmd.ExecuteNonQuery();
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogMessager.WriteInfo($"Insert ABPersonFullTextSearch_docsize is Failed!Stack:{e.StackTrace},Message:{e.Message}");
+                }
+            }
+        }
+        private static void TransferABPersonFullTextSearch_ContentTable(int contactid, int targetRowid, bool isNew, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        {
+            if (isNew)
+            {
+                sourceCmd.CommandText = "SELECT docid, c0First, c1Last, c2Middle, c3FirstPhonetic, c4MiddlePhonetic, c5LastPhonetic, c6Organization, c7Department, c8Note, c9Birthday, c10JobTitle, c11Nickname, c12Prefix, c13Suffix, c14DisplayName, c15Phone, c16Email, c17Address, c18SocialProfile, c19URL, c20RelatedNames, c21IM, c22Date FROM ABPersonFullTextSearch_content where docid=@docid";
+                targetCmd.CommandText = @"insert into ABPersonFullTextSearch_content(docid, c0First, c1Last, c2Middle, c3FirstPhonetic, c4MiddlePhonetic, c5LastPhonetic, c6Organization, c7Department, c8Note, c9Birthday, c10JobTitle, c11Nickname, c12Prefix, c13Suffix, c14DisplayName, c15Phone, c16Email, c17Address, c18SocialProfile, c19URL, c20RelatedNames, c21IM, c22Date)
+                                        values(@docid, @c0First, @c1Last, @c2Middle, @c3FirstPhonetic, @c4MiddlePhonetic, @c5LastPhonetic, 
+                                        @c6Organization, @c7Department, @c8Note, @c9Birthday, @c10JobTitle, @c11Nickname, @c12Prefix, @c13Suffix, @c14DisplayName, @c15Phone, @c16Email, 
+                                        @c17Address, @c18SocialProfile, @c19URL, @c20RelatedNames, @c21IM, @c22Date)";
+
+                sourceCmd.Parameters.AddWithValue("@docid", contactid);
+                using (SQLiteDataReader drSource = sourceCmd.ExecuteReader())
+                {
+                    while (drSource.Read())
+                    {
+                        targetCmd.Parameters.AddWithValue("@docid", targetRowid);
+                        targetCmd.Parameters.AddWithValue("@c0First", drSource["c0First"]);
+                        targetCmd.Parameters.AddWithValue("@c1Last", drSource["c1Last"]);
+                        targetCmd.Parameters.AddWithValue("@c2Middle", drSource["c2Middle"]);
+                        targetCmd.Parameters.AddWithValue("@c3FirstPhonetic", drSource["c3FirstPhonetic"]);
+                        targetCmd.Parameters.AddWithValue("@c4MiddlePhonetic", drSource["c4MiddlePhonetic"]);
+                        targetCmd.Parameters.AddWithValue("@c5LastPhonetic", drSource["c5LastPhonetic"]);
+                        targetCmd.Parameters.AddWithValue("@c6Organization", drSource["c6Organization"]);
+                        targetCmd.Parameters.AddWithValue("@c7Department", drSource["c7Department"]);
+                        targetCmd.Parameters.AddWithValue("@c8Note", drSource["c8Note"]);
+                        targetCmd.Parameters.AddWithValue("@c9Birthday", drSource["c9Birthday"]);
+                        targetCmd.Parameters.AddWithValue("@c10JobTitle", drSource["c10JobTitle"]);
+                        targetCmd.Parameters.AddWithValue("@c11Nickname", drSource["c11Nickname"]);
+                        targetCmd.Parameters.AddWithValue("@c12Prefix", drSource["c12Prefix"]);
+                        targetCmd.Parameters.AddWithValue("@c13Suffix", drSource["c13Suffix"]);
+                        targetCmd.Parameters.AddWithValue("@c14DisplayName", drSource["c14DisplayName"]);
+                        targetCmd.Parameters.AddWithValue("@c15Phone", drSource["c15Phone"]);
+                        targetCmd.Parameters.AddWithValue("@c16Email", drSource["c16Email"]);
+                        targetCmd.Parameters.AddWithValue("@c17Address", drSource["c17Address"]);
+                        targetCmd.Parameters.AddWithValue("@c18SocialProfile", drSource["c18SocialProfile"]);
+                        targetCmd.Parameters.AddWithValue("@c19URL", drSource["c19URL"]);
+                        targetCmd.Parameters.AddWithValue("@c20RelatedNames", drSource["c20RelatedNames"]);
+                        targetCmd.Parameters.AddWithValue("@c21IM", drSource["c21IM"]);
+                        targetCmd.Parameters.AddWithValue("@c22Date", drSource["c22Date"]);
+                        targetCmd.ExecuteNonQuery();
+                    }
+                }
+            }
+        }
+
+        private static void TransferABPersonSearchKeyTable(int contactid, int targetRowid, bool isNew, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        {
+            if (isNew)
+            {
+                sourceCmd.CommandText = "SELECT SearchKey,NameOnlySearchKey FROM ABPersonSearchKey where person_id=@person_id";
+                targetCmd.CommandText = "insert into ABPersonSearchKey(person_id,SearchKey,NameOnlySearchKey) values(@person_id,@SearchKey,@NameOnlySearchKey )";
+                sourceCmd.Parameters.AddWithValue("@person_id", contactid);
+                try
+                {
+                    using (SQLiteDataReader drSource = sourceCmd.ExecuteReader())
+                    {
+                        while (drSource.Read())
+                        {
+                            targetCmd.Parameters.AddWithValue("@person_id", targetRowid);
+                            targetCmd.Parameters.AddWithValue("@SearchKey", drSource["SearchKey"]);
+                            targetCmd.Parameters.AddWithValue("@NameOnlySearchKey", drSource["NameOnlySearchKey"]);
+                            targetCmd.ExecuteNonQuery();
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogMessager.WriteInfo($"Insert ABPersonSearchKey is Failed!Stack:{e.StackTrace},Message:{e.Message}");
+                }
+            }
+        }
+
+
+
+        private static void TransferABPhoneLastFour(int multivalueid, string lastFour, SQLiteCommand targetCmd)
+        {
+            targetCmd.CommandText = "insert into ABPhoneLastFour(multivalue_id, value) values(@multivalue_id, @value)";
+            targetCmd.Parameters.AddWithValue("@multivalue_id", multivalueid);
+            targetCmd.Parameters.AddWithValue("@value", lastFour);
+            targetCmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// 合并联系人头像数据.
+        /// </summary>
+        private static void MergeContactHeaders(Dictionary<int, int> contactIDDict,string sourceBackupPath,string targetBackupPath,string minIosVersion)
+        {
+            string sourceContactHeaderDbPath = Path.Combine(sourceBackupPath, CONTACT_HEADER_DB_NAME);
+            string targetContactHeaderDbPath = Path.Combine(targetBackupPath, CONTACT_HEADER_DB_NAME);
+            string sConnDb = "Data Source=" + sourceContactHeaderDbPath + ";Version=3;";
+            string tConnDb = "Data Source=" + targetContactHeaderDbPath + ";Version=3;";
+
+            using (SQLiteConnection conSourceDb = new SQLiteConnection(sConnDb))
+            {
+                conSourceDb.Open();
+                using (SQLiteConnection conTargetDb = new SQLiteConnection(tConnDb))
+                {
+                    conTargetDb.Open();
+                    using (SQLiteCommand sourceCmd = new SQLiteCommand(conSourceDb))
+                    {
+                        using (SQLiteCommand targetCmd = new SQLiteCommand(conTargetDb))
+                        {
+                            using (SQLiteTransaction tr = targetCmd.Connection.BeginTransaction())
+                            {
+                                MergeABFullSizeImageTable(sourceCmd, targetCmd, contactIDDict);
+                                MergeABThumbnailImage(sourceCmd, targetCmd, contactIDDict);
+                                tr.Commit();
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void MergeABThumbnailImage(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> contactIDDict)
+        {
+            List<int> recordIDs = new List<int>();
+            targetCmd.CommandText = "SELECT record_id FROM ABThumbnailImage";
+            using (SQLiteDataReader srcDataReader = targetCmd.ExecuteReader())
+            {
+                while (srcDataReader.Read())
+                {
+                    try
+                    {
+                        int record_id = Convert.ToInt32(srcDataReader["record_id"]);
+                        if (!recordIDs.Contains(record_id))
+                            recordIDs.Add(record_id);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessager.WriteInfo("Get target device ABThumbnailImage failed.message:" + ex.ToString());
+                    }
+                }
+            }
+            foreach (KeyValuePair<int, int> kvp in contactIDDict)
+            {
+                sourceCmd.CommandText = "SELECT ROWID, record_id, format, derived_from_format, data FROM ABThumbnailImage where record_id=@record_id;";
+                sourceCmd.Parameters.AddWithValue("@record_id", kvp.Key);
+                try
+                {
+                    using (SQLiteDataReader sourceReader = sourceCmd.ExecuteReader())
+                    {
+                        while (sourceReader.Read())
+                        {
+                            if (!recordIDs.Contains(kvp.Value))
+                            {
+                                targetCmd.CommandText = @"insert into ABThumbnailImage( record_id, format, derived_from_format, data ) 
+                                                values( @record_id, @format, @derived_from_format, @data )";
+                                targetCmd.Parameters.AddWithValue("@record_id", kvp.Value);
+                                targetCmd.Parameters.AddWithValue("@format", sourceReader["format"]);
+                                targetCmd.Parameters.AddWithValue("@derived_from_format", sourceReader["derived_from_format"]);
+                                targetCmd.Parameters.AddWithValue("@data", sourceReader["data"]);
+                                targetCmd.ExecuteNonQuery();
+                            }
+                            else
+                            {
+                                targetCmd.CommandText = "update ABThumbnailImage set format=@format, derived_from_format=@derived_from_format,data=@data where record_id=@record_id";
+                                targetCmd.Parameters.AddWithValue("@record_id", kvp.Value);
+                                targetCmd.Parameters.AddWithValue("@format", sourceReader["format"]);
+                                targetCmd.Parameters.AddWithValue("@derived_from_format", sourceReader["derived_from_format"]);
+                                targetCmd.Parameters.AddWithValue("@data", sourceReader["data"]);
+                                targetCmd.ExecuteNonQuery();
+                            }
+                        }
+                    }
+                    recordIDs.Add(kvp.Value);
+                }
+                catch (Exception ex)
+                {
+                    LogMessager.WriteInfo($"Error:{ex.ToString()}");
+                }
+            }
+        }
+
+        private static void MergeABFullSizeImageTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> contactIDDict)
+        {
+            List<int> recordIDs = new List<int>();
+            targetCmd.CommandText = "SELECT record_id FROM ABFullSizeImage";
+            using (SQLiteDataReader srcDataReader = targetCmd.ExecuteReader())
+            {
+                while (srcDataReader.Read())
+                {
+                    try
+                    {
+                        int record_id = Convert.ToInt32(srcDataReader["record_id"]);
+                        if (!recordIDs.Contains(record_id))
+                            recordIDs.Add(record_id);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessager.WriteInfo($"Error:{ex.ToString()}");
+                    }
+                }
+            }
+            foreach (KeyValuePair<int, int> kvp in contactIDDict)
+            {
+                sourceCmd.CommandText = "SELECT ROWID, record_id, crop_x, crop_y, crop_width, data FROM ABFullSizeImage where record_id=@record_id;";
+                sourceCmd.Parameters.AddWithValue("@record_id", kvp.Key);
+                try
+                {
+                    using (SQLiteDataReader sourceReader = sourceCmd.ExecuteReader())
+                    {
+                        while (sourceReader.Read())
+                        {
+                            if (!recordIDs.Contains(kvp.Value))
+                            {
+                                recordIDs.Add(kvp.Value);
+                                targetCmd.CommandText = @"insert into ABFullSizeImage( record_id, crop_x, crop_y, crop_width, data) 
+                                                values( @record_id, @crop_x, @crop_y, @crop_width, @data)";
+                                targetCmd.Parameters.AddWithValue("@record_id", kvp.Value);
+                                targetCmd.Parameters.AddWithValue("@crop_x", sourceReader["crop_x"]);
+                                targetCmd.Parameters.AddWithValue("@crop_y", sourceReader["crop_y"]);
+                                targetCmd.Parameters.AddWithValue("@crop_width", sourceReader["crop_width"]);
+                                targetCmd.Parameters.AddWithValue("@data", sourceReader["data"]);
+                                targetCmd.ExecuteNonQuery();
+                            }
+                            else
+                            {
+                                targetCmd.CommandText = "update ABFullSizeImage set crop_x=@crop_x, crop_y=@crop_y, crop_width=@crop_width, data=@data where record_id=@record_id";
+                                targetCmd.Parameters.AddWithValue("@record_id", kvp.Value);
+                                targetCmd.Parameters.AddWithValue("@crop_x", sourceReader["crop_x"]);
+                                targetCmd.Parameters.AddWithValue("@crop_y", sourceReader["crop_y"]);
+                                targetCmd.Parameters.AddWithValue("@crop_width", sourceReader["crop_width"]);
+                                targetCmd.Parameters.AddWithValue("@data", sourceReader["data"]);
+                                targetCmd.ExecuteNonQuery();
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogMessager.WriteInfo($"Error:{ex.ToString()}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// 解析短信附件信息数据
+        /// </summary>
+        private static Dictionary<string, object> AnalyzeAttachmentInfoData(object attchmentObj)
+        {
+            byte[] attchmentByte = (byte[])attchmentObj;
+            Dictionary<string, object> dicAttachment = new Dictionary<string, object>();
+            byte[] bt = new byte[1] { attchmentByte[66] };
+            string tt = Encoding.ASCII.GetString(bt);
+            byte[] head = null;
+            int headLen = 0;
+            if (tt == "$")
+            {
+                headLen = 66;
+                head = new byte[66];
+            }
+            else
+            {
+                headLen = 103;
+                head = new byte[103];
+            }
+            //在头部
+            int m = 0;
+            for (; m < headLen; m++)
+            {
+                head[m] = attchmentByte[m];
+            }
+            dicAttachment.Add("head", head);
+            //根据$分割记录
+            string Att = "";
+            while (true)
+            {
+                byte[] Stry = new byte[38];
+                for (int i = 0; i < 38; i++)
+                {
+                    Stry[i] = attchmentByte[m];
+                    m++;
+                }
+                string t = Encoding.ASCII.GetString(Stry);
+                if (string.IsNullOrEmpty(t)) break;
+                t = t.Replace("$", "").Replace("?", "");
+                dicAttachment.Add(t, Stry);
+                Att = t;
+                //最后一条记录
+                if (m == attchmentByte.Length - 1)
+                {
+                    byte[] fByte = new byte[1] { attchmentByte[m] };
+                    dicAttachment.Add("f", fByte);
+                    break;
+                }
+                else
+                {
+                    byte[] space = new byte[4];
+                    for (int i = 0; i < 4; i++)
+                    {
+                        space[i] = attchmentByte[m];
+                        m++;
+                    }
+                    dicAttachment.Add("spac-" + Att, space);
+                }
+            }
+            return dicAttachment;
+        }
+
+    }
+}
