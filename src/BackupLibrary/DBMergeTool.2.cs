@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace BackupLibrary
 {
-    public class DBMergeTool
+    public partial class DBMergeTool
     {
         private static void InsertRecurrenceRecord(int item, int newItemID, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DBTools;
-using DBTools.SMSBackupEntity;
 using System.Data.Common;
 using System.Data.SQLite;
 using ToolsHelper.SysLog;

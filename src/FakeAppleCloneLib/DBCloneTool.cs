@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Data.SQLite;
-using ModelHelper;
 using calriVioHelper;
 using ToolsHelper;
 using ToolsHelper.SysLog;
@@ -43,6 +42,9 @@ namespace BackupLibrary
 
 		static String sIOSVersion;
 		static String tIOSVersion;
+
+		public delegate void MessageNotificationHandler(BackupDataBaseEnum cloneEnum);
+		public delegate void CloneDataResultHandler(BackupDataBaseEnum cloneEnum, bool isSuccess);
 
 		public event MessageNotificationHandler MessageNotificationEvent;
 		public event CloneDataResultHandler CloneDataResultEvent;
@@ -114,7 +116,7 @@ namespace BackupLibrary
 						CloneDataResultEvent(bdbe, result);
 				}
 
-				UpdateDeviceSystemRecord(cloneBaseModel.TargetBackupPath, cloneBaseModel.SourceBackupPath, sourceDeviceName);
+				UpdateDeviceSystemRecord(cloneBaseModel.TargetBackupPath, cloneBaseModel.SourceBackupPath, cloneBaseModel.SourceDeviceName);
 			}
 			LogMessager.WriteInfo("-----------------end clone device database and system files-----------------------");
 		}
@@ -508,6 +510,29 @@ namespace BackupLibrary
 					TransferBookmark_title_wordsTable(srcCommand, targetCommand, minIosVersion);
 				}
 			}
+		}
+		/// <summary>
+		/// empty the table of the target
+		/// </summary>
+		private void ClearTable(SQLiteCommand targetCmd, string tableName)
+		{
+			targetCmd.CommandText = "delete from " + tableName;
+			try
+			{
+				targetCmd.ExecuteNonQuery();
+			}
+			catch (SQLiteException ex)
+			{
+				LogMessager.WriteInfo("-----Error-----:Clear table " + tableName + " ex:" + ex.Message);
+			}
+		}
+		/// <summary>
+		/// set the table's sqlite_sequence value
+		/// </summary>
+		private void ResetAutoIncrementValue(SQLiteCommand targetCmd, string tableName, int value)
+		{
+			targetCmd.CommandText = "update sqlite_sequence set seq=" + value + " where name='" + tableName + "'";
+			targetCmd.ExecuteNonQuery();
 		}
 		/// <summary>
 		/// 克隆folder_ancestors表

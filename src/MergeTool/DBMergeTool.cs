@@ -511,5 +511,56 @@ namespace BackupLibrary
             }
         }
 
+        /// <summary>
+        /// true when the notes file is an iOS 9 NoteStore in use
+        /// </summary>
+        private static bool VerifyIsUpgrade(SQLiteCommand cmd)
+        {
+            cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='ZICCLOUDSYNCINGOBJECT'";
+            if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
+                return false;
+            cmd.CommandText = "SELECT count(*) FROM ZICCLOUDSYNCINGOBJECT WHERE ZIDENTIFIER = 'LocalAccount'";
+            return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+        }
+
+        private static void InsertAvove9ToZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static int InsertLowToZICCLOUDSYNCINGOBJECTRecords(int localAccountID, int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static void Insert12NOTESRecord(int folderId, int noteId, SQLiteCommand targetCmd)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static int InsertZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static void InsertZNOTEBODYRecords(int key, int newNoteId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static int InsertICloudState(SQLiteCommand targetCmd, int objectId)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static void InsertZICNOTEDATARecords(int sourcePk, int newPk, int cloudStateId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
+
+        private static void Insert4PREVIEWIMAGESRecord(int attachmentId, int previewId, SQLiteCommand targetCmd)
+        {
+            throw new NotImplementedException("issue: Merge: notes");
+        }
     }
 }

@@ -391,6 +391,11 @@ namespace BackupLibrary
         /// <summary>
         /// 合并联系人头像数据.
         /// </summary>
+        private static Dictionary<int, int> MergeContactRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion)
+        {
+            throw new NotImplementedException("issue: Merge: contacts");
+        }
+
         private static void MergeContactHeaders(Dictionary<int, int> contactIDDict,string sourceBackupPath,string targetBackupPath,string minIosVersion)
         {
             string sourceContactHeaderDbPath = Path.Combine(sourceBackupPath, CONTACT_HEADER_DB_NAME);

@@ -6,8 +6,6 @@ using ToolsHelper;
 using Microsoft.Win32;
 using ToolsHelper.SysLog;
 using System.Diagnostics;
-using ToolsHelper.Zip;
-using ToolsHelper.Common;
 using System.Security.Cryptography;
 
 namespace BackupLibrary
@@ -47,7 +45,7 @@ namespace BackupLibrary
             
             if (!string.IsNullOrEmpty(_appDataDir))
             {
-                topPath = Path.Combine(_appDataDir, @"Apple Computer\MobileSync\Backup");
+                topPath = Path.Combine(_appDataDir, "Apple Computer", "MobileSync", "Backup");
                 if (!Directory.Exists(topPath))
                 {
                     Directory.CreateDirectory(topPath);

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 using System.Data.SQLite;
-using iPhoneBaseLib;
-using CPDataHelper;
 using ToolsHelper;
-using DataManage;
-using iPhoneBaseLib.Struct;
+using SysLog = ToolsHelper.SysLog;
 
 
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO;
 using ToolsHelper.Tool;
 using ToolsHelper.SysLog;
-using Utility;
 
 namespace BackupLibrary
 {

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Data.SQLite;
 using System.Data;
 using ToolsHelper.SysLog;
-using ToolsHelper.CarveTool;
 using System.Data.Common;
-using ToolsHelper.FileSystem;
 
 namespace BackupLibrary
 {

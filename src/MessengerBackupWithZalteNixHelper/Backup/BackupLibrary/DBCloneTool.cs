@@ -11,10 +11,6 @@ namespace BackupLibrary
     public partial class DBCloneTool
     {
         /// <summary>
-        /// ios 版本号
-        /// </summary>
-        static string tIOSVersion;
-        /// <summary>
         /// 互相传chat表数据
         /// </summary>
         /// <param name="sourceCmd"></param>

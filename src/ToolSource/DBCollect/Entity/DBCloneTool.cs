@@ -543,6 +543,23 @@ namespace BackupLibrary
             WriteNewBackupItemMbdbFiles(cloneBackupMBFileRecords, restoreBackupPath);
         }
 
+        private void UpdateTargetBackupItemMBDBFile(string targetBackupPath, string dbKey)
+        {
+            UpdateTargetBackupItemMBDBFiles(targetBackupPath, new List<string> { dbKey });
+        }
+
+        private void UpdateTargetBackupItemMBDBFiles(string targetBackupPath, List<string> dbKeys)
+        {
+            List<MBFileRecord> listMBRecord = mbdb.ReadMBDB(targetBackupPath);
+            foreach (MBFileRecord tmpModel in listMBRecord.FindAll(p => dbKeys.Contains(p.key)))
+            {
+                string backupItemPath = Path.Combine(targetBackupPath, tmpModel.key);
+                if (File.Exists(backupItemPath))
+                    tmpModel.DataHash = mbdb.UpdateMBDBContentFileInfo(backupItemPath, tmpModel);
+            }
+            WriteNewBackupItemMbdbFiles(listMBRecord, targetBackupPath);
+        }
+
         /// <summary>
         /// 写入修改后的Manifest.mbdb文件
         /// </summary>

@@ -647,5 +647,15 @@ namespace BackupLibrary
                 LogMessager.WriteInfo("----Step----:Merge CallHistory finished");
             }
         }
+
+        private static byte[] IntToByte(int value)
+        {
+            return BitConverter.GetBytes(value);
+        }
+
+        private static int ByteToInt(byte[] data)
+        {
+            return data == null ? 0 : BitConverter.ToInt32(data, 0);
+        }
     }
 }
