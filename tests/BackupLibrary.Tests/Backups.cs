@@ -3,6 +3,9 @@ using System.Security.Cryptography;
 using System.Text;
 using BackupLibrary;
 
+// the tools keep the iOS versions in static fields: one test at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BackupLibrary.Tests;
 
 /// <summary>Builds small iTunes backup folders: files named by SHA1(domain-path), indexed by Manifest.mbdb.</summary>
