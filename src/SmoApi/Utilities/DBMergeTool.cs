@@ -393,7 +393,212 @@ namespace BackupLibrary
         /// </summary>
         private static Dictionary<int, int> MergeContactRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion)
         {
-            throw new NotImplementedException("issue: Merge: contacts");
+            Dictionary<int, int> contactIDDict = new Dictionary<int, int>();
+            if (sourceTableKeyList != null)
+            {
+                using (SQLiteCommand sourceGetAllRowIDCmd = new SQLiteCommand(sourceConn))
+                {
+                    sourceGetAllRowIDCmd.CommandText = "select ROWID from ABPerson";
+                    using (SQLiteDataReader reader = sourceGetAllRowIDCmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            sourceTableKeyList.Add(reader.GetInt32(0));
+                        }
+                    }
+                }
+                LogMessager.WriteInfo("----Step----:Merge contact start");
+                #region Sql代码
+                string ios7_9SelectSql = "SELECT First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, ImageURI, guid, PhonemeData FROM ABPerson where ROWID=@ROWID";
+                string ios7_9InsertSql = @"insert into ABPerson (First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName, guid, PhonemeData)
+                                        values( @First, @Last, @Middle, @FirstPhonetic, @MiddlePhonetic, @LastPhonetic, @Organization, @Department, 
+                                        @Note, @Kind, @Birthday, @JobTitle, @Nickname, @Prefix, @Suffix, @FirstSort, @LastSort, @CreationDate, @ModificationDate, @CompositeNameFallback, 
+                                        @ExternalIdentifier, @ExternalModificationTag, @ExternalUUID, @StoreID, @DisplayName, @ExternalRepresentation, @FirstSortSection, @LastSortSection, 
+                                        @FirstSortLanguageIndex, @LastSortLanguageIndex, @PersonLink, @ImageURI, @IsPreferredName, @guid, @PhonemeData)";
+                string ios6SelectSql = "SELECT First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, ImageURI FROM ABPerson where ROWID=@ROWID";
+                string ios6InsertSql = @"insert into ABPerson (First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName)
+                                        values( @First, @Last, @Middle, @FirstPhonetic, @MiddlePhonetic, @LastPhonetic, @Organization, @Department, 
+                                        @Note, @Kind, @Birthday, @JobTitle, @Nickname, @Prefix, @Suffix, @FirstSort, @LastSort, @CreationDate, @ModificationDate, @CompositeNameFallback, 
+                                        @ExternalIdentifier, @ExternalModificationTag, @ExternalUUID, @StoreID, @DisplayName, @ExternalRepresentation, @FirstSortSection, @LastSortSection, 
+                                        @FirstSortLanguageIndex, @LastSortLanguageIndex, @PersonLink, @ImageURI, @IsPreferredName)";
+                string ios7_9MultiValueSelectSql = "SELECT UID, property, identifier, label, value, guid FROM ABMultiValue where record_id=@record_id";
+                string ios7_9MultiValueInsertSql = "insert into ABMultiValue(record_id, property, identifier, label, value, guid) values(@record_id, @property, @identifier, @label, @value, @guid)";
+                string ios6MultiValueSelectSql = "SELECT UID, property, identifier, label, value FROM ABMultiValue where record_id=@record_id";
+                string ios6MultiValueInsertSql = "insert into ABMultiValue(record_id, property, identifier, label, value) values(@record_id, @property, @identifier, @label, @value)";
+                #endregion
+                using (SQLiteCommand sourceCmd = new SQLiteCommand(sourceConn))
+                {
+                    using (SQLiteCommand sourceValueCmd = new SQLiteCommand(sourceConn))
+                    {
+                        using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
+                        {
+                            //disable triggers while inserting
+                            int linkInsertionTrigger = UpdatePersonUponLinkInsertionTrigger_Trigger(targetCmd, true);
+                            int linkUpdateTrigger = UpdatePersonUponLinkUpdateTrigger_Trigger(targetCmd, true);
+                            int initializeLinkTrigger = InitializePersonLinkField_Trigger(targetCmd, true);
+                            int updateLinkTrigger = UpdatePersonLinkField_Trigger(targetCmd, true);
+                            try
+                            {
+                                GetTargetNameData(targetCmd, minIosVersion);
+                                GetTargetPhoneNum(targetCmd, minIosVersion);
+                                Dictionary<int, int> sourceTargetLabelIDs = InsertABMutiValueLableTable(sourceCmd, targetCmd);
+                                Dictionary<int, int> sourceTargetEntryKeyIDs = InsertABMutiValueEntryKeyTable(sourceCmd, targetCmd);
+                                foreach (int key in sourceTableKeyList)
+                                {
+                                    try
+                                    {
+                                        //1.find the contact in target by name, or insert it
+                                        int targetRowid = -1;
+                                        bool isNew = false;
+                                        sourceCmd.CommandText = minIosVersion == "6" ? ios6SelectSql : ios7_9SelectSql;
+                                        sourceCmd.Parameters.AddWithValue("@ROWID", key);
+                                        using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+                                        {
+                                            if (!reader.Read())
+                                            {
+                                                continue;
+                                            }
+                                            string sourceName = reader["First"].ToString() + reader["Middle"].ToString() + reader["Last"].ToString();
+                                            if (!CompireContactName(sourceName, targetCmd, minIosVersion, out targetRowid))
+                                            {
+                                                targetCmd.CommandText = minIosVersion == "6" ? ios6InsertSql : ios7_9InsertSql;
+                                                targetCmd.Parameters.AddWithValue("@First", reader["First"]);
+                                                targetCmd.Parameters.AddWithValue("@Last", reader["Last"]);
+                                                targetCmd.Parameters.AddWithValue("@Middle", reader["Middle"]);
+                                                targetCmd.Parameters.AddWithValue("@FirstPhonetic", reader["FirstPhonetic"]);
+                                                targetCmd.Parameters.AddWithValue("@MiddlePhonetic", reader["MiddlePhonetic"]);
+                                                targetCmd.Parameters.AddWithValue("@LastPhonetic", reader["LastPhonetic"]);
+                                                targetCmd.Parameters.AddWithValue("@Organization", reader["Organization"]);
+                                                targetCmd.Parameters.AddWithValue("@Department", reader["Department"]);
+                                                targetCmd.Parameters.AddWithValue("@Note", reader["Note"]);
+                                                targetCmd.Parameters.AddWithValue("@Kind", reader["Kind"]);
+                                                targetCmd.Parameters.AddWithValue("@Birthday", reader["Birthday"]);
+                                                targetCmd.Parameters.AddWithValue("@JobTitle", reader["JobTitle"]);
+                                                targetCmd.Parameters.AddWithValue("@Nickname", reader["Nickname"]);
+                                                targetCmd.Parameters.AddWithValue("@Prefix", reader["Prefix"]);
+                                                targetCmd.Parameters.AddWithValue("@Suffix", reader["Suffix"]);
+                                                targetCmd.Parameters.AddWithValue("@FirstSort", reader["FirstSort"]);
+                                                targetCmd.Parameters.AddWithValue("@LastSort", reader["LastSort"]);
+                                                targetCmd.Parameters.AddWithValue("@CreationDate", reader["CreationDate"]);
+                                                targetCmd.Parameters.AddWithValue("@ModificationDate", reader["ModificationDate"]);
+                                                targetCmd.Parameters.AddWithValue("@CompositeNameFallback", reader["CompositeNameFallback"]);
+                                                targetCmd.Parameters.AddWithValue("@ExternalIdentifier", reader["ExternalIdentifier"]);
+                                                targetCmd.Parameters.AddWithValue("@ExternalModificationTag", reader["ExternalModificationTag"]);
+                                                targetCmd.Parameters.AddWithValue("@ExternalUUID", reader["ExternalUUID"]);
+                                                targetCmd.Parameters.AddWithValue("@StoreID", reader["StoreID"]);
+                                                targetCmd.Parameters.AddWithValue("@DisplayName", reader["DisplayName"]);
+                                                targetCmd.Parameters.AddWithValue("@ExternalRepresentation", reader["ExternalRepresentation"]);
+                                                targetCmd.Parameters.AddWithValue("@FirstSortSection", reader["FirstSortSection"]);
+                                                targetCmd.Parameters.AddWithValue("@LastSortSection", reader["LastSortSection"]);
+                                                targetCmd.Parameters.AddWithValue("@FirstSortLanguageIndex", reader["FirstSortLanguageIndex"]);
+                                                targetCmd.Parameters.AddWithValue("@LastSortLanguageIndex", reader["LastSortLanguageIndex"]);
+                                                //the source's ABPersonLink rows are not merged: the contact is unlinked, so it is its own preferred name
+                                                targetCmd.Parameters.AddWithValue("@PersonLink", -1);
+                                                targetCmd.Parameters.AddWithValue("@ImageURI", reader["ImageURI"]);
+                                                targetCmd.Parameters.AddWithValue("@IsPreferredName", 1);
+                                                if (minIosVersion != "6")
+                                                {
+                                                    targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
+                                                    targetCmd.Parameters.AddWithValue("@PhonemeData", reader["PhonemeData"]);
+                                                }
+                                                targetCmd.ExecuteNonQuery();
+                                                targetCmd.CommandText = "select LAST_INSERT_ROWID()";
+                                                targetRowid = Convert.ToInt32(targetCmd.ExecuteScalar());
+                                                isNew = true;
+                                            }
+                                        }
+                                        contactIDDict.Add(key, targetRowid);
+
+                                        //2.insert the multi-values the target has not, their entries and last four
+                                        sourceValueCmd.CommandText = minIosVersion == "6" ? ios6MultiValueSelectSql : ios7_9MultiValueSelectSql;
+                                        sourceValueCmd.Parameters.AddWithValue("@record_id", key);
+                                        using (SQLiteDataReader valueReader = sourceValueCmd.ExecuteReader())
+                                        {
+                                            while (valueReader.Read())
+                                            {
+                                                int existedValueUID;
+                                                if (!isNew && CompireContactValue(valueReader["value"].ToString(), targetCmd, minIosVersion, out existedValueUID))
+                                                {
+                                                    continue;
+                                                }
+                                                targetCmd.CommandText = minIosVersion == "6" ? ios6MultiValueInsertSql : ios7_9MultiValueInsertSql;
+                                                targetCmd.Parameters.AddWithValue("@record_id", targetRowid);
+                                                targetCmd.Parameters.AddWithValue("@property", valueReader["property"]);
+                                                targetCmd.Parameters.AddWithValue("@identifier", valueReader["identifier"]);
+                                                targetCmd.Parameters.AddWithValue("@label", valueReader["label"] == DBNull.Value ? DBNull.Value : (object)sourceTargetLabelIDs[Convert.ToInt32(valueReader["label"])]);
+                                                targetCmd.Parameters.AddWithValue("@value", valueReader["value"]);
+                                                if (minIosVersion != "6")
+                                                {
+                                                    targetCmd.Parameters.AddWithValue("@guid", valueReader["guid"]);
+                                                }
+                                                targetCmd.ExecuteNonQuery();
+                                                targetCmd.CommandText = "select LAST_INSERT_ROWID()";
+                                                int targetValueUID = Convert.ToInt32(targetCmd.ExecuteScalar());
+
+                                                sourceCmd.CommandText = "SELECT key, value FROM ABMultiValueEntry where parent_id=@parent_id";
+                                                sourceCmd.Parameters.AddWithValue("@parent_id", valueReader["UID"]);
+                                                using (SQLiteDataReader entryReader = sourceCmd.ExecuteReader())
+                                                {
+                                                    while (entryReader.Read())
+                                                    {
+                                                        targetCmd.CommandText = "insert into ABMultiValueEntry(parent_id, key, value) values(@parent_id, @key, @value)";
+                                                        targetCmd.Parameters.AddWithValue("@parent_id", targetValueUID);
+                                                        targetCmd.Parameters.AddWithValue("@key", sourceTargetEntryKeyIDs[Convert.ToInt32(entryReader["key"])]);
+                                                        targetCmd.Parameters.AddWithValue("@value", entryReader["value"]);
+                                                        targetCmd.ExecuteNonQuery();
+                                                    }
+                                                }
+                                                sourceCmd.CommandText = "SELECT value FROM ABPhoneLastFour where multivalue_id=@multivalue_id";
+                                                sourceCmd.Parameters.AddWithValue("@multivalue_id", valueReader["UID"]);
+                                                using (SQLiteDataReader lastFourReader = sourceCmd.ExecuteReader())
+                                                {
+                                                    while (lastFourReader.Read())
+                                                    {
+                                                        TransferABPhoneLastFour(targetValueUID, lastFourReader["value"].ToString(), targetCmd);
+                                                    }
+                                                }
+                                            }
+                                        }
+
+                                        //3.search key and full-text rows of a new contact
+                                        TransferABPersonSearchKeyTable(key, targetRowid, isNew, sourceCmd, targetCmd);
+                                        TransferABPersonFullTextSearch_ContentTable(key, targetRowid, isNew, sourceCmd, targetCmd);
+                                        TransferABPersonFullTextSearch_docsizeTable(key, targetRowid, isNew, sourceCmd, targetCmd);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        LogMessager.WriteInfo("----error----:Merge insert contact error:" + ex.StackTrace.ToString() + ex.Message);
+                                        //a failed statement is left unusable: have the next row prepare its own anew
+                                        targetCmd.CommandText = string.Empty;
+                                    }
+                                }
+                            }
+                            finally
+                            {
+                                //enable the triggers that were there
+                                if (linkInsertionTrigger >= 0)
+                                {
+                                    UpdatePersonUponLinkInsertionTrigger_Trigger(targetCmd, false);
+                                }
+                                if (linkUpdateTrigger >= 0)
+                                {
+                                    UpdatePersonUponLinkUpdateTrigger_Trigger(targetCmd, false);
+                                }
+                                if (initializeLinkTrigger >= 0)
+                                {
+                                    InitializePersonLinkField_Trigger(targetCmd, false);
+                                }
+                                if (updateLinkTrigger >= 0)
+                                {
+                                    UpdatePersonLinkField_Trigger(targetCmd, false);
+                                }
+                            }
+                        }
+                    }
+                }
+                LogMessager.WriteInfo("----Step----:Merge Contact finished");
+            }
+            return contactIDDict;
         }
 
         private static void MergeContactHeaders(Dictionary<int, int> contactIDDict,string sourceBackupPath,string targetBackupPath,string minIosVersion)
