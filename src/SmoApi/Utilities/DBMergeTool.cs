@@ -672,7 +672,7 @@ namespace BackupLibrary
                             }
                             else
                             {
-                                targetCmd.CommandText = "update ABThumbnailImage set format=@format, derived_from_format=@derived_from_format,data=@data where record_id=@record_id";
+                                targetCmd.CommandText = "update ABThumbnailImage set format=@format, derived_from_format=@derived_from_format,data=@data where record_id=@record_id and format=@format";
                                 targetCmd.Parameters.AddWithValue("@record_id", kvp.Value);
                                 targetCmd.Parameters.AddWithValue("@format", sourceReader["format"]);
                                 targetCmd.Parameters.AddWithValue("@derived_from_format", sourceReader["derived_from_format"]);
