@@ -313,6 +313,7 @@ namespace BackupLibrary
                                         }
                                     }
                                 }
+                                if (is_upgradeDB_source)
                                 {      //get pic datas                                   
                                     string attachmentImagesSql = "SELECT Z_4ATTACHMENTS,Z_5PREVIEWIMAGES FROM Z_4PREVIEWIMAGES";
                                     using (SQLiteCommand sqliteCmd = new SQLiteCommand(attachmentImagesSql, sourceConn))
@@ -352,7 +353,7 @@ namespace BackupLibrary
                     if (sourceTableKeyList != null)
                     {
                         LogMessager.WriteInfo("----Step----:Merge Note start");
-                        if (new Version(sIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version("9.0") && is_upgradeDB_source)
                         {
                             if (new Version(tIOSVersion) >= new Version("9.0"))
                             {
