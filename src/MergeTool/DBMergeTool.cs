@@ -526,42 +526,225 @@ namespace BackupLibrary
 
         private static void InsertAvove9ToZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            sourceCmd.CommandText = "SELECT note.Z_OPT,ZMARKEDFORDELETION,ZDATA,ZCREATIONDATE,ZMODIFICATIONDATE1,ZIDENTIFIER,ZTITLE1 FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.Z_PK=@Z_PK and note.ZNOTEDATA=noteData.Z_PK";
+            sourceCmd.Parameters.AddWithValue("@Z_PK", key);
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                if (reader.Read())
+                {
+                    targetCmd.CommandText = "select z_pk from znote where zguid=@ZGUID";
+                    targetCmd.Parameters.AddWithValue("@ZGUID", reader["ZIDENTIFIER"]);
+                    if (targetCmd.ExecuteScalar() != null)
+                    {
+                        return;
+                    }
+                    targetCmd.CommandText = "select Z_PK from ZSTORE where ZNAME='LOCAL_NOTES_STORE'";
+                    object localNoteStoreID = targetCmd.ExecuteScalar();
+                    targetCmd.CommandText = @"insert into ZNOTE( Z_ENT, Z_OPT, ZDELETEDFLAG, ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE, ZGUID, ZTITLE)
+                                        values( (select Z_ENT from Z_PRIMARYKEY where Z_NAME='Note'), @Z_OPT, @ZDELETEDFLAG, 0, @ZSTORE, @ZCREATIONDATE, @ZMODIFICATIONDATE, @ZGUID, @ZTITLE )";
+                    targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
+                    targetCmd.Parameters.AddWithValue("@ZDELETEDFLAG", reader["ZMARKEDFORDELETION"]);
+                    targetCmd.Parameters.AddWithValue("@ZSTORE", localNoteStoreID);
+                    targetCmd.Parameters.AddWithValue("@ZCREATIONDATE", GetDate(reader, "ZCREATIONDATE"));
+                    targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE", GetDate(reader, "ZMODIFICATIONDATE1"));
+                    targetCmd.Parameters.AddWithValue("@ZTITLE", reader["ZTITLE1"]);
+                    int newNoteID = InsertCoreDataRecord(targetCmd, "Note");
+                    targetCmd.CommandText = @"insert into ZNOTEBODY( Z_ENT, Z_OPT, ZOWNER, ZCONTENT)
+                                        values( (select Z_ENT from Z_PRIMARYKEY where Z_NAME='NoteBody'), @Z_OPT, @ZOWNER, @ZCONTENT)";
+                    targetCmd.Parameters.AddWithValue("@ZOWNER", newNoteID);
+                    targetCmd.Parameters.AddWithValue("@ZCONTENT", NoteDataManager.AnalysisNoteData(reader["ZDATA"] as byte[], true));
+                    int noteBodyID = InsertCoreDataRecord(targetCmd, "NoteBody");
+                    targetCmd.CommandText = "update znote set zbody=@zbody where z_pk=@z_pk";
+                    targetCmd.Parameters.AddWithValue("@zbody", noteBodyID);
+                    targetCmd.Parameters.AddWithValue("@z_pk", newNoteID);
+                    targetCmd.ExecuteNonQuery();
+                }
+            }
         }
 
         private static int InsertLowToZICCLOUDSYNCINGOBJECTRecords(int localAccountID, int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            int result = 0;
+            sourceCmd.CommandText = "SELECT note.Z_OPT,ZDELETEDFLAG,ZCREATIONDATE,ZMODIFICATIONDATE,ZGUID,ZTITLE,ZCONTENT FROM ZNOTE as note left join ZNOTEBODY as body on body.ZOWNER=note.Z_PK where note.Z_PK=@Z_PK";
+            sourceCmd.Parameters.AddWithValue("@Z_PK", key);
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                if (reader.Read())
+                {
+                    targetCmd.CommandText = "select z_pk from ZICCLOUDSYNCINGOBJECT where ZIDENTIFIER = @ZIDENTIFIER";
+                    targetCmd.Parameters.AddWithValue("@ZIDENTIFIER", reader["ZGUID"]);
+                    if (targetCmd.ExecuteScalar() == null)
+                    {
+                        targetCmd.CommandText = "insert into ZICCLOUDSYNCINGOBJECT (Z_ENT,Z_OPT,ZMARKEDFORDELETION,ZACCOUNT2,ZCREATIONDATE,ZMODIFICATIONDATE1,ZIDENTIFIER,ZSNIPPET,ZTITLE1)values(9,@Z_OPT,@ZMARKEDFORDELETION,@ZACCOUNT2,@ZCREATIONDATE,@ZMODIFICATIONDATE1,@ZIDENTIFIER,@ZSNIPPET,@ZTITLE1)";
+                        targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
+                        targetCmd.Parameters.AddWithValue("@ZMARKEDFORDELETION", reader["ZDELETEDFLAG"]);
+                        targetCmd.Parameters.AddWithValue("@ZACCOUNT2", localAccountID);
+                        targetCmd.Parameters.AddWithValue("@ZCREATIONDATE", GetDate(reader, "ZCREATIONDATE"));
+                        targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE1", GetDate(reader, "ZMODIFICATIONDATE"));
+                        targetCmd.Parameters.AddWithValue("@ZSNIPPET", reader["ZCONTENT"]);
+                        targetCmd.Parameters.AddWithValue("@ZTITLE1", reader["ZTITLE"]);
+                        result = InsertCoreDataRecord(targetCmd, "ICCloudSyncingObject");
+                    }
+                }
+            }
+            return result;
         }
 
         private static void Insert12NOTESRecord(int folderId, int noteId, SQLiteCommand targetCmd)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            targetCmd.CommandText = "insert into Z_12NOTES (Z_12FOLDERS, Z_9NOTES) values(@Z_12FOLDERS, @Z_9NOTES)";
+            targetCmd.Parameters.AddWithValue("@Z_12FOLDERS", folderId);
+            targetCmd.Parameters.AddWithValue("@Z_9NOTES", noteId);
+            targetCmd.ExecuteNonQuery();
         }
 
         private static int InsertZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            int result = 0;
+            string version7_9_SelectSql = "SELECT Z_OPT, ZCONTAINSCJK, ZCONTENTTYPE, ZDELETEDFLAG, ZEXTERNALFLAGS, ZEXTERNALSEQUENCENUMBER, ZEXTERNALSERVERINTID, ZINTEGERID, ZISBOOKKEEPINGENTRY, ZCREATIONDATE, ZMODIFICATIONDATE, ZGUID, ZSERVERID, ZSUMMARY, ZTITLE FROM ZNOTE where Z_PK=@Z_PK";
+            string version7_9_InsertSql = @"insert into ZNOTE(Z_ENT, Z_OPT, ZCONTAINSCJK, ZCONTENTTYPE, ZDELETEDFLAG, ZEXTERNALFLAGS, ZEXTERNALSEQUENCENUMBER, ZEXTERNALSERVERINTID, ZINTEGERID, ZISBOOKKEEPINGENTRY, ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE, ZGUID, ZSERVERID, ZSUMMARY, ZTITLE)
+                                        values((select Z_ENT from Z_PRIMARYKEY where Z_NAME='Note'), @Z_OPT, @ZCONTAINSCJK, @ZCONTENTTYPE, @ZDELETEDFLAG, @ZEXTERNALFLAGS, @ZEXTERNALSEQUENCENUMBER, @ZEXTERNALSERVERINTID,
+                                        @ZINTEGERID, @ZISBOOKKEEPINGENTRY, 0, @ZSTORE, @ZCREATIONDATE, @ZMODIFICATIONDATE, @ZGUID, @ZSERVERID, @ZSUMMARY, @ZTITLE )";
+            string version6SelectSql = "SELECT Z_OPT, ZCONTAINSCJK, ZCONTENTTYPE, ZDELETEDFLAG, ZEXTERNALFLAGS, ZEXTERNALSERVERINTID, ZINTEGERID, ZISBOOKKEEPINGENTRY, ZCREATIONDATE, ZMODIFICATIONDATE, ZGUID, ZSERVERID, ZSUMMARY, ZTITLE FROM ZNOTE where Z_PK=@Z_PK";
+            string version6InsertSql = @"insert into ZNOTE(Z_ENT, Z_OPT, ZCONTAINSCJK, ZCONTENTTYPE, ZDELETEDFLAG, ZEXTERNALFLAGS, ZEXTERNALSERVERINTID, ZINTEGERID, ZISBOOKKEEPINGENTRY, ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE, ZGUID, ZSERVERID, ZSUMMARY, ZTITLE)
+                                        values((select Z_ENT from Z_PRIMARYKEY where Z_NAME='Note'), @Z_OPT, @ZCONTAINSCJK, @ZCONTENTTYPE, @ZDELETEDFLAG, @ZEXTERNALFLAGS, @ZEXTERNALSERVERINTID,
+                                        @ZINTEGERID, @ZISBOOKKEEPINGENTRY, 0, @ZSTORE, @ZCREATIONDATE, @ZMODIFICATIONDATE, @ZGUID, @ZSERVERID, @ZSUMMARY, @ZTITLE )";
+            bool isVersion7_9 = minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9";
+            sourceCmd.CommandText = isVersion7_9 ? version7_9_SelectSql : version6SelectSql;
+            sourceCmd.Parameters.AddWithValue("@Z_PK", key);
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                if (reader.Read())
+                {
+                    targetCmd.CommandText = "select z_pk from znote where zguid=@ZGUID";
+                    targetCmd.Parameters.AddWithValue("@ZGUID", reader["ZGUID"]);
+                    if (targetCmd.ExecuteScalar() != null)
+                    {
+                        return 0;
+                    }
+                    targetCmd.CommandText = "select Z_PK from ZSTORE where ZNAME='LOCAL_NOTES_STORE'";
+                    object localStore = targetCmd.ExecuteScalar();
+                    targetCmd.CommandText = isVersion7_9 ? version7_9_InsertSql : version6InsertSql;
+                    targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
+                    targetCmd.Parameters.AddWithValue("@ZCONTAINSCJK", reader["ZCONTAINSCJK"]);
+                    targetCmd.Parameters.AddWithValue("@ZCONTENTTYPE", reader["ZCONTENTTYPE"]);
+                    targetCmd.Parameters.AddWithValue("@ZDELETEDFLAG", reader["ZDELETEDFLAG"]);
+                    targetCmd.Parameters.AddWithValue("@ZEXTERNALFLAGS", reader["ZEXTERNALFLAGS"]);
+                    if (isVersion7_9)
+                    {
+                        targetCmd.Parameters.AddWithValue("@ZEXTERNALSEQUENCENUMBER", reader["ZEXTERNALSEQUENCENUMBER"]);
+                    }
+                    targetCmd.Parameters.AddWithValue("@ZEXTERNALSERVERINTID", reader["ZEXTERNALSERVERINTID"]);
+                    targetCmd.Parameters.AddWithValue("@ZINTEGERID", reader["ZINTEGERID"]);
+                    targetCmd.Parameters.AddWithValue("@ZISBOOKKEEPINGENTRY", reader["ZISBOOKKEEPINGENTRY"]);
+                    targetCmd.Parameters.AddWithValue("@ZSTORE", localStore);
+                    targetCmd.Parameters.AddWithValue("@ZCREATIONDATE", GetDate(reader, "ZCREATIONDATE"));
+                    targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE", GetDate(reader, "ZMODIFICATIONDATE"));
+                    targetCmd.Parameters.AddWithValue("@ZSERVERID", reader["ZSERVERID"]);
+                    targetCmd.Parameters.AddWithValue("@ZSUMMARY", reader["ZSUMMARY"]);
+                    targetCmd.Parameters.AddWithValue("@ZTITLE", reader["ZTITLE"]);
+                    result = InsertCoreDataRecord(targetCmd, "Note");
+                }
+            }
+            return result;
         }
 
         private static void InsertZNOTEBODYRecords(int key, int newNoteId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            sourceCmd.CommandText = "SELECT Z_OPT, ZCONTENT, ZEXTERNALCONTENTREF, ZEXTERNALREPRESENTATION FROM ZNOTEBODY where ZOWNER=@ZOWNER";
+            sourceCmd.Parameters.AddWithValue("@ZOWNER", key);
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                if (reader.Read())
+                {
+                    targetCmd.CommandText = @"insert into ZNOTEBODY(Z_ENT, Z_OPT, ZOWNER, ZCONTENT, ZEXTERNALCONTENTREF, ZEXTERNALREPRESENTATION)
+                values((select Z_ENT from Z_PRIMARYKEY where Z_NAME='NoteBody'), @Z_OPT, @ZOWNER, @ZCONTENT, @ZEXTERNALCONTENTREF, @ZEXTERNALREPRESENTATION )";
+                    targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
+                    targetCmd.Parameters.AddWithValue("@ZOWNER", newNoteId);
+                    targetCmd.Parameters.AddWithValue("@ZCONTENT", reader["ZCONTENT"]);
+                    targetCmd.Parameters.AddWithValue("@ZEXTERNALCONTENTREF", reader["ZEXTERNALCONTENTREF"]);
+                    targetCmd.Parameters.AddWithValue("@ZEXTERNALREPRESENTATION", reader["ZEXTERNALREPRESENTATION"]);
+                    int noteBodyID = InsertCoreDataRecord(targetCmd, "NoteBody");
+                    targetCmd.CommandText = "update znote set zbody=@zbody where z_pk=@z_pk";
+                    targetCmd.Parameters.AddWithValue("@zbody", noteBodyID);
+                    targetCmd.Parameters.AddWithValue("@z_pk", newNoteId);
+                    targetCmd.ExecuteNonQuery();
+                }
+            }
         }
 
         private static int InsertICloudState(SQLiteCommand targetCmd, int objectId)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            targetCmd.CommandText = "insert into ZICCLOUDSTATE (Z_ENT,Z_OPT,ZINCLOUD,ZCLOUDSYNCINGOBJECT,Z3_CLOUDSYNCINGOBJECT)values((select Z_ENT from Z_PRIMARYKEY where Z_NAME='ICCloudState'),1,0,@ZCLOUDSYNCINGOBJECT,(select Z_ENT from ZICCLOUDSYNCINGOBJECT where Z_PK=@ZCLOUDSYNCINGOBJECT))";
+            targetCmd.Parameters.AddWithValue("@ZCLOUDSYNCINGOBJECT", objectId);
+            return InsertCoreDataRecord(targetCmd, "ICCloudState");
         }
 
         private static void InsertZICNOTEDATARecords(int sourcePk, int newPk, int cloudStateId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            object noteDataID = DBNull.Value;
+            sourceCmd.CommandText = "SELECT noteData.Z_OPT,ZDATA FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.Z_PK=@Z_PK and note.ZNOTEDATA=noteData.Z_PK";
+            sourceCmd.Parameters.AddWithValue("@Z_PK", sourcePk);
+            using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
+            {
+                if (reader.Read())
+                {
+                    targetCmd.CommandText = "insert into ZICNOTEDATA (Z_ENT,Z_OPT,ZNOTE,ZDATA)values((select Z_ENT from Z_PRIMARYKEY where Z_NAME='ICNoteData'),@Z_OPT,@NEWNOTE,@ZDATA)";
+                    targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
+                    targetCmd.Parameters.AddWithValue("@NEWNOTE", newPk);
+                    targetCmd.Parameters.AddWithValue("@ZDATA", reader["ZDATA"]);
+                    noteDataID = InsertCoreDataRecord(targetCmd, "ICNoteData");
+                }
+            }
+            targetCmd.CommandText = "update ZICCLOUDSYNCINGOBJECT set ZCLOUDSTATE=@NEWCLOUDSTATE,ZNOTEDATA=@NEWNOTEDATA where Z_PK=@NEWNOTE";
+            targetCmd.Parameters.AddWithValue("@NEWCLOUDSTATE", cloudStateId);
+            targetCmd.Parameters.AddWithValue("@NEWNOTEDATA", noteDataID);
+            targetCmd.Parameters.AddWithValue("@NEWNOTE", newPk);
+            targetCmd.ExecuteNonQuery();
         }
 
         private static void Insert4PREVIEWIMAGESRecord(int attachmentId, int previewId, SQLiteCommand targetCmd)
         {
-            throw new NotImplementedException("issue: Merge: notes");
+            targetCmd.CommandText = "insert into Z_4PREVIEWIMAGES (Z_4ATTACHMENTS, Z_5PREVIEWIMAGES) values(@Z_4ATTACHMENTS, @Z_5PREVIEWIMAGES)";
+            targetCmd.Parameters.AddWithValue("@Z_4ATTACHMENTS", attachmentId);
+            targetCmd.Parameters.AddWithValue("@Z_5PREVIEWIMAGES", previewId);
+            targetCmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// a date of a TIMESTAMP column (the reader can't give it as an object), DBNull when there is none
+        /// </summary>
+        private static object GetDate(SQLiteDataReader reader, string column)
+        {
+            double date = 0;
+            try
+            {
+                int i = reader.GetOrdinal(column);
+                date = reader.IsDBNull(i) ? 0.0 : reader.GetDouble(i);
+            }
+            catch
+            {
+            }
+            if (date > 0.0)
+            {
+                return date;
+            }
+            return DBNull.Value;
+        }
+
+        /// <summary>
+        /// runs the insert in targetCmd; returns the new Z_PK, set as Z_MAX of zName in Z_PRIMARYKEY
+        /// </summary>
+        private static int InsertCoreDataRecord(SQLiteCommand targetCmd, string zName)
+        {
+            targetCmd.ExecuteNonQuery();
+            targetCmd.CommandText = "select LAST_INSERT_ROWID()";
+            int result = Convert.ToInt32(targetCmd.ExecuteScalar());
+            targetCmd.CommandText = "update Z_PRIMARYKEY set Z_MAX=@Z_MAX WHERE Z_NAME=@Z_NAME";
+            targetCmd.Parameters.AddWithValue("@Z_MAX", result);
+            targetCmd.Parameters.AddWithValue("@Z_NAME", zName);
+            targetCmd.ExecuteNonQuery();
+            return result;
         }
     }
 }
