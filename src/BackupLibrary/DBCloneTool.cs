@@ -16,7 +16,7 @@ namespace BackupLibrary
             string sIOSVersion = sourceIOSVersion.Substring(0, 1);
             string tIOSVersion = targetIOSVersion.Substring(0, 1);
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Transfer call table");
-            if (minIosVersion!="8"||minIosVersion!="9")            
+            if (minIosVersion!="8"&&minIosVersion!="9")            
             {
                 ClearTable(targetCmd, "call");
             }           
@@ -202,7 +202,7 @@ namespace BackupLibrary
                                 targetCmd.Parameters.AddWithValue("@Z_ENT", oZ_ENT);
                                 targetCmd.Parameters.AddWithValue("@Z_OPT", 1);
 
-                                if (sourceIOSVersion == "7")
+                                if (sIOSVersion == "7")
                                     targetCmd.Parameters.AddWithValue("@ZANSWERED", rd["answered"]);
                                 else if (Convert.ToInt32(rd["flags"]) == 4 && Convert.ToInt32(rd["duration"]) > 0)
                                     targetCmd.Parameters.AddWithValue("@ZANSWERED", 1);
@@ -225,7 +225,7 @@ namespace BackupLibrary
                                 int phone_callTime = 0;
                                 try
                                 {
-                                    phone_callTime = Convert.ToInt32(rd.GetDouble(2));
+                                    phone_callTime = Convert.ToInt32(rd.GetDouble(rd.GetOrdinal("date")));
                                 }
                                 catch
                                 { }
@@ -327,6 +327,7 @@ namespace BackupLibrary
                                 targetCmd.ExecuteNonQuery();
                             }
                         }
+                        tsTran.Commit();
                     }
                 }
                 else 
@@ -371,6 +372,7 @@ namespace BackupLibrary
                                 targetCmd.ExecuteNonQuery();
                             }
                         }
+                        tsTran.Commit();
                     }
                 }
 
