@@ -316,7 +316,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@external_id", reader["external_id"]);
                         targetCmd.Parameters.AddWithValue("@persistent_id", reader["persistent_id"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
                         {
                             targetCmd.Parameters.AddWithValue("@creator_bundle_id", reader["creator_bundle_id"]);
                             targetCmd.Parameters.AddWithValue("@creator_code_signing_identity", reader["creator_code_signing_identity"]);

@@ -66,7 +66,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
                         targetCmd.Parameters.AddWithValue("@color", reader["color"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
                         {
                             targetCmd.Parameters.AddWithValue("@symbolic_color_name", reader["symbolic_color_name"]);
                         }
@@ -91,7 +91,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@self_identity_email", reader["self_identity_email"]);
                         targetCmd.Parameters.AddWithValue("@owner_identity_id", reader["owner_identity_id"]);
                         targetCmd.Parameters.AddWithValue("@owner_identity_email", reader["owner_identity_email"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
                         {
                             targetCmd.Parameters.AddWithValue("@notes", reader["notes"]);
                             targetCmd.Parameters.AddWithValue("@bulk_requests", reader["bulk_requests"]);
@@ -305,6 +305,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ROWID", reader["ROWID"]);
                             targetCmd.Parameters.AddWithValue("@trigger_date", reader["trigger_date"]);
                             targetCmd.Parameters.AddWithValue("@trigger_interval", reader["trigger_interval"]);
+                            targetCmd.Parameters.AddWithValue("@type", reader["type"]);
                             if (sIOSVersion.Substring(0, 1) != "9" && tIOSVersion.Substring(0, 1) == "9")
                             {
                                 targetCmd.Parameters.AddWithValue("@calendar_owner_id", calendarid);

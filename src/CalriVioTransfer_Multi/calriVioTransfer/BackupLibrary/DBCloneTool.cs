@@ -10,14 +10,15 @@ namespace BackupLibrary
         {
             LogMessager.WriteInfo("----Step----:Clone Transfer Identity table");
             ClearTable(targetCmd, "Identity");
-            sourceCmd.CommandText = @"SELECT display_name, address, first_name, last_name FROM Identity;";
-            targetCmd.CommandText = @"insert into Identity( display_name, address, first_name, last_name) values(@display_name, @address, @first_name, @last_name)";
+            sourceCmd.CommandText = @"SELECT ROWID, display_name, address, first_name, last_name FROM Identity;";
+            targetCmd.CommandText = @"insert into Identity(ROWID, display_name, address, first_name, last_name) values(@ROWID, @display_name, @address, @first_name, @last_name)";
             using (SQLiteTransaction trans = targetCmd.Connection.BeginTransaction())
             {
                 using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
                 {
                     while (reader.Read())
                     {
+                        targetCmd.Parameters.AddWithValue("@ROWID", reader["ROWID"]);
                         targetCmd.Parameters.AddWithValue("@display_name", reader["display_name"]);
                         targetCmd.Parameters.AddWithValue("@address", reader["address"]);
                         targetCmd.Parameters.AddWithValue("@first_name", reader["first_name"]);

@@ -204,7 +204,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@email", dr["email"]);
                         targetCmd.Parameters.AddWithValue("@is_self", dr["is_self"]);
 
-                        if (new Version(BackupLibrary.DBCloneTool.tIOSVersion) >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
                         {
                             targetCmd.Parameters.AddWithValue("@comment", dr["comment"]);
                             targetCmd.Parameters.AddWithValue("@schedule_agent", dr["schedule_agent"]);
