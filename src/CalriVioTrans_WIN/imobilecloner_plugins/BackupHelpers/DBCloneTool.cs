@@ -410,7 +410,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@Z_ENT", reader["Z_ENT"]);
                         targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
 
-                        if ((new Version(tIOSVersion) >= new Version("7.0")))
+                        if ((new Version(minIosVersion + ".0") >= new Version("7.0")))
                         {
 
                             targetCmd.Parameters.AddWithValue("@ZALLOWSBOOTSTRAPCELLULARDATA", reader["ZALLOWSBOOTSTRAPCELLULARDATA"]);

@@ -241,7 +241,7 @@ namespace BackupLibrary
                     targetCmd.Parameters.AddWithValue("@ZIDENTIFIER", sourceReader["ZIDENTIFIER"]);
 
 
-                    if (new Version(tIOSVersion) >= new Version("8.0"))
+                    if (new Version(minIosVersion + ".0") >= new Version("8.0"))
                     {
                         targetCmd.Parameters.AddWithValue("@ZENCRYPTACCOUNTPROPERTIES", sourceReader["ZENCRYPTACCOUNTPROPERTIES"]);
                         targetCmd.Parameters.AddWithValue("@ZOWNINGBUNDLEID", sourceReader["ZOWNINGBUNDLEID"]);
@@ -331,7 +331,7 @@ namespace BackupLibrary
                     {
                         targetCmd.Parameters.AddWithValue("@ZDATE", DBNull.Value);
                     }
-                    if (new Version(tIOSVersion) >= new Version("7.0"))
+                    if (new Version(minIosVersion + ".0") >= new Version("7.0"))
                     {
                         double dbl_ZLASTCREDENTIALRENEWALREJECTIONDATE = 0;
                         try
