@@ -143,6 +143,20 @@ public class CloneSystemTests
     }
 
     [Fact]
+    public void Accounts3_SourceWithoutATable_ReportsFailureAndKeepsTheTargetsAccounts()
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder();
+        Backups.AddDb(source, Backups.Accounts3, Accounts("8.4").Replace("CREATE TABLE ZACCOUNT(", "CREATE TABLE ZACCOUNT_OLD(") + string.Format(AccountRows.Replace("ZACCOUNT(", "ZACCOUNT_OLD("), 1));
+        string file = Backups.AddDb(target, Backups.Accounts3, Accounts("9.3") + string.Format(AccountRows, 2));
+
+        var results = Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.Accounts3));
+
+        Assert.Equal([(BackupDataBaseEnum.Accounts3, false)], results);
+        Assert.Equal("acc2", Assert.Single(Backups.Rows(file, "SELECT ZIDENTIFIER FROM ZACCOUNT"))[0]);
+        Assert.Equal("type2", Assert.Single(Backups.Rows(file, "SELECT ZIDENTIFIER FROM ZACCOUNTTYPE"))[0]);
+    }
+
+    [Fact]
     public void CameraRoll_SameMajorVersion_PutsTheSourcesPhotosInTheTarget()
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();

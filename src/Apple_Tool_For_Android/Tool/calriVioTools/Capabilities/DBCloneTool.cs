@@ -114,6 +114,7 @@ namespace BackupLibrary
                             catch (Exception ex)
                             {
                                 LogMessager.WriteInfo(ex.ToString());
+                                throw;
                             }
                         }
                     }
