@@ -7,7 +7,8 @@ namespace BackupLibrary.Tests;
 /// <summary>Clone of the system databases, the camera roll, the device records and the high-to-low branch.</summary>
 public class CloneSystemTests
 {
-    const string KvsPath = "af0a461cff85322d0c029fedc42e7841ecbd5b9f";
+    // the KVS db's domain path is not known here: its file is written under its key, without a manifest record
+    const string KvsKey = "af0a461cff85322d0c029fedc42e7841ecbd5b9f";
     const string Kvs = "CREATE TABLE kvs_value(pid, domain, key, value);";
 
     // iTunes store: the iOS 8 columns; iOS 7 lacks the deferred payment ones, iOS 6 also the user name and partner ones
@@ -70,8 +71,8 @@ public class CloneSystemTests
     public void Kvs_Clone_ReplacesTheTargetsValues()
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
-        Backups.Execute(Path.Combine(source, KvsPath), Kvs + "INSERT INTO kvs_value VALUES(1, 'com.apple.news', 'k1', 'v1');");
-        string file = Path.Combine(target, KvsPath);
+        Backups.Execute(Path.Combine(source, KvsKey), Kvs + "INSERT INTO kvs_value VALUES(1, 'com.apple.news', 'k1', 'v1');");
+        string file = Path.Combine(target, KvsKey);
         Backups.Execute(file, Kvs + "INSERT INTO kvs_value VALUES(2, 'com.apple.old', 'k2', 'v2');");
         Backups.AddRecord(target, "HomeDomain|");
 
@@ -85,7 +86,7 @@ public class CloneSystemTests
     public void Kvs_SourceWithoutTheTable_ReportsFailureAndKeepsTheTargetsValues()
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
-        string file = Path.Combine(target, KvsPath);
+        string file = Path.Combine(target, KvsKey);
         Backups.Execute(file, Kvs + "INSERT INTO kvs_value VALUES(2, 'com.apple.old', 'k2', 'v2');");
         Backups.AddRecord(target, "HomeDomain|");
 
@@ -146,7 +147,7 @@ public class CloneSystemTests
     public void Accounts3_SourceWithoutATable_ReportsFailureAndKeepsTheTargetsAccounts()
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
-        Backups.AddDb(source, Backups.Accounts3, Accounts("8.4").Replace("CREATE TABLE ZACCOUNT(", "CREATE TABLE ZACCOUNT_OLD(") + string.Format(AccountRows.Replace("ZACCOUNT(", "ZACCOUNT_OLD("), 1));
+        Backups.AddDb(source, Backups.Accounts3, (Accounts("8.4") + string.Format(AccountRows, 1)).Replace("ZACCOUNT(", "ZACCOUNTS("));
         string file = Backups.AddDb(target, Backups.Accounts3, Accounts("9.3") + string.Format(AccountRows, 2));
 
         var results = Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.Accounts3));
@@ -160,13 +161,10 @@ public class CloneSystemTests
     public void CameraRoll_SameMajorVersion_PutsTheSourcesPhotosInTheTarget()
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
-        foreach (var (folder, photo) in new[] { (source, "IMG_0001.JPG"), (target, "IMG_0009.JPG") })
-        {
-            Backups.AddRecord(folder, "HomeDomain|");
-            Backups.AddRecord(folder, "CameraRollDomain|");
-            Backups.AddFile(folder, Photos, System.Text.Encoding.UTF8.GetBytes("photos of " + photo));
-            Backups.AddFile(folder, "CameraRollDomain|Media/DCIM/100APPLE/" + photo, System.Text.Encoding.UTF8.GetBytes(photo));
-        }
+        AddCameraRoll(source, "IMG_0001.JPG");
+        AddCameraRoll(target, "IMG_0009.JPG");
+        Backups.AddFile(source, Photos, Bytes("source photos"));
+        Backups.AddFile(target, Photos, Bytes("target photos"));
         string oldPhoto = Path.Combine(target, Backups.Key("CameraRollDomain|Media/DCIM/100APPLE/IMG_0009.JPG"));
 
         var results = Clone(Backups.Model(source, target, "9.1", "9.3", BackupDataBaseEnum.CameraRoll));
@@ -185,9 +183,9 @@ public class CloneSystemTests
         string source = Backups.NewFolder(), target = Backups.NewFolder();
         foreach (var (folder, name) in new[] { (source, "source"), (target, "target") })
         {
-            Backups.AddFile(folder, Backups.MobileGestalt, System.Text.Encoding.UTF8.GetBytes(Gestalt));
-            Backups.AddFile(folder, Preferences, System.Text.Encoding.UTF8.GetBytes(name + " preferences"));
-            Backups.AddFile(folder, IconState, System.Text.Encoding.UTF8.GetBytes(name + " icons"));
+            Backups.AddFile(folder, Backups.MobileGestalt, Bytes(Gestalt));
+            Backups.AddFile(folder, Preferences, Bytes(name + " preferences"));
+            Backups.AddFile(folder, IconState, Bytes(name + " icons"));
         }
 
         var results = Clone(Backups.Model(source, target, "8.4", "9.3"));
@@ -211,14 +209,10 @@ public class CloneSystemTests
         string source = Backups.NewFolder(), target = Backups.NewFolder();
         string accounts = Backups.AddDb(source, Backups.Accounts3, Accounts("9.3") + string.Format(AccountRows + Account7Rows, 1));
         Backups.AddDb(target, Backups.Accounts3, Accounts("8.4") + string.Format(AccountRows + Account7Rows, 2));
-        Backups.Execute(Path.Combine(source, KvsPath), Kvs + "INSERT INTO kvs_value VALUES(1, 'com.apple.news', 'k1', 'v1');");
-        Backups.Execute(Path.Combine(target, KvsPath), Kvs + "INSERT INTO kvs_value VALUES(2, 'com.apple.old', 'k2', 'v2');");
-        foreach (var (folder, photo) in new[] { (source, "IMG_0001.JPG"), (target, "IMG_0009.JPG") })
-        {
-            Backups.AddRecord(folder, "HomeDomain|");
-            Backups.AddRecord(folder, "CameraRollDomain|");
-            Backups.AddFile(folder, "CameraRollDomain|Media/DCIM/100APPLE/" + photo, System.Text.Encoding.UTF8.GetBytes(photo));
-        }
+        Backups.Execute(Path.Combine(source, KvsKey), Kvs + "INSERT INTO kvs_value VALUES(1, 'com.apple.news', 'k1', 'v1');");
+        Backups.Execute(Path.Combine(target, KvsKey), Kvs + "INSERT INTO kvs_value VALUES(2, 'com.apple.old', 'k2', 'v2');");
+        AddCameraRoll(source, "IMG_0001.JPG");
+        AddCameraRoll(target, "IMG_0009.JPG");
         var notified = new List<BackupDataBaseEnum>();
         var tool = new DBCloneTool();
         tool.MessageNotificationEvent += notified.Add;
@@ -231,11 +225,21 @@ public class CloneSystemTests
         Assert.Equal("acc2", Assert.Single(Backups.Rows(accounts, "SELECT ZIDENTIFIER FROM ZACCOUNT"))[0]);
         Assert.Equal(new object[] { 2L, 2L }, Assert.Single(Backups.Rows(accounts, "SELECT * FROM Z_2ENABLEDDATACLASSES")));
         Assert.Equal(Hash(accounts), Backups.Record(source, Backups.Accounts3).DataHash);
-        Assert.Equal("k1", Assert.Single(Backups.Rows(Path.Combine(source, KvsPath), "SELECT key FROM kvs_value"))[0]);
+        Assert.Equal("k1", Assert.Single(Backups.Rows(Path.Combine(source, KvsKey), "SELECT key FROM kvs_value"))[0]);
         MBFileRecord photoRecord = mbdb.ReadMBDB(source).Single(r => r.Domain == "CameraRollDomain" && r.Path != "");
         Assert.EndsWith("IMG_0009.JPG", photoRecord.Path);
         Assert.True(File.Exists(Path.Combine(source, photoRecord.key)));
     }
+
+    /// <summary>The domain records (camera roll after another domain, as in a backup) and one photo.</summary>
+    static void AddCameraRoll(string folder, string photo)
+    {
+        Backups.AddRecord(folder, "HomeDomain|");
+        Backups.AddRecord(folder, "CameraRollDomain|");
+        Backups.AddFile(folder, "CameraRollDomain|Media/DCIM/100APPLE/" + photo, Bytes(photo));
+    }
+
+    static byte[] Bytes(string text) => System.Text.Encoding.UTF8.GetBytes(text);
 
     static int Major(string version) => int.Parse(version.Substring(0, 1));
 
