@@ -250,7 +250,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@PersonLink", reader["PersonLink"]);
                         targetCmd.Parameters.AddWithValue("@ImageURI", reader["ImageURI"]);
                         targetCmd.Parameters.AddWithValue("@IsPreferredName", reader["IsPreferredName"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (Convert.ToInt32(minIosVersion) >= 7)
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                             targetCmd.Parameters.AddWithValue("@PhonemeData", reader["PhonemeData"]);
@@ -390,7 +390,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@identifier", reader["identifier"]);
                         targetCmd.Parameters.AddWithValue("@label", reader["label"]);
                         targetCmd.Parameters.AddWithValue("@value", reader["value"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (Convert.ToInt32(minIosVersion) >= 7)
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }

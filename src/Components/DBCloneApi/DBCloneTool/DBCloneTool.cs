@@ -91,7 +91,7 @@ namespace BackupLibrary
 
         private void CreateContactTrigger(SQLiteCommand targetCmd, int rel)
         {
-            if (rel > 0)
+            if (rel >= 0)
             {
 
                 #region 创建触发器
@@ -277,7 +277,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = sourceSelectSql1;
             }
-            if (new Version(tIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version("9.0"))
             {
                 targetCmd.CommandText = targetInsertSql2;
             }
@@ -307,7 +307,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@MeIdentifier", reader["MeIdentifier"]);
                         targetCmd.Parameters.AddWithValue("@Capabilities", reader["Capabilities"]);
 
-                        if (new Version(tIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version("9.0"))
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }
@@ -442,7 +442,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = sourceSelectSql1;
             }
-            if (new Version(tIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version("9.0"))
             {
                 targetCmd.CommandText = targetInsertSql2;
             }
@@ -460,7 +460,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@PreferredImagePersonID",
                             reader["PreferredImagePersonID"]);
                         targetCmd.Parameters.AddWithValue("@PreferredNamePersonID", reader["PreferredNamePersonID"]);
-                        if (new Version(tIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version("9.0"))
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }

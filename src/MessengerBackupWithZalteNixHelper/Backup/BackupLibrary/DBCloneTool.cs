@@ -57,7 +57,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@account_login", reader["account_login"]);
                         targetCmd.Parameters.AddWithValue("@is_archived", reader["is_archived"]);
                         targetCmd.Parameters.AddWithValue("@last_addressed_handle", reader["last_addressed_handle"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (Convert.ToInt32(minIosVersion) >= 7)
                         {
                             targetCmd.Parameters.AddWithValue("@display_name", reader["display_name"]);
                         }
@@ -125,7 +125,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@mime_type", reader["mime_type"]);
                         targetCmd.Parameters.AddWithValue("@transfer_state", reader["transfer_state"]);
                         targetCmd.Parameters.AddWithValue("@is_outgoing", reader["is_outgoing"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (Convert.ToInt32(minIosVersion) >= 7)
                         {
                             targetCmd.Parameters.AddWithValue("@user_info", reader["user_info"]);
                             targetCmd.Parameters.AddWithValue("@transfer_name", reader["transfer_name"]);
