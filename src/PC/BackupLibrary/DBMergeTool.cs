@@ -41,6 +41,7 @@ namespace BackupLibrary
             {
                 try
                 {
+                    sourceTableKeyList = new List<int>();
                     bool isSuc = MergeDBRecords(sourceTableKeyList, mergeBaseModel.SourceBackupPath, mergeBaseModel.TargetBackupPath, mergeBaseModel.SourceIOSVersion, mergeBaseModel.TargetIOSVersion, tableType);
 
                     if (MergeDataResultEvent != null)
