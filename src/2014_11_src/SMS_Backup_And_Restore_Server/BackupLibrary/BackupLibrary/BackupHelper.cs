@@ -161,9 +161,9 @@ namespace BackupLibrary
                                                 newCmd.CommandText = ios8_5insertSql;
                                             }
 
-                                            newCmd.Parameters.AddWithValue("@address", oldReader["address"]);
+                                            newCmd.Parameters.AddWithValue("@address", new Version(sourceIOSVersion).Major >= 9 ? Encoding.Default.GetString(oldReader["ZADDRESS"] as byte[]) : oldReader["ZADDRESS"]);
                                             //date
-                                            int secondonds = Convert.ToInt32(oldReader.GetDouble(1));
+                                            int secondonds = Convert.ToInt32(oldReader.GetDouble(8));
                                             DateTime date = new DateTime(2001, 1, 1, 0, 0, 0);
                                             date = date.AddSeconds(secondonds);
                                             DateTime dateThen = date;
@@ -273,7 +273,7 @@ namespace BackupLibrary
                                         try
                                         {
                                             newCmd.CommandText = "select Z_ENT from Z_PRIMARYKEY where Z_NAME='CallRecord'";
-                                            object objZ_ENT = newCmd.ExecuteScalar();
+                                            object objZ_ENT = new Version(targetIOSVersion) >= new Version("8.0") ? newCmd.ExecuteScalar() : null;
                                             //8.0
                                             if (new Version(targetIOSVersion) >= new Version("8.0"))
                                             {
