@@ -119,6 +119,7 @@ namespace BackupLibrary
                 #region merge different title in two database
 
                 Dictionary<int,int> itemUpdateMap=new Dictionary<int, int>();
+                Dictionary<int, int> sourceTargetIDs = new Dictionary<int, int>();
                 foreach (KeyValuePair<int, string> compireTile in sourceFolderMap)
                 {
                     KeyValuePair<int, string> isFoundTitle = targetFolderMap.FirstOrDefault(w => w.Value == compireTile.Value);
@@ -159,7 +160,7 @@ namespace BackupLibrary
                                 foreach (KeyValuePair<int, string> childItem in childrens)
                                 {
                                     //find same url(string) and not in fUrlNotSameChildren
-                                    if (childItem.Value == purl)
+                                    if (childItem.Value == purl && purl != "")
                                     {
                                         if (!fUrlNotSameChildren.ContainsKey(Convert.ToInt32(updateItemReader["id"])))
                                         {
@@ -266,7 +267,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@external_uuid", reader["external_uuid"]);
                             targetCmd.Parameters.AddWithValue("@read", reader["read"]);
                             targetCmd.Parameters.AddWithValue("@last_modified",
-                                reader.GetValue(13) == DBNull.Value ? reader.GetValue(13) : reader.GetDouble(13));
+                                reader.GetValue(14) == DBNull.Value ? reader.GetValue(14) : reader.GetDouble(14));
                             targetCmd.Parameters.AddWithValue("@server_id", reader["server_id"]);
                             targetCmd.Parameters.AddWithValue("@sync_key", reader["sync_key"]);
                             targetCmd.Parameters.AddWithValue("@sync_data", reader["sync_data"]);
@@ -297,6 +298,7 @@ namespace BackupLibrary
                             if (tmpRowId != DBNull.Value)
                             {
                                 rowid = Convert.ToInt32(tmpRowId);
+                                sourceTargetIDs[Convert.ToInt32(reader["id"])] = rowid;
                             }
                             #region 过滤source重复的foldder id
                             if (Convert.ToInt32(reader["type"]) == 1 && !fUrlChildren.ContainsKey(Convert.ToInt32(reader["id"])))
@@ -352,7 +354,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@external_uuid", reader["external_uuid"]);
                             targetCmd.Parameters.AddWithValue("@read", reader["read"]);
                             targetCmd.Parameters.AddWithValue("@last_modified",
-                                reader.GetValue(13) == DBNull.Value ? reader.GetValue(13) : reader.GetDouble(13));
+                                reader.GetValue(14) == DBNull.Value ? reader.GetValue(14) : reader.GetDouble(14));
                             targetCmd.Parameters.AddWithValue("@server_id", reader["server_id"]);
                             targetCmd.Parameters.AddWithValue("@sync_key", reader["sync_key"]);
                             targetCmd.Parameters.AddWithValue("@sync_data", reader["sync_data"]);
@@ -383,6 +385,7 @@ namespace BackupLibrary
                             if (tmpRowId != DBNull.Value)
                             {
                                 rowid = Convert.ToInt32(tmpRowId);
+                                sourceTargetIDs[Convert.ToInt32(reader["id"])] = rowid;
                             }
                             if (Convert.ToInt32(reader["type"]) == 1)
                             {
@@ -392,6 +395,10 @@ namespace BackupLibrary
                         }
                     }
                 }
+                foreach (KeyValuePair<int, int> ids in sourceTargetIDs)
+                {
+                    InsertBookmarkTitleWordsRecord(ids.Key, ids.Value, sourceCmd, targetCmd, minIOSVersion);
+                }
                 if(fUrlChildren.Count>0)
                 {
                     foreach (KeyValuePair<int, int> record in updateRecordMap)
@@ -399,9 +406,9 @@ namespace BackupLibrary
                         KeyValuePair<int, int> itemid = fUrlChildren.FirstOrDefault(i => i.Key == record.Value);
                         if (itemid.Key != 0)
                         {
-                            targetCmd.CommandText = "update bookmarks set parent=@newID where parent=@id";
+                            targetCmd.CommandText = "update bookmarks set parent=@newID where id=@id";
                             targetCmd.Parameters.AddWithValue("@newID", itemid.Value);
-                            targetCmd.Parameters.AddWithValue("@id", itemid.Key);
+                            targetCmd.Parameters.AddWithValue("@id", record.Key);
                             targetCmd.ExecuteNonQuery();
                         }
                     }
