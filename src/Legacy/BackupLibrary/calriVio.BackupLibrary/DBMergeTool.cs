@@ -231,7 +231,7 @@ namespace BackupLibrary
  
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
             {
-                if (reader.Read())
+                while (reader.Read())
                 {
                     targetCmd.CommandText = "insert into ExceptionDate (owner_id,date, sync_order)values(@owner_id,@date, @sync_order)";
                     targetCmd.Parameters.AddWithValue("@owner_id", newItemID);
@@ -243,7 +243,7 @@ namespace BackupLibrary
                     }
                     else
                     {
-                        return;
+                        continue;
                     }
                     targetCmd.ExecuteNonQuery();
                 }
@@ -375,7 +375,7 @@ namespace BackupLibrary
                 {
                     targetCmd.CommandText = "insert into CategoryLink( owner_id, category_id) values( @owner_id, @category_id )";
                     targetCmd.Parameters.AddWithValue("@owner_id", newItemID);
-                    targetCmd.Parameters.AddWithValue("@category_id", reader["category_id"]);
+                    targetCmd.Parameters.AddWithValue("@category_id", sourceTargetCategoryIDs[Convert.ToInt32(reader["category_id"])]);
                     targetCmd.ExecuteNonQuery();
                 }
             }
@@ -472,7 +472,7 @@ namespace BackupLibrary
 
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
             {
-                if (reader.Read())
+                while (reader.Read())
                 {
                     if (minIosVersion == "5")
                     {
@@ -590,6 +590,9 @@ namespace BackupLibrary
                     }
                     targetCmd.Parameters.AddWithValue("@item_owner_id", newItemID);
                     targetCmd.Parameters.AddWithValue("@alarm_owner_id", reader["alarm_owner_id"]);
+                    targetCmd.ExecuteNonQuery();
+                    targetCmd.CommandText = "update CalendarItem set location_id=last_insert_rowid() where rowid=@item_owner_id and location_id=@source_location_id";
+                    targetCmd.Parameters.AddWithValue("@source_location_id", reader["ROWID"]);
                     targetCmd.ExecuteNonQuery();
                 }
             }
