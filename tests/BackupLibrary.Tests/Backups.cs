@@ -2,6 +2,7 @@ using System.Data.SQLite;
 using System.Security.Cryptography;
 using System.Text;
 using BackupLibrary;
+using Xunit;
 
 // the tools keep the iOS versions in static fields: one test at a time
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -91,6 +92,20 @@ internal static class Backups
             rows.Add(row);
         }
         return rows;
+    }
+
+    /// <summary>The manifest holds the SHA1 of the file.</summary>
+    public static void AssertManifestHash(string folder, string domainPath) =>
+        Assert.Equal(Sha1Hex(File.ReadAllBytes(Path.Combine(folder, Key(domainPath)))), Record(folder, domainPath).DataHash);
+
+    /// <summary>Runs the clone and returns the results it reported.</summary>
+    public static List<(BackupDataBaseEnum, bool)> Clone(CloneBaseModel model)
+    {
+        var results = new List<(BackupDataBaseEnum, bool)>();
+        var tool = new DBCloneTool();
+        tool.CloneDataResultEvent += (db, ok) => results.Add((db, ok));
+        tool.CopyDBWhileCloneData(model);
+        return results;
     }
 
     public static CloneBaseModel Model(string source, string target, string sourceVersion, string targetVersion, params BackupDataBaseEnum[] dbs) => new CloneBaseModel

@@ -72,18 +72,6 @@ public class CloneMessagesContactsNotesTests
     const string SmsAttachment = "MediaDomain|Library/SMS/Attachments/ab/11/A1/IMG_0001.jpeg";
     const string NoteMedia = "AppDomainGroup-group.com.apple.notes|Media/MEDIA-1/pic.jpg";
 
-    static Dictionary<BackupDataBaseEnum, bool> Clone(CloneBaseModel model)
-    {
-        var results = new Dictionary<BackupDataBaseEnum, bool>();
-        var tool = new DBCloneTool();
-        tool.CloneDataResultEvent += (db, ok) => results[db] = ok;
-        tool.CopyDBWhileCloneData(model);
-        return results;
-    }
-
-    static void AssertManifestHash(string folder, string domainPath) =>
-        Assert.Equal(Backups.Sha1Hex(File.ReadAllBytes(Path.Combine(folder, Backups.Key(domainPath)))), Backups.Record(folder, domainPath).DataHash);
-
     // a store, an account, a group and a person with a phone; guids where the version has them
     static string Contacts(string folder, string version, string name) => Backups.AddDb(folder, Backups.AddressBook, Schema(AddressBookSql, version) + $"""
         INSERT INTO ABStore(ROWID, Name, Type) VALUES (1, '{name} store', 0);
@@ -118,17 +106,17 @@ public class CloneMessagesContactsNotesTests
             INSERT INTO chat_message_join VALUES (7, 7);
             """);
 
-        var results = Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Message));
+        var results = Backups.Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Message));
 
-        Assert.True(results[BackupDataBaseEnum.Message]);
+        Assert.Equal([(BackupDataBaseEnum.Message, true)], results);
         Assert.Equal(new[] { "M-1|hello|1", "M-2|photo|1" }, Backups.Rows(sms, "SELECT guid, text, handle_id FROM message ORDER BY ROWID").Select(r => string.Join("|", r)));
         Assert.Equal("+15550001", Assert.Single(Backups.Rows(sms, "SELECT id FROM handle"))[0]);
         Assert.Equal("SMS;-;+15550001", Assert.Single(Backups.Rows(sms, "SELECT guid FROM chat"))[0]);
         Assert.Equal(2, Backups.Rows(sms, "SELECT * FROM chat_message_join WHERE chat_id = 1").Count);
         Assert.Equal("A-1", Assert.Single(Backups.Rows(sms, "SELECT guid FROM attachment"))[0]);
         Assert.Single(Backups.Rows(sms, "SELECT * FROM message_attachment_join"));
-        AssertManifestHash(target, Backups.Sms);
-        AssertManifestHash(target, SmsAttachment);
+        Backups.AssertManifestHash(target, Backups.Sms);
+        Backups.AssertManifestHash(target, SmsAttachment);
     }
 
     [Theory]
@@ -146,9 +134,9 @@ public class CloneMessagesContactsNotesTests
         string book = Contacts(target, targetVersion, "Bob");
         string images = Backups.AddDb(target, Backups.AddressBookImages, ImagesSql + "INSERT INTO ABThumbnailImage VALUES (5, 5, 0, 0, x'00');");
 
-        var results = Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Contacts));
+        var results = Backups.Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Contacts));
 
-        Assert.True(results[BackupDataBaseEnum.Contacts]);
+        Assert.Equal([(BackupDataBaseEnum.Contacts, true)], results);
         Assert.Equal("Ann|Person|1", string.Join("|", Assert.Single(Backups.Rows(book, "SELECT First, Last, PersonLink FROM ABPerson"))));
         Assert.Equal("Ann phone", Assert.Single(Backups.Rows(book, "SELECT value FROM ABMultiValue"))[0]);
         Assert.Equal("Ann account", Assert.Single(Backups.Rows(book, "SELECT AccountIdentifier FROM ABAccount"))[0]);
@@ -159,8 +147,8 @@ public class CloneMessagesContactsNotesTests
             Assert.Equal(sourceVersion[0] == '9' ? "S-Ann|L-Ann" : "|", string.Join("|", Backups.Rows(book, "SELECT (SELECT guid FROM ABStore), (SELECT guid FROM ABPersonLink)")[0]));
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Assert.Single(Backups.Rows(images, "SELECT data FROM ABThumbnailImage"))[0]);
         Assert.Equal(320L, Assert.Single(Backups.Rows(images, "SELECT crop_width FROM ABFullSizeImage"))[0]);
-        AssertManifestHash(target, Backups.AddressBook);
-        AssertManifestHash(target, Backups.AddressBookImages);
+        Backups.AssertManifestHash(target, Backups.AddressBook);
+        Backups.AssertManifestHash(target, Backups.AddressBookImages);
     }
 
     [Fact]
@@ -181,14 +169,14 @@ public class CloneMessagesContactsNotesTests
             INSERT INTO ZNOTE(Z_PK, Z_ENT, ZGUID, ZTITLE) VALUES (9, 5, 'OLD', 'old note');
             """);
 
-        var results = Clone(Backups.Model(source, target, "7.1.2", "8.4", BackupDataBaseEnum.Notes));
+        var results = Backups.Clone(Backups.Model(source, target, "7.1.2", "8.4", BackupDataBaseEnum.Notes));
 
-        Assert.True(results[BackupDataBaseEnum.Notes]);
+        Assert.Equal([(BackupDataBaseEnum.Notes, true)], results);
         Assert.Equal("1|5|2|N-1|Shopping|440000000.5|440000100.5", string.Join("|", Assert.Single(Backups.Rows(notes, "SELECT Z_PK, Z_ENT, ZSTORE, ZGUID, ZTITLE, ZCREATIONDATE, ZMODIFICATIONDATE FROM ZNOTE"))));
         Assert.Equal("6|1|Shopping<div>Milk</div>", string.Join("|", Assert.Single(Backups.Rows(notes, "SELECT Z_ENT, ZOWNER, ZCONTENT FROM ZNOTEBODY"))));
         Assert.Equal("7|42", string.Join("|", Assert.Single(Backups.Rows(notes, "SELECT Z_ENT, ZCOUNTER FROM ZNEXTID"))));
         Assert.Equal(8L, Assert.Single(Backups.Rows(notes, "SELECT Z_ENT FROM ZNOTECHANGE"))[0]);
-        AssertManifestHash(target, Backups.Notes);
+        Backups.AssertManifestHash(target, Backups.Notes);
     }
 
     [Fact]
@@ -209,16 +197,16 @@ public class CloneMessagesContactsNotesTests
             INSERT INTO ZICCLOUDSYNCINGOBJECT(Z_PK, Z_ENT, ZIDENTIFIER) VALUES (7, 9, 'OLD');
             """);
 
-        var results = Clone(Backups.Model(source, target, "9.3", "9.3", BackupDataBaseEnum.Notes));
+        var results = Backups.Clone(Backups.Model(source, target, "9.3", "9.3", BackupDataBaseEnum.Notes));
 
-        Assert.True(results[BackupDataBaseEnum.Notes]);
+        Assert.Equal([(BackupDataBaseEnum.Notes, true)], results);
         Assert.Equal(new[] { "1|9|NOTE-1|Shopping|470000000.5|470000100.5", "2|8|MEDIA-1|pic.jpg||" },
             Backups.Rows(store, "SELECT Z_PK, Z_ENT, ZIDENTIFIER, coalesce(ZTITLE1, ZFILENAME), ZCREATIONDATE, ZMODIFICATIONDATE1 FROM ZICCLOUDSYNCINGOBJECT ORDER BY Z_PK").Select(r => string.Join("|", r)));
         Assert.Equal("12|1", string.Join("|", Assert.Single(Backups.Rows(store, "SELECT Z_ENT, ZNOTE FROM ZICNOTEDATA"))));
         Assert.Equal(new byte[] { 0x1F, 0x8B, 0x08, 0x00 }, Assert.Single(Backups.Rows(store, "SELECT ZDATA FROM ZICNOTEDATA"))[0]);
         Assert.Single(Backups.Rows(store, "SELECT * FROM Z_12NOTES WHERE Z_12FOLDERS = 2 AND Z_9NOTES = 1"));
-        AssertManifestHash(target, Backups.NoteStore);
-        AssertManifestHash(target, NoteMedia);
+        Backups.AssertManifestHash(target, Backups.NoteStore);
+        Backups.AssertManifestHash(target, NoteMedia);
     }
 
     [Fact]
@@ -235,7 +223,7 @@ public class CloneMessagesContactsNotesTests
         Backups.Execute(book, string.Concat(contactTriggers.Select(t => $"CREATE TRIGGER {t} AFTER DELETE ON ABPerson BEGIN SELECT 1; END;")));
         Backups.AddDb(target, Backups.AddressBookImages, ImagesSql);
 
-        Clone(Backups.Model(source, target, "9.3", "9.3", BackupDataBaseEnum.Message, BackupDataBaseEnum.Contacts));
+        Backups.Clone(Backups.Model(source, target, "9.3", "9.3", BackupDataBaseEnum.Message, BackupDataBaseEnum.Contacts));
 
         Assert.Equal(messageTriggers, Backups.Rows(sms, "SELECT name FROM sqlite_master WHERE type = 'trigger' ORDER BY name").Select(r => (string)r[0]));
         Assert.Equal(contactTriggers, Backups.Rows(book, "SELECT name FROM sqlite_master WHERE type = 'trigger' ORDER BY name").Select(r => (string)r[0]));
@@ -264,7 +252,7 @@ public class CloneMessagesContactsNotesTests
         Assert.Equal("Bob|Person", string.Join("|", Assert.Single(Backups.Rows(book, "SELECT First, Last FROM ABPerson"))));
         Assert.Equal("Bob store", Assert.Single(Backups.Rows(book, "SELECT Name FROM ABStore"))[0]);
         Assert.Equal(new byte[] { 0x02 }, Assert.Single(Backups.Rows(images, "SELECT data FROM ABThumbnailImage"))[0]);
-        AssertManifestHash(source, Backups.AddressBook);
-        AssertManifestHash(source, Backups.AddressBookImages);
+        Backups.AssertManifestHash(source, Backups.AddressBook);
+        Backups.AssertManifestHash(source, Backups.AddressBookImages);
     }
 }

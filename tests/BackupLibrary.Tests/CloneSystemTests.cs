@@ -76,7 +76,7 @@ public class CloneSystemTests
         Backups.Execute(file, Kvs + "INSERT INTO kvs_value VALUES(2, 'com.apple.old', 'k2', 'v2');");
         Backups.AddRecord(target, "HomeDomain|");
 
-        var results = Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.KVS));
+        var results = Backups.Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.KVS));
 
         Assert.Equal([(BackupDataBaseEnum.KVS, true)], results);
         Assert.Equal(new object[] { 1L, "com.apple.news", "k1", "v1" }, Assert.Single(Backups.Rows(file, "SELECT * FROM kvs_value")));
@@ -90,7 +90,7 @@ public class CloneSystemTests
         Backups.Execute(file, Kvs + "INSERT INTO kvs_value VALUES(2, 'com.apple.old', 'k2', 'v2');");
         Backups.AddRecord(target, "HomeDomain|");
 
-        var results = Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.KVS));
+        var results = Backups.Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.KVS));
 
         Assert.Equal([(BackupDataBaseEnum.KVS, false)], results);
         Assert.Equal("k2", Assert.Single(Backups.Rows(file, "SELECT key FROM kvs_value"))[0]);
@@ -106,7 +106,7 @@ public class CloneSystemTests
         Backups.AddDb(source, Backups.Itunesstored2, Store(sourceVersion) + string.Format(StoreRows, 1));
         string file = Backups.AddDb(target, Backups.Itunesstored2, Store(targetVersion) + string.Format(StoreRows, 2));
 
-        var results = Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Itunesstore2));
+        var results = Backups.Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Itunesstore2));
 
         Assert.Equal([(BackupDataBaseEnum.Itunesstore2, true)], results);
         Assert.Equal(new object[] { 1L, 100.5, 200.5, 300.5, "p1" }, Assert.Single(Backups.Rows(file,
@@ -127,7 +127,7 @@ public class CloneSystemTests
         Backups.AddDb(source, Backups.Accounts3, Accounts(sourceVersion) + string.Format(AccountRows + (Major(sourceVersion) >= 7 ? Account7Rows : ""), 1));
         string file = Backups.AddDb(target, Backups.Accounts3, Accounts(targetVersion) + string.Format(AccountRows + Account7Rows, 2));
 
-        var results = Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Accounts3));
+        var results = Backups.Clone(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Accounts3));
 
         Assert.Equal([(BackupDataBaseEnum.Accounts3, true)], results);
         Assert.Equal(new object[] { 1L, 1L, 400.5, "acc1", "user1" }, Assert.Single(Backups.Rows(file, "SELECT Z_PK, ZACCOUNTTYPE, ZDATE, ZIDENTIFIER, ZUSERNAME FROM ZACCOUNT")));
@@ -150,7 +150,7 @@ public class CloneSystemTests
         Backups.AddDb(source, Backups.Accounts3, (Accounts("8.4") + string.Format(AccountRows, 1)).Replace("ZACCOUNT(", "ZACCOUNTS("));
         string file = Backups.AddDb(target, Backups.Accounts3, Accounts("9.3") + string.Format(AccountRows, 2));
 
-        var results = Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.Accounts3));
+        var results = Backups.Clone(Backups.Model(source, target, "8.4", "9.3", BackupDataBaseEnum.Accounts3));
 
         Assert.Equal([(BackupDataBaseEnum.Accounts3, false)], results);
         Assert.Equal("acc2", Assert.Single(Backups.Rows(file, "SELECT ZIDENTIFIER FROM ZACCOUNT"))[0]);
@@ -167,7 +167,7 @@ public class CloneSystemTests
         Backups.AddFile(target, Photos, Bytes("target photos"));
         string oldPhoto = Path.Combine(target, Backups.Key("CameraRollDomain|Media/DCIM/100APPLE/IMG_0009.JPG"));
 
-        var results = Clone(Backups.Model(source, target, "9.1", "9.3", BackupDataBaseEnum.CameraRoll));
+        var results = Backups.Clone(Backups.Model(source, target, "9.1", "9.3", BackupDataBaseEnum.CameraRoll));
 
         Assert.Equal([(BackupDataBaseEnum.CameraRoll, true)], results);
         var cameraRoll = mbdb.ReadMBDB(target).Where(r => r.Domain == "CameraRollDomain").ToList();
@@ -188,7 +188,7 @@ public class CloneSystemTests
             Backups.AddFile(folder, IconState, Bytes(name + " icons"));
         }
 
-        var results = Clone(Backups.Model(source, target, "8.4", "9.3"));
+        var results = Backups.Clone(Backups.Model(source, target, "8.4", "9.3"));
 
         Assert.Empty(results);
         string gestalt = Path.Combine(target, Backups.Key(Backups.MobileGestalt));
@@ -244,14 +244,4 @@ public class CloneSystemTests
     static int Major(string version) => int.Parse(version.Substring(0, 1));
 
     static string Hash(string file) => Backups.Sha1Hex(File.ReadAllBytes(file));
-
-    /// <summary>Runs the clone and returns the results it reported.</summary>
-    static List<(BackupDataBaseEnum, bool)> Clone(CloneBaseModel model)
-    {
-        var results = new List<(BackupDataBaseEnum, bool)>();
-        var tool = new DBCloneTool();
-        tool.CloneDataResultEvent += (db, ok) => results.Add((db, ok));
-        tool.CopyDBWhileCloneData(model);
-        return results;
-    }
 }

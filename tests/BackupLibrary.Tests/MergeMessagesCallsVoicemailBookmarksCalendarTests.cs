@@ -79,9 +79,6 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
     static List<string> Rows(string file, string sql) => Backups.Rows(file, sql).Select(row => string.Join("|", row.Select(v =>
         v is byte[] bytes ? Encoding.UTF8.GetString(bytes) : Convert.ToString(v, CultureInfo.InvariantCulture)))).ToList();
 
-    static void AssertManifestHash(string folder, string domainPath) =>
-        Assert.Equal(Backups.Sha1Hex(File.ReadAllBytes(Path.Combine(folder, Backups.Key(domainPath)))), Backups.Record(folder, domainPath).DataHash);
-
     [Theory]
     [InlineData("8.4", "9.3")]
     [InlineData("9.3", "9.3")]
@@ -118,9 +115,9 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Assert.Equal(new[] { "~/Library/SMS/Attachments/ab/11/A-SRC/IMG_0001.JPG" }, Rows(sms,
             "SELECT a.filename FROM attachment a JOIN message_attachment_join j ON j.attachment_id = a.ROWID JOIN message m ON m.ROWID = j.message_id WHERE m.guid = 'M-SRC'"));
         Assert.Equal(picture, File.ReadAllBytes(Path.Combine(target, Backups.Key(attachment))));
-        AssertManifestHash(target, attachment);
+        Backups.AssertManifestHash(target, attachment);
         Assert.Null(Backups.Record(target, "MediaDomain|Library/SMS/Attachments/ab/11/A-SRC").DataHash); // and its folder
-        AssertManifestHash(target, Backups.Sms);
+        Backups.AssertManifestHash(target, Backups.Sms);
         // the triggers dropped for the merge are back
         Assert.Equal(new[] { "after_insert_on_chat_message_join" }, Rows(sms, "SELECT name FROM sqlite_master WHERE type = 'trigger'"));
     }
@@ -160,8 +157,8 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         else // the merged call is linked to the contact with that number
             Assert.Equal(new[] { "mine|1468307200||0|-1", "+15550002|1478307200|60|1|7" }, Rows(calls, "SELECT address, date, duration, flags, id FROM call ORDER BY ROWID"));
         Assert.Equal(new[] { "mine", "+15550003", "+15550004" }, Rows(voicemail, "SELECT sender FROM voicemail ORDER BY ROWID"));
-        AssertManifestHash(target, targetVersion[0] >= '8' ? Backups.CallHistory : Backups.OldCallHistory);
-        AssertManifestHash(target, Backups.Voicemail);
+        Backups.AssertManifestHash(target, targetVersion[0] >= '8' ? Backups.CallHistory : Backups.OldCallHistory);
+        Backups.AssertManifestHash(target, Backups.Voicemail);
     }
 
     [Fact]
@@ -201,7 +198,7 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Assert.Equal(new[] { "BookmarksBar|Root|", "Work|BookmarksBar|", "Wiki|Work|", "Travel|BookmarksBar|", "Maps|Travel|450000000.5" },
             Rows(bookmarks, "SELECT b.title, p.title, b.last_modified FROM bookmarks b JOIN bookmarks p ON p.id = b.parent ORDER BY b.id"));
         Assert.Equal(new[] { "maps|0" }, Rows(bookmarks, "SELECT w.word, w.word_index FROM bookmark_title_words w JOIN bookmarks b ON b.id = w.bookmark_id WHERE b.title = 'Maps'"));
-        AssertManifestHash(target, Backups.Bookmarks);
+        Backups.AssertManifestHash(target, Backups.Bookmarks);
     }
 
     [Fact]
@@ -257,6 +254,6 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
             "SELECT c.name FROM CategoryLink k JOIN Category c ON c.ROWID = k.category_id JOIN CalendarItem i ON i.ROWID = k.owner_id WHERE i.summary = 'Dentist'"));
         Assert.Equal(new[] { "470604800", "471209600" }, Rows(calendar,
             "SELECT e.date FROM ExceptionDate e JOIN CalendarItem i ON i.ROWID = e.owner_id WHERE i.summary = 'Dentist' ORDER BY e.date"));
-        AssertManifestHash(target, Backups.Calendar);
+        Backups.AssertManifestHash(target, Backups.Calendar);
     }
 }

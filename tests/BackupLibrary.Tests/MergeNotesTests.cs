@@ -73,9 +73,6 @@ public class MergeNotesTests
     static void Merge(string source, string target, string sourceVersion, string targetVersion) =>
         new DBMergeTool().CopyDBWhileMergeData(Backups.Model(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.Notes));
 
-    static void AssertManifestHash(string target, string domainPath) =>
-        Assert.Equal(Backups.Sha1Hex(File.ReadAllBytes(Path.Combine(target, Backups.Key(domainPath)))), Backups.Record(target, domainPath).DataHash);
-
     [Fact]
     public void HighToHigh_AddsTheNotesWithTheirDataCloudStateFolderAttachmentMediaAndPreview()
     {
@@ -105,8 +102,8 @@ public class MergeNotesTests
         Assert.Equal(new object[] { 12L, 14L }, Backups.Rows(file, "SELECT * FROM Z_4PREVIEWIMAGES").Single());
         Assert.Equal(new object[] { 2L, 12L, 15L }, Backups.Rows(file, "SELECT Z_MAX FROM Z_PRIMARYKEY WHERE Z_ENT IN (1, 2, 3) ORDER BY Z_ENT").Select(r => r[0]));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(target, Backups.Key(NotesDomain + "|Media/M1/a.jpg"))));
-        AssertManifestHash(target, NotesDomain + "|Previews/P1.png");
-        AssertManifestHash(target, Backups.NoteStore);
+        Backups.AssertManifestHash(target, NotesDomain + "|Previews/P1.png");
+        Backups.AssertManifestHash(target, Backups.NoteStore);
     }
 
     [Fact]
@@ -122,7 +119,7 @@ public class MergeNotesTests
         Assert.Equal(new[] { "G1", "T0", "G2" }, notes.Select(n => (string)n[6]));
         Assert.Equal(new object[] { 21L, 8L, 3L, 1L, 420000000.5, 420000001.5, "G2", "Note two", "Note two<div>second</div>", 21L, 21L }, notes[2]);
         Assert.Equal(new object[] { 21L, 21L }, Backups.Rows(file, "SELECT Z_MAX FROM Z_PRIMARYKEY ORDER BY Z_ENT").Select(r => r[0]));
-        AssertManifestHash(target, Backups.Notes);
+        Backups.AssertManifestHash(target, Backups.Notes);
     }
 
     [Fact]
@@ -138,7 +135,7 @@ public class MergeNotesTests
         Assert.Equal(new object[] { 11L, 9L, 3L, 0L, 1L, 420000000.5, 420000001.5, "G2", "Note two", "Note two<div>second</div>" }, notes.Single());
         Assert.Equal(new object[] { 2L, 11L }, Backups.Rows(file, "SELECT * FROM Z_12NOTES").Single());
         Assert.Equal(11L, Backups.Rows(file, "SELECT Z_MAX FROM Z_PRIMARYKEY WHERE Z_NAME = 'ICCloudSyncingObject'").Single()[0]);
-        AssertManifestHash(target, Backups.NoteStore);
+        Backups.AssertManifestHash(target, Backups.NoteStore);
     }
 
     [Fact]
@@ -154,7 +151,7 @@ public class MergeNotesTests
         Assert.Equal(new[] { "G1", "T0", "G2" }, notes.Select(n => (string)n[9]));
         Assert.Equal(new object[] { 21L, 8L, 3L, 1L, 8L, 31L, 1L, 420000000.5, 420000001.5, "G2", "srv", "two sum", "Note two", "Note two<div>second</div>", 21L, 21L }, notes[2]);
         Assert.Equal(new object[] { 21L, 21L }, Backups.Rows(file, "SELECT Z_MAX FROM Z_PRIMARYKEY ORDER BY Z_ENT").Select(r => r[0]));
-        AssertManifestHash(target, Backups.Notes);
+        Backups.AssertManifestHash(target, Backups.Notes);
     }
 
     /// <summary>an iOS 9 backup whose notes aren't upgraded keeps them in notes.sqlite: the merge reads and writes that one</summary>
@@ -183,6 +180,6 @@ public class MergeNotesTests
 
         string titles = targetUpgraded ? "SELECT ZTITLE1 FROM ZICCLOUDSYNCINGOBJECT WHERE Z_ENT = 9 AND ZIDENTIFIER LIKE 'G%'" : "SELECT ZTITLE FROM ZNOTE WHERE ZGUID LIKE 'G%'";
         Assert.Equal(new[] { "Note one", "Note two" }, Backups.Rows(file, titles + " ORDER BY 1").Select(r => (string)r[0]));
-        AssertManifestHash(target, targetUpgraded ? Backups.NoteStore : Backups.Notes);
+        Backups.AssertManifestHash(target, targetUpgraded ? Backups.NoteStore : Backups.Notes);
     }
 }
