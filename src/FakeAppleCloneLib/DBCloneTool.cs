@@ -244,8 +244,8 @@ namespace BackupLibrary
 			string targetConnString = "";
 			if (backupDb != BackupDataBaseEnum.CameraRoll)
 			{
-				sourceConnString = "Data Source=" + sourceDbFile + ";Version=3;";
-				targetConnString = "Data Source=" + targetDbFile + ";Version=3;";
+				sourceConnString = "Data Source=" + sourceDbFile + ";Version=3;Foreign Keys=False;";
+				targetConnString = "Data Source=" + targetDbFile + ";Version=3;Foreign Keys=False;";
 				LogMessager.WriteInfo("source connstr:" + sourceConnString);
 				LogMessager.WriteInfo("target connstr:" + targetConnString);
 				using (SQLiteConnection sourceConn = new SQLiteConnection(sourceConnString))
@@ -379,8 +379,8 @@ namespace BackupLibrary
 			{
 				sourceDbFile = Path.Combine(sourceBackupPath, CONTACT_HEADER_DB_NAME);
 				targetDbFile = Path.Combine(targetBackupPath, CONTACT_HEADER_DB_NAME);
-				sourceConnString = "Data Source=" + sourceDbFile + ";Version=3;";
-				targetConnString = "Data Source=" + targetDbFile + ";Version=3;";
+				sourceConnString = "Data Source=" + sourceDbFile + ";Version=3;Foreign Keys=False;";
+				targetConnString = "Data Source=" + targetDbFile + ";Version=3;Foreign Keys=False;";
 				try
 				{
 					using (SQLiteConnection sourceConn = new SQLiteConnection(sourceConnString))

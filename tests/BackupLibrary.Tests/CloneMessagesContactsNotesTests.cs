@@ -17,9 +17,9 @@ public class CloneMessagesContactsNotesTests
         CREATE TABLE chat (ROWID INTEGER PRIMARY KEY AUTOINCREMENT, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, #7 display_name);
         CREATE TABLE message (ROWID INTEGER PRIMARY KEY AUTOINCREMENT, guid, text, replace, service_center, handle_id, subject, country, attributedBody, version, type, service, account, account_guid, error, date, date_read, date_delivered, is_delivered, is_finished, is_emote, is_from_me, is_empty, is_delayed, is_auto_reply, is_prepared, is_read, is_system_message, is_sent, has_dd_results, is_service_message, is_forward, was_downgraded, is_archive, cache_has_attachments, cache_roomnames, was_data_detected, was_deduplicated);
         CREATE TABLE attachment (ROWID INTEGER PRIMARY KEY AUTOINCREMENT, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing, #7 user_info, #7 transfer_name, #7 total_bytes);
-        CREATE TABLE chat_handle_join (chat_id, handle_id);
-        CREATE TABLE chat_message_join (chat_id, message_id);
-        CREATE TABLE message_attachment_join (message_id, attachment_id);
+        CREATE TABLE chat_handle_join (chat_id INTEGER REFERENCES chat (ROWID) ON DELETE CASCADE, handle_id INTEGER REFERENCES handle (ROWID) ON DELETE CASCADE, UNIQUE(chat_id, handle_id));
+        CREATE TABLE chat_message_join (chat_id INTEGER REFERENCES chat (ROWID) ON DELETE CASCADE, message_id INTEGER REFERENCES message (ROWID) ON DELETE CASCADE, PRIMARY KEY (chat_id, message_id));
+        CREATE TABLE message_attachment_join (message_id INTEGER REFERENCES message (ROWID) ON DELETE CASCADE, attachment_id INTEGER REFERENCES attachment (ROWID) ON DELETE CASCADE, UNIQUE(message_id, attachment_id));
         """;
 
     const string AddressBookSql = """
@@ -103,6 +103,7 @@ public class CloneMessagesContactsNotesTests
         string sms = Backups.AddDb(target, Backups.Sms, Schema(SmsSql, targetVersion) + """
             INSERT INTO handle(ROWID, id) VALUES (7, 'old');
             INSERT INTO message(ROWID, guid, text) VALUES (7, 'OLD', 'old text');
+            INSERT INTO chat(ROWID, guid) VALUES (7, 'OLD');
             INSERT INTO chat_message_join VALUES (7, 7);
             """);
 
@@ -112,9 +113,10 @@ public class CloneMessagesContactsNotesTests
         Assert.Equal(new[] { "M-1|hello|1", "M-2|photo|1" }, Backups.Rows(sms, "SELECT guid, text, handle_id FROM message ORDER BY ROWID").Select(r => string.Join("|", r)));
         Assert.Equal("+15550001", Assert.Single(Backups.Rows(sms, "SELECT id FROM handle"))[0]);
         Assert.Equal("SMS;-;+15550001", Assert.Single(Backups.Rows(sms, "SELECT guid FROM chat"))[0]);
-        Assert.Equal(2, Backups.Rows(sms, "SELECT * FROM chat_message_join WHERE chat_id = 1").Count);
+        Assert.Equal(new[] { "1|1", "1|2" }, Backups.Rows(sms, "SELECT chat_id, message_id FROM chat_message_join ORDER BY message_id").Select(r => string.Join("|", r)));
+        Assert.Equal("1|1", string.Join("|", Assert.Single(Backups.Rows(sms, "SELECT chat_id, handle_id FROM chat_handle_join"))));
         Assert.Equal("A-1", Assert.Single(Backups.Rows(sms, "SELECT guid FROM attachment"))[0]);
-        Assert.Single(Backups.Rows(sms, "SELECT * FROM message_attachment_join"));
+        Assert.Equal("2|1", string.Join("|", Assert.Single(Backups.Rows(sms, "SELECT message_id, attachment_id FROM message_attachment_join"))));
         Backups.AssertManifestHash(target, Backups.Sms);
         Backups.AssertManifestHash(target, SmsAttachment);
     }

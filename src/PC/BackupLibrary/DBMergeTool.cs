@@ -94,7 +94,7 @@ namespace BackupLibrary
                     if (new Version(sourceIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                     {
                         sourceDatabaseFilePath = Path.Combine(sourceBackupPath, NEW_NOTE_DB_NAME);
-                        string strConn = "Data Source=" + sourceDatabaseFilePath + ";Version=3;";
+                        string strConn = "Data Source=" + sourceDatabaseFilePath + ";Version=3;Foreign Keys=False;";
                         bool isUpgrade = false;
                         using (SQLiteConnection conn = new SQLiteConnection(strConn))
                         {
@@ -124,7 +124,7 @@ namespace BackupLibrary
                         targetDBName = NEW_NOTE_DB_NAME;
 
                         bool isUpgrade = false;
-                        string strConn = "Data Source=" + targetDatabaseFilePath + ";Version=3;";
+                        string strConn = "Data Source=" + targetDatabaseFilePath + ";Version=3;Foreign Keys=False;";
                         using (SQLiteConnection conn = new SQLiteConnection(strConn))
                         {
                             conn.Open();
@@ -187,8 +187,8 @@ namespace BackupLibrary
                     break;
             }
 
-            string sourceConnStr = "Data Source=" + sourceDatabaseFilePath + ";Version=3;";
-            string targetConnStr = "Data Source=" + targetDatabaseFilePath + ";Version=3;";
+            string sourceConnStr = "Data Source=" + sourceDatabaseFilePath + ";Version=3;Foreign Keys=False;";
+            string targetConnStr = "Data Source=" + targetDatabaseFilePath + ";Version=3;Foreign Keys=False;";
             LogMessager.WriteInfo("source conn str:" + sourceConnStr);
             LogMessager.WriteInfo("target conn str:" + targetConnStr);
             LogMessager.WriteInfo("min ios version:" + minIosVerion);

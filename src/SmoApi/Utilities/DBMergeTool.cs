@@ -605,8 +605,8 @@ namespace BackupLibrary
         {
             string sourceContactHeaderDbPath = Path.Combine(sourceBackupPath, CONTACT_HEADER_DB_NAME);
             string targetContactHeaderDbPath = Path.Combine(targetBackupPath, CONTACT_HEADER_DB_NAME);
-            string sConnDb = "Data Source=" + sourceContactHeaderDbPath + ";Version=3;";
-            string tConnDb = "Data Source=" + targetContactHeaderDbPath + ";Version=3;";
+            string sConnDb = "Data Source=" + sourceContactHeaderDbPath + ";Version=3;Foreign Keys=False;";
+            string tConnDb = "Data Source=" + targetContactHeaderDbPath + ";Version=3;Foreign Keys=False;";
 
             using (SQLiteConnection conSourceDb = new SQLiteConnection(sConnDb))
             {

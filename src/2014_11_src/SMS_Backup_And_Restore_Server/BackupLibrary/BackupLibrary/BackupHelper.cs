@@ -584,7 +584,7 @@ namespace BackupLibrary
 
                     if (new Version(targetIOSVersion) < new Version("8.0"))
                     {
-                        string connectionString = "Data Source=" + Path.Combine(tagetBackupPath, CONTACT_DB_NAME) + ";Version=3;";
+                        string connectionString = "Data Source=" + Path.Combine(tagetBackupPath, CONTACT_DB_NAME) + ";Version=3;Foreign Keys=False;";
 
                         using (SQLiteConnection newConn = new SQLiteConnection(connectionString))
                         {
