@@ -312,9 +312,8 @@ namespace BackupLibrary
                     }
                     foreach (KeyValuePair<int, int> update in fUrlUpdate)
                     {
-                        targetCmd.CommandText = "update bookmarks set num_children=@num_children where id=@id";
+                        targetCmd.CommandText = "update bookmarks set num_children=(select count(id) from bookmarks where parent=@id) where id=@id";
                         targetCmd.Parameters.AddWithValue("@id", update.Value);
-                        targetCmd.Parameters.AddWithValue("@num_children", update.Key);
                         targetCmd.ExecuteNonQuery();
                     }
                 }

@@ -108,9 +108,7 @@ namespace BackupLibrary
 
                         }
                         targetCmd.ExecuteNonQuery();
-                        targetCmd.CommandText = "select rowid from calendar where title=@title and supported_entity_types=@supported_entity_types";
-                        targetCmd.Parameters.AddWithValue("@title", reader["title"]);
-                        targetCmd.Parameters.AddWithValue("@supported_entity_types", reader["supported_entity_types"]);
+                        targetCmd.CommandText = "select LAST_INSERT_ROWID()";
                         object object_id = targetCmd.ExecuteScalar();
                         if (object_id != null)
                         {
@@ -444,6 +442,7 @@ namespace BackupLibrary
                             {
                                 LogMessager.WriteInfo("----Error----:Merge insert note error:" + ex.StackTrace.ToString() + ex.Message);
                                 sqliteTransaction.Rollback();
+                                throw;
                             }
 
                         }
@@ -502,6 +501,7 @@ namespace BackupLibrary
                             {
                                 LogMessager.WriteInfo("----Error----:Merge insert note error:" + ex.StackTrace.ToString() + ex.Message);
                                 sqliteTransaction.Rollback();
+                                throw;
                             }
 
                         }

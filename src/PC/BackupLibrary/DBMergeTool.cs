@@ -296,7 +296,10 @@ namespace BackupLibrary
                                 }
                                 break;
                         }
-                        trans.Commit();
+                        if (resultStats)
+                        {
+                            trans.Commit();
+                        }
                     }
                 }
             }
@@ -327,6 +330,7 @@ namespace BackupLibrary
                         catch (Exception e)
                         {
                             LogMessager.WriteInfo("----error----:Merge bookmark error:" + e.StackTrace.ToString() + e.Message);
+                            throw;
                         }
 
                     }

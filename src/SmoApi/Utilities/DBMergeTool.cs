@@ -162,11 +162,12 @@ namespace BackupLibrary
             }
         }
 
-        private static void GetTargetPhoneNum(SQLiteCommand targetCmd, string minIOSVersion)
+        private static void GetTargetPhoneNum(SQLiteCommand targetCmd, string minIOSVersion, int recordId)
         {
             targetPhoneNumDic.Clear();
-            string sql = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue";
+            string sql = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue where record_id=@record_id";
             targetCmd.CommandText = sql;
+            targetCmd.Parameters.AddWithValue("@record_id", recordId);
             using (SQLiteDataReader drSourceData = targetCmd.ExecuteReader())
             {
                 while (drSourceData.Read())
@@ -440,7 +441,6 @@ namespace BackupLibrary
                             try
                             {
                                 GetTargetNameData(targetCmd, minIosVersion);
-                                GetTargetPhoneNum(targetCmd, minIosVersion);
                                 Dictionary<int, int> sourceTargetLabelIDs = InsertABMutiValueLableTable(sourceCmd, targetCmd);
                                 Dictionary<int, int> sourceTargetEntryKeyIDs = InsertABMutiValueEntryKeyTable(sourceCmd, targetCmd);
                                 foreach (int key in sourceTableKeyList)
@@ -509,7 +509,8 @@ namespace BackupLibrary
                                         }
                                         contactIDDict.Add(key, targetRowid);
 
-                                        //2.insert the multi-values the target has not, their entries and last four
+                                        //2.insert the multi-values the matched contact has not, their entries and last four
+                                        GetTargetPhoneNum(targetCmd, minIosVersion, targetRowid);
                                         sourceValueCmd.CommandText = minIosVersion == "6" ? ios6MultiValueSelectSql : ios7_9MultiValueSelectSql;
                                         sourceValueCmd.Parameters.AddWithValue("@record_id", key);
                                         using (SQLiteDataReader valueReader = sourceValueCmd.ExecuteReader())

@@ -137,6 +137,7 @@ namespace BackupLibrary
                                     LogMessager.WriteInfo("----error----:Merge voice mail error:" + ex.StackTrace.ToString() + ex.Message);
                                     transaction.Rollback();
                                     //insert voice mail record error
+                                    throw;
                                 }
                             }
                             transaction.Commit();
@@ -457,7 +458,7 @@ namespace BackupLibrary
             if ((sIOSVersion.Substring(0, 1) == "9"))
             {
                 sourceCmd.CommandText = sql_ios9_more1;
-                sourceCmd.Parameters.AddWithValue("@calendaritem_owner_id", item);
+                sourceCmd.Parameters.AddWithValue("@owner_id", item);
             }
             int calendarID = -1;
             targetCmd.CommandText = "select rowid,store_id from calendar where rowid in (select calendar_id from CalendarItem where rowid=@rowid)";

@@ -390,6 +390,8 @@ namespace BackupLibrary
                     catch (Exception ex)
                     {
                         ToolsHelper.SysLog.LogMessager.WriteInfo("Transfer note attachment failed.Message:" + ex.ToString());
+                        //put back the records the loop has not reached
+                        targetMbdbFiles.AddRange(tmpMediaSortFiles.FindAll(item => !targetMbdbFiles.Exists(t => t.key == item.key)));
                     }
 
                     //update target mbdb file

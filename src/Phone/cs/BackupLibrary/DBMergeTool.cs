@@ -262,7 +262,7 @@ namespace BackupLibrary
 
                         int flags = Convert.ToInt32(reader["flags"]);
 
-                        unreadCount = Convert.ToInt32((reader["read"]));
+                        unreadCount = Convert.ToInt32(reader["read"]) == 1 ? 0 : 1;
 
                         if (reader["text"] != DBNull.Value)
                         {
@@ -401,9 +401,11 @@ namespace BackupLibrary
 
             using (MemoryStream msPayload = new MemoryStream())
             {
-                BinaryFormatter bf = new BinaryFormatter();
-                bf.Serialize(msPayload, payload);
-                payloadData = msPayload.GetBuffer();
+                foreach (byte[] part in payload.Values)
+                {
+                    msPayload.Write(part, 0, part.Length);
+                }
+                payloadData = msPayload.ToArray();
             }
 
             if (payloadData != null)
@@ -430,7 +432,7 @@ namespace BackupLibrary
 
                 using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
                 {
-                    if (reader.Read())
+                    while (reader.Read())
                     {
                         targetCmd.Parameters.AddWithValue("@attachment_guid", reader["guid"]);
 
@@ -464,7 +466,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@uti_type", reader["uti"]);
                         targetCmd.Parameters.AddWithValue("@mime_type", reader["mime_type"]);
                         targetCmd.Parameters.AddWithValue("@transfer_state", reader["transfer_state"]);
-                        targetCmd.Parameters.AddWithValue("@is_incoming", reader["is_outgoing"]);
+                        targetCmd.Parameters.AddWithValue("@is_incoming", reader["is_outgoing"].ToString() == "1" ? 0 : 1);
                         targetCmd.Parameters.AddWithValue("@message_id", -1);
 
                         targetCmd.ExecuteNonQuery();

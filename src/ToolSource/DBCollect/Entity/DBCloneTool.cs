@@ -330,8 +330,12 @@ namespace BackupLibrary
                     targetBackupRecords = targetMBFileRecords.FindAll(new Predicate<MBFileRecord>(t => { return t.Domain == "CameraRollDomain" && !string.IsNullOrEmpty(t.Path); }));
                 }
                 List<MBFileRecord> cloneBackupMBFileRecords = mbdb.ReadMBDB(sourceBackupPath);
-                if (cloneBackupMBFileRecords != null && cloneBackupMBFileRecords.Count > 0)
-                    sourceMBFileRecords = cloneBackupMBFileRecords.FindAll(new Predicate<MBFileRecord>(t => { return t.Domain == "CameraRollDomain"; }));
+                if (cloneBackupMBFileRecords == null || cloneBackupMBFileRecords.Count == 0)
+                {
+                    LogMessager.WriteInfo("read source manifest file failed!");
+                    return;
+                }
+                sourceMBFileRecords = cloneBackupMBFileRecords.FindAll(new Predicate<MBFileRecord>(t => { return t.Domain == "CameraRollDomain"; }));
                 MBFileRecord cameraRecord = null;
                 for (int i = 0; i < sourceMBFileRecords.Count; i++)
                 {
@@ -350,8 +354,10 @@ namespace BackupLibrary
                 {
                     IEnumerable<MBFileRecord> sortRecords = targetBackupRecords.OrderBy(t => t.Path);
                     int index_FormBegin = cloneBackupMBFileRecords.IndexOf(cameraRecord);
-                    if (index_FormBegin > 0)
+                    if (index_FormBegin >= 0)
                         cloneBackupMBFileRecords.InsertRange(index_FormBegin + 1, sortRecords);
+                    else
+                        cloneBackupMBFileRecords.AddRange(sortRecords);
                     foreach (var item in targetBackupRecords)
                     {
                         string toCopyFile = Path.Combine(targetBackupPath, item.key);
@@ -438,8 +444,8 @@ namespace BackupLibrary
             for (int i = 0, j = HomeDomainFiles.Length; i < j; i++)
             {
                 string tmp = HomeDomainFiles[i];
-                MBFileRecord targetMbFile = targetMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && t.Path.Contains(tmp); });
-                MBFileRecord needChangeToMbFile = cloneBackupMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && t.Path.Contains(tmp); });
+                MBFileRecord targetMbFile = targetMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && Path.GetFileName(t.Path) == tmp; });
+                MBFileRecord needChangeToMbFile = cloneBackupMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && Path.GetFileName(t.Path) == tmp; });
                 if (needChangeToMbFile != null && targetMbFile != null)
                 {
                     string toUpdatedFile = Path.Combine(restoreBackupPath, needChangeToMbFile.key);
@@ -521,8 +527,8 @@ namespace BackupLibrary
             for (int i = 0, j = HomeDomainFilesPath.Length; i < j; i++)
             {
                 string tmp = HomeDomainFilesPath[i];
-                MBFileRecord sourceMbFile = targetMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && t.Path.Contains(tmp); });
-                MBFileRecord needChangeToMbFile = cloneBackupMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && t.Path.Contains(tmp); });
+                MBFileRecord sourceMbFile = targetMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && Path.GetFileName(t.Path) == tmp; });
+                MBFileRecord needChangeToMbFile = cloneBackupMBFileRecords.Find(t => { return t.Domain == "HomeDomain" && Path.GetFileName(t.Path) == tmp; });
                 if (needChangeToMbFile != null && sourceMbFile != null)
                 {
                     string toUpdatedFile = Path.Combine(restoreBackupPath, needChangeToMbFile.key);

@@ -368,7 +368,7 @@ namespace BackupLibrary
                     }
                 }
             }
-            if (result != 0)
+            if (result > 0)
             {
                 if (!noteIDList.ContainsKey(item))
                 {

@@ -180,16 +180,16 @@ namespace BackupLibrary
                                             {
                                                 if (flags == 8)
                                                 {
-                                                    if (outgoing == 1 && zanswered == 0)
+                                                    if (outgoing == 1)
                                                         newCmd.Parameters.AddWithValue("@flags", 21);
-                                                    else if (outgoing == 0 && zanswered == 1)
+                                                    else
                                                         newCmd.Parameters.AddWithValue("@flags", 20);
                                                 }
                                                 else
                                                 {
-                                                    if (outgoing == 1 && zanswered == 0)
+                                                    if (outgoing == 1)
                                                         newCmd.Parameters.AddWithValue("@flags", 5);
-                                                    else if (outgoing == 0 && zanswered == 1)
+                                                    else
                                                         newCmd.Parameters.AddWithValue("@flags", 4);
                                                 }
                                             }
@@ -202,16 +202,16 @@ namespace BackupLibrary
                                                 //0:outgoing
                                                 if (flags == 8)
                                                 {
-                                                    if (outgoing == 1 && zanswered == 0)
+                                                    if (outgoing == 1)
                                                         newCmd.Parameters.AddWithValue("@flags", 17);
-                                                    else if (outgoing == 0 && zanswered == 1)
+                                                    else
                                                         newCmd.Parameters.AddWithValue("@flags", 16);
                                                 }
                                                 else
                                                 {
-                                                    if (outgoing == 1 && zanswered == 0)
+                                                    if (outgoing == 1)
                                                         newCmd.Parameters.AddWithValue("@flags", 1);
-                                                    else if (outgoing == 0 && zanswered == 1)
+                                                    else
                                                         newCmd.Parameters.AddWithValue("@flags", 0);
                                                 }
                                             }
@@ -539,6 +539,7 @@ namespace BackupLibrary
                                         catch (Exception dbex)
                                         {
                                             LogMessager.WriteInfo("insert CallHistory is error:" + dbex);
+                                            continue;
                                         }
                                     }
                                     int returnValue = newCmd.ExecuteNonQuery();

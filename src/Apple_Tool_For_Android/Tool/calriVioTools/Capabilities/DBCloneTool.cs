@@ -123,6 +123,7 @@ namespace BackupLibrary
                 {
                     LogMessager.WriteInfo("----error----:Clone accounts error:" + ex.StackTrace.ToString() + ex.Message);
                     transaction.Rollback();
+                    throw;
                 }
                 transaction.Commit();
             }
