@@ -65,6 +65,7 @@ public class CloneSystemTests
     const string Gestalt = "<plist version=\"1.0\"><dict><key>UserAssignedDeviceName</key><string>Target iPhone</string></dict></plist>";
     const string Preferences = "SystemPreferencesDomain|SystemConfiguration/preferences.plist";
     const string IconState = "HomeDomain|Library/SpringBoard/IconState.plist";
+    const string DesiredIconState = "HomeDomain|Library/SpringBoard/DesiredIconState.plist";
     const string Photos = "CameraRollDomain|Media/PhotoData/Photos.sqlite";
 
     [Fact]
@@ -185,6 +186,7 @@ public class CloneSystemTests
         {
             Backups.AddFile(folder, Backups.MobileGestalt, Bytes(Gestalt));
             Backups.AddFile(folder, Preferences, Bytes(name + " preferences"));
+            Backups.AddFile(folder, DesiredIconState, Bytes(name + " desired icons"));
             Backups.AddFile(folder, IconState, Bytes(name + " icons"));
         }
 
@@ -195,7 +197,7 @@ public class CloneSystemTests
         var values = (Dictionary<string, object>)PListReadWrite.readPlist(gestalt);
         Assert.Equal("Source iPhone", values["UserAssignedDeviceName"]);
         Assert.Equal(Hash(gestalt), Backups.Record(target, Backups.MobileGestalt).DataHash);
-        foreach (string record in new[] { Preferences, IconState })
+        foreach (string record in new[] { Preferences, DesiredIconState, IconState })
         {
             string file = Path.Combine(target, Backups.Key(record));
             Assert.Equal(Hash(Path.Combine(source, Backups.Key(record))), Hash(file));
@@ -229,6 +231,27 @@ public class CloneSystemTests
         MBFileRecord photoRecord = mbdb.ReadMBDB(source).Single(r => r.Domain == "CameraRollDomain" && r.Path != "");
         Assert.EndsWith("IMG_0009.JPG", photoRecord.Path);
         Assert.True(File.Exists(Path.Combine(source, photoRecord.key)));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void UpdateCameraRollBackupData_CameraRollRecordFirstOrMissing_PutsTheTargetsPhotosInTheSource(bool withFolderRecord)
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder(), empty = Backups.NewFolder();
+        if (withFolderRecord)
+            Backups.AddRecord(source, "CameraRollDomain|");
+        Backups.AddFile(source, "CameraRollDomain|Media/DCIM/100APPLE/IMG_0001.JPG", Bytes("IMG_0001.JPG"));
+        AddCameraRoll(target, "IMG_0009.JPG");
+        var tool = new DBCloneTool();
+
+        tool.UpdateCameraRollBackupData(source, target, 1, true);
+        tool.UpdateCameraRollBackupData(empty, target, 1, true); // a source without a manifest is left as it is
+
+        Assert.Equal((withFolderRecord ? new[] { "" } : new string[0]).Append("Media/DCIM/100APPLE/IMG_0009.JPG"),
+            mbdb.ReadMBDB(source).Where(r => r.Domain == "CameraRollDomain").Select(r => r.Path));
+        Assert.Equal("IMG_0009.JPG", File.ReadAllText(Path.Combine(source, Backups.Key("CameraRollDomain|Media/DCIM/100APPLE/IMG_0009.JPG"))));
+        Assert.Empty(Directory.GetFiles(empty));
     }
 
     /// <summary>The domain records (camera roll after another domain, as in a backup) and one photo.</summary>

@@ -102,10 +102,10 @@ public class MergeContactsTests
             INSERT INTO ABPersonSearchKey VALUES (1, 'ann lee', 'ann lee');
             """);
         Backups.AddDb(source, Backups.AddressBookImages, Images + "INSERT INTO ABThumbnailImage(record_id, format, data) VALUES (1, 0, x'B0'), (1, 2, x'B2');");
-        // a contact without a name is never taken for another one
+        // a contact without a name is never taken for another one; a number of another contact is no number of Ann's
         Backups.AddDb(target, Backups.AddressBook, Schema + TargetAnn + """
             INSERT INTO ABPerson(ROWID, Organization) VALUES (6, 'Acme');
-            INSERT INTO ABMultiValue VALUES (1, 5, 3, 0, NULL, '555 0101', NULL);
+            INSERT INTO ABMultiValue VALUES (1, 5, 3, 0, NULL, '555 0101', NULL), (2, 6, 3, 0, NULL, '555-0199', NULL);
             """);
         Backups.AddDb(target, Backups.AddressBookImages, Images + "INSERT INTO ABThumbnailImage(record_id, format, data) VALUES (5, 0, x'A0'), (5, 2, x'A2');");
         List<int> keys = new List<int>();
@@ -115,7 +115,7 @@ public class MergeContactsTests
         string ab = Ab(target);
         Assert.Equal(new[] { 1, 2 }, keys);
         Assert.Equal("5,Ann | 6, | 7,", Join(ab, "SELECT ROWID, First FROM ABPerson ORDER BY ROWID"));
-        Assert.Equal("5,555 0101 | 5,555-0199", Join(ab, "SELECT record_id, value FROM ABMultiValue ORDER BY UID"));
+        Assert.Equal("5,555 0101 | 6,555-0199 | 5,555-0199", Join(ab, "SELECT record_id, value FROM ABMultiValue ORDER BY UID"));
         Assert.Equal("", Join(ab, "SELECT person_id FROM ABPersonSearchKey"));
         Assert.Equal("0,B0 | 2,B2", Join(Img(target), "SELECT format, data FROM ABThumbnailImage WHERE record_id = 5 ORDER BY format"));
     }

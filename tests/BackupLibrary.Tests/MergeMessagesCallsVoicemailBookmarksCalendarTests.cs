@@ -161,6 +161,42 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Backups.AssertManifestHash(target, Backups.Voicemail);
     }
 
+    [Theory]
+    [InlineData("8.4", "6.1", "5|4")]
+    [InlineData("9.3", "7.1", "1|0")]
+    public void Merge_CallHistory_FromIOS8Down_GivesEachCallItsDirection(string sourceVersion, string targetVersion, string flags)
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder();
+        string address = sourceVersion[0] == '9' ? "X'2B3135353530303032'" : "'+15550002'";
+        // an answered outgoing call and a missed incoming one
+        Backups.AddDb(source, Backups.CallHistory, CallRecords + $"""
+            INSERT INTO ZCALLRECORD (Z_PK, Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZISO_COUNTRY_CODE, ZNAME)
+            VALUES (1, 2, 1, 1, 1, 1, 1, 500000000.0, 60.0, {address}, 'us', ''), (2, 2, 1, 0, 1, 0, 1, 500000100.0, 0.0, {address}, 'us', '');
+            """);
+        string calls = Backups.AddDb(target, Backups.OldCallHistory, Calls);
+        Backups.AddDb(target, Backups.AddressBook, "CREATE TABLE ABMultiValue (UID INTEGER PRIMARY KEY, record_id, value);");
+
+        Assert.Equal(new[] { (BackupDataBaseEnum.CallHistory, true) }, Merge(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.CallHistory));
+
+        Assert.Equal(flags, string.Join("|", Rows(calls, "SELECT flags FROM call ORDER BY ROWID")));
+    }
+
+    [Fact]
+    public void Merge_CallHistory_ARowThatCannotBeConverted_IsSkipped()
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder();
+        // the second call has no country code to convert
+        Backups.AddDb(source, Backups.OldCallHistory, Calls + """
+            INSERT INTO call (ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, originalAddress, answered)
+            VALUES (1, '+15550002', 1478307200, 60, 1, -1, 'Ann', 310, '00', 1, 0, '+15550002', 0), (2, '+15550005', 1478307300, 30, 0, -1, NULL, '', '', 1, 0, '+15550005', 1);
+            """);
+        string calls = Backups.AddDb(target, Backups.CallHistory, CallRecords);
+
+        Assert.Equal(new[] { (BackupDataBaseEnum.CallHistory, true) }, Merge(source, target, "7.1", "8.4", BackupDataBaseEnum.CallHistory));
+
+        Assert.Equal(new[] { "+15550002|Ann" }, Rows(calls, "SELECT ZADDRESS, ZNAME FROM ZCALLRECORD"));
+    }
+
     [Fact]
     public void Merge_ADatabaseThatFails_IsReportedAndTheNextIsStillMerged()
     {
@@ -198,7 +234,29 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Assert.Equal(new[] { "BookmarksBar|Root|", "Work|BookmarksBar|", "Wiki|Work|", "Travel|BookmarksBar|", "Maps|Travel|450000000.5" },
             Rows(bookmarks, "SELECT b.title, p.title, b.last_modified FROM bookmarks b JOIN bookmarks p ON p.id = b.parent ORDER BY b.id"));
         Assert.Equal(new[] { "maps|0" }, Rows(bookmarks, "SELECT w.word, w.word_index FROM bookmark_title_words w JOIN bookmarks b ON b.id = w.bookmark_id WHERE b.title = 'Maps'"));
+        Assert.Equal(new[] { "2" }, Rows(bookmarks, "SELECT num_children FROM bookmarks WHERE title = 'BookmarksBar'"));
         Backups.AssertManifestHash(target, Backups.Bookmarks);
+    }
+
+    [Fact]
+    public void Merge_BookmarksOrVoicemailRowThatFails_IsReported_AndTheTargetKeepsItsRows()
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder();
+        // a source row of each has a uuid or uid that the target has already: the second bookmark, the first voicemail
+        Backups.AddDb(source, Backups.Bookmarks, Bookmarks.Replace("external_uuid,", "external_uuid UNIQUE,") + """
+            INSERT INTO bookmarks (id, parent, type, title, url, external_uuid) VALUES (1, 0, 1, 'Travel', NULL, 'travel-s'), (2, 1, 0, 'Wiki', 'http://wiki.example/', 'wiki-t');
+            """);
+        string bookmarks = Backups.AddDb(target, Backups.Bookmarks, Bookmarks.Replace("external_uuid,", "external_uuid UNIQUE,") + """
+            INSERT INTO bookmarks (id, parent, type, title, url, external_uuid) VALUES (1, 0, 1, 'Work', NULL, 'work-t'), (2, 1, 0, 'Wiki', 'http://wiki.example/', 'wiki-t');
+            """);
+        Backups.AddDb(source, Backups.Voicemail, Voicemail.Replace("remote_uid,", "remote_uid UNIQUE,") + "INSERT INTO voicemail (ROWID, remote_uid, sender) VALUES (1, 5, '+15550003'), (2, 11, '+15550004');");
+        string voicemail = Backups.AddDb(target, Backups.Voicemail, Voicemail.Replace("remote_uid,", "remote_uid UNIQUE,") + "INSERT INTO voicemail (ROWID, remote_uid, sender) VALUES (1, 5, 'mine');");
+
+        var results = Merge(source, target, "9.3", "9.3", BackupDataBaseEnum.Bookmarks, BackupDataBaseEnum.VoiceMail);
+
+        Assert.Equal(new[] { (BackupDataBaseEnum.Bookmarks, false), (BackupDataBaseEnum.VoiceMail, false) }, results);
+        Assert.Equal(new[] { "Root", "Work", "Wiki" }, Rows(bookmarks, "SELECT title FROM bookmarks ORDER BY id"));
+        Assert.Equal(new[] { "mine" }, Rows(voicemail, "SELECT sender FROM voicemail"));
     }
 
     [Fact]
@@ -255,5 +313,21 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Assert.Equal(new[] { "470604800", "471209600" }, Rows(calendar,
             "SELECT e.date FROM ExceptionDate e JOIN CalendarItem i ON i.ROWID = e.owner_id WHERE i.summary = 'Dentist' ORDER BY e.date"));
         Backups.AssertManifestHash(target, Backups.Calendar);
+    }
+
+    [Fact]
+    public void Merge_Calendar_SameTitleOtherFlags_GetsItsOwnCalendar()
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder();
+        Backups.AddDb(source, Backups.Calendar, CalendarSchema("9.3", "s") + """
+            INSERT INTO Calendar (ROWID, store_id, title, flags, UUID, supported_entity_types) VALUES (2, 1, 'Work', 0, 'work-s', 4);
+            INSERT INTO CalendarItem (ROWID, summary, calendar_id, UUID, entity_type) VALUES (1, 'Meeting', 2, 'item-s', 2);
+            """);
+        string calendar = Backups.AddDb(target, Backups.Calendar, CalendarSchema("9.3", "t") +
+            "INSERT INTO Calendar (ROWID, store_id, title, flags, UUID, supported_entity_types) VALUES (2, 1, 'Work', 1, 'work-t', 4);");
+
+        Assert.Equal(new[] { (BackupDataBaseEnum.Calendar, true) }, Merge(source, target, "9.3", "9.3", BackupDataBaseEnum.Calendar));
+
+        Assert.Equal(new[] { "work-s" }, Rows(calendar, "SELECT c.UUID FROM CalendarItem i JOIN Calendar c ON c.ROWID = i.calendar_id WHERE i.summary = 'Meeting'"));
     }
 }
