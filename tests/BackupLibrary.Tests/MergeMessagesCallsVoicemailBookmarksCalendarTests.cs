@@ -242,15 +242,16 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
     public void Merge_BookmarksOrVoicemailRowThatFails_IsReported_AndTheTargetKeepsItsRows()
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
+        string bookmarkSchema = Bookmarks.Replace("external_uuid,", "external_uuid UNIQUE,"), voicemailSchema = Voicemail.Replace("remote_uid,", "remote_uid UNIQUE,");
         // a source row of each has a uuid or uid that the target has already: the second bookmark, the first voicemail
-        Backups.AddDb(source, Backups.Bookmarks, Bookmarks.Replace("external_uuid,", "external_uuid UNIQUE,") + """
+        Backups.AddDb(source, Backups.Bookmarks, bookmarkSchema + """
             INSERT INTO bookmarks (id, parent, type, title, url, external_uuid) VALUES (1, 0, 1, 'Travel', NULL, 'travel-s'), (2, 1, 0, 'Wiki', 'http://wiki.example/', 'wiki-t');
             """);
-        string bookmarks = Backups.AddDb(target, Backups.Bookmarks, Bookmarks.Replace("external_uuid,", "external_uuid UNIQUE,") + """
+        string bookmarks = Backups.AddDb(target, Backups.Bookmarks, bookmarkSchema + """
             INSERT INTO bookmarks (id, parent, type, title, url, external_uuid) VALUES (1, 0, 1, 'Work', NULL, 'work-t'), (2, 1, 0, 'Wiki', 'http://wiki.example/', 'wiki-t');
             """);
-        Backups.AddDb(source, Backups.Voicemail, Voicemail.Replace("remote_uid,", "remote_uid UNIQUE,") + "INSERT INTO voicemail (ROWID, remote_uid, sender) VALUES (1, 5, '+15550003'), (2, 11, '+15550004');");
-        string voicemail = Backups.AddDb(target, Backups.Voicemail, Voicemail.Replace("remote_uid,", "remote_uid UNIQUE,") + "INSERT INTO voicemail (ROWID, remote_uid, sender) VALUES (1, 5, 'mine');");
+        Backups.AddDb(source, Backups.Voicemail, voicemailSchema + "INSERT INTO voicemail (ROWID, remote_uid, sender) VALUES (1, 5, '+15550003'), (2, 11, '+15550004');");
+        string voicemail = Backups.AddDb(target, Backups.Voicemail, voicemailSchema + "INSERT INTO voicemail (ROWID, remote_uid, sender) VALUES (1, 5, 'mine');");
 
         var results = Merge(source, target, "9.3", "9.3", BackupDataBaseEnum.Bookmarks, BackupDataBaseEnum.VoiceMail);
 

@@ -510,7 +510,10 @@ namespace BackupLibrary
                                         contactIDDict.Add(key, targetRowid);
 
                                         //2.insert the multi-values the matched contact has not, their entries and last four
-                                        GetTargetPhoneNum(targetCmd, minIosVersion, targetRowid);
+                                        if (!isNew)
+                                        {
+                                            GetTargetPhoneNum(targetCmd, minIosVersion, targetRowid);
+                                        }
                                         sourceValueCmd.CommandText = minIosVersion == "6" ? ios6MultiValueSelectSql : ios7_9MultiValueSelectSql;
                                         sourceValueCmd.Parameters.AddWithValue("@record_id", key);
                                         using (SQLiteDataReader valueReader = sourceValueCmd.ExecuteReader())
