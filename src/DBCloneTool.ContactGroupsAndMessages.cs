@@ -12,7 +12,7 @@ namespace BackupLibrary
 {
     public partial class DBCloneTool
     {
-        private void transferABGroupChanges(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABGroupChanges(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             SysLog.LogMessager.WriteInfo("----Step----:Clone Contact ABGroupChanges table");
             ClearTable(targetCmd, "ABGroupChanges");
@@ -91,7 +91,7 @@ namespace BackupLibrary
             }
         }
 
-        private void TransferABAcountTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABAccountTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             SysLog.LogMessager.WriteInfo("----Step----:Clone Contact ABAcount table");
             string sSql = @"SELECT ROWID, AccountIdentifier, Flags, DefaultSourceID,guid FROM ABAccount";

@@ -275,7 +275,7 @@ namespace BackupLibrary
         /// <summary>
         /// 转移abMutiValueLabel表信息
         /// </summary>
-        private void TransferabMutiValueLabelTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABMultiValueLabelTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Contact MutiValueLabel table");
             ClearTable(targetCmd, "ABMultiValueLabel");
@@ -300,7 +300,7 @@ namespace BackupLibrary
         /// <summary>
         /// 转移ABMutiValueEntryKey表信息
         /// </summary>
-        private void TransferABMutiValueEntryKey(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABMultiValueEntryKey(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Contact ABMutiValueEntryKey table");
             ClearTable(targetCmd, "ABMultiValueEntryKey");
@@ -325,7 +325,7 @@ namespace BackupLibrary
         /// <summary>
         /// 转移ABMutiValueEntry表信息
         /// </summary>
-        private void TransferABMutiValueEntryTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABMultiValueEntryTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Contact ABMutiValueEntry table");
             ClearTable(targetCmd, "ABMultiValueEntry");
@@ -354,7 +354,7 @@ namespace BackupLibrary
         /// <summary>
         /// 转移ABMutiValue表信息
         /// </summary>
-        private void TransferABMutiValueTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABMultiValueTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Contact ABMutiValue table");
             #region Sql代码

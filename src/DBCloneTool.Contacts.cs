@@ -198,14 +198,14 @@ namespace BackupLibrary
                     int num = RemoveContactTrigger(targetCmd); 
                     #endregion
 
-                    TransferABAcountTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferABAccountTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABGroupTable(sourceCmd, targetCmd, minIosVersion);
-                    transferABGroupChanges(sourceCmd, targetCmd, minIosVersion);
+                    TransferABGroupChanges(sourceCmd, targetCmd, minIosVersion);
                     TransferABGroupMembers(sourceCmd, targetCmd, minIosVersion);
-                    TransferABMutiValueTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferABMutiValueEntryTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferABMutiValueEntryKey(sourceCmd, targetCmd, minIosVersion);
-                    TransferabMutiValueLabelTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferABMultiValueTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferABMultiValueEntryTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferABMultiValueEntryKey(sourceCmd, targetCmd, minIosVersion);
+                    TransferABMultiValueLabelTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABPersonTable(sourceCmd, targetCmd, minIosVersion, ref success, ref failed);
                     TransferABPersonBasicChangesTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABPersonChangesTable(sourceCmd, targetCmd, minIosVersion);
@@ -215,7 +215,7 @@ namespace BackupLibrary
                     TransferABPersonFullTextSearch_segmentsTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABPersonFullTextSearch_statTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABPersonLinkTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferABPersonMutivalueDeletesTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferABPersonMultiValueDeletesTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABPersonSearchKeyTable(sourceCmd, targetCmd, minIosVersion);
                     TransferABPhoneLastFour(sourceCmd, targetCmd, minIosVersion);
                     TransferABRecentTable(sourceCmd, targetCmd, minIosVersion);
@@ -394,7 +394,7 @@ namespace BackupLibrary
             }
         }
 
-        private void TransferABPersonMutivalueDeletesTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferABPersonMultiValueDeletesTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Contact ABPersonMultiValueDeletes table");
             ClearTable(targetCmd, "ABPersonMultiValueDeletes");
