@@ -183,15 +183,15 @@ namespace BackupLibrary
             success = 0;
             failed = 0;
             #region Sql代码
-            string sql1 = "SELECT ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName, guid, PhonemeData FROM ABPerson;";
-            string sql2 = @"insert into ABPerson (ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName, guid, PhonemeData)
+            string ios7_9SelectSql = "SELECT ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName, guid, PhonemeData FROM ABPerson;";
+            string ios7_9InsertSql = @"insert into ABPerson (ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName, guid, PhonemeData)
                                         values( @ROWID, @First, @Last, @Middle, @FirstPhonetic, @MiddlePhonetic, @LastPhonetic, @Organization, @Department, 
                                         @Note, @Kind, @Birthday, @JobTitle, @Nickname, @Prefix, @Suffix, @FirstSort, @LastSort, @CreationDate, @ModificationDate, @CompositeNameFallback, 
                                         @ExternalIdentifier, @ExternalModificationTag, @ExternalUUID, @StoreID, @DisplayName, @ExternalRepresentation, @FirstSortSection, @LastSortSection, 
                                         @FirstSortLanguageIndex, @LastSortLanguageIndex, @PersonLink, @ImageURI, @IsPreferredName, @guid, @PhonemeData)";
 
-            string sql3 = "SELECT ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName FROM ABPerson;";
-            string sql4 = @"insert into ABPerson (ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName)
+            string ios6SelectSql = "SELECT ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName FROM ABPerson;";
+            string ios6InsertSql = @"insert into ABPerson (ROWID, First, Last, Middle, FirstPhonetic, MiddlePhonetic, LastPhonetic, Organization, Department, Note, Kind, Birthday, JobTitle, Nickname, Prefix, Suffix, FirstSort, LastSort, CreationDate, ModificationDate, CompositeNameFallback, ExternalIdentifier, ExternalModificationTag, ExternalUUID, StoreID, DisplayName, ExternalRepresentation, FirstSortSection, LastSortSection, FirstSortLanguageIndex, LastSortLanguageIndex, PersonLink, ImageURI, IsPreferredName)
                                         values( @ROWID, @First, @Last, @Middle, @FirstPhonetic, @MiddlePhonetic, @LastPhonetic, @Organization, @Department, 
                                         @Note, @Kind, @Birthday, @JobTitle, @Nickname, @Prefix, @Suffix, @FirstSort, @LastSort, @CreationDate, @ModificationDate, @CompositeNameFallback, 
                                         @ExternalIdentifier, @ExternalModificationTag, @ExternalUUID, @StoreID, @DisplayName, @ExternalRepresentation, @FirstSortSection, @LastSortSection, 
@@ -201,13 +201,13 @@ namespace BackupLibrary
 
             if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
             {
-                sourceCmd.CommandText = sql1;
-                targetCmd.CommandText = sql2;
+                sourceCmd.CommandText = ios7_9SelectSql;
+                targetCmd.CommandText = ios7_9InsertSql;
             }
             if (minIosVersion == "6")
             {
-                sourceCmd.CommandText = sql3;
-                targetCmd.CommandText = sql4;
+                sourceCmd.CommandText = ios6SelectSql;
+                targetCmd.CommandText = ios6InsertSql;
             }
 
             using (var transaction = targetCmd.Connection.BeginTransaction())
@@ -358,24 +358,24 @@ namespace BackupLibrary
         {
             LogMessager.WriteInfo("----Step----:Clone Contact ABMutiValue table");
             #region Sql代码
-            string sql1 = "SELECT UID, record_id, property, identifier, label, value, guid FROM ABMultiValue;";
-            string sql2 = @"insert into ABMultiValue(UID, record_id, property, identifier, label, value, guid) 
+            string ios7_9MultiValueSelectSql = "SELECT UID, record_id, property, identifier, label, value, guid FROM ABMultiValue;";
+            string ios7_9MultiValueInsertSql = @"insert into ABMultiValue(UID, record_id, property, identifier, label, value, guid) 
                                                             values(@UID, @record_id, @property, @identifier, @label, @value, @guid)";
-            string sql3 = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue;";
-            string sql4 = @"insert into ABMultiValue(UID, record_id, property, identifier, label, value) 
+            string ios6MultiValueSelectSql = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue;";
+            string ios6MultiValueInsertSql = @"insert into ABMultiValue(UID, record_id, property, identifier, label, value) 
                                                             values(@UID, @record_id, @property, @identifier, @label, @value)";
             #endregion
 
             ClearTable(targetCmd, "ABMultiValue");
             if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
             {
-                sourceCmd.CommandText = sql1;
-                targetCmd.CommandText = sql2;
+                sourceCmd.CommandText = ios7_9MultiValueSelectSql;
+                targetCmd.CommandText = ios7_9MultiValueInsertSql;
             }
             if (minIosVersion == "6")
             {
-                sourceCmd.CommandText = sql3;
-                targetCmd.CommandText = sql4;
+                sourceCmd.CommandText = ios6MultiValueSelectSql;
+                targetCmd.CommandText = ios6MultiValueInsertSql;
             }
 
             using (var transaction = targetCmd.Connection.BeginTransaction())
