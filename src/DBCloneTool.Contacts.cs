@@ -261,29 +261,29 @@ namespace BackupLibrary
             targetCmd.CommandText = "delete from ABStore";
             targetCmd.ExecuteNonQuery();
 
-            string sourceSelectSql =
+            string ios9SelectSql =
                 "SELECT ROWID, Name, ExternalIdentifier, Type, ConstraintsPath, ExternalModificationTag, ExternalSyncTag, StoreInternalIdentifier, AccountID, Enabled, SyncData, MeIdentifier, Capabilities,guid FROM ABStore";
-            string sourceSelectSql1 =
+            string ios6_8SelectSql =
                 "SELECT ROWID, Name, ExternalIdentifier, Type, ConstraintsPath, ExternalModificationTag, ExternalSyncTag, StoreInternalIdentifier, AccountID, Enabled, SyncData, MeIdentifier, Capabilities FROM ABStore";
-            string targetInsertSql =
+            string ios6_8InsertSql =
                 "insert into ABStore(ROWID, Name, ExternalIdentifier, Type, ConstraintsPath, ExternalModificationTag, ExternalSyncTag, StoreInternalIdentifier, AccountID, Enabled, SyncData, MeIdentifier, Capabilities)  values(@ROWID, @Name, @ExternalIdentifier, @Type, @ConstraintsPath, @ExternalModificationTag, @ExternalSyncTag, @StoreInternalIdentifier, @AccountID, @Enabled, @SyncData, @MeIdentifier, @Capabilities )";
-            string targetInsertSql2 =
+            string ios9InsertSql =
                 "insert into ABStore(ROWID, Name, ExternalIdentifier, Type, ConstraintsPath, ExternalModificationTag, ExternalSyncTag, StoreInternalIdentifier, AccountID, Enabled, SyncData, MeIdentifier, Capabilities,guid) values(@ROWID, @Name, @ExternalIdentifier, @Type, @ConstraintsPath, @ExternalModificationTag, @ExternalSyncTag, @StoreInternalIdentifier, @AccountID, @Enabled, @SyncData, @MeIdentifier, @Capabilities,@guid )";
             if (new Version(sIOSVersion) >= new Version("9.0"))
             {
-                sourceCmd.CommandText = sourceSelectSql;
+                sourceCmd.CommandText = ios9SelectSql;
             }
             else
             {
-                sourceCmd.CommandText = sourceSelectSql1;
+                sourceCmd.CommandText = ios6_8SelectSql;
             }
             if (new Version(sIOSVersion) >= new Version("9.0"))
             {
-                targetCmd.CommandText = targetInsertSql2;
+                targetCmd.CommandText = ios9InsertSql;
             }
             else
             {
-                targetCmd.CommandText = targetInsertSql;
+                targetCmd.CommandText = ios6_8InsertSql;
             }
 
             using (SQLiteTransaction trans = targetCmd.Connection.BeginTransaction())
@@ -425,30 +425,30 @@ namespace BackupLibrary
 
             LogMessager.WriteInfo("----Step----:Clone Contact ABPersonLink table");
 
-            string sourceSelectSql =
+            string ios9SelectSql =
                 "SELECT ROWID, PreferredImagePersonID, PreferredNamePersonID,guid FROM ABPersonLink";
-            string sourceSelectSql1 =
+            string ios6_8SelectSql =
                 "SELECT ROWID, PreferredImagePersonID, PreferredNamePersonID FROM ABPersonLink";
-            string targetInsertSql =
+            string ios6_8InsertSql =
                 "insert into ABPersonLink(ROWID, PreferredImagePersonID, PreferredNamePersonID) values(@ROWID, @PreferredImagePersonID, @PreferredNamePersonID )";
-            string targetInsertSql2 =
+            string ios9InsertSql =
                 "insert into ABPersonLink(ROWID, PreferredImagePersonID, PreferredNamePersonID,guid) values(@ROWID, @PreferredImagePersonID, @PreferredNamePersonID,@guid )";
             ClearTable(targetCmd, "ABPersonLink");
             if (new Version(sIOSVersion) >= new Version("9.0"))
             {
-                sourceCmd.CommandText = sourceSelectSql;
+                sourceCmd.CommandText = ios9SelectSql;
             }
             else
             {
-                sourceCmd.CommandText = sourceSelectSql1;
+                sourceCmd.CommandText = ios6_8SelectSql;
             }
             if (new Version(sIOSVersion) >= new Version("9.0"))
             {
-                targetCmd.CommandText = targetInsertSql2;
+                targetCmd.CommandText = ios9InsertSql;
             }
             else
             {
-                targetCmd.CommandText = targetInsertSql;
+                targetCmd.CommandText = ios6_8InsertSql;
             }
             using (SQLiteTransaction trans = targetCmd.Connection.BeginTransaction())
             {
