@@ -210,14 +210,14 @@ namespace BackupLibrary
                 using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                 {
                     SysLog.LogMessager.WriteInfo("-----Step-----:Clone transfer Message DB");
-                    int d_a_t = Delete_attachment_files_Trigger(targetCmd, true);
-                    int b_d_a_f_t = Before_delete_attachment_files_Trigger(targetCmd, true);
-                    int b_d_o_a_t = Before_delete_on_attachment_Trigger(targetCmd, true);
-                    int a_d_o_a_t = After_delete_on_attachment_Trigger(targetCmd, true);
-                    int a_d_o_c_m_j_t = After_delete_on_chat_message_join_Trigger(targetCmd, true);
-                    int a_i_o_c_m_j_t = After_insert_on_chat_message_join_Trigger(targetCmd, true);
-                    int u_m_r_c_delete_t = Update_message_roomname_cache_delete_Trigger(targetCmd, true);
-                    int u_m_r_c_insert_t = Update_message_roomname_cache_insert_Trigger(targetCmd, true);
+                    int deleteAttachmentFilesTrigger = Delete_attachment_files_Trigger(targetCmd, true);
+                    int beforeDeleteAttachmentFilesTrigger = Before_delete_attachment_files_Trigger(targetCmd, true);
+                    int beforeDeleteOnAttachmentTrigger = Before_delete_on_attachment_Trigger(targetCmd, true);
+                    int afterDeleteOnAttachmentTrigger = After_delete_on_attachment_Trigger(targetCmd, true);
+                    int afterDeleteOnChatMessageJoinTrigger = After_delete_on_chat_message_join_Trigger(targetCmd, true);
+                    int afterInsertOnChatMessageJoinTrigger = After_insert_on_chat_message_join_Trigger(targetCmd, true);
+                    int roomnameCacheDeleteTrigger = Update_message_roomname_cache_delete_Trigger(targetCmd, true);
+                    int roomnameCacheInsertTrigger = Update_message_roomname_cache_insert_Trigger(targetCmd, true);
 
                     TransferChat_handle_joinTable(sourceCmd, targetCmd, minIosVersion);
                     TransferHandleTable(sourceCmd, targetCmd, minIosVersion);
@@ -227,14 +227,14 @@ namespace BackupLibrary
                     TransferMessageAttachmentJoinTable(sourceCmd, targetCmd, minIosVersion);
                     lstFiles = TransferAttachmentTable(sourceCmd, targetCmd, minIosVersion);
 
-                    if (d_a_t >= 0) { Delete_attachment_files_Trigger(targetCmd, false); }
-                    if (b_d_a_f_t >= 0) { Before_delete_attachment_files_Trigger(targetCmd, false); }
-                    if (b_d_o_a_t >= 0) { Before_delete_on_attachment_Trigger(targetCmd, false); }
-                    if (a_d_o_a_t >= 0) { After_delete_on_attachment_Trigger(targetCmd, false); }
-                    if (a_d_o_c_m_j_t >= 0) { After_delete_on_chat_message_join_Trigger(targetCmd, false); }
-                    if (a_i_o_c_m_j_t >= 0) { After_insert_on_chat_message_join_Trigger(targetCmd, false); }
-                    if (u_m_r_c_delete_t >= 0) { Update_message_roomname_cache_delete_Trigger(targetCmd, false); }
-                    if (u_m_r_c_insert_t >= 0) { Update_message_roomname_cache_insert_Trigger(targetCmd, false); }
+                    if (deleteAttachmentFilesTrigger >= 0) { Delete_attachment_files_Trigger(targetCmd, false); }
+                    if (beforeDeleteAttachmentFilesTrigger >= 0) { Before_delete_attachment_files_Trigger(targetCmd, false); }
+                    if (beforeDeleteOnAttachmentTrigger >= 0) { Before_delete_on_attachment_Trigger(targetCmd, false); }
+                    if (afterDeleteOnAttachmentTrigger >= 0) { After_delete_on_attachment_Trigger(targetCmd, false); }
+                    if (afterDeleteOnChatMessageJoinTrigger >= 0) { After_delete_on_chat_message_join_Trigger(targetCmd, false); }
+                    if (afterInsertOnChatMessageJoinTrigger >= 0) { After_insert_on_chat_message_join_Trigger(targetCmd, false); }
+                    if (roomnameCacheDeleteTrigger >= 0) { Update_message_roomname_cache_delete_Trigger(targetCmd, false); }
+                    if (roomnameCacheInsertTrigger >= 0) { Update_message_roomname_cache_insert_Trigger(targetCmd, false); }
                 }
             }
 
