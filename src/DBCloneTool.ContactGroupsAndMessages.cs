@@ -293,12 +293,12 @@ namespace BackupLibrary
                                             @is_archive, @cache_has_attachments, @cache_roomnames, @was_data_detected, @was_deduplicated)";
             ClearTable(targetCmd, "message");
             ResetAutoIncrementValue(targetCmd, "message", 0);
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9") //ios7 ios8 ios9
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION) //ios7 ios8 ios9
             {
                 sourceCmd.CommandText = sSQL_Select_messageTable;
                 targetCmd.CommandText = sSQL_Insert_messageTable;
             }
-            if (minIosVersion == "6") //ios6
+            if (minIosVersion == MIN_IOS6_VERSION) //ios6
             {
                 sourceCmd.CommandText = sSQL_Select_messageTable;
                 targetCmd.CommandText = sSQL_Insert_messageTable;

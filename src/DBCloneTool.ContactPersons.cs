@@ -199,12 +199,12 @@ namespace BackupLibrary
             #endregion
             ClearTable(targetCmd, "ABPerson");
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = ios7_9SelectSql;
                 targetCmd.CommandText = ios7_9InsertSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = ios6SelectSql;
                 targetCmd.CommandText = ios6InsertSql;
@@ -367,12 +367,12 @@ namespace BackupLibrary
             #endregion
 
             ClearTable(targetCmd, "ABMultiValue");
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = ios7_9MultiValueSelectSql;
                 targetCmd.CommandText = ios7_9MultiValueInsertSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = ios6MultiValueSelectSql;
                 targetCmd.CommandText = ios6MultiValueInsertSql;
