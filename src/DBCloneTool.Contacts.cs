@@ -195,7 +195,7 @@ namespace BackupLibrary
                 using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                 {
                     #region 删除触发器
-                    int num = RemoveContactTrigger(targetCmd); 
+                    int removeTriggerResult = RemoveContactTrigger(targetCmd); 
                     #endregion
 
                     TransferABAccountTable(sourceCmd, targetCmd, minIosVersion);
@@ -222,7 +222,7 @@ namespace BackupLibrary
                     TransferABStoreTable(sourceCmd, targetCmd, minIosVersion);
                     TransferContactSqlite_sequenceTable(sourceCmd, targetCmd, minIosVersion);
                                       
-                    CreateContactTrigger(targetCmd, num);
+                    CreateContactTrigger(targetCmd, removeTriggerResult);
                 }
             }
         }
