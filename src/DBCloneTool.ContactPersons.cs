@@ -273,7 +273,7 @@ namespace BackupLibrary
         }
 
         /// <summary>
-        /// 转移abMutiValueLabel表信息
+        /// 转移ABMultiValueLabel表信息
         /// </summary>
         private void TransferABMultiValueLabelTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
@@ -298,7 +298,7 @@ namespace BackupLibrary
         }
 
         /// <summary>
-        /// 转移ABMutiValueEntryKey表信息
+        /// 转移ABMultiValueEntryKey表信息
         /// </summary>
         private void TransferABMultiValueEntryKey(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
@@ -323,7 +323,7 @@ namespace BackupLibrary
         }
 
         /// <summary>
-        /// 转移ABMutiValueEntry表信息
+        /// 转移ABMultiValueEntry表信息
         /// </summary>
         private void TransferABMultiValueEntryTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
@@ -352,7 +352,7 @@ namespace BackupLibrary
         }
 
         /// <summary>
-        /// 转移ABMutiValue表信息
+        /// 转移ABMultiValue表信息
         /// </summary>
         private void TransferABMultiValueTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
