@@ -143,7 +143,7 @@ namespace BackupLibrary
                 using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                 {
                     TransferVoiceMailTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferVoiceMailSqlite_sequneceTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferVoiceMailSqlite_sequenceTable(sourceCmd, targetCmd, minIosVersion);
                 }
             }
         }
@@ -151,7 +151,7 @@ namespace BackupLibrary
         /// <summary>
         /// 拷贝VoiceMail中的sqlite_sequence表
         /// </summary>
-        private void TransferVoiceMailSqlite_sequneceTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferVoiceMailSqlite_sequenceTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Transfer sqlite_sequence table");
 
@@ -257,8 +257,8 @@ namespace BackupLibrary
                     TransferExceptionDateTable(sourceCmd, targetCmd, minIosVersion);
                     TransferIdentityTable(sourceCmd, targetCmd, minIosVersion);
                     TransferLocationTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferOccurenceCacheTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferOccurenceCacheDays(sourceCmd, targetCmd, minIosVersion);
+                    TransferOccurrenceCacheTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferOccurrenceCacheDays(sourceCmd, targetCmd, minIosVersion);
                     TransferParticipantTable(sourceCmd, targetCmd, minIosVersion);
                     TransferParticipantChangesTable(sourceCmd, targetCmd, minIosVersion);
                     TransferRecurrenceTable(sourceCmd, targetCmd, minIosVersion);
@@ -266,7 +266,7 @@ namespace BackupLibrary
                     TransferResourceChangesTable(sourceCmd, targetCmd, minIosVersion);
                     if (new Version(tIOSVersion) >= new Version("7.0"))
                     {
-                        TransferScheduleTashCacheTable(sourceCmd, targetCmd, minIosVersion);
+                        TransferScheduledTaskCacheTable(sourceCmd, targetCmd, minIosVersion);
                     }
 
                     TransferShareeTable(sourceCmd, targetCmd, minIosVersion);
@@ -436,7 +436,7 @@ namespace BackupLibrary
         /// <summary>
         /// 拷贝Calendar中的ScheduledTaskCache表
         /// </summary>
-        private void TransferScheduleTashCacheTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferScheduledTaskCacheTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Transfer ScheduledTaskCache table");
 

@@ -218,7 +218,7 @@ namespace BackupLibrary
                 sTrans.Commit();
             }
         }
-        void TransferOccurenceCacheDays(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        void TransferOccurrenceCacheDays(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Transfer OccurrenceCacheDays table");
             this.ClearTable(targetCmd, "OccurrenceCacheDays");
@@ -241,7 +241,7 @@ namespace BackupLibrary
                 sTrans.Commit();
             }              
         }
-        void TransferOccurenceCacheTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        void TransferOccurrenceCacheTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Transfer OccurrenceCache table");
             this.ClearTable(targetCmd, "OccurrenceCache");
