@@ -286,19 +286,19 @@ namespace BackupLibrary
 
             //清空表
             ClearTable(targetCmd, "store");
-            string Sql1 = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;";
-            string Sql2 = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";
-            string createSql1 = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
-            string createSql2 = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags )";
+            string IOS7SelectStoreSql = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;";
+            string IOS6SelectStoreSql = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";
+            string IOS7InsertStoreSql = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
+            string IOS6InsertStoreSql = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags )";
             if ((minIosVersion == "7") || (minIosVersion == "8") || (minIosVersion == "9"))
             {
-                sourceCmd.CommandText = Sql1;
-                targetCmd.CommandText = createSql1;
+                sourceCmd.CommandText = IOS7SelectStoreSql;
+                targetCmd.CommandText = IOS7InsertStoreSql;
             }
             if (minIosVersion == "6")
             {
-                sourceCmd.CommandText = Sql2;
-                targetCmd.CommandText = createSql2;
+                sourceCmd.CommandText = IOS6SelectStoreSql;
+                targetCmd.CommandText = IOS6InsertStoreSql;
             }
 
             using (SQLiteTransaction transaction = targetCmd.Connection.BeginTransaction())

@@ -15,7 +15,7 @@ namespace BackupLibrary
             #endregion
 
             #region SQL
-            int iiid = 0;
+            int calendarId = 0;
             ClearTable(targetCmd, "Calendar");
             string IOS70SelectCalendarSql = "SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, " +
                 "external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, " +
@@ -60,7 +60,7 @@ namespace BackupLibrary
                     while (reader.Read())
                     {
 
-                        iiid = reader["ROWID"] == DBNull.Value ? 0 : Convert.ToInt32(reader["ROWID"]);
+                        calendarId = reader["ROWID"] == DBNull.Value ? 0 : Convert.ToInt32(reader["ROWID"]);
                         targetCmd.Parameters.AddWithValue("@ROWID", reader["ROWID"]);
                         targetCmd.Parameters.AddWithValue("@store_id", reader["store_id"]);
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
@@ -105,7 +105,7 @@ namespace BackupLibrary
                 }
                 sqlTransaction.Commit();
             }
-            return iiid;
+            return calendarId;
         }
 
         private void TransCalendarAttachmentChangesTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
@@ -266,20 +266,20 @@ namespace BackupLibrary
             #endregion
             #region SQL
             ClearTable(targetCmd, "Alarm");
-            string selectAlarmSql = @"SELECT ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm";
+            string selectAlarmSql9 = @"SELECT ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm";
             string selectAlarmSql8 = @"SELECT ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm";
 
 
-            string sql9 = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
+            string insertAlarmSql9 = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
                                         values(@ROWID, @trigger_date, @trigger_interval, @type, @calendar_owner_id, @calendaritem_owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,@UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
 
-            string sql = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
+            string insertAlarmSql8 = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
                                         values(@ROWID, @trigger_date, @trigger_interval, @type, @owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,
                                         @UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
 
             if (new Version(sIOSVersion) >= new Version("9.0"))
             {
-                sourceCmd.CommandText = selectAlarmSql;
+                sourceCmd.CommandText = selectAlarmSql9;
             }
             else
             {
@@ -287,11 +287,11 @@ namespace BackupLibrary
             }
             if (new Version(tIOSVersion) >= new Version("9.0"))
             {
-                targetCmd.CommandText = sql9;
+                targetCmd.CommandText = insertAlarmSql9;
             }
             else
             {
-                targetCmd.CommandText = sql;
+                targetCmd.CommandText = insertAlarmSql8;
             }
             #endregion
             using (SQLiteTransaction sqliteTransaction = targetCmd.Connection.BeginTransaction())
