@@ -457,8 +457,8 @@ namespace BackupLibrary
                 {
                     while (reader.Read())
                     {
-                        targetCmd.Parameters.AddWithValue("@day", (DBNull.Value == reader.GetValue(0)) ? reader.GetValue(0) : (object)reader.GetDouble(0));
-                        targetCmd.Parameters.AddWithValue("@date_for_sorting", (DBNull.Value == reader.GetValue(1)) ? reader.GetValue(1) : (object)reader.GetDouble(1));
+                        targetCmd.Parameters.AddWithValue("@day", (DBNull.Value == reader.GetValue(0)) ? reader.GetValue(0) : reader.GetDouble(0));
+                        targetCmd.Parameters.AddWithValue("@date_for_sorting", (DBNull.Value == reader.GetValue(1)) ? reader.GetValue(1) : reader.GetDouble(1));
                         targetCmd.Parameters.AddWithValue("@completed", reader["completed"]);
                         targetCmd.Parameters.AddWithValue("@task_id", reader["task_id"]);
                         targetCmd.Parameters.AddWithValue("@count", reader["count"]);

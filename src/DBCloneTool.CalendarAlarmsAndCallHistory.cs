@@ -115,12 +115,10 @@ namespace BackupLibrary
             #endregion
             #region SQL
             ClearTable(targetCmd, "AttachmentChanges");
-            string sql = @"insert into AttachmentChanges(record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id)
+            targetCmd.CommandText = @"insert into AttachmentChanges(record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id)
                                                            values(@record, @type, @owner_id, @external_id, @external_mod_tag, @UUID, @store_id, @calendar_id )";
 
-            string IOS70SelectAttachChangesSql = "SELECT record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id FROM AttachmentChanges;";
-            sourceCmd.CommandText = IOS70SelectAttachChangesSql;
-            targetCmd.CommandText = sql;
+            sourceCmd.CommandText = "SELECT record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id FROM AttachmentChanges;";
 
             #endregion
             using (SQLiteTransaction sqliteTransaction = targetCmd.Connection.BeginTransaction())
@@ -151,16 +149,13 @@ namespace BackupLibrary
             #endregion
             #region SQL
             ClearTable(targetCmd, "Attachment");
-            string commonInsert = "insert into Attachment(ROWID, owner_id, external_id, external_mod_tag, external_rep, " +
+            targetCmd.CommandText = "insert into Attachment(ROWID, owner_id, external_id, external_mod_tag, external_rep, " +
                                 "url, UUID, data, format, is_binary, filename, local_url, file_size) " +
                                 "values(@ROWID, @owner_id, @external_id, @external_mod_tag, @external_rep, " +
                                 "@url, @UUID, @data, @format, @is_binary, @filename, @local_url, @file_size)";
 
 
-            string IOS70SelectAttachSql = "SELECT ROWID, owner_id, external_id, external_mod_tag, external_rep, url, UUID, data, format, is_binary, filename, local_url, file_size FROM Attachment;";
-
-            sourceCmd.CommandText = IOS70SelectAttachSql;
-            targetCmd.CommandText = commonInsert;
+            sourceCmd.CommandText = "SELECT ROWID, owner_id, external_id, external_mod_tag, external_rep, url, UUID, data, format, is_binary, filename, local_url, file_size FROM Attachment;";
 
             #endregion
             using (SQLiteTransaction sqliteTransaction = targetCmd.Connection.BeginTransaction())
