@@ -30,22 +30,22 @@ namespace BackupLibrary
                                         @dav_generation, @locally_added, @archive_status)";
             //清空表
             ClearTable(targetCmd, "bookmarks");
-            if (minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sql_bookmarks_ios9;
                 targetCmd.CommandText = createSql;
             }
-            if (minIosVersion == "7")
+            if (minIosVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = sql_bookmarks_ios9;
                 targetCmd.CommandText = createSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sql_bookmarks_ios6;
                 targetCmd.CommandText = createSql_ios6;
             }
-            int versiontemp = Convert.ToInt32(minIosVersion);
+            int minVersion = Convert.ToInt32(minIosVersion);
 
             using (SQLiteTransaction transaction = targetCmd.Connection.BeginTransaction())
             {
@@ -80,7 +80,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@dav_generation", reader["dav_generation"]);
                         targetCmd.Parameters.AddWithValue("@locally_added", reader["locally_added"]);
                         targetCmd.Parameters.AddWithValue("@archive_status", reader["archive_status"]);
-                        if (versiontemp >= Convert.ToInt32("7"))
+                        if (minVersion >= Convert.ToInt32(MIN_IOS7_VERSION))
                         {
                             targetCmd.Parameters.AddWithValue("@syncable", reader["syncable"]);
                             targetCmd.Parameters.AddWithValue("@web_filter_status", reader["web_filter_status"]);
@@ -264,7 +264,7 @@ namespace BackupLibrary
                     TransferRecurrenceTable(sourceCmd, targetCmd, minIosVersion);
                     TransferRecurrenceChangesTable(sourceCmd, targetCmd, minIosVersion);
                     TransferResourceChangesTable(sourceCmd, targetCmd, minIosVersion);
-                    if (new Version(tIOSVersion) >= new Version("7.0"))
+                    if (new Version(tIOSVersion) >= new Version(MIN_IOS7_VERSION + ".0"))
                     {
                         TransferScheduledTaskCacheTable(sourceCmd, targetCmd, minIosVersion);
                     }
@@ -290,12 +290,12 @@ namespace BackupLibrary
             string IOS6SelectStoreSql = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";
             string IOS7InsertStoreSql = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
             string IOS6InsertStoreSql = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags )";
-            if ((minIosVersion == "7") || (minIosVersion == "8") || (minIosVersion == "9"))
+            if ((minIosVersion == MIN_IOS7_VERSION) || (minIosVersion == MIN_IOS8_VERSION) || (minIosVersion == MIN_IOS9_VERSION))
             {
                 sourceCmd.CommandText = IOS7SelectStoreSql;
                 targetCmd.CommandText = IOS7InsertStoreSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = IOS6SelectStoreSql;
                 targetCmd.CommandText = IOS6InsertStoreSql;
@@ -316,7 +316,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@external_id", reader["external_id"]);
                         targetCmd.Parameters.AddWithValue("@persistent_id", reader["persistent_id"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@creator_bundle_id", reader["creator_bundle_id"]);
                             targetCmd.Parameters.AddWithValue("@creator_code_signing_identity", reader["creator_code_signing_identity"]);

@@ -42,12 +42,12 @@ namespace BackupLibrary
                                         @sharing_invitation_response, @published_URL, @is_published, @invitation_status, @sync_token, @self_identity_id, @self_identity_email, @owner_identity_id, 
                                         @owner_identity_email)";
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion=="9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = IOS70SelectCalendarSql;
                 targetCmd.CommandText = IOS70InsertCalendarSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = IOS6SelectCalendarSql;
                 targetCmd.CommandText = IOS6InsertCalendarSql;
@@ -66,7 +66,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
                         targetCmd.Parameters.AddWithValue("@color", reader["color"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@symbolic_color_name", reader["symbolic_color_name"]);
                         }
@@ -91,7 +91,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@self_identity_email", reader["self_identity_email"]);
                         targetCmd.Parameters.AddWithValue("@owner_identity_id", reader["owner_identity_id"]);
                         targetCmd.Parameters.AddWithValue("@owner_identity_email", reader["owner_identity_email"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@notes", reader["notes"]);
                             targetCmd.Parameters.AddWithValue("@bulk_requests", reader["bulk_requests"]);
@@ -199,7 +199,7 @@ namespace BackupLibrary
                                                            values(@record, @type, @owner_id, @external_id, @store_id, @calendar_id, @UUID )";
 
             ClearTable(targetCmd, "AlarmChanges");
-            if (sIOSVersion.Substring(0, 1) == "9")
+            if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = selectSql9;
             }
@@ -207,7 +207,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = selectSql;
             }
-            if (tIOSVersion.Substring(0, 1) == "9")
+            if (tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
             {
                 targetCmd.CommandText = insert9;
             }
@@ -224,16 +224,16 @@ namespace BackupLibrary
                     {
                         targetCmd.Parameters.AddWithValue("@record", reader["record"]);
                         targetCmd.Parameters.AddWithValue("@type", reader["type"]);
-                        if (sIOSVersion.Substring(0, 1) != "9" && tIOSVersion.Substring(0, 1) == "9")
+                        if (sIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@calendar_owner_id", calendarid);
                             targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["owner_id"]);
                         }
-                        else if (sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) != "9")
+                        else if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@owner_id", reader["calendaritem_owner_id"]);
                         }
-                        else if(sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) == "9")
+                        else if(sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@calendar_owner_id", reader["calendar_owner_id"]);
                             targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["calendaritem_owner_id"]);
@@ -272,7 +272,7 @@ namespace BackupLibrary
                                         values(@ROWID, @trigger_date, @trigger_interval, @type, @owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,
                                         @UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
 
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 sourceCmd.CommandText = selectAlarmSql9;
             }
@@ -280,7 +280,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = selectAlarmSql8;
             }
-            if (new Version(tIOSVersion) >= new Version("9.0"))
+            if (new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 targetCmd.CommandText = insertAlarmSql9;
             }
@@ -301,16 +301,16 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@trigger_date", reader["trigger_date"]);
                             targetCmd.Parameters.AddWithValue("@trigger_interval", reader["trigger_interval"]);
                             targetCmd.Parameters.AddWithValue("@type", reader["type"]);
-                            if (sIOSVersion.Substring(0, 1) != "9" && tIOSVersion.Substring(0, 1) == "9")
+                            if (sIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@calendar_owner_id", calendarid);
                                 targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["owner_id"]);
                             }
-                            else if (sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) != "9")
+                            else if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@owner_id", reader["calendaritem_owner_id"]);
                             }
-                            else if (sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) == "9")
+                            else if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@calendar_owner_id", reader["calendar_owner_id"]);
                                 targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["calendaritem_owner_id"]);

@@ -125,12 +125,12 @@ namespace BackupLibrary
             string target6 = "insert into ParticipantChanges(record, type, entity_type, owner_id, UUID, email, store_id, calendar_id) values(@record, @type, @entity_type, @owner_id, @UUID, @email,@store_id, @calendar_id)";
 
             this.ClearTable(targetCmd, "ParticipantChanges");
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = source7;
                 targetCmd.CommandText = target7;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = source7;
                 targetCmd.CommandText = target6;
@@ -148,7 +148,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@owner_id", dr["owner_id"]);
                         targetCmd.Parameters.AddWithValue("@UUID", dr["UUID"]);
                         targetCmd.Parameters.AddWithValue("@email", dr["email"]);
-                        if (new Version(BackupLibrary.DBCloneTool.tIOSVersion) >= new Version("7.0"))
+                        if (new Version(tIOSVersion) >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@comment", dr["comment"]);
                         }
@@ -174,12 +174,12 @@ namespace BackupLibrary
             string target6 = @"insert into Participant (ROWID, entity_type, type, status, pending_status, role, identity_id, owner_id, external_rep, UUID, email, is_self)
                                         values(@ROWID, @entity_type, @type, @status, @pending_status, @role, @identity_id, @owner_id, @external_rep, @UUID, @email, @is_self)";
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = source7;
                 targetCmd.CommandText = target7;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = source6;
                 targetCmd.CommandText = target6;
@@ -204,7 +204,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@email", dr["email"]);
                         targetCmd.Parameters.AddWithValue("@is_self", dr["is_self"]);
 
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@comment", dr["comment"]);
                             targetCmd.Parameters.AddWithValue("@schedule_agent", dr["schedule_agent"]);
@@ -341,12 +341,12 @@ namespace BackupLibrary
             string target6 = "insert into Location(ROWID, title,  latitude, longitude, address_book_id, radius, item_owner_id, alarm_owner_id) values(@ROWID, @title,  @latitude, @longitude, @address_book_id, @radius, @item_owner_id, @alarm_owner_id)";
 
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = source7;
                 targetCmd.CommandText = target7;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = source7;
                 targetCmd.CommandText = target6;
@@ -360,7 +360,7 @@ namespace BackupLibrary
                     {
                         targetCmd.Parameters.AddWithValue("@ROWID", dr["ROWID"]);
                         targetCmd.Parameters.AddWithValue("@title", dr["title"]);
-                        if (new Version(BackupLibrary.DBCloneTool.tIOSVersion) >= new Version("7.0"))
+                        if (new Version(tIOSVersion) >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@address", dr["address"]);
                         }

@@ -202,12 +202,12 @@ namespace BackupLibrary
                                         @creation_date, @conference, @display_order, @created_by_id, @modified_by_id, @shared_item_created_date, @shared_item_created_tz, 
                                         @shared_item_modified_date, @shared_item_modified_tz, @invitation_changed_properties, @default_alarm_removed, @phantom_master)";
             ClearTable(targetCmd, "CalendarItem");
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sourceSql;
                 targetCmd.CommandText = IOS7InsertCalendarItemSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sourceSql;
                 targetCmd.CommandText = IOS6InsertCalendarItemSql;
@@ -269,7 +269,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@invitation_changed_properties", reader["invitation_changed_properties"]);
                         targetCmd.Parameters.AddWithValue("@default_alarm_removed", reader["default_alarm_removed"]);
                         targetCmd.Parameters.AddWithValue("@phantom_master", reader["phantom_master"]);
-                        if (new Version(tIOSVersion) >= new Version("7.0"))
+                        if (new Version(tIOSVersion) >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@participation_status_modified_date", (System.DBNull.Value == reader.GetValue(51)) ? reader.GetValue(51) : reader.GetDouble(51));
                         }
