@@ -30,22 +30,22 @@ namespace BackupLibrary
                                         @dav_generation, @locally_added, @archive_status)";
             //清空表
             ClearTable(targetCmd, "bookmarks");
-            if (minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sql_bookmarks_ios9;
                 targetCmd.CommandText = createSql;
             }
-            if (minIosVersion == "7")
+            if (minIosVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = sql_bookmarks_ios9;
                 targetCmd.CommandText = createSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sql_bookmarks_ios6;
                 targetCmd.CommandText = createSql_ios6;
             }
-            int versiontemp = Convert.ToInt32(minIosVersion);
+            int minVersion = Convert.ToInt32(minIosVersion);
 
             using (SQLiteTransaction transaction = targetCmd.Connection.BeginTransaction())
             {
@@ -80,7 +80,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@dav_generation", reader["dav_generation"]);
                         targetCmd.Parameters.AddWithValue("@locally_added", reader["locally_added"]);
                         targetCmd.Parameters.AddWithValue("@archive_status", reader["archive_status"]);
-                        if (versiontemp >= Convert.ToInt32("7"))
+                        if (minVersion >= Convert.ToInt32(MIN_IOS7_VERSION))
                         {
                             targetCmd.Parameters.AddWithValue("@syncable", reader["syncable"]);
                             targetCmd.Parameters.AddWithValue("@web_filter_status", reader["web_filter_status"]);
@@ -143,7 +143,7 @@ namespace BackupLibrary
                 using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                 {
                     TransferVoiceMailTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferVoiceMailSqlite_sequneceTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferVoiceMailSqlite_sequenceTable(sourceCmd, targetCmd, minIosVersion);
                 }
             }
         }
@@ -151,7 +151,7 @@ namespace BackupLibrary
         /// <summary>
         /// 拷贝VoiceMail中的sqlite_sequence表
         /// </summary>
-        private void TransferVoiceMailSqlite_sequneceTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferVoiceMailSqlite_sequenceTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Transfer sqlite_sequence table");
 
@@ -257,16 +257,16 @@ namespace BackupLibrary
                     TransferExceptionDateTable(sourceCmd, targetCmd, minIosVersion);
                     TransferIdentityTable(sourceCmd, targetCmd, minIosVersion);
                     TransferLocationTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferOccurenceCacheTable(sourceCmd, targetCmd, minIosVersion);
-                    TransferOccurenceCacheDays(sourceCmd, targetCmd, minIosVersion);
+                    TransferOccurrenceCacheTable(sourceCmd, targetCmd, minIosVersion);
+                    TransferOccurrenceCacheDays(sourceCmd, targetCmd, minIosVersion);
                     TransferParticipantTable(sourceCmd, targetCmd, minIosVersion);
                     TransferParticipantChangesTable(sourceCmd, targetCmd, minIosVersion);
                     TransferRecurrenceTable(sourceCmd, targetCmd, minIosVersion);
                     TransferRecurrenceChangesTable(sourceCmd, targetCmd, minIosVersion);
                     TransferResourceChangesTable(sourceCmd, targetCmd, minIosVersion);
-                    if (new Version(tIOSVersion) >= new Version("7.0"))
+                    if (new Version(tIOSVersion) >= new Version(MIN_IOS7_VERSION + ".0"))
                     {
-                        TransferScheduleTashCacheTable(sourceCmd, targetCmd, minIosVersion);
+                        TransferScheduledTaskCacheTable(sourceCmd, targetCmd, minIosVersion);
                     }
 
                     TransferShareeTable(sourceCmd, targetCmd, minIosVersion);
@@ -286,19 +286,19 @@ namespace BackupLibrary
 
             //清空表
             ClearTable(targetCmd, "store");
-            string Sql1 = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;";
-            string Sql2 = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";
-            string createSql1 = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
-            string createSql2 = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags )";
-            if ((minIosVersion == "7") || (minIosVersion == "8") || (minIosVersion == "9"))
+            string IOS7SelectStoreSql = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;";
+            string IOS6SelectStoreSql = "SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";
+            string IOS7InsertStoreSql = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
+            string IOS6InsertStoreSql = @"insert into store(ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) values(@ROWID, @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags )";
+            if ((minIosVersion == MIN_IOS7_VERSION) || (minIosVersion == MIN_IOS8_VERSION) || (minIosVersion == MIN_IOS9_VERSION))
             {
-                sourceCmd.CommandText = Sql1;
-                targetCmd.CommandText = createSql1;
+                sourceCmd.CommandText = IOS7SelectStoreSql;
+                targetCmd.CommandText = IOS7InsertStoreSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
-                sourceCmd.CommandText = Sql2;
-                targetCmd.CommandText = createSql2;
+                sourceCmd.CommandText = IOS6SelectStoreSql;
+                targetCmd.CommandText = IOS6InsertStoreSql;
             }
 
             using (SQLiteTransaction transaction = targetCmd.Connection.BeginTransaction())
@@ -316,7 +316,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@external_id", reader["external_id"]);
                         targetCmd.Parameters.AddWithValue("@persistent_id", reader["persistent_id"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@creator_bundle_id", reader["creator_bundle_id"]);
                             targetCmd.Parameters.AddWithValue("@creator_code_signing_identity", reader["creator_code_signing_identity"]);
@@ -436,7 +436,7 @@ namespace BackupLibrary
         /// <summary>
         /// 拷贝Calendar中的ScheduledTaskCache表
         /// </summary>
-        private void TransferScheduleTashCacheTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferScheduledTaskCacheTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Transfer ScheduledTaskCache table");
 
@@ -457,8 +457,8 @@ namespace BackupLibrary
                 {
                     while (reader.Read())
                     {
-                        targetCmd.Parameters.AddWithValue("@day", (DBNull.Value == reader.GetValue(0)) ? reader.GetValue(0) : (object)reader.GetDouble(0));
-                        targetCmd.Parameters.AddWithValue("@date_for_sorting", (DBNull.Value == reader.GetValue(1)) ? reader.GetValue(1) : (object)reader.GetDouble(1));
+                        targetCmd.Parameters.AddWithValue("@day", (DBNull.Value == reader.GetValue(0)) ? reader.GetValue(0) : reader.GetDouble(0));
+                        targetCmd.Parameters.AddWithValue("@date_for_sorting", (DBNull.Value == reader.GetValue(1)) ? reader.GetValue(1) : reader.GetDouble(1));
                         targetCmd.Parameters.AddWithValue("@completed", reader["completed"]);
                         targetCmd.Parameters.AddWithValue("@task_id", reader["task_id"]);
                         targetCmd.Parameters.AddWithValue("@count", reader["count"]);

@@ -15,7 +15,7 @@ namespace BackupLibrary
             #endregion
 
             #region SQL
-            int iiid = 0;
+            int calendarId = 0;
             ClearTable(targetCmd, "Calendar");
             string IOS70SelectCalendarSql = "SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, " +
                 "external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, " +
@@ -42,12 +42,12 @@ namespace BackupLibrary
                                         @sharing_invitation_response, @published_URL, @is_published, @invitation_status, @sync_token, @self_identity_id, @self_identity_email, @owner_identity_id, 
                                         @owner_identity_email)";
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion=="9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = IOS70SelectCalendarSql;
                 targetCmd.CommandText = IOS70InsertCalendarSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = IOS6SelectCalendarSql;
                 targetCmd.CommandText = IOS6InsertCalendarSql;
@@ -60,13 +60,13 @@ namespace BackupLibrary
                     while (reader.Read())
                     {
 
-                        iiid = reader["ROWID"] == DBNull.Value ? 0 : Convert.ToInt32(reader["ROWID"]);
+                        calendarId = reader["ROWID"] == DBNull.Value ? 0 : Convert.ToInt32(reader["ROWID"]);
                         targetCmd.Parameters.AddWithValue("@ROWID", reader["ROWID"]);
                         targetCmd.Parameters.AddWithValue("@store_id", reader["store_id"]);
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
                         targetCmd.Parameters.AddWithValue("@color", reader["color"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@symbolic_color_name", reader["symbolic_color_name"]);
                         }
@@ -91,7 +91,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@self_identity_email", reader["self_identity_email"]);
                         targetCmd.Parameters.AddWithValue("@owner_identity_id", reader["owner_identity_id"]);
                         targetCmd.Parameters.AddWithValue("@owner_identity_email", reader["owner_identity_email"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@notes", reader["notes"]);
                             targetCmd.Parameters.AddWithValue("@bulk_requests", reader["bulk_requests"]);
@@ -105,7 +105,7 @@ namespace BackupLibrary
                 }
                 sqlTransaction.Commit();
             }
-            return iiid;
+            return calendarId;
         }
 
         private void TransCalendarAttachmentChangesTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
@@ -115,12 +115,10 @@ namespace BackupLibrary
             #endregion
             #region SQL
             ClearTable(targetCmd, "AttachmentChanges");
-            string sql = @"insert into AttachmentChanges(record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id)
+            targetCmd.CommandText = @"insert into AttachmentChanges(record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id)
                                                            values(@record, @type, @owner_id, @external_id, @external_mod_tag, @UUID, @store_id, @calendar_id )";
 
-            string IOS70SelectAttachChangesSql = "SELECT record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id FROM AttachmentChanges;";
-            sourceCmd.CommandText = IOS70SelectAttachChangesSql;
-            targetCmd.CommandText = sql;
+            sourceCmd.CommandText = "SELECT record, type, owner_id, external_id, external_mod_tag, UUID, store_id, calendar_id FROM AttachmentChanges;";
 
             #endregion
             using (SQLiteTransaction sqliteTransaction = targetCmd.Connection.BeginTransaction())
@@ -151,16 +149,13 @@ namespace BackupLibrary
             #endregion
             #region SQL
             ClearTable(targetCmd, "Attachment");
-            string commonInsert = "insert into Attachment(ROWID, owner_id, external_id, external_mod_tag, external_rep, " +
+            targetCmd.CommandText = "insert into Attachment(ROWID, owner_id, external_id, external_mod_tag, external_rep, " +
                                 "url, UUID, data, format, is_binary, filename, local_url, file_size) " +
                                 "values(@ROWID, @owner_id, @external_id, @external_mod_tag, @external_rep, " +
                                 "@url, @UUID, @data, @format, @is_binary, @filename, @local_url, @file_size)";
 
 
-            string IOS70SelectAttachSql = "SELECT ROWID, owner_id, external_id, external_mod_tag, external_rep, url, UUID, data, format, is_binary, filename, local_url, file_size FROM Attachment;";
-
-            sourceCmd.CommandText = IOS70SelectAttachSql;
-            targetCmd.CommandText = commonInsert;
+            sourceCmd.CommandText = "SELECT ROWID, owner_id, external_id, external_mod_tag, external_rep, url, UUID, data, format, is_binary, filename, local_url, file_size FROM Attachment;";
 
             #endregion
             using (SQLiteTransaction sqliteTransaction = targetCmd.Connection.BeginTransaction())
@@ -204,7 +199,7 @@ namespace BackupLibrary
                                                            values(@record, @type, @owner_id, @external_id, @store_id, @calendar_id, @UUID )";
 
             ClearTable(targetCmd, "AlarmChanges");
-            if (sIOSVersion.Substring(0, 1) == "9")
+            if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = selectSql9;
             }
@@ -212,7 +207,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = selectSql;
             }
-            if (tIOSVersion.Substring(0, 1) == "9")
+            if (tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
             {
                 targetCmd.CommandText = insert9;
             }
@@ -229,16 +224,16 @@ namespace BackupLibrary
                     {
                         targetCmd.Parameters.AddWithValue("@record", reader["record"]);
                         targetCmd.Parameters.AddWithValue("@type", reader["type"]);
-                        if (sIOSVersion.Substring(0, 1) != "9" && tIOSVersion.Substring(0, 1) == "9")
+                        if (sIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@calendar_owner_id", calendarid);
                             targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["owner_id"]);
                         }
-                        else if (sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) != "9")
+                        else if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@owner_id", reader["calendaritem_owner_id"]);
                         }
-                        else if(sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) == "9")
+                        else if(sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@calendar_owner_id", reader["calendar_owner_id"]);
                             targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["calendaritem_owner_id"]);
@@ -266,32 +261,32 @@ namespace BackupLibrary
             #endregion
             #region SQL
             ClearTable(targetCmd, "Alarm");
-            string selectAlarmSql = @"SELECT ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm";
+            string selectAlarmSql9 = @"SELECT ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm";
             string selectAlarmSql8 = @"SELECT ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm";
 
 
-            string sql9 = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
+            string insertAlarmSql9 = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
                                         values(@ROWID, @trigger_date, @trigger_interval, @type, @calendar_owner_id, @calendaritem_owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,@UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
 
-            string sql = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
+            string insertAlarmSql8 = @"insert into Alarm (ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)
                                         values(@ROWID, @trigger_date, @trigger_interval, @type, @owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,
                                         @UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
 
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
-                sourceCmd.CommandText = selectAlarmSql;
+                sourceCmd.CommandText = selectAlarmSql9;
             }
             else
             {
                 sourceCmd.CommandText = selectAlarmSql8;
             }
-            if (new Version(tIOSVersion) >= new Version("9.0"))
+            if (new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
-                targetCmd.CommandText = sql9;
+                targetCmd.CommandText = insertAlarmSql9;
             }
             else
             {
-                targetCmd.CommandText = sql;
+                targetCmd.CommandText = insertAlarmSql8;
             }
             #endregion
             using (SQLiteTransaction sqliteTransaction = targetCmd.Connection.BeginTransaction())
@@ -306,16 +301,16 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@trigger_date", reader["trigger_date"]);
                             targetCmd.Parameters.AddWithValue("@trigger_interval", reader["trigger_interval"]);
                             targetCmd.Parameters.AddWithValue("@type", reader["type"]);
-                            if (sIOSVersion.Substring(0, 1) != "9" && tIOSVersion.Substring(0, 1) == "9")
+                            if (sIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@calendar_owner_id", calendarid);
                                 targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["owner_id"]);
                             }
-                            else if (sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) != "9")
+                            else if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) != MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@owner_id", reader["calendaritem_owner_id"]);
                             }
-                            else if (sIOSVersion.Substring(0, 1) == "9" && tIOSVersion.Substring(0, 1) == "9")
+                            else if (sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION && tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@calendar_owner_id", reader["calendar_owner_id"]);
                                 targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", reader["calendaritem_owner_id"]);
