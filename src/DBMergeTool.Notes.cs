@@ -357,18 +357,18 @@ namespace BackupLibrary
                             {
                                 if (is_upgradeDB_target)
                                 {
-                                    MergeNoteHightToHight(sourceConn, targetConn, sourceTableKeyList, localAccountID, defaultfolderID, attachmentImages, sourcePath, targetPath);
+                                    MergeNoteHighToHigh(sourceConn, targetConn, sourceTableKeyList, localAccountID, defaultfolderID, attachmentImages, sourcePath, targetPath);
                                 }
                                 else
                                 {
-                                    MergeNoteHightToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                    MergeNoteHighToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
                                 }
                             }
                             else
                             {
                                 if(is_upgradeDB_source)
                                 {
-                                    MergeNoteHightToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                    MergeNoteHighToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
                                 }
                                 else
                                 {
@@ -382,7 +382,7 @@ namespace BackupLibrary
                             {
                                 if(is_upgradeDB_target)
                                 {
-                                    MergeNoteLowToHight(sourceConn, targetConn, sourceTableKeyList, minIosVersion, localAccountID, defaultfolderID);
+                                    MergeNoteLowToHigh(sourceConn, targetConn, sourceTableKeyList, minIosVersion, localAccountID, defaultfolderID);
                                 }
                                 else
                                 {
@@ -399,7 +399,7 @@ namespace BackupLibrary
                 }
             }
         }
-        private static void MergeNoteHightToHight(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, int localAccountID, int defaultfolderID, Dictionary<int, List<int>> attachmentImages, string sourcePath, string targetPath)
+        private static void MergeNoteHighToHigh(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, int localAccountID, int defaultfolderID, Dictionary<int, List<int>> attachmentImages, string sourcePath, string targetPath)
         {
             Dictionary<int, int> sourceStoreIdsToTargetStoreIds = new Dictionary<int, int>();
             Dictionary<int, int> sourceCalendarIdsToTargetStoreIds = new Dictionary<int, int> ();
@@ -420,7 +420,7 @@ namespace BackupLibrary
 
             }
         }
-        private static void MergeNoteHightToLow(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion)
+        private static void MergeNoteHighToLow(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion)
         {
 
             using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
@@ -436,7 +436,7 @@ namespace BackupLibrary
                             try
                             {
                                 
-                                InsertAvove9ToZNOTERecords(tableKey, sourceQueryCmd, targetUpdateCmd, minIosVersion);
+                                InsertAbove9ToZNOTERecords(tableKey, sourceQueryCmd, targetUpdateCmd, minIosVersion);
                             }
                             catch(Exception ex)
                             {
@@ -451,7 +451,7 @@ namespace BackupLibrary
                 }
             }
         }
-        private static void MergeNoteLowToHight(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion, int localAccountID, int defaultfolderID)
+        private static void MergeNoteLowToHigh(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion, int localAccountID, int defaultfolderID)
         {
             
             using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
@@ -524,7 +524,7 @@ namespace BackupLibrary
             return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
         }
 
-        private static void InsertAvove9ToZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private static void InsertAbove9ToZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             sourceCmd.CommandText = "SELECT note.Z_OPT,ZMARKEDFORDELETION,ZDATA,ZCREATIONDATE,ZMODIFICATIONDATE1,ZIDENTIFIER,ZTITLE1 FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.Z_PK=@Z_PK and note.ZNOTEDATA=noteData.Z_PK";
             sourceCmd.Parameters.AddWithValue("@Z_PK", key);
