@@ -8,13 +8,13 @@ namespace BackupLibrary
 {
     public partial class DBMergeTool
     {
-        private static Dictionary<int, int> InsertCalendarTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> sourceTagetStoreIDs, string minIOSVersion)
+        private static Dictionary<int, int> InsertCalendarTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> sourceTargetStoreIDs, string minIOSVersion)
         {
-            Dictionary<int, int> o_SourceToTargetCalendarIDs = new Dictionary<int, int>();
-            string sourceCommandText8_9 = @"SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest FROM Calendar;";
+            Dictionary<int, int> sourceTargetCalendarIDs = new Dictionary<int, int>();
+            string sourceCommandText7_9 = @"SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest FROM Calendar;";
             string sourceCommandText6 = @"SELECT ROWID, store_id, title, flags, color,  color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email FROM Calendar;";
             string sourceCommandText5 = @"SELECT ROWID, store_id, title, flags, color,  color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status FROM Calendar;";
-            string commandText8_9 = @"insert into Calendar ( store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest)
+            string commandText7_9 = @"insert into Calendar ( store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest)
                                         values( @store_id, @title, @flags, @color, @symbolic_color_name, @color_is_display, @type, @supported_entity_types, 
                                         @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status, 
                                         @sharing_invitation_response, @published_URL, @is_published, @invitation_status, @sync_token, @self_identity_id, @self_identity_email, @owner_identity_id, 
@@ -29,7 +29,7 @@ namespace BackupLibrary
                                         @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status)";
             if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
             {
-                sourceCmd.CommandText = sourceCommandText8_9;
+                sourceCmd.CommandText = sourceCommandText7_9;
             }
             if (minIOSVersion == "6")
             {
@@ -49,13 +49,13 @@ namespace BackupLibrary
                     object rowid= targetCmd.ExecuteScalar();
                     if (rowid != null)
                     {
-                        o_SourceToTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(rowid));
+                        sourceTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(rowid));
                     }
                     else
                     {
                         if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
                         {
-                            targetCmd.CommandText = commandText8_9;
+                            targetCmd.CommandText = commandText7_9;
                         }
                         if (minIOSVersion == "6")
                         {
@@ -66,7 +66,7 @@ namespace BackupLibrary
                             targetCmd.CommandText = commandText5;
                         }
                         int store_id = Convert.ToInt32(reader["store_id"]);
-                        targetCmd.Parameters.AddWithValue("@store_id", sourceTagetStoreIDs[store_id]);
+                        targetCmd.Parameters.AddWithValue("@store_id", sourceTargetStoreIDs[store_id]);
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
                         targetCmd.Parameters.AddWithValue("@color", reader["color"]);
@@ -112,37 +112,37 @@ namespace BackupLibrary
                         object object_id = targetCmd.ExecuteScalar();
                         if (object_id != null)
                         {
-                            o_SourceToTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(object_id));
+                            sourceTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(object_id));
                         }
 
                     }
                 }
             }
-            return o_SourceToTargetCalendarIDs;
+            return sourceTargetCalendarIDs;
         }
         private static Dictionary<int, int> InsertStoreTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion  )
         {
-            string sourceCommandText = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value FROM Store;";
-            string sourceCommandText8_9 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;"; 
-            string sourceCommandText7 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";            
-            string commandText = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value) 
+            string sourceCommandText8_9 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value FROM Store;";
+            string sourceCommandText7 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;"; 
+            string sourceCommandText5_6 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";            
+            string commandText8_9 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag ,@preferred_event_private_value,@strictest_event_private_value)";
-            string commandText8_9 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) 
+            string commandText7 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
-            string commandText7 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) 
+            string commandText5_6 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags)";
             Dictionary<int, int> sourceToTargetStoreIDs = new Dictionary<int, int>();       
             if (minIosVersion == "8" || minIosVersion == "9")
             {
-                sourceCmd.CommandText = sourceCommandText;
+                sourceCmd.CommandText = sourceCommandText8_9;
             }
             if (minIosVersion == "7")
             {
-                sourceCmd.CommandText = sourceCommandText8_9;
+                sourceCmd.CommandText = sourceCommandText7;
             }
             if (minIosVersion == "5" || minIosVersion == "6")
             {
-                sourceCmd.CommandText = sourceCommandText7;
+                sourceCmd.CommandText = sourceCommandText5_6;
             }
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
             {
@@ -159,15 +159,15 @@ namespace BackupLibrary
                     {
                         if (minIosVersion == "8" || minIosVersion == "9")
                         {
-                            targetCmd.CommandText = commandText;
+                            targetCmd.CommandText = commandText8_9;
                         }
                         if (minIosVersion == "7")
                         {
-                            targetCmd.CommandText = commandText8_9;
+                            targetCmd.CommandText = commandText7;
                         }
                         if (minIosVersion == "5" || minIosVersion == "6")
                         {
-                            targetCmd.CommandText = commandText7;
+                            targetCmd.CommandText = commandText5_6;
                         }
                         targetCmd.Parameters.AddWithValue("@name", reader["name"]);
                         targetCmd.Parameters.AddWithValue("@default_alarm_offset", reader["default_alarm_offset"]);
