@@ -281,9 +281,9 @@ namespace BackupLibrary
                     Dictionary<int, List<int>> attachmentImages = new Dictionary<int, List<int>>();
                     if (new Version(tIOSVersion) >= new Version("9.0"))
                     {
-                            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(targetConn))
+                            using (SQLiteCommand targetQueryCmd = new SQLiteCommand(targetConn))
                             {
-                                is_upgradeDB_target = VerifyIsUpgrade(sourceQueryCmd);
+                                is_upgradeDB_target = VerifyIsUpgrade(targetQueryCmd);
 
                                 
                             }
@@ -324,19 +324,19 @@ namespace BackupLibrary
                                                 {
 
                                                     int attachmentID = sqlReader["Z_4ATTACHMENTS"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_4ATTACHMENTS"]) : 0;
-                                                    int attachiamgID = sqlReader["Z_5PREVIEWIMAGES"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_5PREVIEWIMAGES"]) : 0;
-                                                    if (attachmentID != 0 && attachiamgID != 0)
+                                                    int attachmentImageID = sqlReader["Z_5PREVIEWIMAGES"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_5PREVIEWIMAGES"]) : 0;
+                                                    if (attachmentID != 0 && attachmentImageID != 0)
                                                     {
                                                         if (!attachmentImages.Keys.Contains(attachmentID))
                                                         {
                                                             List<int> imageIDList = new List<int>();
-                                                            imageIDList.Add(attachiamgID);
+                                                            imageIDList.Add(attachmentImageID);
                                                             attachmentImages.Add(attachmentID, imageIDList);
                                                         }
                                                         else
                                                         {
                                                             List<int> imageIDList = attachmentImages[attachmentID];
-                                                            imageIDList.Add(attachiamgID);
+                                                            imageIDList.Add(attachmentImageID);
                                                             attachmentImages.Remove(attachmentID);
                                                             attachmentImages.Add(attachmentID, imageIDList);
                                                         }
@@ -401,8 +401,8 @@ namespace BackupLibrary
         }
         private static void MergeNoteHighToHigh(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, int localAccountID, int defaultfolderID, Dictionary<int, List<int>> attachmentImages, string sourcePath, string targetPath)
         {
-            Dictionary<int, int> sourceStoreIdsToTargetStoreIds = new Dictionary<int, int>();
-            Dictionary<int, int> sourceCalendarIdsToTargetStoreIds = new Dictionary<int, int> ();
+            Dictionary<int, int> noteIDList = new Dictionary<int, int>();
+            Dictionary<int, int> mediaLists = new Dictionary<int, int> ();
             using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn)) 
             {
                 using (SQLiteCommand targetUpdateCmd = new SQLiteCommand(targetConn))
@@ -411,7 +411,7 @@ namespace BackupLibrary
                     {
                         foreach (int tableKey in sourceTableKeyList)
                         {
-                            InsertZICCLOUDSYNCINGOBJECTRecords(localAccountID, defaultfolderID, tableKey, attachmentImages, sourceStoreIdsToTargetStoreIds, sourceCalendarIdsToTargetStoreIds, sourceQueryCmd, targetUpdateCmd,sourcePath,targetPath);
+                            InsertZICCLOUDSYNCINGOBJECTRecords(localAccountID, defaultfolderID, tableKey, attachmentImages, noteIDList, mediaLists, sourceQueryCmd, targetUpdateCmd,sourcePath,targetPath);
                         }
                         sqliteTransaction.Commit();
                     }
