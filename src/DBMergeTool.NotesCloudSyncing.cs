@@ -11,9 +11,9 @@ namespace BackupLibrary
     {
         private static int InsertZICCLOUDSYNCINGOBJECTRecords(
             int localAccountID,
-            int acountid,
+            int folderID,
             int item,
-            Dictionary<int, List<int>> attachementImgs,
+            Dictionary<int, List<int>> attachmentImages,
             Dictionary<int, int> noteIDList,
             Dictionary<int, int> mediaLists,
             SQLiteCommand sourceCmd,
@@ -328,8 +328,7 @@ namespace BackupLibrary
                     targetCmd.Parameters.AddWithValue("@ZMETADATA", reader["ZMETADATA"]);
                     try
                     {
-                        string querySql = "select z_pk from ZICCLOUDSYNCINGOBJECT where ZIDENTIFIER = @ZIDENTIFIER";
-                        targetCmd.CommandText = querySql;
+                        targetCmd.CommandText = "select z_pk from ZICCLOUDSYNCINGOBJECT where ZIDENTIFIER = @ZIDENTIFIER";
                         int existingID = 0;
                         using (SQLiteDataReader existingReader = targetCmd.ExecuteReader())
                         {
@@ -378,17 +377,17 @@ namespace BackupLibrary
                 {
                     if (entityType == 9)
                     {
-                        int iSCLOUDSTATE = InsertICloudState(targetCmd, result);
-                        InsertZICNOTEDATARecords(item, result, iSCLOUDSTATE, sourceCmd, targetCmd);
-                        Insert12NOTESRecord(acountid, result, targetCmd);
+                        int cloudStateID = InsertICloudState(targetCmd, result);
+                        InsertZICNOTEDATARecords(item, result, cloudStateID, sourceCmd, targetCmd);
+                        Insert12NOTESRecord(folderID, result, targetCmd);
                     }
                     else if (entityType == 4)
                     {
-                        if (attachementImgs.Keys.Contains(item))
+                        if (attachmentImages.Keys.Contains(item))
                         {
-                            List<int> images = attachementImgs[item];
-                            attachementImgs.Remove(item);
-                            attachementImgs.Add(result, images);
+                            List<int> images = attachmentImages[item];
+                            attachmentImages.Remove(item);
+                            attachmentImages.Add(result, images);
                         }
                         if (!mediaLists.ContainsKey(mediaID))
                         {
@@ -406,14 +405,14 @@ namespace BackupLibrary
                             targetCmd.ExecuteNonQuery();
                         }
                     }
-                    else if (entityType == 5 && attachementImgs.Count != 0)
+                    else if (entityType == 5 && attachmentImages.Count != 0)
                     {
                         int attachmentID = 0;
-                        foreach (KeyValuePair<int, List<int>> attachementImg in attachementImgs)
+                        foreach (KeyValuePair<int, List<int>> attachmentImage in attachmentImages)
                         {
-                            if (attachementImg.Value.Contains(item))
+                            if (attachmentImage.Value.Contains(item))
                             {
-                                attachmentID = attachementImg.Key;
+                                attachmentID = attachmentImage.Key;
                                 break;
                             }
                         }
