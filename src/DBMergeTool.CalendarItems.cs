@@ -62,7 +62,7 @@ namespace BackupLibrary
                                         @shared_item_modified_date, @shared_item_modified_tz, @invitation_changed_properties, @default_alarm_removed, @phantom_master, 
                                         @participation_status_modified_date, @calendar_scale, @travel_time, @travel_advisory_behavior, @start_location_id)";
             
-            string iOS8InserInto = @"insert into CalendarItem ( summary, location_id, description, start_date, start_tz, end_date, all_day, calendar_id, orig_item_id, orig_date, organizer_id, self_attendee_id, status, invitation_status, availability, privacy_level, url, last_modified, sequence_num, birthday_id, modified_properties, external_tracking_status, external_id, external_mod_tag, unique_identifier, external_schedule_id, external_rep, response_comment, hidden, has_recurrences, has_attendees, UUID, entity_type, priority, due_date, due_tz, due_all_day, completion_date, creation_date, conference, display_order, created_by_id, modified_by_id, shared_item_created_date, shared_item_created_tz, shared_item_modified_date, shared_item_modified_tz, invitation_changed_properties, default_alarm_removed, phantom_master, participation_status_modified_date, calendar_scale, travel_time, travel_advisory_behavior, start_location_id, suggestion_id)
+            string iOS8InsertInto = @"insert into CalendarItem ( summary, location_id, description, start_date, start_tz, end_date, all_day, calendar_id, orig_item_id, orig_date, organizer_id, self_attendee_id, status, invitation_status, availability, privacy_level, url, last_modified, sequence_num, birthday_id, modified_properties, external_tracking_status, external_id, external_mod_tag, unique_identifier, external_schedule_id, external_rep, response_comment, hidden, has_recurrences, has_attendees, UUID, entity_type, priority, due_date, due_tz, due_all_day, completion_date, creation_date, conference, display_order, created_by_id, modified_by_id, shared_item_created_date, shared_item_created_tz, shared_item_modified_date, shared_item_modified_tz, invitation_changed_properties, default_alarm_removed, phantom_master, participation_status_modified_date, calendar_scale, travel_time, travel_advisory_behavior, start_location_id, suggestion_id)
                                         values( @summary, @location_id, @description, @start_date, @start_tz, @end_date, @all_day, @calendar_id, @orig_item_id,
                                         @orig_date, @organizer_id, @self_attendee_id, @status, @invitation_status, @availability, @privacy_level, @url, @last_modified, @sequence_num, 
                                         @birthday_id, @modified_properties, @external_tracking_status, @external_id, @external_mod_tag, @unique_identifier, @external_schedule_id, @external_rep, 
@@ -127,7 +127,7 @@ namespace BackupLibrary
                     }
                     if (minIOSVersion == "8")
                     {
-                        targetCmd.CommandText = iOS8InserInto;
+                        targetCmd.CommandText = iOS8InsertInto;
                     }
                     if (minIOSVersion == "7")
                     {
@@ -217,8 +217,7 @@ namespace BackupLibrary
                         targetCmd.ExecuteNonQuery();
                         targetCmd.CommandText = "select rowid from CalendarItem where uuid=@uuid";
                         targetCmd.Parameters.AddWithValue("@uuid", rdr["UUID"]);
-                        object obj = targetCmd.ExecuteScalar();
-                        newRecordId = Convert.ToInt32(obj);
+                        newRecordId = Convert.ToInt32(targetCmd.ExecuteScalar());
                     }
 
                 }
