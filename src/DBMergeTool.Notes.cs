@@ -8,13 +8,13 @@ namespace BackupLibrary
 {
     public partial class DBMergeTool
     {
-        private static Dictionary<int, int> InsertCalendarTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> sourceTagetStoreIDs, string minIOSVersion)
+        private static Dictionary<int, int> InsertCalendarTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, Dictionary<int, int> sourceTargetStoreIDs, string minIOSVersion)
         {
-            Dictionary<int, int> o_SourceToTargetCalendarIDs = new Dictionary<int, int>();
-            string sourceCommandText8_9 = @"SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest FROM Calendar;";
+            Dictionary<int, int> sourceTargetCalendarIDs = new Dictionary<int, int>();
+            string sourceCommandText7_9 = @"SELECT ROWID, store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest FROM Calendar;";
             string sourceCommandText6 = @"SELECT ROWID, store_id, title, flags, color,  color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email FROM Calendar;";
             string sourceCommandText5 = @"SELECT ROWID, store_id, title, flags, color,  color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status FROM Calendar;";
-            string commandText8_9 = @"insert into Calendar ( store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest)
+            string commandText7_9 = @"insert into Calendar ( store_id, title, flags, color, symbolic_color_name, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status, sharing_invitation_response, published_URL, is_published, invitation_status, sync_token, self_identity_id, self_identity_email, owner_identity_id, owner_identity_email, notes, bulk_requests, subcal_account_id, push_key, digest)
                                         values( @store_id, @title, @flags, @color, @symbolic_color_name, @color_is_display, @type, @supported_entity_types, 
                                         @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status, 
                                         @sharing_invitation_response, @published_URL, @is_published, @invitation_status, @sync_token, @self_identity_id, @self_identity_email, @owner_identity_id, 
@@ -29,7 +29,7 @@ namespace BackupLibrary
                                         @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status)";
             if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
             {
-                sourceCmd.CommandText = sourceCommandText8_9;
+                sourceCmd.CommandText = sourceCommandText7_9;
             }
             if (minIOSVersion == "6")
             {
@@ -49,13 +49,13 @@ namespace BackupLibrary
                     object rowid= targetCmd.ExecuteScalar();
                     if (rowid != null)
                     {
-                        o_SourceToTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(rowid));
+                        sourceTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(rowid));
                     }
                     else
                     {
                         if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
                         {
-                            targetCmd.CommandText = commandText8_9;
+                            targetCmd.CommandText = commandText7_9;
                         }
                         if (minIOSVersion == "6")
                         {
@@ -66,7 +66,7 @@ namespace BackupLibrary
                             targetCmd.CommandText = commandText5;
                         }
                         int store_id = Convert.ToInt32(reader["store_id"]);
-                        targetCmd.Parameters.AddWithValue("@store_id", sourceTagetStoreIDs[store_id]);
+                        targetCmd.Parameters.AddWithValue("@store_id", sourceTargetStoreIDs[store_id]);
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
                         targetCmd.Parameters.AddWithValue("@color", reader["color"]);
@@ -112,37 +112,37 @@ namespace BackupLibrary
                         object object_id = targetCmd.ExecuteScalar();
                         if (object_id != null)
                         {
-                            o_SourceToTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(object_id));
+                            sourceTargetCalendarIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(object_id));
                         }
 
                     }
                 }
             }
-            return o_SourceToTargetCalendarIDs;
+            return sourceTargetCalendarIDs;
         }
         private static Dictionary<int, int> InsertStoreTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion  )
         {
-            string sourceCommandText = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value FROM Store;";
-            string sourceCommandText8_9 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;"; 
-            string sourceCommandText7 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";            
-            string commandText = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value) 
+            string sourceCommandText8_9 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value FROM Store;";
+            string sourceCommandText7 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag FROM Store;"; 
+            string sourceCommandText5_6 = @"SELECT ROWID, name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags FROM Store;";            
+            string commandText8_9 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag,preferred_event_private_value,strictest_event_private_value) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag ,@preferred_event_private_value,@strictest_event_private_value)";
-            string commandText8_9 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) 
+            string commandText7 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags, creator_bundle_id, creator_code_signing_identity, only_creator_can_modify, external_mod_tag) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags, @creator_bundle_id, @creator_code_signing_identity, @only_creator_can_modify, @external_mod_tag )";
-            string commandText7 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) 
+            string commandText5_6 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags)";
             Dictionary<int, int> sourceToTargetStoreIDs = new Dictionary<int, int>();       
             if (minIosVersion == "8" || minIosVersion == "9")
             {
-                sourceCmd.CommandText = sourceCommandText;
+                sourceCmd.CommandText = sourceCommandText8_9;
             }
             if (minIosVersion == "7")
             {
-                sourceCmd.CommandText = sourceCommandText8_9;
+                sourceCmd.CommandText = sourceCommandText7;
             }
             if (minIosVersion == "5" || minIosVersion == "6")
             {
-                sourceCmd.CommandText = sourceCommandText7;
+                sourceCmd.CommandText = sourceCommandText5_6;
             }
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
             {
@@ -159,15 +159,15 @@ namespace BackupLibrary
                     {
                         if (minIosVersion == "8" || minIosVersion == "9")
                         {
-                            targetCmd.CommandText = commandText;
+                            targetCmd.CommandText = commandText8_9;
                         }
                         if (minIosVersion == "7")
                         {
-                            targetCmd.CommandText = commandText8_9;
+                            targetCmd.CommandText = commandText7;
                         }
                         if (minIosVersion == "5" || minIosVersion == "6")
                         {
-                            targetCmd.CommandText = commandText7;
+                            targetCmd.CommandText = commandText5_6;
                         }
                         targetCmd.Parameters.AddWithValue("@name", reader["name"]);
                         targetCmd.Parameters.AddWithValue("@default_alarm_offset", reader["default_alarm_offset"]);
@@ -281,9 +281,9 @@ namespace BackupLibrary
                     Dictionary<int, List<int>> attachmentImages = new Dictionary<int, List<int>>();
                     if (new Version(tIOSVersion) >= new Version("9.0"))
                     {
-                            using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(targetConn))
+                            using (SQLiteCommand targetQueryCmd = new SQLiteCommand(targetConn))
                             {
-                                is_upgradeDB_target = VerifyIsUpgrade(sourceQueryCmd);
+                                is_upgradeDB_target = VerifyIsUpgrade(targetQueryCmd);
 
                                 
                             }
@@ -324,19 +324,19 @@ namespace BackupLibrary
                                                 {
 
                                                     int attachmentID = sqlReader["Z_4ATTACHMENTS"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_4ATTACHMENTS"]) : 0;
-                                                    int attachiamgID = sqlReader["Z_5PREVIEWIMAGES"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_5PREVIEWIMAGES"]) : 0;
-                                                    if (attachmentID != 0 && attachiamgID != 0)
+                                                    int attachmentImageID = sqlReader["Z_5PREVIEWIMAGES"] != DBNull.Value ? Convert.ToInt32(sqlReader["Z_5PREVIEWIMAGES"]) : 0;
+                                                    if (attachmentID != 0 && attachmentImageID != 0)
                                                     {
                                                         if (!attachmentImages.Keys.Contains(attachmentID))
                                                         {
                                                             List<int> imageIDList = new List<int>();
-                                                            imageIDList.Add(attachiamgID);
+                                                            imageIDList.Add(attachmentImageID);
                                                             attachmentImages.Add(attachmentID, imageIDList);
                                                         }
                                                         else
                                                         {
                                                             List<int> imageIDList = attachmentImages[attachmentID];
-                                                            imageIDList.Add(attachiamgID);
+                                                            imageIDList.Add(attachmentImageID);
                                                             attachmentImages.Remove(attachmentID);
                                                             attachmentImages.Add(attachmentID, imageIDList);
                                                         }
@@ -357,18 +357,18 @@ namespace BackupLibrary
                             {
                                 if (is_upgradeDB_target)
                                 {
-                                    MergeNoteHightToHight(sourceConn, targetConn, sourceTableKeyList, localAccountID, defaultfolderID, attachmentImages, sourcePath, targetPath);
+                                    MergeNoteHighToHigh(sourceConn, targetConn, sourceTableKeyList, localAccountID, defaultfolderID, attachmentImages, sourcePath, targetPath);
                                 }
                                 else
                                 {
-                                    MergeNoteHightToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                    MergeNoteHighToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
                                 }
                             }
                             else
                             {
                                 if(is_upgradeDB_source)
                                 {
-                                    MergeNoteHightToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
+                                    MergeNoteHighToLow(sourceConn, targetConn, sourceTableKeyList, minIosVersion);
                                 }
                                 else
                                 {
@@ -382,7 +382,7 @@ namespace BackupLibrary
                             {
                                 if(is_upgradeDB_target)
                                 {
-                                    MergeNoteLowToHight(sourceConn, targetConn, sourceTableKeyList, minIosVersion, localAccountID, defaultfolderID);
+                                    MergeNoteLowToHigh(sourceConn, targetConn, sourceTableKeyList, minIosVersion, localAccountID, defaultfolderID);
                                 }
                                 else
                                 {
@@ -399,10 +399,10 @@ namespace BackupLibrary
                 }
             }
         }
-        private static void MergeNoteHightToHight(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, int localAccountID, int defaultfolderID, Dictionary<int, List<int>> attachmentImages, string sourcePath, string targetPath)
+        private static void MergeNoteHighToHigh(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, int localAccountID, int defaultfolderID, Dictionary<int, List<int>> attachmentImages, string sourcePath, string targetPath)
         {
-            Dictionary<int, int> sourceStoreIdsToTargetStoreIds = new Dictionary<int, int>();
-            Dictionary<int, int> sourceCalendarIdsToTargetStoreIds = new Dictionary<int, int> ();
+            Dictionary<int, int> noteIDList = new Dictionary<int, int>();
+            Dictionary<int, int> mediaLists = new Dictionary<int, int> ();
             using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn)) 
             {
                 using (SQLiteCommand targetUpdateCmd = new SQLiteCommand(targetConn))
@@ -411,7 +411,7 @@ namespace BackupLibrary
                     {
                         foreach (int tableKey in sourceTableKeyList)
                         {
-                            InsertZICCLOUDSYNCINGOBJECTRecords(localAccountID, defaultfolderID, tableKey, attachmentImages, sourceStoreIdsToTargetStoreIds, sourceCalendarIdsToTargetStoreIds, sourceQueryCmd, targetUpdateCmd,sourcePath,targetPath);
+                            InsertZICCLOUDSYNCINGOBJECTRecords(localAccountID, defaultfolderID, tableKey, attachmentImages, noteIDList, mediaLists, sourceQueryCmd, targetUpdateCmd,sourcePath,targetPath);
                         }
                         sqliteTransaction.Commit();
                     }
@@ -420,7 +420,7 @@ namespace BackupLibrary
 
             }
         }
-        private static void MergeNoteHightToLow(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion)
+        private static void MergeNoteHighToLow(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion)
         {
 
             using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
@@ -436,7 +436,7 @@ namespace BackupLibrary
                             try
                             {
                                 
-                                InsertAvove9ToZNOTERecords(tableKey, sourceQueryCmd, targetUpdateCmd, minIosVersion);
+                                InsertAbove9ToZNOTERecords(tableKey, sourceQueryCmd, targetUpdateCmd, minIosVersion);
                             }
                             catch(Exception ex)
                             {
@@ -451,7 +451,7 @@ namespace BackupLibrary
                 }
             }
         }
-        private static void MergeNoteLowToHight(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion, int localAccountID, int defaultfolderID)
+        private static void MergeNoteLowToHigh(SQLiteConnection sourceConn, SQLiteConnection targetConn, List<int> sourceTableKeyList, string minIosVersion, int localAccountID, int defaultfolderID)
         {
             
             using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
@@ -524,7 +524,7 @@ namespace BackupLibrary
             return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
         }
 
-        private static void InsertAvove9ToZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private static void InsertAbove9ToZNOTERecords(int key, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             sourceCmd.CommandText = "SELECT note.Z_OPT,ZMARKEDFORDELETION,ZDATA,ZCREATIONDATE,ZMODIFICATIONDATE1,ZIDENTIFIER,ZTITLE1 FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.Z_PK=@Z_PK and note.ZNOTEDATA=noteData.Z_PK";
             sourceCmd.Parameters.AddWithValue("@Z_PK", key);
