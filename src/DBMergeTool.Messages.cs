@@ -19,7 +19,7 @@ namespace BackupLibrary
         /// <param name="sourceCmd">source backup sqlite db SQLiteCommand</param>
         /// <param name="targetCmd">target backup sqlite db SQLiteCommand</param>
         /// <returns>chat_id</returns>
-        private static int InsertChartRecords(int sourceChartId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd,string minIOSVersion)
+        private static int InsertChatRecords(int sourceChatId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd,string minIOSVersion)
         {
             int chatId = 0;
             string ios8_9SelectSql = @"SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name,group_id 
@@ -41,7 +41,7 @@ namespace BackupLibrary
                 sourceCmd.CommandText = ios6SelectSql;
             }
             
-            sourceCmd.Parameters.AddWithValue("@ROWID", sourceChartId);
+            sourceCmd.Parameters.AddWithValue("@ROWID", sourceChatId);
             string ios8_9InsertSql = @"insert into chat( guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name,group_id) 
                                                     values(@guid, @style, @state, @account_id, @properties, @chat_identifier, @service_name, @room_name, @account_login, @is_archived, @last_addressed_handle, @display_name,@group_id)";
             string ios7InsertSql = @"insert into chat( guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name) 
@@ -52,14 +52,14 @@ namespace BackupLibrary
             {
                 while (reader.Read())
                 {
-                    //check the target backup db has the chart or not
+                    //check the target backup db has the chat or not
                     targetCmd.CommandText = "select ROWID from chat where chat_identifier=@chat_identifier and service_name=@service_name";
                     targetCmd.Parameters.AddWithValue("@chat_identifier", reader["chat_identifier"]);
                     targetCmd.Parameters.AddWithValue("@service_name", reader["service_name"]);
                     object obj = targetCmd.ExecuteScalar();
                     if (obj == null)
                     {
-                        //no chart
+                        //no chat
                         //Insert records to target db
                         if (minIOSVersion == "8" || minIOSVersion == "9")
                         {
@@ -113,10 +113,10 @@ namespace BackupLibrary
         }
 
         /// <summary>
-        /// Insert handler and join table records to target db
+        /// Insert handle and join table records to target db
         /// </summary>
         /// <returns>handle_ids</returns>
-        private static Dictionary<int, int> InsertHanlderAndJoinTableRecords(int sourceChatId, int targetChatId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        private static Dictionary<int, int> InsertHandleAndJoinTableRecords(int sourceChatId, int targetChatId, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             Dictionary<int, int> handleIdDict = new Dictionary<int, int>();
             string selectSql = "select rowid,id, country, service, uncanonicalized_id from handle,chat_handle_join where handle.rowid= chat_handle_join.handle_id and chat_id = @ROWID";
@@ -249,18 +249,18 @@ namespace BackupLibrary
                     {
                         sourceCmd.Parameters.AddWithValue("@ROWID", sourceChatId);
                         int sourceMsgRowId = Convert.ToInt32(reader["ROWID"]);
-                        int sourceHanderId = Convert.ToInt32(reader["handle_id"] != DBNull.Value ? reader["handle_id"] : 0);
+                        int sourceHandleId = Convert.ToInt32(reader["handle_id"] != DBNull.Value ? reader["handle_id"] : 0);
                         //transfer handle_id
-                        int targetHandId = 0;
-                        if (handleDict.ContainsKey(sourceHanderId))
+                        int targetHandleId = 0;
+                        if (handleDict.ContainsKey(sourceHandleId))
                         {
-                            targetHandId = handleDict[sourceHanderId];
+                            targetHandleId = handleDict[sourceHandleId];
                         }
                         targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         targetCmd.Parameters.AddWithValue("@text", reader["text"]);
                         targetCmd.Parameters.AddWithValue("@replace", reader["replace"]);
                         targetCmd.Parameters.AddWithValue("@service_center", reader["service_center"]);
-                        targetCmd.Parameters.AddWithValue("@handle_id", targetHandId);
+                        targetCmd.Parameters.AddWithValue("@handle_id", targetHandleId);
                         targetCmd.Parameters.AddWithValue("@subject",reader["subject"]);
                         targetCmd.Parameters.AddWithValue("@country", reader["country"]);
                         targetCmd.Parameters.AddWithValue("@attributedBody", reader["attributedBody"]);
@@ -439,11 +439,11 @@ namespace BackupLibrary
                                         try
                                         {
                                             //1.Insert Chat records to target backup db
-                                            int chatId = InsertChartRecords(key, sourceDbCmd, targetDbCmd, minIosVersion);
+                                            int chatId = InsertChatRecords(key, sourceDbCmd, targetDbCmd, minIosVersion);
 
                                             //2.insert handle records to target backup table
                                             //Dictionary key is handle_id, value is rowid
-                                            Dictionary<int, int> transHandleList = InsertHanlderAndJoinTableRecords(key, chatId, sourceDbCmd, targetDbCmd);
+                                            Dictionary<int, int> transHandleList = InsertHandleAndJoinTableRecords(key, chatId, sourceDbCmd, targetDbCmd);
                                             if (transHandleList != null && transHandleList.Count > 0)
                                             {
                                                 //3.Insert  message records to target backup table
