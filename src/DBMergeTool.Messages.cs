@@ -188,7 +188,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@handle_id", targetRowid);
                             targetCmd.ExecuteNonQuery();
                         }
-                        handleIdDict.Add(sourceRowid, Convert.ToInt32(targetRowid));
+                        handleIdDict.Add(sourceRowid, targetRowid);
                     }
                 }
             }
@@ -313,8 +313,7 @@ namespace BackupLibrary
                         {
 
 
-                            string selsectMsgByGuidSql = "select ROWID from message where guid = @guid";
-                            targetCmd.CommandText = selsectMsgByGuidSql;
+                            targetCmd.CommandText = "select ROWID from message where guid = @guid";
                             int selMsgRowId = 0;
                             using (SQLiteDataReader sqlreader = targetCmd.ExecuteReader())
                             {
