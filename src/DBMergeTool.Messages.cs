@@ -378,12 +378,10 @@ namespace BackupLibrary
         #endregion
 
         #endregion
-        #region Old Method
         private static void MergeSMSRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion, string sourceBackupPath, string targetBackupPath, string sourceIosVersion, string targetIosVersion)
         {
             if (sourceTableKeyList != null)
             {
-              #region Unless
                 try
                 {
                     using (SQLiteCommand cmd = new SQLiteCommand(sourceConn))
@@ -407,7 +405,6 @@ namespace BackupLibrary
                 {
                     LogMessager.WriteInfo(ex.StackTrace + "," + ex.Message);
                 }
-              #endregion
 
                 #region Merge message start
                 LogMessager.WriteInfo("----Step----:Merge Message start");
@@ -518,6 +515,5 @@ namespace BackupLibrary
                 #endregion
             }
         }
-        #endregion
     }
 }
