@@ -409,7 +409,7 @@ namespace BackupLibrary
                 #region Merge message start
                 LogMessager.WriteInfo("----Step----:Merge Message start");
                 {
-                    List<string> insertedAttachFolderName = new List<string>();
+                    List<string> insertedAttachmentFiles = new List<string>();
                     using (SQLiteCommand sourceDbCmd = new SQLiteCommand(sourceConn))
                     {
                         using (SQLiteCommand targetDbCmd = new SQLiteCommand(targetConn))
@@ -448,10 +448,10 @@ namespace BackupLibrary
                                                 if (messageList.Keys.ToList() != null)
                                                 {
                                                     Dictionary<int, int> targetAttachKeyDict = new Dictionary<int, int>();
-                                                    List<string> attachedFolderName = InsertAttachmentTable(sourceDbCmd, targetDbCmd, messageList, out targetAttachKeyDict, minIosVersion);
-                                                    if (attachedFolderName != null && attachedFolderName.Count > 0)
+                                                    List<string> attachmentFiles = InsertAttachmentTable(sourceDbCmd, targetDbCmd, messageList, out targetAttachKeyDict, minIosVersion);
+                                                    if (attachmentFiles != null && attachmentFiles.Count > 0)
                                                     {
-                                                        insertedAttachFolderName.AddRange(attachedFolderName);
+                                                        insertedAttachmentFiles.AddRange(attachmentFiles);
                                                     }
                                                     //insert message_attachment_join table
                                                     InsertMessage_attachment_JoinTable(targetAttachKeyDict, targetDbCmd);
@@ -505,10 +505,10 @@ namespace BackupLibrary
                         }
                     }
 
-                    if (insertedAttachFolderName != null && insertedAttachFolderName.Count > 0)
+                    if (insertedAttachmentFiles != null && insertedAttachmentFiles.Count > 0)
                     {
                         //transfer MMS attachment files to target backup path
-                        TransferAttachmentFiles(insertedAttachFolderName, sourceBackupPath, targetBackupPath);
+                        TransferAttachmentFiles(insertedAttachmentFiles, sourceBackupPath, targetBackupPath);
                     }
                     LogMessager.WriteInfo("----Step----:Merge Message finished");
                 }
