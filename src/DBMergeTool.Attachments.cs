@@ -68,8 +68,7 @@ namespace BackupLibrary
                         //if this guid data is exits,not add
                         try
                         {
-                            string checkSql = "select rowid from attachment where guid = @guid";
-                            targetCmd.CommandText = checkSql;
+                            targetCmd.CommandText = "select rowid from attachment where guid = @guid";
                             int rowid = 0;
                             using (var exitsGuid = targetCmd.ExecuteReader())
                             {
@@ -111,7 +110,7 @@ namespace BackupLibrary
         /// <param name="targetBackupPath">targetiphone's itunes backupPath such as "c:/appData/apple/itunes/backup/targetiphoneID"</param>
         private static void TransferAttachmentFiles(List<string> attachmentFIles, string sourceBackupPath, string targetBackupPath)
         {
-            List<string> transferSuccessfuly = new List<string>();
+            List<string> addedFiles = new List<string>();
             //read sourceIphone mbdb file
             List<MBFileRecord> allMbFileRecords = mbdb.ReadMBDB(sourceBackupPath);
             //read targetIphone mbdb file
@@ -124,8 +123,8 @@ namespace BackupLibrary
                 {
                     GetUniquePath(uniquePaths, attachmentFile.Substring(2));
                 }
-                var ordedPaths = uniquePaths.OrderBy<string, string>(p => p).ToList();
-                foreach (var relaPath in ordedPaths)
+                var orderedPaths = uniquePaths.OrderBy(p => p).ToList();
+                foreach (var relaPath in orderedPaths)
                 {
                     //match fileName
                     List<MBFileRecord> mbFileRecords = allMbFileRecords.FindAll(p => p.Domain == "MediaDomain" && relaPath == p.Path);
@@ -135,13 +134,13 @@ namespace BackupLibrary
                         {
                             if (mbFileRecord != null)
                             {
-                                string sourAttachDestFilePath = Path.Combine(sourceBackupPath, mbFileRecord.key);
-                                string targAttachDestFilePath = Path.Combine(targetBackupPath, mbFileRecord.key);
-                                if (!File.Exists(targAttachDestFilePath))
+                                string sourcePath = Path.Combine(sourceBackupPath, mbFileRecord.key);
+                                string targetPath = Path.Combine(targetBackupPath, mbFileRecord.key);
+                                if (!File.Exists(targetPath))
                                 {
-                                    if (!transferSuccessfuly.Contains(mbFileRecord.key))
+                                    if (!addedFiles.Contains(mbFileRecord.key))
                                     {
-                                        transferSuccessfuly.Add(mbFileRecord.key);
+                                        addedFiles.Add(mbFileRecord.key);
                                     }
                                     if (targetMbFileRecords.Find(t => t.Path == mbFileRecord.Path && t.Domain == mbFileRecord.Domain) == null)
                                     {
@@ -150,9 +149,9 @@ namespace BackupLibrary
                                     //copy sourceAttachFile,if file exsits.
                                     try
                                     {
-                                        if (File.Exists(sourAttachDestFilePath))
+                                        if (File.Exists(sourcePath))
                                         {
-                                            File.Copy(sourAttachDestFilePath, targAttachDestFilePath);
+                                            File.Copy(sourcePath, targetPath);
                                         }
                                     }
                                     catch (IOException ex)
@@ -165,15 +164,15 @@ namespace BackupLibrary
                     }
                 }
 
-                if (transferSuccessfuly.Count > 0)
+                if (addedFiles.Count > 0)
                 {
-                    var noteNeedWritebAck = targetMbFileRecords.FindAll(t => t.Domain == "MediaDomain" && t.Path.Contains("SMS"));
-                    List<MBFileRecord> noteNewWritebAck = noteNeedWritebAck.OrderBy<MBFileRecord, string>(s => s.Path).ToList<MBFileRecord>();
-                    for (int i = 0; i < noteNewWritebAck.Count; i++)
+                    var writeBackRecords = targetMbFileRecords.FindAll(t => t.Domain == "MediaDomain" && t.Path.Contains("SMS"));
+                    List<MBFileRecord> sortedWriteBackRecords = writeBackRecords.OrderBy(s => s.Path).ToList();
+                    for (int i = 0; i < sortedWriteBackRecords.Count; i++)
                     {
-                        targetMbFileRecords.Remove(noteNewWritebAck[i]);
+                        targetMbFileRecords.Remove(sortedWriteBackRecords[i]);
                     }
-                    foreach (var item in noteNewWritebAck)
+                    foreach (var item in sortedWriteBackRecords)
                     {
                         //writeback mbFileRecordes.
                         string writebackFilePath = Path.Combine(targetBackupPath, item.key);
@@ -185,8 +184,8 @@ namespace BackupLibrary
                                 item.DataHash = newHash;
                             }
                         }
-                        var exitsNote = targetMbFileRecords.Find(t => t.key == item.key);
-                        if (exitsNote == null)
+                        var existingRecord = targetMbFileRecords.Find(t => t.key == item.key);
+                        if (existingRecord == null)
                         {
                             targetMbFileRecords.Add(item);
                         }
@@ -202,7 +201,7 @@ namespace BackupLibrary
         private static void TransferNoteAttachement(List<string> attachmentFIles, string sourceBackupPath, string targetBackupPath)
         {
             LogMessager.WriteInfo("-----Step-----:Merge Note copy attachement files");
-            List<string> transferSuccessfuly = new List<string>();
+            List<string> addedFiles = new List<string>();
             if (attachmentFIles == null || attachmentFIles.Count == 0)
             {
                 LogMessager.WriteInfo("----Error----:no attachement");
@@ -221,8 +220,8 @@ namespace BackupLibrary
                 {
                     GetUniquePath(uniquePaths, attachmentFile, true);
                 }
-                var ordedPaths = uniquePaths.OrderBy<string, string>(p => p).ToList();
-                foreach (var relaPath in (from item in ordedPaths select item))
+                var orderedPaths = uniquePaths.OrderBy(p => p).ToList();
+                foreach (var relaPath in orderedPaths)
                 {
                     //match fileName
                     List<MBFileRecord> mbFileRecords = allMbFileRecords.FindAll(p => relaPath == p.Path && p.Domain == "AppDomainGroup-group.com.apple.notes");
@@ -232,16 +231,16 @@ namespace BackupLibrary
                         {
                             if (mbFileRecord != null)
                             {
-                                string sourAttachDestFilePath = Path.Combine(sourceBackupPath, mbFileRecord.key);
-                                string targAttachDestFilePath = Path.Combine(targetBackupPath, mbFileRecord.key);
-                                if (File.Exists(targAttachDestFilePath))
+                                string sourcePath = Path.Combine(sourceBackupPath, mbFileRecord.key);
+                                string targetPath = Path.Combine(targetBackupPath, mbFileRecord.key);
+                                if (File.Exists(targetPath))
                                 {
-                                    File.Delete(targAttachDestFilePath);
+                                    File.Delete(targetPath);
                                 }
-                                //transferSuccessfuly.Contains Unique
-                                if (!transferSuccessfuly.Contains(mbFileRecord.key))
+                                //addedFiles.Contains Unique
+                                if (!addedFiles.Contains(mbFileRecord.key))
                                 {
-                                    transferSuccessfuly.Add(mbFileRecord.key);
+                                    addedFiles.Add(mbFileRecord.key);
                                 }
                                 if (targetMbFileRecords.Find(t => t.Path == mbFileRecord.Path && t.Domain == mbFileRecord.Domain) == null)
                                 {
@@ -250,9 +249,9 @@ namespace BackupLibrary
                                 //copy sourceAttachFile,if file exsits.
                                 try
                                 {
-                                    if (File.Exists(sourAttachDestFilePath))
+                                    if (File.Exists(sourcePath))
                                     {
-                                        File.Copy(sourAttachDestFilePath, targAttachDestFilePath);
+                                        File.Copy(sourcePath, targetPath);
                                     }
 
                                 }
@@ -265,17 +264,17 @@ namespace BackupLibrary
                     }
                 }
 
-                if (transferSuccessfuly.Count > 0)
+                if (addedFiles.Count > 0)
                 {
-                    var noteNeedWritebAck = targetMbFileRecords.FindAll(t => t.Domain == "AppDomainGroup-group.com.apple.notes" && (t.Path.Contains("Media") || t.Path.Contains("Previews")));
-                    List<MBFileRecord> noteNewWritebAck = noteNeedWritebAck.OrderBy<MBFileRecord, string>(s => s.Path).ToList<MBFileRecord>();
-                    for (int i = 0; i < noteNewWritebAck.Count; i++)
+                    var writeBackRecords = targetMbFileRecords.FindAll(t => t.Domain == "AppDomainGroup-group.com.apple.notes" && (t.Path.Contains("Media") || t.Path.Contains("Previews")));
+                    List<MBFileRecord> sortedWriteBackRecords = writeBackRecords.OrderBy(s => s.Path).ToList();
+                    for (int i = 0; i < sortedWriteBackRecords.Count; i++)
                     {
-                        targetMbFileRecords.Remove(noteNewWritebAck[i]);
+                        targetMbFileRecords.Remove(sortedWriteBackRecords[i]);
                     }
                     try
                     {
-                        foreach (var item in noteNewWritebAck)
+                        foreach (var item in sortedWriteBackRecords)
                         {
                             //writeback mbFileRecordes.
                             string writebackFilePath = Path.Combine(targetBackupPath, item.key);
@@ -287,8 +286,8 @@ namespace BackupLibrary
                                     item.DataHash = newHash;
                                 }
                             }
-                            var exitsNote = targetMbFileRecords.Find(t => t.key == item.key);
-                            if (exitsNote == null)
+                            var existingRecord = targetMbFileRecords.Find(t => t.key == item.key);
+                            if (existingRecord == null)
                             {
                                 targetMbFileRecords.Add(item);
                             }
