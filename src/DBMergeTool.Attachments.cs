@@ -309,30 +309,30 @@ namespace BackupLibrary
         /// </summary>
         private static void WriteNewBackupItemMbdbFiles(List<MBFileRecord> targetMbFileRecords, string targetBackupItemFolder)
         {
-            string oldmbdb = Path.Combine(targetBackupItemFolder, "Manifest.mbdb");
+            string tempMbFilePath = Path.Combine(targetBackupItemFolder, "Manifest.mbdb");
             int i = 1;
-            while (File.Exists(oldmbdb))
+            while (File.Exists(tempMbFilePath))
             {
                 string bkFileName = "Manifest-" + i.ToString() + ".mbdb";
-                oldmbdb = Path.Combine(targetBackupItemFolder, bkFileName);
+                tempMbFilePath = Path.Combine(targetBackupItemFolder, bkFileName);
                 i++;
             }
-            string mbdbName1 = Path.Combine(targetBackupItemFolder, "Manifest.mbdb");
+            string mbFilePath = Path.Combine(targetBackupItemFolder, "Manifest.mbdb");
 
-            mbdb.WriteMBDB(targetMbFileRecords, mbdbName1, oldmbdb);
+            mbdb.WriteMBDB(targetMbFileRecords, mbFilePath, tempMbFilePath);
 
-            string mbdbName2 = Path.Combine(targetBackupItemFolder, "Manifest-Copy.mbdb");
+            string oldMbFilePath = Path.Combine(targetBackupItemFolder, "Manifest-Copy.mbdb");
             int j = 1;
-            while (File.Exists(mbdbName2))
+            while (File.Exists(oldMbFilePath))
             {
                 string bkFileName = "Manifest-copy-" + j.ToString() + ".mbdb";
-                mbdbName2 = Path.Combine(targetBackupItemFolder, bkFileName);
+                oldMbFilePath = Path.Combine(targetBackupItemFolder, bkFileName);
                 j++;
             }
             try
             {
-                File.Move(mbdbName1, mbdbName2);
-                File.Move(oldmbdb, mbdbName1);
+                File.Move(mbFilePath, oldMbFilePath);
+                File.Move(tempMbFilePath, mbFilePath);
             }
             catch (IOException ex)
             {
