@@ -155,13 +155,12 @@ namespace BackupLibrary
         private void GetUniquePath(List<string> uniquePathDict, string filePath, bool isNoteAttach = false)
         {
             uniquePathDict.Add(filePath);
-            int lastIndexStep = -1;
-            lastIndexStep = filePath.LastIndexOf('/');
+            int lastSlash = filePath.LastIndexOf('/');
             if (isNoteAttach)
             {
-                if (lastIndexStep != -1)
+                if (lastSlash != -1)
                 {
-                    filePath = filePath.Substring(0, lastIndexStep);
+                    filePath = filePath.Substring(0, lastSlash);
 
                     if (!uniquePathDict.Contains(filePath))
                     {
@@ -171,9 +170,9 @@ namespace BackupLibrary
             }
             else
             {
-                if (lastIndexStep > 16)
+                if (lastSlash > 16)
                 {
-                    filePath = filePath.Substring(0, lastIndexStep);
+                    filePath = filePath.Substring(0, lastSlash);
                     if (!uniquePathDict.Contains(filePath))
                     {
                         GetUniquePath(uniquePathDict, filePath, false);

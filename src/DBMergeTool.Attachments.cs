@@ -346,8 +346,7 @@ namespace BackupLibrary
         {
             uniquePathDict.Add(filePath);
 
-            int lastSlash = -1;
-            lastSlash = filePath.LastIndexOf('/');
+            int lastSlash = filePath.LastIndexOf('/');
             if (isNoteAttach)
             {
                 if (lastSlash < 0)
