@@ -84,7 +84,7 @@ namespace BackupLibrary
         private List<string> TransferAttachmentTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("-----Step-----:Clone Message attachment table");
-            List<string> attacheFile = new List<string>();
+            List<string> attachmentFiles = new List<string>();
 
             //Clear table before clone
             ClearTable(targetCmd, "attachment");
@@ -118,7 +118,7 @@ namespace BackupLibrary
                         string tmpFile = reader["filename"].ToString();
                         if (!string.IsNullOrEmpty(tmpFile))
                         {
-                            attacheFile.Add(tmpFile);
+                            attachmentFiles.Add(tmpFile);
                         }
 
                         targetCmd.Parameters.AddWithValue("@uti", reader["uti"]);
@@ -144,7 +144,7 @@ namespace BackupLibrary
                 }
                 tsfTrans.Commit();
             }
-            return attacheFile;
+            return attachmentFiles;
         }
         /// <summary>
         /// To get the path need to transfer
