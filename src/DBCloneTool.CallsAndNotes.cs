@@ -29,18 +29,18 @@ namespace BackupLibrary
 
             if (new Version(sourceIOSVersion) >= new Version("8.0") && new Version(targetIOSVersion) < new Version("8.0"))
             {
-                string strSCallSelectSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
-                string strTInsertxxxxxxx6SplitCallSql = "insert into call( address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data, answered) \r\n                                        values( @address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data, @answered )";
-                string strTInsertxxxxxxx67SplitCallSql = "insert into call(address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data) \r\n                                        values(@address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data)";
+                string iOS8SelectCallSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
+                string iOS7InsertCallSql = "insert into call( address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data, answered) \r\n                                        values( @address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data, @answered )";
+                string iOS6InsertCallSql = "insert into call(address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data) \r\n                                        values(@address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data)";
                 if (minIosVersion == "7")
                 {
-                    sourceCmd.CommandText = strSCallSelectSql;
-                    targetCmd.CommandText = strTInsertxxxxxxx6SplitCallSql;
+                    sourceCmd.CommandText = iOS8SelectCallSql;
+                    targetCmd.CommandText = iOS7InsertCallSql;
                 }
                 if (minIosVersion == "6")
                 {
-                    sourceCmd.CommandText = strSCallSelectSql;
-                    targetCmd.CommandText = strTInsertxxxxxxx67SplitCallSql;
+                    sourceCmd.CommandText = iOS8SelectCallSql;
+                    targetCmd.CommandText = iOS6InsertCallSql;
                 }
 
                 using (SQLiteTransaction tsTran = targetCmd.Connection.BeginTransaction())
@@ -125,19 +125,19 @@ namespace BackupLibrary
             //if source version and target version less than 8.0
             else if (new Version(sourceIOSVersion) < new Version("8.0") && new Version(targetIOSVersion) < new Version("8.0"))
             {
-                string strScallSelectxxxxxx67SplitCallSql = "select ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call";
-                string strTcallInsertxxxxxx67SplitCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data,originalAddress,answered) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data,@originalAddress,@answered)";
-                string strScallSelectxxxxxx6SplitCallSql = "SELECT ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call;";
-                string strTcallInsertxxxxxx6SplitCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data)";
+                string iOS7SelectCallSql = "select ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call";
+                string iOS7InsertCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data,originalAddress,answered) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data,@originalAddress,@answered)";
+                string iOS6SelectCallSql = "SELECT ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call;";
+                string iOS6InsertCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data)";
                 if (minIosVersion == "7")
                 {
-                    sourceCmd.CommandText = strScallSelectxxxxxx67SplitCallSql;
-                    targetCmd.CommandText = strTcallInsertxxxxxx67SplitCallSql;
+                    sourceCmd.CommandText = iOS7SelectCallSql;
+                    targetCmd.CommandText = iOS7InsertCallSql;
                 }
                 if (minIosVersion == "6")
                 {
-                    sourceCmd.CommandText = strScallSelectxxxxxx6SplitCallSql;
-                    targetCmd.CommandText = strTcallInsertxxxxxx6SplitCallSql;
+                    sourceCmd.CommandText = iOS6SelectCallSql;
+                    targetCmd.CommandText = iOS6InsertCallSql;
                 }
                 using (SQLiteTransaction tsTran = targetCmd.Connection.BeginTransaction())
                 {
@@ -178,19 +178,19 @@ namespace BackupLibrary
             //version必须如此判断，如果source为8，target为6时，就不能进入此循环，会影响call表中的数据，此分支代码不能少，其是解决source为6,8; target为8
             if (new Version(targetIOSVersion) >= new Version("8.0"))
             {
-                string strTcallSelectxxxxxx67SplitCallSql = "SELECT ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call;";
-                string strTcallSelectxxxxxx678SplitCallSql = "SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call";
-                string strScallSelectSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
+                string iOS6SelectCallSql = "SELECT ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call;";
+                string iOS7SelectCallSql = "SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call";
+                string iOS8SelectCallSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
                 if (new Version(sourceIOSVersion) < new Version("8.0"))
                 {
                     targetCmd.CommandText = "select Z_ENT from Z_PRIMARYKEY where Z_NAME='CallRecord'";
                     object oZ_ENT = targetCmd.ExecuteScalar();
 
                     if (sourceIOSVersion.Substring(0, 1) == "7")
-                        sourceCmd.CommandText = strTcallSelectxxxxxx678SplitCallSql;
+                        sourceCmd.CommandText = iOS7SelectCallSql;
 
                     if (sourceIOSVersion.Substring(0, 1) == "6")
-                        sourceCmd.CommandText = strTcallSelectxxxxxx67SplitCallSql;
+                        sourceCmd.CommandText = iOS6SelectCallSql;
 
                     targetCmd.CommandText = "insert into ZCALLRECORD(Z_ENT,Z_OPT, ZANSWERED,ZCALLTYPE,ZADDRESS,ZDATE,ZDURATION,ZNUMBER_AVAILABILITY,ZORIGINATED,ZISO_COUNTRY_CODE,ZNAME,ZREAD,ZFACE_TIME_DATA,ZUNIQUE_ID)\r\n                                             values(@Z_ENT,@Z_OPT,@ZANSWERED,@ZCALLTYPE,@ZADDRESS,@ZDATE,@ZDURATION,@ZNUMBER_AVAILABILITY,@ZORIGINATED,@ZISO_COUNTRY_CODE,@ZNAME,@ZREAD,@ZFACE_TIME_DATA,@ZUNIQUE_ID)";
                     using (SQLiteTransaction tsTran = targetCmd.Connection.BeginTransaction())
@@ -333,16 +333,16 @@ namespace BackupLibrary
                 else 
                 {
                     //if source version >=8.0
-                    string strTCallsxxxxxxSplit = "insert into zcallrecord( Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID)\r\n                                                                     values( @Z_ENT, @Z_OPT, @ZANSWERED, @ZCALLTYPE, @ZDISCONNECTED_CAUSE, @ZFACE_TIME_DATA, @ZNUMBER_AVAILABILITY, @ZORIGINATED, @ZREAD, @ZDATE, @ZDURATION, @ZADDRESS, @ZDEVICE_ID, @ZISO_COUNTRY_CODE, @ZNAME, @ZUNIQUE_ID)";
-                    sourceCmd.CommandText = strScallSelectSql;
-                    targetCmd.CommandText = strTCallsxxxxxxSplit;
+                    string iOS8InsertCallSql = "insert into zcallrecord( Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID)\r\n                                                                     values( @Z_ENT, @Z_OPT, @ZANSWERED, @ZCALLTYPE, @ZDISCONNECTED_CAUSE, @ZFACE_TIME_DATA, @ZNUMBER_AVAILABILITY, @ZORIGINATED, @ZREAD, @ZDATE, @ZDURATION, @ZADDRESS, @ZDEVICE_ID, @ZISO_COUNTRY_CODE, @ZNAME, @ZUNIQUE_ID)";
+                    sourceCmd.CommandText = iOS8SelectCallSql;
+                    targetCmd.CommandText = iOS8InsertCallSql;
                     using (SQLiteTransaction tsTran = targetCmd.Connection.BeginTransaction())
                     {
                         using (SQLiteDataReader rd = sourceCmd.ExecuteReader())
                         {
                             while (rd.Read())
                             {
-                                targetCmd.CommandText = strTCallsxxxxxxSplit;
+                                targetCmd.CommandText = iOS8InsertCallSql;
 
                                 targetCmd.Parameters.AddWithValue("@Z_ENT", rd["Z_ENT"]);
                                 targetCmd.Parameters.AddWithValue("@Z_OPT", rd["Z_OPT"]);
