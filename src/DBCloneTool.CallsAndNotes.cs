@@ -379,17 +379,15 @@ namespace BackupLibrary
                 if (new Version(targetIOSVersion) >= new Version("8.0"))
                 {
                     //Call中目前只有这一张表需要修复主键对应关系表，故将代码放在此处执行，如有其它表需要相关数据修复，应放在循环的外层执行。
-                    #region 3.update Z_PRIMARYKEY
-                    string sqlSelect = "SELECT Max(z_pk) FROM ZCALLRECORD";
-                    targetCmd.CommandText = sqlSelect;
+                    #region update Z_PRIMARYKEY
+                    targetCmd.CommandText = "SELECT Max(z_pk) FROM ZCALLRECORD";
                     object objMax = targetCmd.ExecuteScalar();
                     try
                     {
                         int count = Convert.ToInt32(objMax);
-                        string zName = "CallRecord";
                         targetCmd.CommandText = "update Z_PRIMARYKEY set Z_MAX=@Z_MAX where Z_NAME=@Z_NAME";
                         targetCmd.Parameters.AddWithValue("@Z_MAX", count);
-                        targetCmd.Parameters.AddWithValue("@Z_NAME", zName);
+                        targetCmd.Parameters.AddWithValue("@Z_NAME", "CallRecord");
                         targetCmd.ExecuteNonQuery();
                     }
                     catch (Exception ex)
