@@ -511,7 +511,7 @@ namespace BackupLibrary
                 {
                     using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                     {
-                        TransferAvove9ToZNOTERecords(sourceCmd, targetCmd, minIosVersion);                        
+                        TransferAbove9ToZNOTERecords(sourceCmd, targetCmd, minIosVersion);                        
                     }
                 }
             }

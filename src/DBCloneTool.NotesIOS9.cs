@@ -345,7 +345,7 @@ namespace BackupLibrary
         /// </summary>
         /// <param name="sourceCmd"></param>
         /// <param name="targetCmd"></param>
-        private void TransferAvove9ToZNOTERecords(SQLiteCommand sourceCmd, SQLiteCommand targetCmd,string minIOSVersion)
+        private void TransferAbove9ToZNOTERecords(SQLiteCommand sourceCmd, SQLiteCommand targetCmd,string minIOSVersion)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Note ZNOTE table");
             ClearTable(targetCmd, "ZNOTE");
