@@ -16,7 +16,7 @@ namespace BackupLibrary
             string sIOSVersion = sourceIOSVersion.Substring(0, 1);
             string tIOSVersion = targetIOSVersion.Substring(0, 1);
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Transfer call table");
-            if (minIosVersion!="8"&&minIosVersion!="9")            
+            if (minIosVersion!=MIN_IOS8_VERSION&&minIosVersion!=MIN_IOS9_VERSION)            
             {
                 ClearTable(targetCmd, "call");
             }           
@@ -32,12 +32,12 @@ namespace BackupLibrary
                 string iOS8SelectCallSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
                 string iOS7InsertCallSql = "insert into call( address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data, answered) \r\n                                        values( @address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data, @answered )";
                 string iOS6InsertCallSql = "insert into call(address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data) \r\n                                        values(@address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data)";
-                if (minIosVersion == "7")
+                if (minIosVersion == MIN_IOS7_VERSION)
                 {
                     sourceCmd.CommandText = iOS8SelectCallSql;
                     targetCmd.CommandText = iOS7InsertCallSql;
                 }
-                if (minIosVersion == "6")
+                if (minIosVersion == MIN_IOS6_VERSION)
                 {
                     sourceCmd.CommandText = iOS8SelectCallSql;
                     targetCmd.CommandText = iOS6InsertCallSql;
@@ -112,7 +112,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@read", rd["ZREAD"]);
                             targetCmd.Parameters.AddWithValue("@assisted", 0);
                             targetCmd.Parameters.AddWithValue("@face_time_data", System.Text.Encoding.Default.GetBytes(rd["ZFACE_TIME_DATA"].ToString()));
-                            if (minIosVersion == "7")
+                            if (minIosVersion == MIN_IOS7_VERSION)
                                 targetCmd.Parameters.AddWithValue("@answered", rd["ZANSWERED"]);
 
                             targetCmd.ExecuteNonQuery();
@@ -129,12 +129,12 @@ namespace BackupLibrary
                 string iOS7InsertCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data,originalAddress,answered) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data,@originalAddress,@answered)";
                 string iOS6SelectCallSql = "SELECT ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call;";
                 string iOS6InsertCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data)";
-                if (minIosVersion == "7")
+                if (minIosVersion == MIN_IOS7_VERSION)
                 {
                     sourceCmd.CommandText = iOS7SelectCallSql;
                     targetCmd.CommandText = iOS7InsertCallSql;
                 }
-                if (minIosVersion == "6")
+                if (minIosVersion == MIN_IOS6_VERSION)
                 {
                     sourceCmd.CommandText = iOS6SelectCallSql;
                     targetCmd.CommandText = iOS6InsertCallSql;
@@ -158,7 +158,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@read", rd["read"]);
                             targetCmd.Parameters.AddWithValue("@assisted", rd["assisted"]);
                             targetCmd.Parameters.AddWithValue("@face_time_data", rd["face_time_data"]);
-                            if (minIosVersion == "7")
+                            if (minIosVersion == MIN_IOS7_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@originalAddress", rd["originalAddress"]);
                                 targetCmd.Parameters.AddWithValue("@answered", rd["answered"]);

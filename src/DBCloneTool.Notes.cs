@@ -102,12 +102,12 @@ namespace BackupLibrary
             object entObj = targetCmd.ExecuteScalar();
             targetCmd.CommandText = "select Z_PK from ZSTORE where ZNAME='LOCAL_NOTES_STORE'";
             object localStore = targetCmd.ExecuteScalar();
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = version7_9_SelectSql;
                 targetCmd.CommandText = version7_9_InsertSql;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = version6SelectSql;
                 targetCmd.CommandText = version6InsertSql;
@@ -126,7 +126,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@ZCONTENTTYPE", reader["ZCONTENTTYPE"]);
                         targetCmd.Parameters.AddWithValue("@ZDELETEDFLAG", reader["ZDELETEDFLAG"]);
                         targetCmd.Parameters.AddWithValue("@ZEXTERNALFLAGS", reader["ZEXTERNALFLAGS"]);
-                        if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+                        if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@ZEXTERNALSEQUENCENUMBER", reader["ZEXTERNALSEQUENCENUMBER"]);
                         }
@@ -136,11 +136,11 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@ZBODY", reader["ZBODY"]);
                         targetCmd.Parameters.AddWithValue("@ZSTORE", localStore);
                         int column = 0;
-                        if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+                        if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                         {
                             column = 13;
                         }
-                        if (minIosVersion == "6")
+                        if (minIosVersion == MIN_IOS6_VERSION)
                         {
                             column = 12;
                         }
