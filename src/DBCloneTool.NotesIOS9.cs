@@ -345,16 +345,16 @@ namespace BackupLibrary
         /// </summary>
         /// <param name="sourceCmd"></param>
         /// <param name="targetCmd"></param>
-        private void TransferAbove9ToZNOTERecords(SQLiteCommand sourceCmd, SQLiteCommand targetCmd,string minIOSVersion)
+        private void TransferAbove9ToZNOTERecords(SQLiteCommand sourceCmd, SQLiteCommand targetCmd,string minIosVersion)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Note ZNOTE table");
             ClearTable(targetCmd, "ZNOTE");
             ClearTable(targetCmd, "ZNOTEBODY");
             string findNoteSql = "SELECT note.Z_OPT,ZMARKEDFORDELETION,ZNOTEDATA,ZDATA,ZCREATIONDATE,ZMODIFICATIONDATE1,ZIDENTIFIER,ZSNIPPET,ZTITLE1 FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.Z_ENT==9 and note.ZNOTEDATA=noteData.Z_PK";
 
-            string insertSql_IOS_8_and_9 = @"insert into ZNOTE( Z_ENT, Z_OPT, ZDELETEDFLAG,ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE,ZGUID, ZTITLE)
+            string version7_9_InsertSql = @"insert into ZNOTE( Z_ENT, Z_OPT, ZDELETEDFLAG,ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE,ZGUID, ZTITLE)
                                         values( @Z_ENT, @Z_OPT,@ZDELETEDFLAG, @ZBODY, @ZSTORE, @ZCREATIONDATE, @ZMODIFICATIONDATE, @ZGUID, @ZTITLE )";
-            string insertSql_IOS_ShortVersion = @"insert into ZNOTE( Z_ENT, Z_OPT, ZDELETEDFLAG, ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE,ZGUID,ZTITLE)
+            string version5_6_InsertSql = @"insert into ZNOTE( Z_ENT, Z_OPT, ZDELETEDFLAG, ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE,ZGUID,ZTITLE)
                                         values( @Z_ENT, @Z_OPT, @ZDELETEDFLAG, @ZBODY, @ZSTORE, @ZCREATIONDATE, @ZMODIFICATIONDATE,@ZGUID,@ZTITLE )";
             #region Initialize Z_ENT ,LOCAL_NOTES_STORE)
             targetCmd.CommandText = "select Z_ENT from Z_PRIMARYKEY where Z_NAME='Note'";
@@ -375,13 +375,13 @@ namespace BackupLibrary
                     {
                         try
                         {
-                            if(minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                            if(minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                             {
-                                targetCmd.CommandText = insertSql_IOS_8_and_9;
+                                targetCmd.CommandText = version7_9_InsertSql;
                             }
-                            if(minIOSVersion == "5" || minIOSVersion == "6")
+                            if(minIosVersion == MIN_IOS5_VERSION || minIosVersion == MIN_IOS6_VERSION)
                             {
-                                targetCmd.CommandText = insertSql_IOS_ShortVersion;
+                                targetCmd.CommandText = version5_6_InsertSql;
                             }
 
                             targetCmd.Parameters.AddWithValue("@Z_ENT", zNote_ENT );
