@@ -294,13 +294,11 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ZFILENAME", filename);
                             if (Convert.ToInt32(ent) == 5)//Z_ENT is 5 means it is a Attachement objects.
                             {
-                                string p = string.Format("Previews/{0}.png", id);
-                                attachmentPaths.Add(p);
+                                attachmentPaths.Add(string.Format("Previews/{0}.png", id));
                             }
                             else if (Convert.ToInt32(ent) == 8)//Z_ENT is 8 means it is a media objects
                             {
-                                string p = string.Format("Media/{0}/{1}", id, filename);
-                                attachmentPaths.Add(p);
+                                attachmentPaths.Add(string.Format("Media/{0}/{1}", id, filename));
                             }
 
 
