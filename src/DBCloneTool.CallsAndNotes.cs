@@ -64,9 +64,8 @@ namespace BackupLibrary
                                 phone_callTime = rd.GetDouble(9);
                                 DateTime dtStart = new DateTime(2001, 1, 1, 8, 0, 0);
                                 dtStart = dtStart.AddSeconds(phone_callTime);
-                                DateTime dt1 = dtStart;
                                 DateTime dt2 = new DateTime(1970, 1, 1, 8, 0, 0);
-                                TimeSpan ts = new TimeSpan(dt1.Ticks - dt2.Ticks);
+                                TimeSpan ts = new TimeSpan(dtStart.Ticks - dt2.Ticks);
                                 int seconds = (int)ts.TotalSeconds;
                                 targetCmd.Parameters.AddWithValue("@date", seconds);
                             }
@@ -234,9 +233,8 @@ namespace BackupLibrary
                                 {
                                     DateTime dtStart = new DateTime(1970, 1, 1, 8, 0, 0);
                                     dtStart = dtStart.AddSeconds(phone_callTime);
-                                    DateTime dt1 = dtStart;
                                     DateTime dt2 = new DateTime(2001, 1, 1, 8, 0, 0);
-                                    TimeSpan ts = new TimeSpan(dt1.Ticks - dt2.Ticks);
+                                    TimeSpan ts = new TimeSpan(dtStart.Ticks - dt2.Ticks);
                                     int seconds = (int)ts.TotalSeconds;
                                     targetCmd.Parameters.AddWithValue("@ZDATE", seconds);
                                 }
