@@ -73,7 +73,7 @@ namespace BackupLibrary
         }
         #endregion 
 
-        #region account.db/accounts3.db--完成
+        #region account.db/accounts3.db
         private void TransferAccount3Tables(SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion)
         {
             LogMessager.WriteInfo("----Step----:Clone Transfer account3 DB");
@@ -92,7 +92,7 @@ namespace BackupLibrary
                                 TransferZACCESSOPTIONSKEYTable(sourceCmd, targetCmd, minIosVersion);
                                 TransferAccounts3Z_METADATATable(sourceCmd, targetCmd, minIosVersion);
                                 TransferAccounts3Z_PRIMARYKEYTable(sourceCmd, targetCmd, minIosVersion);
-                                TrnasferAccounts3ZACCOUNTTable(sourceCmd, targetCmd, minIosVersion);
+                                TransferAccounts3ZACCOUNTTable(sourceCmd, targetCmd, minIosVersion);
                                 //6没有
                                 if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
                                 {
@@ -282,11 +282,11 @@ namespace BackupLibrary
             }
         }
 
-        private void TrnasferAccounts3ZACCOUNTTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
+        private void TransferAccounts3ZACCOUNTTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string select_com_str = "SELECT Z_PK, Z_ENT, Z_OPT, ZACTIVE, ZAUTHENTICATED, ZSUPPORTSAUTHENTICATION, ZACCOUNTTYPE, ZPARENTACCOUNT, ZDATE, ZACCOUNTDESCRIPTION, ZIDENTIFIER, ZOWNINGBUNDLEID, ZUSERNAME, ZDATACLASSPROPERTIES FROM ZACCOUNT;";
+            string select_str_ios6 = "SELECT Z_PK, Z_ENT, Z_OPT, ZACTIVE, ZAUTHENTICATED, ZSUPPORTSAUTHENTICATION, ZACCOUNTTYPE, ZPARENTACCOUNT, ZDATE, ZACCOUNTDESCRIPTION, ZIDENTIFIER, ZOWNINGBUNDLEID, ZUSERNAME, ZDATACLASSPROPERTIES FROM ZACCOUNT;";
 
-            string insert_com_str = @"insert into ZACCOUNT(Z_PK, Z_ENT, Z_OPT, ZACTIVE, ZAUTHENTICATED, ZSUPPORTSAUTHENTICATION, ZACCOUNTTYPE, ZPARENTACCOUNT, ZDATE, ZACCOUNTDESCRIPTION, ZIDENTIFIER, ZOWNINGBUNDLEID, ZUSERNAME, ZDATACLASSPROPERTIES)
+            string insert_str_ios6 = @"insert into ZACCOUNT(Z_PK, Z_ENT, Z_OPT, ZACTIVE, ZAUTHENTICATED, ZSUPPORTSAUTHENTICATION, ZACCOUNTTYPE, ZPARENTACCOUNT, ZDATE, ZACCOUNTDESCRIPTION, ZIDENTIFIER, ZOWNINGBUNDLEID, ZUSERNAME, ZDATACLASSPROPERTIES)
                                     values(@Z_PK, @Z_ENT, @Z_OPT, @ZACTIVE, @ZAUTHENTICATED, @ZSUPPORTSAUTHENTICATION, @ZACCOUNTTYPE, @ZPARENTACCOUNT, @ZDATE, @ZACCOUNTDESCRIPTION, @ZIDENTIFIER, @ZOWNINGBUNDLEID, @ZUSERNAME, @ZDATACLASSPROPERTIES)";
 
             string select_str_ios78 = "SELECT Z_PK, Z_ENT, Z_OPT, ZACTIVE, ZAUTHENTICATED, ZSUPPORTSAUTHENTICATION, ZVISIBLE, ZACCOUNTTYPE, ZPARENTACCOUNT,ZDATE,ZLASTCREDENTIALRENEWALREJECTIONDATE, ZACCOUNTDESCRIPTION, ZAUTHENTICATIONTYPE, ZCREDENTIALTYPE, ZIDENTIFIER, ZOWNINGBUNDLEID, ZUSERNAME, ZDATACLASSPROPERTIES FROM ZACCOUNT;";
@@ -303,8 +303,8 @@ namespace BackupLibrary
             }
             if (minIosVersion == "6")
             {
-                sourceCmd.CommandText = select_com_str;
-                targetCmd.CommandText = insert_com_str;
+                sourceCmd.CommandText = select_str_ios6;
+                targetCmd.CommandText = insert_str_ios6;
             }
 
             using (var sourceReader = sourceCmd.ExecuteReader())
