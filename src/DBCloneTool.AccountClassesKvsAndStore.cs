@@ -388,13 +388,13 @@ namespace BackupLibrary
 
             ClearTable(targetCmd, "ZMICROPAYMENTCLIENT");
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = selectSQL;
                 targetCmd.CommandText = insertSQL;
             }
 
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = selectSQLios6;
                 targetCmd.CommandText = insertSQLios6;

@@ -94,14 +94,14 @@ namespace BackupLibrary
                                 TransferAccounts3Z_PRIMARYKEYTable(sourceCmd, targetCmd, minIosVersion);
                                 TransferAccounts3ZACCOUNTTable(sourceCmd, targetCmd, minIosVersion);
                                 //6没有
-                                if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+                                if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                                 {
                                     TransferZACCOUNTPROPERTYTable(sourceCmd, targetCmd, minIosVersion);
                                 }
 
                                 TransferAccounts3ZAUTHORIZATIONTable(sourceCmd, targetCmd, minIosVersion);
 
-                                if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+                                if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                                 {
 
                                     TransferZ_1OWNINGACCOUNTTYPESTable(sourceCmd, targetCmd, minIosVersion);
@@ -211,17 +211,17 @@ namespace BackupLibrary
 
             ClearTable(targetCmd, "ZACCOUNTTYPE");
 
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = select_str_ios6;
                 targetCmd.CommandText = insert_str_ios6;
             }
-            if (minIosVersion == "7")
+            if (minIosVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = select_str_ios7;
                 targetCmd.CommandText = insert_str_ios7;
             }
-            if (minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = select_str_ios8;
                 targetCmd.CommandText = insert_str_ios8;
@@ -296,12 +296,12 @@ namespace BackupLibrary
 
             ClearTable(targetCmd, "ZACCOUNT");
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = select_str_ios78;
                 targetCmd.CommandText = insert_str_ios78;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = select_str_ios6;
                 targetCmd.CommandText = insert_str_ios6;
@@ -322,7 +322,7 @@ namespace BackupLibrary
                     double dbl_ZDATE = 0;
                     try
                     {
-                        dbl_ZDATE = minIosVersion == "6" ? sourceReader.GetDouble(8) : sourceReader.GetDouble(9);
+                        dbl_ZDATE = minIosVersion == MIN_IOS6_VERSION ? sourceReader.GetDouble(8) : sourceReader.GetDouble(9);
                     }
                     catch { }
                     if (dbl_ZDATE > 0)

@@ -67,17 +67,17 @@ namespace BackupLibrary
             ClearTable(targetCmd, "ZMICROPAYMENTBASE");
 
             #region ios versions...
-            if (minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sqlRead_ios8;
                 targetCmd.CommandText = sqlWrite_ios8;
             }
-            if (minIosVersion == "7")
+            if (minIosVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = sqlRead_ios7;
                 targetCmd.CommandText = sqlWrite_ios7;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sqlRead_ios6;
                 targetCmd.CommandText = sqlWrite_ios6;
