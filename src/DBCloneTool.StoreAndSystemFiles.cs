@@ -258,8 +258,8 @@ namespace BackupLibrary
         private void TransferPlistFiles(string sourceBackupPath, string targetBackupPath, string sourceIOSVersion, string targetIOSVersion)
         {
             var plistFiles = new List<string>();
-            plistFiles.Add(PREFRENCES_PLIST_NAME);
-            plistFiles.Add(MOBIELGESTALT_PLIST_NAME);
+            plistFiles.Add(PREFERENCES_PLIST_NAME);
+            plistFiles.Add(MOBILEGESTALT_PLIST_NAME);
             plistFiles.Add(PROBE_PLIST_NAME); 
             plistFiles.Add(ACCOUNTSEXIST_PLIST_NAME);
             plistFiles.Add(WIFI_PLIST_NAME);
