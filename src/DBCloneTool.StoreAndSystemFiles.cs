@@ -21,7 +21,7 @@ namespace BackupLibrary
     */
     public partial class DBCloneTool
     {
-        #region  transfer Iitunes_stored2.sqlite functions
+        #region  transfer iTunes_stored2.sqlite functions
 
 
         private void TransferiTunesstored2ZMICROPAYMENTBASETable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
@@ -303,7 +303,7 @@ namespace BackupLibrary
         /// <summary>
         /// 更新目标BackUp下的旧照片相关记录至新的备份中
         /// </summary>
-        /// <param name="sourceBackupPath">待恢复的BakcUp</param>
+        /// <param name="sourceBackupPath">待恢复的BackUp</param>
         /// <param name="targetBackupPath">目标机器的Backup</param>
         /// <param name="toDeviceType">目标机器的类型，0.为正常的iPad设备(iPad3,iPad4,iPad5);1.为iPhone设备（iPhone4~iPhone6）；2.为旧的iPad（iPad1,iPad2）</param>
         /// <param name="isSelect">是否选中照片，true为选择了照片，false为未选择或者没有选择照片项</param>
@@ -353,9 +353,9 @@ namespace BackupLibrary
                 if (targetBackupRecords != null && targetBackupRecords.Count > 0)
                 {
                     IEnumerable<MBFileRecord> sortRecords = targetBackupRecords.OrderBy(t => t.Path);
-                    int index_FormBegin = cloneBackupMBFileRecords.IndexOf(cameraRecord);
-                    if (index_FormBegin >= 0)
-                        cloneBackupMBFileRecords.InsertRange(index_FormBegin + 1, sortRecords);
+                    int cameraRecordIndex = cloneBackupMBFileRecords.IndexOf(cameraRecord);
+                    if (cameraRecordIndex >= 0)
+                        cloneBackupMBFileRecords.InsertRange(cameraRecordIndex + 1, sortRecords);
                     else
                         cloneBackupMBFileRecords.AddRange(sortRecords);
                     foreach (var item in targetBackupRecords)
@@ -532,12 +532,12 @@ namespace BackupLibrary
                 if (needChangeToMbFile != null && sourceMbFile != null)
                 {
                     string toUpdatedFile = Path.Combine(restoreBackupPath, needChangeToMbFile.key);
-                    string sourceMbFile1 = Path.Combine(targetBackupPath, sourceMbFile.key);
-                    if (File.Exists(sourceMbFile1))
+                    string sourceMbFilePath = Path.Combine(targetBackupPath, sourceMbFile.key);
+                    if (File.Exists(sourceMbFilePath))
                     {
                         if (File.Exists(toUpdatedFile))
                             File.Delete(toUpdatedFile);
-                        FileInfo fileInfo = new FileInfo(sourceMbFile1);
+                        FileInfo fileInfo = new FileInfo(sourceMbFilePath);
                         fileInfo.CopyTo(toUpdatedFile);
                         if (File.Exists(toUpdatedFile))
                         {
@@ -575,8 +575,7 @@ namespace BackupLibrary
             int i = 1;
             while (File.Exists(tempMbFilePath))
             {
-                string tmpFilePath = "Manifest-" + i.ToString() + ".mbdb";
-                tempMbFilePath = Path.Combine(targetBackupItemFolder, tmpFilePath);
+                tempMbFilePath = Path.Combine(targetBackupItemFolder, "Manifest-" + i.ToString() + ".mbdb");
                 i++;
             }
             string mbFilePath = Path.Combine(targetBackupItemFolder, "Manifest.mbdb");
@@ -586,8 +585,7 @@ namespace BackupLibrary
             int k = 1;
             while (File.Exists(oldMbFilePath))
             {
-                string tmp = "Manifest-copy-" + k.ToString() + ".mbdb";
-                oldMbFilePath = Path.Combine(targetBackupItemFolder, tmp);
+                oldMbFilePath = Path.Combine(targetBackupItemFolder, "Manifest-copy-" + k.ToString() + ".mbdb");
                 k++;
             }
             try
@@ -611,8 +609,7 @@ namespace BackupLibrary
                 foreach (var item in allDirtyMBFiles)
                 {
                     string mediaFilePath = Path.Combine(targetBackupItemFolder, item.key);
-                    string hash = mbdb.UpdateMBDBContentFileInfo(mediaFilePath, item);
-                    item.DataHash = hash;
+                    item.DataHash = mbdb.UpdateMBDBContentFileInfo(mediaFilePath, item);
                 }
             }
         }
