@@ -77,14 +77,11 @@ namespace BackupLibrary
 
         private static void ModifyChatMessage(SQLiteCommand sourceCmd)
         {
-            string sql1 = "delete from chat where rowid not in (select chat_id from chat_handle_join)";
-            sourceCmd.CommandText = sql1;
+            sourceCmd.CommandText = "delete from chat where rowid not in (select chat_id from chat_handle_join)";
             sourceCmd.ExecuteNonQuery();
-            string sql2 = "delete from message where handle_id!=0 and handle_id not in (select handle_id from chat_handle_join)";
-            sourceCmd.CommandText = sql2;
+            sourceCmd.CommandText = "delete from message where handle_id!=0 and handle_id not in (select handle_id from chat_handle_join)";
             sourceCmd.ExecuteNonQuery();
-            string sql3 = "delete from handle where rowid not in (select handle_id from chat_handle_join)";
-            sourceCmd.CommandText = sql3;
+            sourceCmd.CommandText = "delete from handle where rowid not in (select handle_id from chat_handle_join)";
             sourceCmd.ExecuteNonQuery();
         }
 
@@ -101,8 +98,7 @@ namespace BackupLibrary
                 string backupItemPath = Path.Combine(targetBackupPath, dbKey);
                 if (File.Exists(backupItemPath))
                 {
-                    string newHash = mbdb.UpdateMBDBContentFileInfo(backupItemPath, tmpModel);
-                    tmpModel.DataHash = newHash;
+                    tmpModel.DataHash = mbdb.UpdateMBDBContentFileInfo(backupItemPath, tmpModel);
                 }
             }
             WriteNewBackupItemMbdbFiles(listMBRecord, targetBackupPath);
@@ -117,8 +113,7 @@ namespace BackupLibrary
                     string backupItemPath = Path.Combine(targetBackupPath, tmpRecord.key);
                     if (File.Exists(backupItemPath))
                     {
-                        string newHash = mbdb.UpdateMBDBContentFileInfo(backupItemPath, tmpRecord);
-                        tmpRecord.DataHash = newHash;
+                        tmpRecord.DataHash = mbdb.UpdateMBDBContentFileInfo(backupItemPath, tmpRecord);
                     }
                 }
             }
