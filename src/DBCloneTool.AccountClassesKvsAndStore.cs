@@ -267,15 +267,15 @@ namespace BackupLibrary
 
         #region iTunesstored2
 
-        private void TransferKVSTables(SQLiteConnection sourceConn, SQLiteConnection targetCon, string minIosVersion)
+        private void TransferKVSTables(SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion)
         {
-            using (SQLiteTransaction tra = targetCon.BeginTransaction())
+            using (SQLiteTransaction tra = targetConn.BeginTransaction())
             {
                 sm.WriteInfo("----Step----:Clone Transfer KVS DB");
 
                 using (SQLiteCommand sCmd = new SQLiteCommand(sourceConn))
                 {
-                    using (SQLiteCommand tCmd = new SQLiteCommand(targetCon))
+                    using (SQLiteCommand tCmd = new SQLiteCommand(targetConn))
                     {
                         string selectSQL = "SELECT pid, domain, key, value FROM kvs_value;";
                         string insertSQL = @"Insert into kvs_value(pid, domain, key, value)
