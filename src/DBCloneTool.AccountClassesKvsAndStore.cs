@@ -267,15 +267,15 @@ namespace BackupLibrary
 
         #region iTunesstored2
 
-        private void TransferKVSTables(SQLiteConnection sourceConn, SQLiteConnection targetCon, string minIosVersion)
+        private void TransferKVSTables(SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion)
         {
-            using (SQLiteTransaction tra = targetCon.BeginTransaction())
+            using (SQLiteTransaction tra = targetConn.BeginTransaction())
             {
                 sm.WriteInfo("----Step----:Clone Transfer KVS DB");
 
                 using (SQLiteCommand sCmd = new SQLiteCommand(sourceConn))
                 {
-                    using (SQLiteCommand tCmd = new SQLiteCommand(targetCon))
+                    using (SQLiteCommand tCmd = new SQLiteCommand(targetConn))
                     {
                         string selectSQL = "SELECT pid, domain, key, value FROM kvs_value;";
                         string insertSQL = @"Insert into kvs_value(pid, domain, key, value)
@@ -388,13 +388,13 @@ namespace BackupLibrary
 
             ClearTable(targetCmd, "ZMICROPAYMENTCLIENT");
 
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = selectSQL;
                 targetCmd.CommandText = insertSQL;
             }
 
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = selectSQLios6;
                 targetCmd.CommandText = insertSQLios6;
