@@ -35,9 +35,9 @@ namespace BackupLibrary
                                         @hidden_ancestor_count, @order_index, @external_uuid, @read, @last_modified, @server_id, @sync_key, 
                                         @sync_data, @added, @deleted, @extra_attributes, @fetched_icon, @icon, @dav_generation)";
 
-            string querrBookmarksRecords = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks";
-            string querrBookmarksRecordsy6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks";
-            string querrBookmarksRecordsy5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
+            string queryBookmarksRecordsIOS8 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks";
+            string queryBookmarksRecordsIOS6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks";
+            string queryBookmarksRecordsIOS5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
 
             #region set ios version command
 
@@ -70,23 +70,23 @@ namespace BackupLibrary
             Dictionary<int, string> targetFolderMap = new Dictionary<int, string>();
             if (minIOSVersion == "8" || minIOSVersion == "9")
             {
-                sourceCmd.CommandText = querrBookmarksRecords;
-                targetCmd.CommandText = querrBookmarksRecords;
+                sourceCmd.CommandText = queryBookmarksRecordsIOS8;
+                targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
             if (minIOSVersion == "6")
             {
-                sourceCmd.CommandText = querrBookmarksRecordsy6;
-                targetCmd.CommandText = querrBookmarksRecordsy6;
+                sourceCmd.CommandText = queryBookmarksRecordsIOS6;
+                targetCmd.CommandText = queryBookmarksRecordsIOS6;
             }
             if (minIOSVersion == "7")
             {
-                sourceCmd.CommandText = querrBookmarksRecords;
-                targetCmd.CommandText = querrBookmarksRecords;
+                sourceCmd.CommandText = queryBookmarksRecordsIOS8;
+                targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
             if (minIOSVersion == "5")
             {
-                sourceCmd.CommandText = querrBookmarksRecordsy5;
-                targetCmd.CommandText = querrBookmarksRecordsy5;
+                sourceCmd.CommandText = queryBookmarksRecordsIOS5;
+                targetCmd.CommandText = queryBookmarksRecordsIOS5;
             }
 
             sourceCmd.CommandText += string.Format(" where title not in('Root')");
@@ -120,12 +120,12 @@ namespace BackupLibrary
 
                 Dictionary<int,int> itemUpdateMap=new Dictionary<int, int>();
                 Dictionary<int, int> sourceTargetIDs = new Dictionary<int, int>();
-                foreach (KeyValuePair<int, string> compireTile in sourceFolderMap)
+                foreach (KeyValuePair<int, string> sourceFolder in sourceFolderMap)
                 {
-                    KeyValuePair<int, string> isFoundTitle = targetFolderMap.FirstOrDefault(w => w.Value == compireTile.Value);
-                    if (isFoundTitle.Value != null)
+                    KeyValuePair<int, string> foundFolder = targetFolderMap.FirstOrDefault(w => w.Value == sourceFolder.Value);
+                    if (foundFolder.Value != null)
                     {
-                        itemUpdateMap.Add(compireTile.Key, isFoundTitle.Key);
+                        itemUpdateMap.Add(sourceFolder.Key, foundFolder.Key);
                     }
                 }
                 string portion="";
@@ -133,7 +133,7 @@ namespace BackupLibrary
                 Dictionary<int, int> fUrlUpdate = new Dictionary<int, int>();
                 if(itemUpdateMap.Count>0)
                 {
-                    Dictionary<int, int> fUrlNotSameChildren=new Dictionary<int, int>();
+                    Dictionary<int, int> sameUrlChildren=new Dictionary<int, int>();
                     sourceCmd.CommandText += " and parent={0}";
                     targetCmd.CommandText += " and parent={0}";
                     string sourceChildrenQuery = sourceCmd.CommandText;
@@ -159,12 +159,12 @@ namespace BackupLibrary
                                 string purl = updateItemReader["url"].ToString();
                                 foreach (KeyValuePair<int, string> childItem in childrens)
                                 {
-                                    //find same url(string) and not in fUrlNotSameChildren
+                                    //find same url(string) and not in sameUrlChildren
                                     if (childItem.Value == purl && purl != "")
                                     {
-                                        if (!fUrlNotSameChildren.ContainsKey(Convert.ToInt32(updateItemReader["id"])))
+                                        if (!sameUrlChildren.ContainsKey(Convert.ToInt32(updateItemReader["id"])))
                                         {
-                                            fUrlNotSameChildren.Add(Convert.ToInt32(updateItemReader["id"]), childItem.Key);
+                                            sameUrlChildren.Add(Convert.ToInt32(updateItemReader["id"]), childItem.Key);
                                         }
                                     }
                                 }
@@ -181,9 +181,9 @@ namespace BackupLibrary
                         }
                     }
 
-                    if(fUrlNotSameChildren.Count>0)
+                    if(sameUrlChildren.Count>0)
                     {
-                        foreach(int i in fUrlNotSameChildren.Keys)
+                        foreach(int i in sameUrlChildren.Keys)
                         {
                             portion=portion+i;
                             portion=portion+",";
@@ -194,23 +194,23 @@ namespace BackupLibrary
                         portion=portion.Substring(0,portion.LastIndexOf(","));
                     if (minIOSVersion == "8" || minIOSVersion == "9")
                     {
-                        sourceCmd.CommandText = querrBookmarksRecords;
-                        targetCmd.CommandText = querrBookmarksRecords;
+                        sourceCmd.CommandText = queryBookmarksRecordsIOS8;
+                        targetCmd.CommandText = queryBookmarksRecordsIOS8;
                     }
                     if (minIOSVersion == "6")
                     {
-                        sourceCmd.CommandText = querrBookmarksRecordsy6;
-                        targetCmd.CommandText = querrBookmarksRecordsy6;
+                        sourceCmd.CommandText = queryBookmarksRecordsIOS6;
+                        targetCmd.CommandText = queryBookmarksRecordsIOS6;
                     }
                     if (minIOSVersion == "7")
                     {
-                        sourceCmd.CommandText = querrBookmarksRecords;
-                        targetCmd.CommandText = querrBookmarksRecords;
+                        sourceCmd.CommandText = queryBookmarksRecordsIOS8;
+                        targetCmd.CommandText = queryBookmarksRecordsIOS8;
                     }
                     if (minIOSVersion == "5")
                     {
-                        sourceCmd.CommandText = querrBookmarksRecordsy5;
-                        targetCmd.CommandText = querrBookmarksRecordsy5;
+                        sourceCmd.CommandText = queryBookmarksRecordsIOS5;
+                        targetCmd.CommandText = queryBookmarksRecordsIOS5;
                     }
                     sourceCmd.CommandText += string.Format(" where title not in('Root')");
                     targetCmd.CommandText += string.Format(" where title not in('Root')");
@@ -417,29 +417,29 @@ namespace BackupLibrary
             return updateRecordMap;
         }
 
-        private static bool CompireBookMarksTitle(string sourceTitle, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
+        private static bool CompareBookmarksTitle(string sourceTitle, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
         {
             rowId = -1;
-            string querrBookmarksRecords = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks";
-            string querrBookmarksRecordsy6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks";
-            string querrBookmarksRecordsy5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
+            string queryBookmarksRecordsIOS8 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status, syncable, web_filter_status FROM bookmarks";
+            string queryBookmarksRecordsIOS6 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, local_attributes, fetched_icon, icon, dav_generation, locally_added, archive_status FROM bookmarks";
+            string queryBookmarksRecordsIOS5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
             
             bool isFind=false;
             if (minIOSVersion == "8" || minIOSVersion == "9")
             {
-                targetCmd.CommandText = querrBookmarksRecords;
+                targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
             if (minIOSVersion == "6")
             {
-                targetCmd.CommandText = querrBookmarksRecordsy6;
+                targetCmd.CommandText = queryBookmarksRecordsIOS6;
             }
             if (minIOSVersion == "7")
             {
-                targetCmd.CommandText = querrBookmarksRecords;
+                targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
             if (minIOSVersion == "5")
             {
-                targetCmd.CommandText = querrBookmarksRecordsy5;
+                targetCmd.CommandText = queryBookmarksRecordsIOS5;
             }
             targetCmd.CommandText += string.Format(" where title not in('Root')");
 
@@ -447,8 +447,8 @@ namespace BackupLibrary
             {
                 while (targetCmdReader.Read())
                 {
-                    string compireTitle = targetCmdReader["title"].ToString();
-                    if (compireTitle != sourceTitle)
+                    string targetTitle = targetCmdReader["title"].ToString();
+                    if (targetTitle != sourceTitle)
                     {
                         isFind = false;
                         continue;
