@@ -13,11 +13,11 @@ namespace BackupLibrary
         /// <summary>
         /// 备份语音邮件数据库至APP路径
         /// </summary>
-        /// <param name="minIosVersion">高版本ios版本号</param>
+        /// <param name="sourceIosVersion">源ios版本号</param>
         /// <param name="sourceBackupPath">源备份路径</param>
-        private static void MergeVoiceMailRecords(string minIosVersion, string sourceBackupPath)
+        private static void MergeVoiceMailRecords(string sourceIosVersion, string sourceBackupPath)
         {
-           if ((minIosVersion == "8") || (minIosVersion == "9"))
+           if ((sourceIosVersion == MIN_IOS8_VERSION) || (sourceIosVersion == MIN_IOS9_VERSION))
             { 
                 string voiceMailDBName=System.IO.Path.Combine( sourceBackupPath,VOICE_DB_NAME);
                 if(File.Exists(voiceMailDBName))
@@ -42,10 +42,10 @@ namespace BackupLibrary
         /// <summary>
         /// 短信备份，将源和目标短信数据库备份到app路径下
         /// </summary>
-        /// <param name="minIosVersion"></param>
+        /// <param name="sourceIosVersion"></param>
         /// <param name="sourceBackupPath"></param>
         /// <param name="targetBackupPath"></param>
-        private static void CopyMessageRecords(string minIosVersion, string sourceBackupPath, string targetBackupPath)
+        private static void CopyMessageRecords(string sourceIosVersion, string sourceBackupPath, string targetBackupPath)
         {
             string sourceDBName = System.IO.Path.Combine(sourceBackupPath, MESSAGE_DB_NAME);//源数据库
             string targetDBName = System.IO.Path.Combine(targetBackupPath, MESSAGE_DB_NAME);//目标数据库
@@ -284,10 +284,10 @@ namespace BackupLibrary
         /// <param name="item"></param>
         /// <param name="newItemID"></param>
         /// <param name="sourceTargetCalendarIDs"></param>
-        /// <param name="sourceTagetStoreIDs"></param>
+        /// <param name="sourceTargetStoreIDs"></param>
         /// <param name="sourceCmd"></param>
         /// <param name="targetCmd"></param>
-        private static void InsertOccurrenceCacheRecord(int item, int newItemID, Dictionary<int, int> sourceTargetCalendarIDs, Dictionary<int, int> sourceTagetStoreIDs, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        private static void InsertOccurrenceCacheRecord(int item, int newItemID, Dictionary<int, int> sourceTargetCalendarIDs, Dictionary<int, int> sourceTargetStoreIDs, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             sourceCmd.CommandText = "SELECT day, event_id, calendar_id, store_id, occurrence_date, occurrence_start_date, occurrence_end_date FROM OccurrenceCache where event_id=@event_id;";
             sourceCmd.Parameters.AddWithValue("@event_id", item);
@@ -399,10 +399,10 @@ namespace BackupLibrary
                     targetCmd.CommandText = "select rowid from category where name=@name and entity_type=@entity_type";
                     targetCmd.Parameters.AddWithValue("@name", reader["name"]);
                     targetCmd.Parameters.AddWithValue("@entity_type", reader["entity_type"]);
-                    object count = targetCmd.ExecuteScalar();
-                    if (count != null)
+                    object existingID = targetCmd.ExecuteScalar();
+                    if (existingID != null)
                     {
-                        sourceTargetCategoryIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(count));
+                        sourceTargetCategoryIDs.Add(Convert.ToInt32(reader["rowid"]), Convert.ToInt32(existingID));
                         continue;
                     }
                     //插入目标表category record记录
@@ -433,8 +433,8 @@ namespace BackupLibrary
         /// <param name="minIosVersion"></param>
         private static void InsertAlarmRecord(int item, int newItemID, SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string sql_ios9_more1 = "SELECT ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm where calendaritem_owner_id=@owner_id;";
-            string sql_ios9_more2 = "SELECT ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm where owner_id=@owner_id;";
+            string sql_ios9_more = "SELECT ROWID, trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm where calendaritem_owner_id=@owner_id;";
+            string sql_ios6_ios8 = "SELECT ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id FROM Alarm where owner_id=@owner_id;";
             string sql_ios5 = "SELECT ROWID, trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id FROM Alarm where owner_id=@owner_id;";
 
             string alarm_ios9_more = "insert into Alarm ( trigger_date, trigger_interval, type, calendar_owner_id,calendaritem_owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)\r\n                                        values( @trigger_date, @trigger_interval, @type, @calendar_owner_id, @calendaritem_owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,@UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
@@ -448,16 +448,16 @@ namespace BackupLibrary
             }
             else if (minIosVersion == "9")
             {
-                sourceCmd.CommandText = sql_ios9_more1;
+                sourceCmd.CommandText = sql_ios9_more;
             }
             else
             {
-                sourceCmd.CommandText = sql_ios9_more2;
+                sourceCmd.CommandText = sql_ios6_ios8;
                 sourceCmd.Parameters.AddWithValue("@owner_id", item);
             }
             if ((sIOSVersion.Substring(0, 1) == "9"))
             {
-                sourceCmd.CommandText = sql_ios9_more1;
+                sourceCmd.CommandText = sql_ios9_more;
                 sourceCmd.Parameters.AddWithValue("@owner_id", item);
             }
             int calendarID = -1;
