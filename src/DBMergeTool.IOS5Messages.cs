@@ -15,11 +15,11 @@ namespace BackupLibrary
     public partial class DBMergeTool
     {
 
-        private static int InsertIOS5SMSChat(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, int sourceHandleROWID, Dictionary<string, string> groupMemberDict, byte[] participantBytes)
+        private static int InsertIOS5SMSChat(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, int sourceChatROWID, Dictionary<string, string> groupMemberDict, byte[] participantBytes)
         {
             sourceCmd.CommandText = @"SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle  
                                       FROM chat where ROWID=@ROWID";
-            sourceCmd.Parameters.AddWithValue("@ROWID", sourceHandleROWID);
+            sourceCmd.Parameters.AddWithValue("@ROWID", sourceChatROWID);
 
             int groupid = -1;
 
@@ -113,12 +113,12 @@ namespace BackupLibrary
 
         }
 
-        private static void InsertIOS5SMS(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, int sourceHandleROWID, List<string> participants, int groupId, List<string> attachmentFiles)
+        private static void InsertIOS5SMS(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, int sourceChatROWID, List<string> participants, int groupId, List<string> attachmentFiles)
         {
             sourceCmd.CommandText = @"select h.id,m.rowid ,m.guid, m.text, m.replace, m.service_center, m.handle_id, m.subject, m.country, m.attributedBody, m.version, m.type, m.service, m.account, m.account_guid, m.error, m.date, m.date_read, m.date_delivered, m.is_delivered, m.is_finished, m.is_emote, m.is_from_me, m.is_empty, m.is_delayed, m.is_auto_reply, m.is_prepared, m.is_read, m.is_system_message, m.is_sent, m.has_dd_results, m.is_service_message, m.is_forward, m.was_downgraded, m.is_archive, m.cache_has_attachments, m.cache_roomnames, m.was_data_detected, m.was_deduplicated, m.is_audio_message, m.is_played, m.date_played, m.item_type, m.other_handle, m.group_title, m.group_action_type, m.share_status, m.share_direction, m.is_expirable, m.expire_state, m.message_action_type, m.message_source 
                                                                   from message as m left join handle as h on m.handle_id=h.rowid 
                                                                   where m.rowid in(select message_id from chat_message_join where chat_id=@rowid)";
-            sourceCmd.Parameters.AddWithValue("@rowid", sourceHandleROWID);
+            sourceCmd.Parameters.AddWithValue("@rowid", sourceChatROWID);
 
             List<int> attachmentItems = new List<int>();
 
