@@ -61,7 +61,7 @@ namespace BackupLibrary
 
         public static bool MergeDBRecords(List<int> sourceTableKeyList, string sourceBackupPath, string targetBackupPath, string sourceIOSVersion, string targetIOSVersion, BackupDataBaseEnum backupDatabaseType)
         {
-            string minIosVerion = "";
+            string minIosVersion = "";
             string sourceDatabaseFilePath = "";
             string targetDatabaseFilePath = "";
             string targetDBName = "";
@@ -71,11 +71,11 @@ namespace BackupLibrary
             tIOSVersion = targetIOSVersion;
             if (new Version(sIOSVersion) < new Version(tIOSVersion))
             {
-                minIosVerion = sIOSVersion.Substring(0, 1);
+                minIosVersion = sIOSVersion.Substring(0, 1);
             }
             else
             {
-                minIosVerion = tIOSVersion.Substring(0, 1);
+                minIosVersion = tIOSVersion.Substring(0, 1);
             }
 
             switch (backupDatabaseType)
@@ -191,7 +191,7 @@ namespace BackupLibrary
             string targetConnStr = "Data Source=" + targetDatabaseFilePath + ";Version=3;Foreign Keys=False;";
             LogMessager.WriteInfo("source conn str:" + sourceConnStr);
             LogMessager.WriteInfo("target conn str:" + targetConnStr);
-            LogMessager.WriteInfo("min ios version:" + minIosVerion);
+            LogMessager.WriteInfo("min ios version:" + minIosVersion);
             using (SQLiteConnection sourceConn = new SQLiteConnection(sourceConnStr))
             {
                 sourceConn.Open();
@@ -209,7 +209,7 @@ namespace BackupLibrary
                                 string targetIosVersionNum = targetIOSVersion.Substring(0, 1);
                                 try
                                 {
-                                    DBMergeTool.MergeSMSRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion, sourceBackupPath, targetBackupPath, sourceIosVersionNum, targetIosVersionNum);
+                                    DBMergeTool.MergeSMSRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion, sourceBackupPath, targetBackupPath, sourceIosVersionNum, targetIosVersionNum);
                                 }
                                 catch (Exception ex)
                                 {
@@ -221,8 +221,8 @@ namespace BackupLibrary
                                 
                                 try
                                 {
-                                    Dictionary<int, int> siblingIDOriginalNewMapping = DBMergeTool.MergeContactRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion);
-                                    DBMergeTool.MergeContactHeaders(siblingIDOriginalNewMapping, sourceBackupPath, targetBackupPath, minIosVerion);
+                                    Dictionary<int, int> siblingIDOriginalNewMapping = DBMergeTool.MergeContactRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion);
+                                    DBMergeTool.MergeContactHeaders(siblingIDOriginalNewMapping, sourceBackupPath, targetBackupPath, minIosVersion);
                                     UpdateTargetBackupItemMBDBFile(targetBackupPath, CONTACT_HEADER_DB_NAME);
                                 }
                                 catch (Exception ex)
@@ -235,7 +235,7 @@ namespace BackupLibrary
                             case BackupDataBaseEnum.Notes:
                                 try
                                 {
-                                    DBMergeTool.MergeNoteRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion, sourceBackupPath, targetBackupPath);
+                                    DBMergeTool.MergeNoteRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion, sourceBackupPath, targetBackupPath);
                                 }
                                 catch (Exception ex)
                                 {
@@ -248,7 +248,7 @@ namespace BackupLibrary
 
                                 try
                                 {
-                                    DBMergeTool.MergeCallHistoryRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion, sourceIOSVersion, targetIOSVersion, sourceBackupPath, targetBackupPath);
+                                    DBMergeTool.MergeCallHistoryRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion, sourceIOSVersion, targetIOSVersion, sourceBackupPath, targetBackupPath);
                                     UpdateTargetBackupItemMBDBFile(targetBackupPath, CONTACT_DB_NAME);
                                 }
                                 catch (Exception ex)
@@ -262,7 +262,7 @@ namespace BackupLibrary
                                 
                                 try
                                 {
-                                    DBMergeTool.MergeCalendarRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion);
+                                    DBMergeTool.MergeCalendarRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion);
                                 }
                                 catch (Exception ex)
                                 {
@@ -275,7 +275,7 @@ namespace BackupLibrary
                                 
                                 try
                                 {
-                                    DBMergeTool.MergeVoiceMailRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion);
+                                    DBMergeTool.MergeVoiceMailRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion);
                                 }
                                 catch (Exception ex)
                                 {
@@ -286,7 +286,7 @@ namespace BackupLibrary
                             case BackupDataBaseEnum.Bookmarks:
                                 try
                                 {
-                                    DBMergeTool.MergeBookmarkRecords(sourceTableKeyList, sourceConn, targetConn, minIosVerion);
+                                    DBMergeTool.MergeBookmarkRecords(sourceTableKeyList, sourceConn, targetConn, minIosVersion);
                                 }
                                 catch (Exception ex)
                                 {
@@ -323,7 +323,7 @@ namespace BackupLibrary
                             if (sourceTargetBookmarkIDs != null && sourceTargetBookmarkIDs.Count > 0)
                             {
                                 InsertFolder_ancestorRecords(sourceTargetBookmarkIDs, targetCmd);
-                                UpDateBookmarkNumChildrenColumn(targetCmd);
+                                UpdateBookmarkNumChildrenColumn(targetCmd);
                                 UpdateGenerationTable(targetCmd);
                             }
                         }
@@ -407,7 +407,7 @@ namespace BackupLibrary
             }
         }
 
-        private static void UpDateBookmarkNumChildrenColumn(SQLiteCommand targetCmd)
+        private static void UpdateBookmarkNumChildrenColumn(SQLiteCommand targetCmd)
         {
             targetCmd.CommandText = "update bookmarks set num_children=(select count(id)-2 from bookmarks where parent=0) where id=0";
             targetCmd.ExecuteNonQuery();
