@@ -89,8 +89,8 @@ namespace BackupLibrary
                 targetCmd.CommandText = queryBookmarksRecordsIOS5;
             }
 
-            sourceCmd.CommandText += string.Format(" where title not in('Root')");
-            targetCmd.CommandText += string.Format(" where title not in('Root')");
+            sourceCmd.CommandText += " where title not in('Root')";
+            targetCmd.CommandText += " where title not in('Root')";
 
             using (SQLiteDataReader targetCmdReader = targetCmd.ExecuteReader())
             {
@@ -212,8 +212,8 @@ namespace BackupLibrary
                         sourceCmd.CommandText = queryBookmarksRecordsIOS5;
                         targetCmd.CommandText = queryBookmarksRecordsIOS5;
                     }
-                    sourceCmd.CommandText += string.Format(" where title not in('Root')");
-                    targetCmd.CommandText += string.Format(" where title not in('Root')");
+                    sourceCmd.CommandText += " where title not in('Root')";
+                    targetCmd.CommandText += " where title not in('Root')";
                     sourceCmd.CommandText += " and id not in({0})";
                     sourceCmd.CommandText = string.Format(sourceCmd.CommandText, portion);
                     int count=0;
@@ -441,7 +441,7 @@ namespace BackupLibrary
             {
                 targetCmd.CommandText = queryBookmarksRecordsIOS5;
             }
-            targetCmd.CommandText += string.Format(" where title not in('Root')");
+            targetCmd.CommandText += " where title not in('Root')";
 
             using (SQLiteDataReader targetCmdReader = targetCmd.ExecuteReader())
             {
