@@ -61,38 +61,38 @@ namespace BackupLibrary
                         {
                             #region sql
                             //8.0
-                            string ios8insertSql = @"SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZFACE_TIME_DATA,ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD where z_pk=@z_pk";
+                            string ios8SelectSql = @"SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZFACE_TIME_DATA,ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD where z_pk=@z_pk";
                             //6.0
-                            string ios6insertSql = @"SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call where ROWID=@ROWID";
-                            string ios6_7insertSql = @"SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call where ROWID=@ROWID";
-                            string ios5insertSql = @"SELECT  address, date, duration, flags, id, name, country_code, network_code FROM call where ROWID=@ROWID";
+                            string ios7SelectSql = @"SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call where ROWID=@ROWID";
+                            string ios6SelectSql = @"SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call where ROWID=@ROWID";
+                            string ios5SelectSql = @"SELECT  address, date, duration, flags, id, name, country_code, network_code FROM call where ROWID=@ROWID";
                             #endregion sql
 
                             #region insert8.0
-                            string ios8_8insertSql = @"insert into zcallrecord( Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZFACE_TIME_DATA,ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID)
+                            string ios8InsertSql = @"insert into zcallrecord( Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZFACE_TIME_DATA,ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID)
                                                                      values( @Z_ENT, @Z_OPT, @ZANSWERED, @ZCALLTYPE, @ZDISCONNECTED_CAUSE, @ZNUMBER_AVAILABILITY, @ZORIGINATED, @ZREAD, @ZDATE, @ZFACE_TIME_DATA,@ZDURATION, @ZADDRESS, @ZDEVICE_ID, @ZISO_COUNTRY_CODE, @ZNAME, @ZUNIQUE_ID)";
-                            string ios8_6insertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code, read, assisted,face_time_data,answered) 
+                            string ios7InsertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code, read, assisted,face_time_data,answered) 
                                         values( @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted,@face_time_data,  @answered )";
-                            string ios8_7insertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code, read, assisted,face_time_data) 
+                            string ios6InsertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code, read, assisted,face_time_data) 
                                         values( @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted,@face_time_data)";
-                            string ios8_5insertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code) 
+                            string ios5InsertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code) 
                                         values( @address, @date, @duration, @flags, @id, @name, @country_code, @network_code)";
                             #endregion
                             if (new Version(sourceIOSVersion) >= new Version("8.0"))
                             {
-                                oldCmd.CommandText = ios8insertSql;
+                                oldCmd.CommandText = ios8SelectSql;
                             }
                             if (needUpgradeFrom == "7")
                             {
-                                oldCmd.CommandText = ios6insertSql;
+                                oldCmd.CommandText = ios7SelectSql;
                             }
                             if (needUpgradeFrom == "6")
                             {
-                                oldCmd.CommandText = ios6_7insertSql;
+                                oldCmd.CommandText = ios6SelectSql;
                             }
                             if (needUpgradeFrom == "5")
                             {
-                                oldCmd.CommandText = ios5insertSql;
+                                oldCmd.CommandText = ios5SelectSql;
                             }
                             if (new Version(sourceIOSVersion) >= new Version("8.0"))
                             {
@@ -110,7 +110,7 @@ namespace BackupLibrary
                                     {
                                         if (new Version(targetIOSVersion) >= new Version("8.0"))//8.0->8.0
                                         {
-                                            newCmd.CommandText = ios8_8insertSql;
+                                            newCmd.CommandText = ios8InsertSql;
                                             newCmd.Parameters.AddWithValue("@Z_ENT", oldReader["Z_ENT"]);
                                             newCmd.Parameters.AddWithValue("@Z_OPT", oldReader["Z_OPT"]);
                                             newCmd.Parameters.AddWithValue("@ZANSWERED", oldReader["ZANSWERED"]);
@@ -150,15 +150,15 @@ namespace BackupLibrary
                                         {
                                             if (needUpgradeTo == "7")
                                             {
-                                                newCmd.CommandText = ios8_6insertSql;
+                                                newCmd.CommandText = ios7InsertSql;
                                             }
                                             if (needUpgradeTo == "6")
                                             {
-                                                newCmd.CommandText = ios8_7insertSql;
+                                                newCmd.CommandText = ios6InsertSql;
                                             }
                                             if (needUpgradeTo == "5")
                                             {
-                                                newCmd.CommandText = ios8_5insertSql;
+                                                newCmd.CommandText = ios5InsertSql;
                                             }
 
                                             newCmd.Parameters.AddWithValue("@address", new Version(sourceIOSVersion).Major >= 9 ? Encoding.Default.GetString(oldReader["ZADDRESS"] as byte[]) : oldReader["ZADDRESS"]);
@@ -283,17 +283,17 @@ namespace BackupLibrary
                                             }
                                             if (needUpgradeTo == "7")
                                             {
-                                                newCmd.CommandText = ios8_6insertSql;
+                                                newCmd.CommandText = ios7InsertSql;
                                             }
                                             if (needUpgradeTo == "6")
                                             {
-                                                newCmd.CommandText = ios8_7insertSql;
+                                                newCmd.CommandText = ios6InsertSql;
                                             }
 
                                             //v5.0
                                             if (needUpgradeTo == "5")
                                             {
-                                                newCmd.CommandText = ios8_5insertSql;
+                                                newCmd.CommandText = ios5InsertSql;
                                             }
                                             if (new Version(targetIOSVersion) >= new Version("8.0"))
                                             {
