@@ -14,7 +14,7 @@ namespace BackupLibrary
 {
     public partial class DBMergeTool
     {
-        private static void MergeCallHistoryRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion, string sourceIOSVersion, string targetIOSVersion, string sourceBackupPath, string tagetBackupPath)
+        private static void MergeCallHistoryRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion, string sourceIOSVersion, string targetIOSVersion, string sourceBackupPath, string targetBackupPath)
         {
             #region 获取记录总数
             if (new Version(sourceIOSVersion) >= new Version("8.0"))
@@ -163,12 +163,12 @@ namespace BackupLibrary
 
                                             newCmd.Parameters.AddWithValue("@address", new Version(sourceIOSVersion).Major >= 9 ? Encoding.Default.GetString(oldReader["ZADDRESS"] as byte[]) : oldReader["ZADDRESS"]);
                                             //date
-                                            int secondonds = Convert.ToInt32(oldReader.GetDouble(8));
+                                            int zdateSeconds = Convert.ToInt32(oldReader.GetDouble(8));
                                             DateTime date = new DateTime(2001, 1, 1, 0, 0, 0);
-                                            date = date.AddSeconds(secondonds);
+                                            date = date.AddSeconds(zdateSeconds);
                                             DateTime dateThen = date;
-                                            DateTime nowDateSmp = new DateTime(1970, 01, 01, 0, 0, 0);
-                                            TimeSpan dateDiff = new TimeSpan(dateThen.Ticks - nowDateSmp.Ticks);
+                                            DateTime unixEpoch = new DateTime(1970, 01, 01, 0, 0, 0);
+                                            TimeSpan dateDiff = new TimeSpan(dateThen.Ticks - unixEpoch.Ticks);
                                             int seconds = (int)dateDiff.TotalSeconds;
                                             newCmd.Parameters.AddWithValue("@date", seconds);
                                             newCmd.Parameters.AddWithValue("@duration", oldReader["zduration"]);
@@ -247,14 +247,12 @@ namespace BackupLibrary
                                             }
                                             newCmd.Parameters.AddWithValue("@network_code", "00");
 
-                                            if (minIosVersion != "5")
+                                            if (minIosVersion != MIN_IOS5_VERSION)
                                             {
                                                 newCmd.Parameters.AddWithValue("@assisted", 0);
                                                 if (oldReader["ZFACE_TIME_DATA"] != DBNull.Value)
                                                 {
-                                                    object ZFACE_TIME_DATA = oldReader["ZFACE_TIME_DATA"];
-                                                    byte[] position = IntToByte(Convert.ToInt32(ZFACE_TIME_DATA));
-                                                    newCmd.Parameters.AddWithValue("@face_time_data", position);
+                                                    newCmd.Parameters.AddWithValue("@face_time_data", IntToByte(Convert.ToInt32(oldReader["ZFACE_TIME_DATA"])));
                                                 }
                                                 else
                                                 {
@@ -314,8 +312,8 @@ namespace BackupLibrary
                                                     DateTime datethen = new DateTime(1970, 01, 01, 8, 0, 0);
 
                                                     datethen = datethen.AddSeconds(ret);
-                                                    DateTime nowDateSmp = new DateTime(2001, 01, 01, 8, 0, 0);
-                                                    TimeSpan dateDiff = new TimeSpan(datethen.Ticks - nowDateSmp.Ticks);
+                                                    DateTime referenceDate = new DateTime(2001, 01, 01, 8, 0, 0);
+                                                    TimeSpan dateDiff = new TimeSpan(datethen.Ticks - referenceDate.Ticks);
                                                     double seconds = dateDiff.TotalSeconds;
                                                     newCmd.Parameters.AddWithValue("@ZDATE", seconds);
                                                 }
@@ -323,9 +321,9 @@ namespace BackupLibrary
                                                 {
                                                     newCmd.Parameters.AddWithValue("@ZDATE", DBNull.Value);
                                                 }
-                                                int zduraion = Convert.ToInt32(oldReader["duration"]);
+                                                int zduration = Convert.ToInt32(oldReader["duration"]);
                                                 newCmd.Parameters.AddWithValue("@Z_OPT", 1);
-                                                newCmd.Parameters.AddWithValue("@ZDURATION", zduraion);
+                                                newCmd.Parameters.AddWithValue("@ZDURATION", zduration);
                                                 newCmd.Parameters.AddWithValue("@ZNUMBER_AVAILABILITY", DBNull.Value);
                                                 int flags = Convert.ToInt32(oldReader["flags"]) & 0xFFFF;
                                                 if (new Version(sourceIOSVersion).Major <= 6)
@@ -440,7 +438,7 @@ namespace BackupLibrary
                                                 newCmd.Parameters.AddWithValue("@ZLOCATION", DBNull.Value);
                                                 newCmd.Parameters.AddWithValue("@ZNAME", oldReader["name"]);
                                                 newCmd.Parameters.AddWithValue("@ZREAD", oldReader["read"]);
-                                                if (zduraion > 0)
+                                                if (zduration > 0)
                                                 {
                                                     if (flags == 20 || flags == 21 || flags == 16 || flags == 17 || flags == 65 || flags == 64)
                                                     {
@@ -463,7 +461,7 @@ namespace BackupLibrary
                                             else
                                             {
                                                 newCmd.Parameters.AddWithValue("@address", oldReader["address"]);
-                                                newCmd.Parameters.AddWithValue("@date", (0 == oldReader.GetDouble(1) ? oldReader.GetDouble(1) : oldReader.GetDouble(1)));
+                                                newCmd.Parameters.AddWithValue("@date", oldReader.GetDouble(1));
                                                 newCmd.Parameters.AddWithValue("@duration", oldReader["duration"]);
                                                 //4:incoming,5:outgoing
                                                 if (new Version(targetIOSVersion).Major < new Version(sourceIOSVersion).Major)
@@ -556,10 +554,9 @@ namespace BackupLibrary
                                             {
                                                 try
                                                 {
-                                                    string CallHistory_Z_NAME = "CallRecord";
                                                     newCmd.CommandText = "update Z_PRIMARYKEY set Z_MAX=@Z_MAX where Z_NAME=@Z_NAME";
                                                     newCmd.Parameters.AddWithValue("@Z_MAX", newID);
-                                                    newCmd.Parameters.AddWithValue("@Z_NAME", CallHistory_Z_NAME);
+                                                    newCmd.Parameters.AddWithValue("@Z_NAME", "CallRecord");
                                                     newCmd.ExecuteNonQuery();
                                                 }
                                                 catch (Exception ex)
@@ -578,14 +575,14 @@ namespace BackupLibrary
                         }
                     }
 
-                    Dictionary<int, int> dBConctact = new Dictionary<int, int>();
+                    Dictionary<int, int> callContactIDs = new Dictionary<int, int>();
                     #region update callhistory contact id
                     // Link merged calls to contacts if target iOs.version<8.0
                     //get contact id from by last four phone number like '%2431'
 
                     if (new Version(targetIOSVersion) < new Version("8.0"))
                     {
-                        string connectionString = "Data Source=" + Path.Combine(tagetBackupPath, CONTACT_DB_NAME) + ";Version=3;Foreign Keys=False;";
+                        string connectionString = "Data Source=" + Path.Combine(targetBackupPath, CONTACT_DB_NAME) + ";Version=3;Foreign Keys=False;";
 
                         using (SQLiteConnection newConn = new SQLiteConnection(connectionString))
                         {
@@ -612,9 +609,9 @@ namespace BackupLibrary
                                             object objContactID = updateContact_Cmd.ExecuteScalar();
                                             if (objContactID != null)
                                             {
-                                                if (!dBConctact.ContainsKey(rowId))
+                                                if (!callContactIDs.ContainsKey(rowId))
                                                 {
-                                                    dBConctact.Add(rowId, Convert.ToInt32(objContactID));
+                                                    callContactIDs.Add(rowId, Convert.ToInt32(objContactID));
                                                 }
                                             }
                                         }
@@ -624,11 +621,11 @@ namespace BackupLibrary
                         }
 
 
-                        if (dBConctact.Count > 0)
+                        if (callContactIDs.Count > 0)
                         {
                             try
                             {
-                                foreach (KeyValuePair<int, int> pair in dBConctact)
+                                foreach (KeyValuePair<int, int> pair in callContactIDs)
                                 {
                                     newCmd.CommandText = "update call set id=@id where rowid=@rowid";
                                     newCmd.Parameters.AddWithValue("@rowid", pair.Key);
