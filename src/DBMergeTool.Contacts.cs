@@ -13,7 +13,7 @@ namespace BackupLibrary
     {
         #region CreateTrigger
 
-        private static int UpdatePersonUponLinkInsertionTrigger_Trigger(SQLiteCommand targetCmd, bool isRemove)
+        private static int UpdatePersonUponLinkInsertion_Trigger(SQLiteCommand targetCmd, bool isRemove)
         {
             int result = 0;
             StringBuilder sbSql = new StringBuilder();
@@ -41,7 +41,7 @@ namespace BackupLibrary
             return result;
         }
 
-        private static int UpdatePersonUponLinkUpdateTrigger_Trigger(SQLiteCommand targetCmd, bool isRemove)
+        private static int UpdatePersonUponLinkUpdate_Trigger(SQLiteCommand targetCmd, bool isRemove)
         {
             int result = 0;
             StringBuilder sbSql = new StringBuilder();
@@ -128,17 +128,17 @@ namespace BackupLibrary
 
         #endregion
 
-        #region compire target contact value and source.
+        #region compare target contact value and source.
 
-        private static bool CompireContactName(string sourceName, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
+        private static bool CompareContactName(string sourceName, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
         {
             rowId = -1;
             bool isExisted = false;
-            KeyValuePair<int, string> targerowIdNamePair = targetNameDic.ToList().Find(name => name.Value == sourceName);
-            if (!string.IsNullOrEmpty(targerowIdNamePair.Value))
+            KeyValuePair<int, string> targetRowIdNamePair = targetNameDic.ToList().Find(name => name.Value == sourceName);
+            if (!string.IsNullOrEmpty(targetRowIdNamePair.Value))
             {
                 isExisted = true;
-                rowId = targerowIdNamePair.Key;
+                rowId = targetRowIdNamePair.Key;
             }
             return isExisted;
         }
@@ -182,7 +182,7 @@ namespace BackupLibrary
             }
         }
 
-        private static bool CompireContactValue(string sourcePhoneNum, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
+        private static bool CompareContactValue(string sourcePhoneNum, SQLiteCommand targetCmd, string minIOSVersion, out int rowId)
         {
             rowId = -1;
             bool isExisted = false;
@@ -204,7 +204,7 @@ namespace BackupLibrary
         /// <summary>
         /// Get the same key-string between source database and target database.
         /// </summary>
-        private static Dictionary<int, int> InsertABMutiValueEntryKeyTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        private static Dictionary<int, int> InsertABMultiValueEntryKeyTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             Dictionary<int, string> sourceRow_keystrPair = new Dictionary<int, string>();
             Dictionary<int, int> targetRow_keystrPair = new Dictionary<int, int>();
@@ -243,7 +243,7 @@ namespace BackupLibrary
             return targetRow_keystrPair;
         }
 
-        private static Dictionary<int, int> InsertABMutiValueLableTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
+        private static Dictionary<int, int> InsertABMultiValueLabelTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             Dictionary<int, string> sourceRow_keystrPair = new Dictionary<int, string>();
             Dictionary<int, int> targetRow_keystrPair = new Dictionary<int, int>();
@@ -434,15 +434,15 @@ namespace BackupLibrary
                         using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                         {
                             //disable triggers while inserting
-                            int linkInsertionTrigger = UpdatePersonUponLinkInsertionTrigger_Trigger(targetCmd, true);
-                            int linkUpdateTrigger = UpdatePersonUponLinkUpdateTrigger_Trigger(targetCmd, true);
+                            int linkInsertionTrigger = UpdatePersonUponLinkInsertion_Trigger(targetCmd, true);
+                            int linkUpdateTrigger = UpdatePersonUponLinkUpdate_Trigger(targetCmd, true);
                             int initializeLinkTrigger = InitializePersonLinkField_Trigger(targetCmd, true);
                             int updateLinkTrigger = UpdatePersonLinkField_Trigger(targetCmd, true);
                             try
                             {
                                 GetTargetNameData(targetCmd, minIosVersion);
-                                Dictionary<int, int> sourceTargetLabelIDs = InsertABMutiValueLableTable(sourceCmd, targetCmd);
-                                Dictionary<int, int> sourceTargetEntryKeyIDs = InsertABMutiValueEntryKeyTable(sourceCmd, targetCmd);
+                                Dictionary<int, int> sourceTargetLabelIDs = InsertABMultiValueLabelTable(sourceCmd, targetCmd);
+                                Dictionary<int, int> sourceTargetEntryKeyIDs = InsertABMultiValueEntryKeyTable(sourceCmd, targetCmd);
                                 foreach (int key in sourceTableKeyList)
                                 {
                                     try
@@ -459,7 +459,7 @@ namespace BackupLibrary
                                                 continue;
                                             }
                                             string sourceName = reader["First"].ToString() + reader["Middle"].ToString() + reader["Last"].ToString();
-                                            if (!CompireContactName(sourceName, targetCmd, minIosVersion, out targetRowid))
+                                            if (!CompareContactName(sourceName, targetCmd, minIosVersion, out targetRowid))
                                             {
                                                 targetCmd.CommandText = minIosVersion == "6" ? ios6InsertSql : ios7_9InsertSql;
                                                 targetCmd.Parameters.AddWithValue("@First", reader["First"]);
@@ -521,7 +521,7 @@ namespace BackupLibrary
                                             while (valueReader.Read())
                                             {
                                                 int existedValueUID;
-                                                if (!isNew && CompireContactValue(valueReader["value"].ToString(), targetCmd, minIosVersion, out existedValueUID))
+                                                if (!isNew && CompareContactValue(valueReader["value"].ToString(), targetCmd, minIosVersion, out existedValueUID))
                                                 {
                                                     continue;
                                                 }
@@ -582,11 +582,11 @@ namespace BackupLibrary
                                 //enable the triggers that were there
                                 if (linkInsertionTrigger >= 0)
                                 {
-                                    UpdatePersonUponLinkInsertionTrigger_Trigger(targetCmd, false);
+                                    UpdatePersonUponLinkInsertion_Trigger(targetCmd, false);
                                 }
                                 if (linkUpdateTrigger >= 0)
                                 {
-                                    UpdatePersonUponLinkUpdateTrigger_Trigger(targetCmd, false);
+                                    UpdatePersonUponLinkUpdate_Trigger(targetCmd, false);
                                 }
                                 if (initializeLinkTrigger >= 0)
                                 {
