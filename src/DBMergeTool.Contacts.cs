@@ -146,14 +146,13 @@ namespace BackupLibrary
         private static void GetTargetNameData(SQLiteCommand targetCmd, string minIOSVersion)
         {
             targetNameDic.Clear();
-            string sql = "SELECT rowid,IFNULL(First,'')||IFNULL(Middle,'')||IFNULL(Last,'') as Name FROM ABPerson";
-            targetCmd.CommandText = sql;
-            using (SQLiteDataReader drSourceData = targetCmd.ExecuteReader())
+            targetCmd.CommandText = "SELECT rowid,IFNULL(First,'')||IFNULL(Middle,'')||IFNULL(Last,'') as Name FROM ABPerson";
+            using (SQLiteDataReader drTargetData = targetCmd.ExecuteReader())
             {
-                while (drSourceData.Read())
+                while (drTargetData.Read())
                 {
-                    int iRowId = Convert.ToInt32(drSourceData["rowid"]);
-                    string name = drSourceData["Name"].ToString();
+                    int iRowId = Convert.ToInt32(drTargetData["rowid"]);
+                    string name = drTargetData["Name"].ToString();
                     if (!targetNameDic.ContainsKey(iRowId))
                     {
                         targetNameDic.Add(iRowId, name);
@@ -165,15 +164,14 @@ namespace BackupLibrary
         private static void GetTargetPhoneNum(SQLiteCommand targetCmd, string minIOSVersion, int recordId)
         {
             targetPhoneNumDic.Clear();
-            string sql = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue where record_id=@record_id";
-            targetCmd.CommandText = sql;
+            targetCmd.CommandText = "SELECT UID, record_id, property, identifier, label, value FROM ABMultiValue where record_id=@record_id";
             targetCmd.Parameters.AddWithValue("@record_id", recordId);
-            using (SQLiteDataReader drSourceData = targetCmd.ExecuteReader())
+            using (SQLiteDataReader drTargetData = targetCmd.ExecuteReader())
             {
-                while (drSourceData.Read())
+                while (drTargetData.Read())
                 {
-                    int iRowId = Convert.ToInt32(drSourceData["UID"]);
-                    string phoneNumber = drSourceData["value"].ToString();
+                    int iRowId = Convert.ToInt32(drTargetData["UID"]);
+                    string phoneNumber = drTargetData["value"].ToString();
                     if (!targetPhoneNumDic.ContainsKey(iRowId))
                     {
                         targetPhoneNumDic.Add(iRowId, phoneNumber);
@@ -450,7 +448,7 @@ namespace BackupLibrary
                                         //1.find the contact in target by name, or insert it
                                         int targetRowid = -1;
                                         bool isNew = false;
-                                        sourceCmd.CommandText = minIosVersion == "6" ? ios6SelectSql : ios7_9SelectSql;
+                                        sourceCmd.CommandText = minIosVersion == MIN_IOS6_VERSION ? ios6SelectSql : ios7_9SelectSql;
                                         sourceCmd.Parameters.AddWithValue("@ROWID", key);
                                         using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
                                         {
@@ -461,7 +459,7 @@ namespace BackupLibrary
                                             string sourceName = reader["First"].ToString() + reader["Middle"].ToString() + reader["Last"].ToString();
                                             if (!CompareContactName(sourceName, targetCmd, minIosVersion, out targetRowid))
                                             {
-                                                targetCmd.CommandText = minIosVersion == "6" ? ios6InsertSql : ios7_9InsertSql;
+                                                targetCmd.CommandText = minIosVersion == MIN_IOS6_VERSION ? ios6InsertSql : ios7_9InsertSql;
                                                 targetCmd.Parameters.AddWithValue("@First", reader["First"]);
                                                 targetCmd.Parameters.AddWithValue("@Last", reader["Last"]);
                                                 targetCmd.Parameters.AddWithValue("@Middle", reader["Middle"]);
@@ -496,7 +494,7 @@ namespace BackupLibrary
                                                 targetCmd.Parameters.AddWithValue("@PersonLink", -1);
                                                 targetCmd.Parameters.AddWithValue("@ImageURI", reader["ImageURI"]);
                                                 targetCmd.Parameters.AddWithValue("@IsPreferredName", 1);
-                                                if (minIosVersion != "6")
+                                                if (minIosVersion != MIN_IOS6_VERSION)
                                                 {
                                                     targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                                                     targetCmd.Parameters.AddWithValue("@PhonemeData", reader["PhonemeData"]);
@@ -514,7 +512,7 @@ namespace BackupLibrary
                                         {
                                             GetTargetPhoneNum(targetCmd, minIosVersion, targetRowid);
                                         }
-                                        sourceValueCmd.CommandText = minIosVersion == "6" ? ios6MultiValueSelectSql : ios7_9MultiValueSelectSql;
+                                        sourceValueCmd.CommandText = minIosVersion == MIN_IOS6_VERSION ? ios6MultiValueSelectSql : ios7_9MultiValueSelectSql;
                                         sourceValueCmd.Parameters.AddWithValue("@record_id", key);
                                         using (SQLiteDataReader valueReader = sourceValueCmd.ExecuteReader())
                                         {
@@ -525,13 +523,13 @@ namespace BackupLibrary
                                                 {
                                                     continue;
                                                 }
-                                                targetCmd.CommandText = minIosVersion == "6" ? ios6MultiValueInsertSql : ios7_9MultiValueInsertSql;
+                                                targetCmd.CommandText = minIosVersion == MIN_IOS6_VERSION ? ios6MultiValueInsertSql : ios7_9MultiValueInsertSql;
                                                 targetCmd.Parameters.AddWithValue("@record_id", targetRowid);
                                                 targetCmd.Parameters.AddWithValue("@property", valueReader["property"]);
                                                 targetCmd.Parameters.AddWithValue("@identifier", valueReader["identifier"]);
                                                 targetCmd.Parameters.AddWithValue("@label", valueReader["label"] == DBNull.Value ? DBNull.Value : (object)sourceTargetLabelIDs[Convert.ToInt32(valueReader["label"])]);
                                                 targetCmd.Parameters.AddWithValue("@value", valueReader["value"]);
-                                                if (minIosVersion != "6")
+                                                if (minIosVersion != MIN_IOS6_VERSION)
                                                 {
                                                     targetCmd.Parameters.AddWithValue("@guid", valueReader["guid"]);
                                                 }
@@ -638,13 +636,13 @@ namespace BackupLibrary
         {
             List<int> recordIDs = new List<int>();
             targetCmd.CommandText = "SELECT record_id FROM ABThumbnailImage";
-            using (SQLiteDataReader srcDataReader = targetCmd.ExecuteReader())
+            using (SQLiteDataReader targetReader = targetCmd.ExecuteReader())
             {
-                while (srcDataReader.Read())
+                while (targetReader.Read())
                 {
                     try
                     {
-                        int record_id = Convert.ToInt32(srcDataReader["record_id"]);
+                        int record_id = Convert.ToInt32(targetReader["record_id"]);
                         if (!recordIDs.Contains(record_id))
                             recordIDs.Add(record_id);
                     }
@@ -698,13 +696,13 @@ namespace BackupLibrary
         {
             List<int> recordIDs = new List<int>();
             targetCmd.CommandText = "SELECT record_id FROM ABFullSizeImage";
-            using (SQLiteDataReader srcDataReader = targetCmd.ExecuteReader())
+            using (SQLiteDataReader targetReader = targetCmd.ExecuteReader())
             {
-                while (srcDataReader.Read())
+                while (targetReader.Read())
                 {
                     try
                     {
-                        int record_id = Convert.ToInt32(srcDataReader["record_id"]);
+                        int record_id = Convert.ToInt32(targetReader["record_id"]);
                         if (!recordIDs.Contains(record_id))
                             recordIDs.Add(record_id);
                     }
