@@ -184,15 +184,15 @@ namespace BackupLibrary
         /// <summary>
         /// 传送附件文件
         /// </summary>
-        /// <param name="attachmentFIles">需要传送附件路径</param>
+        /// <param name="attachmentFiles">需要传送附件路径</param>
         /// <param name="sourceBackupPath">源设备备份路径</param>
         /// <param name="targetBackupPath">目标设备备份路径</param>
-        private void TransferAttachmentFiles(List<string> attachmentFIles, string sourceBackupPath, string targetBackupPath)
+        private void TransferAttachmentFiles(List<string> attachmentFiles, string sourceBackupPath, string targetBackupPath)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("-----Step-----:Clone Message copy attachement files");
             List<string> addedFiles = new List<string>();
             //empty return
-            if (attachmentFIles == null || attachmentFIles.Count == 0)
+            if (attachmentFiles == null || attachmentFiles.Count == 0)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo("----Error----:no attachement");
                 return;
@@ -203,7 +203,7 @@ namespace BackupLibrary
             if (sourceMbdbFiles != null)
             {
                 List<string> uniqueList = new List<string>();
-                foreach (var item in attachmentFIles)
+                foreach (var item in attachmentFiles)
                 {
                     GetUniquePath(uniqueList, item.Substring(2));
                 }
@@ -288,15 +288,15 @@ namespace BackupLibrary
         /// <summary>
         /// 传送note附件文件
         /// </summary>
-        /// <param name="attachmentFIles"></param>
+        /// <param name="attachmentFiles"></param>
         /// <param name="sourceBackupPath"></param>
         /// <param name="targetBackupPath"></param>
-        private void TransferNoteAttachement(List<string> attachmentFIles, string sourceBackupPath, string targetBackupPath)
+        private void TransferNoteAttachment(List<string> attachmentFiles, string sourceBackupPath, string targetBackupPath)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("-----Step-----:Clone Note copy attachement files");
             List<string> addedFiles = new List<string>();
             //empty return
-            if (attachmentFIles == null || attachmentFIles.Count == 0)
+            if (attachmentFiles == null || attachmentFiles.Count == 0)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo("----Error----:no attachement");
                 return;
@@ -311,7 +311,7 @@ namespace BackupLibrary
             {
                 //Get Transfer file path array
                 List<string> uniqueList = new List<string>();
-                foreach (var item in attachmentFIles)
+                foreach (var item in attachmentFiles)
                 {
                     GetUniquePath(uniqueList, item, true);
                 }

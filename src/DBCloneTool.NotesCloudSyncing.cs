@@ -327,7 +327,7 @@ namespace BackupLibrary
 
                 if (attachmentPaths.Count > 0)
                 {
-                    TransferNoteAttachement(attachmentPaths, sourcePath, targetPath);
+                    TransferNoteAttachment(attachmentPaths, sourcePath, targetPath);
                 }
             }
             catch (Exception ex)

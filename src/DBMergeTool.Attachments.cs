@@ -108,7 +108,7 @@ namespace BackupLibrary
         /// </summary>
         /// <param name="sourceBackupPath">sourceiphone's itunes backupPath such as "c:/appData/apple/itunes/backup/sourceiphoneID"</param>
         /// <param name="targetBackupPath">targetiphone's itunes backupPath such as "c:/appData/apple/itunes/backup/targetiphoneID"</param>
-        private static void TransferAttachmentFiles(List<string> attachmentFIles, string sourceBackupPath, string targetBackupPath)
+        private static void TransferAttachmentFiles(List<string> attachmentFiles, string sourceBackupPath, string targetBackupPath)
         {
             List<string> addedFiles = new List<string>();
             //read sourceIphone mbdb file
@@ -119,7 +119,7 @@ namespace BackupLibrary
             if (allMbFileRecords != null)
             {
                 List<string> uniquePaths = new List<string>();
-                foreach (string attachmentFile in attachmentFIles)
+                foreach (string attachmentFile in attachmentFiles)
                 {
                     GetUniquePath(uniquePaths, attachmentFile.Substring(2));
                 }
@@ -198,11 +198,11 @@ namespace BackupLibrary
         }
 
 
-        private static void TransferNoteAttachement(List<string> attachmentFIles, string sourceBackupPath, string targetBackupPath)
+        private static void TransferNoteAttachment(List<string> attachmentFiles, string sourceBackupPath, string targetBackupPath)
         {
             LogMessager.WriteInfo("-----Step-----:Merge Note copy attachement files");
             List<string> addedFiles = new List<string>();
-            if (attachmentFIles == null || attachmentFIles.Count == 0)
+            if (attachmentFiles == null || attachmentFiles.Count == 0)
             {
                 LogMessager.WriteInfo("----Error----:no attachement");
                 return;
@@ -216,7 +216,7 @@ namespace BackupLibrary
             if (allMbFileRecords != null)
             {
                 List<string> uniquePaths = new List<string>();
-                foreach (string attachmentFile in attachmentFIles)
+                foreach (string attachmentFile in attachmentFiles)
                 {
                     GetUniquePath(uniquePaths, attachmentFile, true);
                 }

@@ -424,7 +424,7 @@ namespace BackupLibrary
                 }
                 if (attachmentPaths.Count > 0)
                 {
-                    TransferNoteAttachement(attachmentPaths, sPath, tPath);
+                    TransferNoteAttachment(attachmentPaths, sPath, tPath);
                 }
             }
             return result;
