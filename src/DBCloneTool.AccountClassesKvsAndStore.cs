@@ -18,7 +18,7 @@ namespace BackupLibrary
                                     values(@Z_4SYNCABLETYPES, @Z_6SYNCABLEDATACLASSES )";
 
             ClearTable(targetCmd, "Z_4SYNCABLEDATACLASSES");
-            if ((new Version(sIOSVersion) >= new Version("9.0")))
+            if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 sourceCmd.CommandText = selectSQLSystem;
             }
@@ -27,7 +27,7 @@ namespace BackupLibrary
                 sourceCmd.CommandText = selectSQLcloud;
             }
 
-            if ((new Version(tIOSVersion) >= new Version("9.0")))
+            if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 targetCmd.CommandText = insertSQLsystem;
             }
@@ -43,15 +43,15 @@ namespace BackupLibrary
                     try
                     {
                         targetCmd.Parameters.AddWithValue("@Z_4SYNCABLETYPES", reader["Z_4SYNCABLETYPES"]);
-                        if ((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0")))
+                        if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
                         {
                             targetCmd.Parameters.AddWithValue("@Z_7SYNCABLEDATACLASSES", reader["Z_7SYNCABLEDATACLASSES"]);
                         }
-                        else if (((new Version(tIOSVersion) < new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0"))))
+                        else if (((new Version(tIOSVersion) < new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))))
                         {
                             targetCmd.Parameters.AddWithValue("@Z_6SYNCABLEDATACLASSES", reader["Z_7SYNCABLEDATACLASSES"]);
                         }
-                        else if (((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) < new Version("9.0"))))
+                        else if (((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) < new Version(MIN_IOS9_VERSION + ".0"))))
                         {
                             targetCmd.Parameters.AddWithValue("@Z_7SYNCABLEDATACLASSES", reader["Z_6SYNCABLEDATACLASSES"]);
                         }
@@ -80,7 +80,7 @@ namespace BackupLibrary
                                     values(@Z_4SUPPORTEDTYPES, @Z_6SUPPORTEDDATACLASSES )";
 
             ClearTable(targetCmd, "Z_4SUPPORTEDDATACLASSES");
-            if ((new Version(sIOSVersion) >= new Version("9.0")))
+            if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 sourceCmd.CommandText = selectSQLSystem;
             }
@@ -89,7 +89,7 @@ namespace BackupLibrary
                 sourceCmd.CommandText = selectSQLcloud;
             }
 
-            if ((new Version(tIOSVersion) >= new Version("9.0")))
+            if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 targetCmd.CommandText = insertSQLsystem;
             }
@@ -105,15 +105,15 @@ namespace BackupLibrary
                     try
                     {
                         targetCmd.Parameters.AddWithValue("@Z_4SUPPORTEDTYPES", reader["Z_4SUPPORTEDTYPES"]);
-                        if ((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0")))
+                        if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
                         {
                             targetCmd.Parameters.AddWithValue("@Z_7SUPPORTEDDATACLASSES", reader["Z_7SUPPORTEDDATACLASSES"]);
                         }
-                        else if (((new Version(tIOSVersion) < new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0"))))
+                        else if (((new Version(tIOSVersion) < new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))))
                         {
                             targetCmd.Parameters.AddWithValue("@Z_6SUPPORTEDDATACLASSES", reader["Z_7SUPPORTEDDATACLASSES"]);
                         }
-                        else if (((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) < new Version("9.0"))))
+                        else if (((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) < new Version(MIN_IOS9_VERSION + ".0"))))
                         {
                             targetCmd.Parameters.AddWithValue("@Z_7SUPPORTEDDATACLASSES", reader["Z_6SUPPORTEDDATACLASSES"]);
                         }
@@ -142,7 +142,7 @@ namespace BackupLibrary
                                     values(@Z_2PROVISIONEDACCOUNTS, @Z_6PROVISIONEDDATACLASSES )";
 
             ClearTable(targetCmd, "Z_2PROVISIONEDDATACLASSES");
-            if ((new Version(sIOSVersion) >= new Version("9.0")))
+            if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 sourceCmd.CommandText = selectSQLSystem;
             }
@@ -151,7 +151,7 @@ namespace BackupLibrary
                 sourceCmd.CommandText = selectSQLcloud;
             }
 
-            if ((new Version(tIOSVersion) >= new Version("9.0")))
+            if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 targetCmd.CommandText = insertSQLsystem;
             }
@@ -165,15 +165,15 @@ namespace BackupLibrary
                 while (reader.Read())
                 {
                     targetCmd.Parameters.AddWithValue("@Z_2PROVISIONEDACCOUNTS", reader["Z_2PROVISIONEDACCOUNTS"]);
-                    if ((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0")))
+                    if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
                     {
                         targetCmd.Parameters.AddWithValue("@Z_7PROVISIONEDDATACLASSES", reader["Z_7PROVISIONEDDATACLASSES"]);
                     }
-                    else if (((new Version(tIOSVersion) < new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0"))))
+                    else if (((new Version(tIOSVersion) < new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))))
                     {
                         targetCmd.Parameters.AddWithValue("@Z_6PROVISIONEDDATACLASSES", reader["Z_7PROVISIONEDDATACLASSES"]);
                     }
-                    else if (((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) < new Version("9.0"))))
+                    else if (((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) < new Version(MIN_IOS9_VERSION + ".0"))))
                     {
                         targetCmd.Parameters.AddWithValue("@Z_7PROVISIONEDDATACLASSES", reader["Z_6PROVISIONEDDATACLASSES"]);
                     }
@@ -197,7 +197,7 @@ namespace BackupLibrary
                                     values(@Z_2ENABLEDACCOUNTS, @Z_6ENABLEDDATACLASSES )";
 
             ClearTable(targetCmd, "Z_2ENABLEDDATACLASSES");
-            if ((new Version(sIOSVersion) >= new Version("9.0")))
+            if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 sourceCmd.CommandText = selectSQLSystem;
             }
@@ -206,7 +206,7 @@ namespace BackupLibrary
                 sourceCmd.CommandText = selectSQLcloud;
             }
 
-            if ((new Version(tIOSVersion) >= new Version("9.0")))
+            if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
                 targetCmd.CommandText = insertSQLsystem;
             }
@@ -220,15 +220,15 @@ namespace BackupLibrary
                 while (reader.Read())
                 {
                     targetCmd.Parameters.AddWithValue("@Z_2ENABLEDACCOUNTS", reader["Z_2ENABLEDACCOUNTS"]);
-                    if ((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0")))
+                    if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
                     {
                         targetCmd.Parameters.AddWithValue("@Z_7ENABLEDDATACLASSES", reader["Z_7ENABLEDDATACLASSES"]);
                     }
-                    else if (((new Version(tIOSVersion) < new Version("9.0")) && (new Version(sIOSVersion) >= new Version("9.0"))))
+                    else if (((new Version(tIOSVersion) < new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))))
                     {
                         targetCmd.Parameters.AddWithValue("@Z_6ENABLEDDATACLASSES", reader["Z_7ENABLEDDATACLASSES"]);
                     }
-                    else if (((new Version(tIOSVersion) >= new Version("9.0")) && (new Version(sIOSVersion) < new Version("9.0"))))
+                    else if (((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")) && (new Version(sIOSVersion) < new Version(MIN_IOS9_VERSION + ".0"))))
                     {
                         targetCmd.Parameters.AddWithValue("@Z_7ENABLEDDATACLASSES", reader["Z_6ENABLEDDATACLASSES"]);
                     }
@@ -410,7 +410,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@Z_ENT", reader["Z_ENT"]);
                         targetCmd.Parameters.AddWithValue("@Z_OPT", reader["Z_OPT"]);
 
-                        if ((new Version(minIosVersion + ".0") >= new Version("7.0")))
+                        if ((new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0")))
                         {
 
                             targetCmd.Parameters.AddWithValue("@ZALLOWSBOOTSTRAPCELLULARDATA", reader["ZALLOWSBOOTSTRAPCELLULARDATA"]);

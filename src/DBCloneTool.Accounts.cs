@@ -243,7 +243,7 @@ namespace BackupLibrary
                     targetCmd.Parameters.AddWithValue("@ZIDENTIFIER", sourceReader["ZIDENTIFIER"]);
 
 
-                    if (new Version(minIosVersion + ".0") >= new Version("8.0"))
+                    if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS8_VERSION + ".0"))
                     {
                         targetCmd.Parameters.AddWithValue("@ZENCRYPTACCOUNTPROPERTIES", sourceReader["ZENCRYPTACCOUNTPROPERTIES"]);
                         targetCmd.Parameters.AddWithValue("@ZOWNINGBUNDLEID", sourceReader["ZOWNINGBUNDLEID"]);
@@ -333,7 +333,7 @@ namespace BackupLibrary
                     {
                         targetCmd.Parameters.AddWithValue("@ZDATE", DBNull.Value);
                     }
-                    if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                    if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                     {
                         double dbl_ZLASTCREDENTIALRENEWALREJECTIONDATE = 0;
                         try

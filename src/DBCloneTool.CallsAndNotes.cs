@@ -22,12 +22,12 @@ namespace BackupLibrary
             }           
 
             //新建备份store.sqlitedb中的ZCALLRECORD
-            if (new Version(targetIOSVersion) >= new Version("8.0"))
+            if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
             {
                 ClearTable(targetCmd, "ZCALLRECORD");
             }
 
-            if (new Version(sourceIOSVersion) >= new Version("8.0") && new Version(targetIOSVersion) < new Version("8.0"))
+            if (new Version(sourceIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0") && new Version(targetIOSVersion) < new Version(MIN_IOS8_VERSION + ".0"))
             {
                 string iOS8SelectCallSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
                 string iOS7InsertCallSql = "insert into call( address, date, duration, flags, id, name,  network_code, read, assisted,face_time_data, answered) \r\n                                        values( @address, @date, @duration, @flags, @id, @name,  @network_code, @read, @assisted,@face_time_data, @answered )";
@@ -49,7 +49,7 @@ namespace BackupLibrary
                     {
                         while (rd.Read())
                         {
-                            if (sIOSVersion == "9")
+                            if (sIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@address", System.Text.Encoding.Default.GetString(rd["ZADDRESS"] as byte[]));
                             }
@@ -80,7 +80,7 @@ namespace BackupLibrary
                             }
                             targetCmd.Parameters.AddWithValue("@duration", rd["ZDURATION"]);
                             //flags 5=isinput,4=isoutput
-                            if (tIOSVersion == "6")
+                            if (tIOSVersion == MIN_IOS6_VERSION)
                             {
                                 int originated = Convert.ToInt32(rd["ZORIGINATED"]);
                                 if (originated == 1)
@@ -88,7 +88,7 @@ namespace BackupLibrary
                                 if (originated == 0)
                                     targetCmd.Parameters.AddWithValue("@flags", 4);
                             }
-                            else if (tIOSVersion == "7")
+                            else if (tIOSVersion == MIN_IOS7_VERSION)
                             {
                                 int ZORIGINATED = Convert.ToInt32(rd["ZORIGINATED"]);
                                 int ZCALLTYPE = Convert.ToInt32(rd["ZCALLTYPE"]);
@@ -122,7 +122,7 @@ namespace BackupLibrary
                 UpdateCallHistoryContact(targetCmd);
             }
             //if source version and target version less than 8.0
-            else if (new Version(sourceIOSVersion) < new Version("8.0") && new Version(targetIOSVersion) < new Version("8.0"))
+            else if (new Version(sourceIOSVersion) < new Version(MIN_IOS8_VERSION + ".0") && new Version(targetIOSVersion) < new Version(MIN_IOS8_VERSION + ".0"))
             {
                 string iOS7SelectCallSql = "select ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call";
                 string iOS7InsertCallSql = "insert into call(ROWID, address, date, duration, flags, id, name,country_code, network_code, read, assisted, face_time_data,originalAddress,answered) \r\n                                        values(@ROWID, @address, @date, @duration, @flags, @id, @name, @country_code, @network_code, @read, @assisted, @face_time_data,@originalAddress,@answered)";
@@ -175,20 +175,20 @@ namespace BackupLibrary
             }
 
             //version必须如此判断，如果source为8，target为6时，就不能进入此循环，会影响call表中的数据，此分支代码不能少，其是解决source为6,8; target为8
-            if (new Version(targetIOSVersion) >= new Version("8.0"))
+            if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
             {
                 string iOS6SelectCallSql = "SELECT ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress FROM call;";
                 string iOS7SelectCallSql = "SELECT  address, date, duration, flags, id, name, country_code, network_code, read, assisted, face_time_data, originalAddress, answered FROM call";
                 string iOS8SelectCallSql = "SELECT  Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZDISCONNECTED_CAUSE, ZFACE_TIME_DATA, ZNUMBER_AVAILABILITY, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZDEVICE_ID, ZISO_COUNTRY_CODE, ZNAME, ZUNIQUE_ID FROM ZCALLRECORD";
-                if (new Version(sourceIOSVersion) < new Version("8.0"))
+                if (new Version(sourceIOSVersion) < new Version(MIN_IOS8_VERSION + ".0"))
                 {
                     targetCmd.CommandText = "select Z_ENT from Z_PRIMARYKEY where Z_NAME='CallRecord'";
                     object oZ_ENT = targetCmd.ExecuteScalar();
 
-                    if (sourceIOSVersion.Substring(0, 1) == "7")
+                    if (sourceIOSVersion.Substring(0, 1) == MIN_IOS7_VERSION)
                         sourceCmd.CommandText = iOS7SelectCallSql;
 
-                    if (sourceIOSVersion.Substring(0, 1) == "6")
+                    if (sourceIOSVersion.Substring(0, 1) == MIN_IOS6_VERSION)
                         sourceCmd.CommandText = iOS6SelectCallSql;
 
                     targetCmd.CommandText = "insert into ZCALLRECORD(Z_ENT,Z_OPT, ZANSWERED,ZCALLTYPE,ZADDRESS,ZDATE,ZDURATION,ZNUMBER_AVAILABILITY,ZORIGINATED,ZISO_COUNTRY_CODE,ZNAME,ZREAD,ZFACE_TIME_DATA,ZUNIQUE_ID)\r\n                                             values(@Z_ENT,@Z_OPT,@ZANSWERED,@ZCALLTYPE,@ZADDRESS,@ZDATE,@ZDURATION,@ZNUMBER_AVAILABILITY,@ZORIGINATED,@ZISO_COUNTRY_CODE,@ZNAME,@ZREAD,@ZFACE_TIME_DATA,@ZUNIQUE_ID)";
@@ -201,7 +201,7 @@ namespace BackupLibrary
                                 targetCmd.Parameters.AddWithValue("@Z_ENT", oZ_ENT);
                                 targetCmd.Parameters.AddWithValue("@Z_OPT", 1);
 
-                                if (sIOSVersion == "7")
+                                if (sIOSVersion == MIN_IOS7_VERSION)
                                     targetCmd.Parameters.AddWithValue("@ZANSWERED", rd["answered"]);
                                 else if (Convert.ToInt32(rd["flags"]) == 4 && Convert.ToInt32(rd["duration"]) > 0)
                                     targetCmd.Parameters.AddWithValue("@ZANSWERED", 1);
@@ -211,7 +211,7 @@ namespace BackupLibrary
                                 //device call type
                                 targetCmd.Parameters.AddWithValue("@ZCALLTYPE", (rd["face_time_data"] == System.DBNull.Value) ? 1 : 8);
 
-                                if (tIOSVersion == "9")
+                                if (tIOSVersion == MIN_IOS9_VERSION)
                                 {
                                     targetCmd.Parameters.AddWithValue("@ZADDRESS", System.Text.Encoding.Default.GetBytes(rd["address"].ToString()));
                                 }
@@ -247,7 +247,7 @@ namespace BackupLibrary
                                 targetCmd.Parameters.AddWithValue("@ZNUMBER_AVAILABILITY", 0);
 
                                 //flags
-                                if (sourceIOSVersion.Substring(0, 1) == "6")
+                                if (sourceIOSVersion.Substring(0, 1) == MIN_IOS6_VERSION)
                                 {
                                     int flags = Convert.ToInt32(rd["flags"]);
                                     if (flags == 5)
@@ -255,7 +255,7 @@ namespace BackupLibrary
                                     if (flags == 4)
                                         targetCmd.Parameters.AddWithValue("@ZORIGINATED", 0);
                                 }
-                                else if (sIOSVersion == "7")
+                                else if (sIOSVersion == MIN_IOS7_VERSION)
                                 {
                                     int flags = Convert.ToInt32(rd["flags"]);
                                     if (flags == 16)
@@ -268,7 +268,7 @@ namespace BackupLibrary
                                     }
                                 }
 
-                                if ((sIOSVersion == "6") || (sIOSVersion == "7"))
+                                if ((sIOSVersion == MIN_IOS6_VERSION) || (sIOSVersion == MIN_IOS7_VERSION))
                                 {
                                     if (Convert.ToInt32(rd["country_code"]) == 460)
                                         targetCmd.Parameters.AddWithValue("@ZISO_COUNTRY_CODE", "cn");
@@ -374,7 +374,7 @@ namespace BackupLibrary
                     }
                 }
 
-                if (new Version(targetIOSVersion) >= new Version("8.0"))
+                if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                 {
                     //Call中目前只有这一张表需要修复主键对应关系表，故将代码放在此处执行，如有其它表需要相关数据修复，应放在循环的外层执行。
                     #region update Z_PRIMARYKEY
@@ -464,7 +464,7 @@ namespace BackupLibrary
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Transfer note DB");
             //For IOS9
-            if (new Version(sIOSVersion) >= new Version("9.0") && new Version(tIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0") && new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 using (SQLiteCommand sourceCmd = new SQLiteCommand(sourceConn))
                 {
@@ -490,7 +490,7 @@ namespace BackupLibrary
                 }
             }
             //For IOS8
-            else if (new Version(sIOSVersion) < new Version("9.0") && new Version(tIOSVersion) < new Version("9.0"))
+            else if (new Version(sIOSVersion) < new Version(MIN_IOS9_VERSION + ".0") && new Version(tIOSVersion) < new Version(MIN_IOS9_VERSION + ".0"))
             {
                 using (SQLiteCommand sourceCmd = new SQLiteCommand(sourceConn))
                 {
@@ -503,7 +503,7 @@ namespace BackupLibrary
                     }
                 }
             }
-            else if (new Version(sIOSVersion) >= new Version("9.0") && new Version(tIOSVersion) < new Version("9.0"))
+            else if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0") && new Version(tIOSVersion) < new Version(MIN_IOS9_VERSION + ".0"))
             {
                 using (SQLiteCommand sourceCmd = new SQLiteCommand(sourceConn))
                 {

@@ -28,12 +28,12 @@ namespace BackupLibrary
             ClearTable(targetCmd, "chat");
             //reset chat table's ID
             ResetAutoIncrementValue(targetCmd, "chat", 0);
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sqlSourceII;
                 targetCmd.CommandText = sqlTargetII;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sqlSourceI;
                 targetCmd.CommandText = sqlTargetI;
@@ -94,12 +94,12 @@ namespace BackupLibrary
                                                         values(@ROWID,@guid,@created_date,@start_date,@filename,@uti,@mime_type,@transfer_state,@is_outgoing,@user_info,@transfer_name,@total_bytes)";
             string sqlTargetI = @"Insert into attachment(ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing) 
                                                         values(@ROWID,@guid,@created_date,@start_date,@filename,@uti,@mime_type,@transfer_state,@is_outgoing)";
-            if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sqlSourceII;
                 targetCmd.CommandText = sqlTargetII;
             }
-            if (minIosVersion == "6")
+            if (minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sqlSourceI;
                 targetCmd.CommandText = sqlTargetI;

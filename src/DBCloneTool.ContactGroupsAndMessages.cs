@@ -51,7 +51,7 @@ namespace BackupLibrary
                                                         values(@ROWID, @Name, @ExternalIdentifier, @StoreID, @ExternalModificationTag, @ExternalRepresentation, @ExternalUUID )";
 
             ClearTable(targetCmd, "ABGroup");
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 sourceCmd.CommandText = sSql;
             }
@@ -59,7 +59,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = sSql2;
             }
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 targetCmd.CommandText = tSql;
             }
@@ -80,7 +80,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@ExternalModificationTag", reader["ExternalModificationTag"]);
                         targetCmd.Parameters.AddWithValue("@ExternalRepresentation", reader["ExternalRepresentation"]);
                         targetCmd.Parameters.AddWithValue("@ExternalUUID", reader["ExternalUUID"]);
-                        if (new Version(sIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }
@@ -103,7 +103,7 @@ namespace BackupLibrary
                                                     values(@ROWID, @AccountIdentifier, @Flags, @DefaultSourceID)";
 
             ClearTable(targetCmd, "ABAccount");
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 sourceCmd.CommandText = sSql;
             }
@@ -111,7 +111,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = sSql2;
             }
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 targetCmd.CommandText = tSql;
             }
@@ -129,7 +129,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@AccountIdentifier", reader["AccountIdentifier"]);
                         targetCmd.Parameters.AddWithValue("@Flags", reader["Flags"]);
                         targetCmd.Parameters.AddWithValue("@DefaultSourceID", reader["DefaultSourceID"]);
-                        if (new Version(sIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }

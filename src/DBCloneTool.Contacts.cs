@@ -269,7 +269,7 @@ namespace BackupLibrary
                 "insert into ABStore(ROWID, Name, ExternalIdentifier, Type, ConstraintsPath, ExternalModificationTag, ExternalSyncTag, StoreInternalIdentifier, AccountID, Enabled, SyncData, MeIdentifier, Capabilities)  values(@ROWID, @Name, @ExternalIdentifier, @Type, @ConstraintsPath, @ExternalModificationTag, @ExternalSyncTag, @StoreInternalIdentifier, @AccountID, @Enabled, @SyncData, @MeIdentifier, @Capabilities )";
             string ios9InsertSql =
                 "insert into ABStore(ROWID, Name, ExternalIdentifier, Type, ConstraintsPath, ExternalModificationTag, ExternalSyncTag, StoreInternalIdentifier, AccountID, Enabled, SyncData, MeIdentifier, Capabilities,guid) values(@ROWID, @Name, @ExternalIdentifier, @Type, @ConstraintsPath, @ExternalModificationTag, @ExternalSyncTag, @StoreInternalIdentifier, @AccountID, @Enabled, @SyncData, @MeIdentifier, @Capabilities,@guid )";
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 sourceCmd.CommandText = ios9SelectSql;
             }
@@ -277,7 +277,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = ios6_8SelectSql;
             }
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 targetCmd.CommandText = ios9InsertSql;
             }
@@ -307,7 +307,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@MeIdentifier", reader["MeIdentifier"]);
                         targetCmd.Parameters.AddWithValue("@Capabilities", reader["Capabilities"]);
 
-                        if (new Version(sIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }
@@ -434,7 +434,7 @@ namespace BackupLibrary
             string ios9InsertSql =
                 "insert into ABPersonLink(ROWID, PreferredImagePersonID, PreferredNamePersonID,guid) values(@ROWID, @PreferredImagePersonID, @PreferredNamePersonID,@guid )";
             ClearTable(targetCmd, "ABPersonLink");
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 sourceCmd.CommandText = ios9SelectSql;
             }
@@ -442,7 +442,7 @@ namespace BackupLibrary
             {
                 sourceCmd.CommandText = ios6_8SelectSql;
             }
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 targetCmd.CommandText = ios9InsertSql;
             }
@@ -460,7 +460,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@PreferredImagePersonID",
                             reader["PreferredImagePersonID"]);
                         targetCmd.Parameters.AddWithValue("@PreferredNamePersonID", reader["PreferredNamePersonID"]);
-                        if (new Version(sIOSVersion) >= new Version("9.0"))
+                        if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@guid", reader["guid"]);
                         }

@@ -106,7 +106,7 @@ namespace BackupLibrary
                         double tZinsertdate = 0;
                         try
                         {
-                            tZinsertdate = new Version(minIosVersion + ".0") >= new Version("8.0") ? myReader.GetDouble(9) : myReader.GetDouble(8);
+                            tZinsertdate = new Version(minIosVersion + ".0") >= new Version(MIN_IOS8_VERSION + ".0") ? myReader.GetDouble(9) : myReader.GetDouble(8);
                         }
                         catch
                         {
@@ -122,7 +122,7 @@ namespace BackupLibrary
                         double tZorigpurchdate = 0;
                         try
                         {
-                            tZorigpurchdate = new Version(minIosVersion + ".0") >= new Version("8.0") ? myReader.GetDouble(10) : myReader.GetDouble(9);
+                            tZorigpurchdate = new Version(minIosVersion + ".0") >= new Version(MIN_IOS8_VERSION + ".0") ? myReader.GetDouble(10) : myReader.GetDouble(9);
                         }
                         catch
                         {
@@ -138,7 +138,7 @@ namespace BackupLibrary
                         double tZpurday = 0;
                         try
                         {
-                            tZpurday = new Version(minIosVersion + ".0") >= new Version("8.0") ? myReader.GetDouble(11) : myReader.GetDouble(10);
+                            tZpurday = new Version(minIosVersion + ".0") >= new Version(MIN_IOS8_VERSION + ".0") ? myReader.GetDouble(11) : myReader.GetDouble(10);
                         }
                         catch
                         {
@@ -153,14 +153,14 @@ namespace BackupLibrary
                         }
 
                         targetCmd.Parameters.AddWithValue("@ZACTIONPARAMS", myReader["ZACTIONPARAMS"]);
-                        if (new Version(minIosVersion + ".0") >= new Version("7.0"))
+                        if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS7_VERSION + ".0"))
                         {
                             targetCmd.Parameters.AddWithValue("@ZAPPLICATIONUSERNAME", myReader["ZAPPLICATIONUSERNAME"]);
 
                             targetCmd.Parameters.AddWithValue("@ZPARTNERIDENTIFIER", myReader["ZPARTNERIDENTIFIER"]);
                             targetCmd.Parameters.AddWithValue("@ZPARTNERTRANSACTIONIDENTIFIER", myReader["ZPARTNERTRANSACTIONIDENTIFIER"]);
 
-                            if (new Version(minIosVersion + ".0") >= new Version("8.0"))
+                            if (new Version(minIosVersion + ".0") >= new Version(MIN_IOS8_VERSION + ".0"))
                             {
                                 targetCmd.Parameters.AddWithValue("@ZSUPPORTSDEFERREDPAYMENT", myReader["ZSUPPORTSDEFERREDPAYMENT"]);
 

@@ -27,12 +27,12 @@ namespace BackupLibrary
             string targetCmdText_ios_6 = @"Insert into attachment(guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing) 
                                                         values(@guid,@created_date,@start_date,@filename,@uti,@mime_type,@transfer_state,@is_outgoing)";
             string insertCmdText = "";
-            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sourceCmdText_ios_7;
                 insertCmdText = targetCmdText_ios_7;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sourceCmdText_ios_6;
                 insertCmdText = targetCmdText_ios_6;
@@ -59,7 +59,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@mime_type", sourceCmdReader["mime_type"]);
                         targetCmd.Parameters.AddWithValue("@transfer_state", sourceCmdReader["transfer_state"]);
                         targetCmd.Parameters.AddWithValue("@is_outgoing", sourceCmdReader["is_outgoing"]);
-                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@user_info", sourceCmdReader["user_info"]);
                             targetCmd.Parameters.AddWithValue("@transfer_name", sourceCmdReader["transfer_name"]);

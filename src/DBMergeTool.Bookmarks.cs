@@ -41,22 +41,22 @@ namespace BackupLibrary
 
             #region set ios version command
 
-            if (minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sourceSQLQueryIOS8;
                 targetCmd.CommandText = targetSQLQueryIOS8;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sourceSQLQueryIOS6;
                 targetCmd.CommandText = targetSQLQueryIOS6;
             }
-            if (minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = sourceSQLQueryIOS8;
                 targetCmd.CommandText = targetSQLQueryIOS8;
             }
-            if (minIOSVersion == "5")
+            if (minIOSVersion == MIN_IOS5_VERSION)
             {
                 sourceCmd.CommandText = sourceSQLQueryIOS5;
                 targetCmd.CommandText = targetSQLQueryIOS5;
@@ -68,22 +68,22 @@ namespace BackupLibrary
 
             Dictionary<int, string> sourceFolderMap = new Dictionary<int, string>();
             Dictionary<int, string> targetFolderMap = new Dictionary<int, string>();
-            if (minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = queryBookmarksRecordsIOS8;
                 targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = queryBookmarksRecordsIOS6;
                 targetCmd.CommandText = queryBookmarksRecordsIOS6;
             }
-            if (minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = queryBookmarksRecordsIOS8;
                 targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
-            if (minIOSVersion == "5")
+            if (minIOSVersion == MIN_IOS5_VERSION)
             {
                 sourceCmd.CommandText = queryBookmarksRecordsIOS5;
                 targetCmd.CommandText = queryBookmarksRecordsIOS5;
@@ -192,22 +192,22 @@ namespace BackupLibrary
 
                     if(portion!=null)
                         portion=portion.Substring(0,portion.LastIndexOf(","));
-                    if (minIOSVersion == "8" || minIOSVersion == "9")
+                    if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                     {
                         sourceCmd.CommandText = queryBookmarksRecordsIOS8;
                         targetCmd.CommandText = queryBookmarksRecordsIOS8;
                     }
-                    if (minIOSVersion == "6")
+                    if (minIOSVersion == MIN_IOS6_VERSION)
                     {
                         sourceCmd.CommandText = queryBookmarksRecordsIOS6;
                         targetCmd.CommandText = queryBookmarksRecordsIOS6;
                     }
-                    if (minIOSVersion == "7")
+                    if (minIOSVersion == MIN_IOS7_VERSION)
                     {
                         sourceCmd.CommandText = queryBookmarksRecordsIOS8;
                         targetCmd.CommandText = queryBookmarksRecordsIOS8;
                     }
-                    if (minIOSVersion == "5")
+                    if (minIOSVersion == MIN_IOS5_VERSION)
                     {
                         sourceCmd.CommandText = queryBookmarksRecordsIOS5;
                         targetCmd.CommandText = queryBookmarksRecordsIOS5;
@@ -221,19 +221,19 @@ namespace BackupLibrary
                     {
                         while (reader.Read())
                         {
-                            if (minIOSVersion == "8" || minIOSVersion == "9")
+                            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS8;
                             }
-                            if (minIOSVersion == "6")
+                            if (minIOSVersion == MIN_IOS6_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS6;
                             }
-                            if (minIOSVersion == "7")
+                            if (minIOSVersion == MIN_IOS7_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS8;
                             }
-                            if (minIOSVersion == "5")
+                            if (minIOSVersion == MIN_IOS5_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS5;
                             }
@@ -274,19 +274,19 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@added", reader["added"]);
                             targetCmd.Parameters.AddWithValue("@deleted", reader["deleted"]);
                             targetCmd.Parameters.AddWithValue("@extra_attributes", reader["extra_attributes"]);
-                            if (minIOSVersion != "5")
+                            if (minIOSVersion != MIN_IOS5_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@local_attributes", reader["local_attributes"]);
                             }
                             targetCmd.Parameters.AddWithValue("@fetched_icon", reader["fetched_icon"]);
                             targetCmd.Parameters.AddWithValue("@icon", reader["icon"]);
                             targetCmd.Parameters.AddWithValue("@dav_generation", reader["dav_generation"]);
-                            if (minIOSVersion != "5")
+                            if (minIOSVersion != MIN_IOS5_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@locally_added", reader["locally_added"]);
                                 targetCmd.Parameters.AddWithValue("@archive_status", reader["archive_status"]);
                             }
-                            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                            if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@syncable", reader["syncable"]);
                                 targetCmd.Parameters.AddWithValue("@web_filter_status", reader["web_filter_status"]);
@@ -323,19 +323,19 @@ namespace BackupLibrary
                     {
                         while (reader.Read())
                         {
-                            if (minIOSVersion == "8" || minIOSVersion == "9")
+                            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS8;
                             }
-                            if (minIOSVersion == "6")
+                            if (minIOSVersion == MIN_IOS6_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS6;
                             }
-                            if (minIOSVersion == "7")
+                            if (minIOSVersion == MIN_IOS7_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS8;
                             }
-                            if (minIOSVersion == "5")
+                            if (minIOSVersion == MIN_IOS5_VERSION)
                             {
                                 targetCmd.CommandText = targetSQLQueryIOS5;
                             }
@@ -360,19 +360,19 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@added", reader["added"]);
                             targetCmd.Parameters.AddWithValue("@deleted", reader["deleted"]);
                             targetCmd.Parameters.AddWithValue("@extra_attributes", reader["extra_attributes"]);
-                            if (minIOSVersion != "5")
+                            if (minIOSVersion != MIN_IOS5_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@local_attributes", reader["local_attributes"]);
                             }
                             targetCmd.Parameters.AddWithValue("@fetched_icon", reader["fetched_icon"]);
                             targetCmd.Parameters.AddWithValue("@icon", reader["icon"]);
                             targetCmd.Parameters.AddWithValue("@dav_generation", reader["dav_generation"]);
-                            if (minIOSVersion != "5")
+                            if (minIOSVersion != MIN_IOS5_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@locally_added", reader["locally_added"]);
                                 targetCmd.Parameters.AddWithValue("@archive_status", reader["archive_status"]);
                             }
-                            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                            if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@syncable", reader["syncable"]);
                                 targetCmd.Parameters.AddWithValue("@web_filter_status", reader["web_filter_status"]);
@@ -425,19 +425,19 @@ namespace BackupLibrary
             string queryBookmarksRecordsIOS5 = "SELECT id, special_id, parent, type, title, url, num_children, editable, deletable, hidden, hidden_ancestor_count, order_index, external_uuid, read, last_modified, server_id, sync_key, sync_data, added, deleted, extra_attributes, fetched_icon, icon, dav_generation FROM bookmarks";
             
             bool isFind=false;
-            if (minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 targetCmd.CommandText = queryBookmarksRecordsIOS6;
             }
-            if (minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS7_VERSION)
             {
                 targetCmd.CommandText = queryBookmarksRecordsIOS8;
             }
-            if (minIOSVersion == "5")
+            if (minIOSVersion == MIN_IOS5_VERSION)
             {
                 targetCmd.CommandText = queryBookmarksRecordsIOS5;
             }

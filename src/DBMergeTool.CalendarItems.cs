@@ -95,23 +95,23 @@ namespace BackupLibrary
                                         @response_comment, @hidden, @has_recurrences, @has_attendees, @UUID, @entity_type, @priority, @due_date, @due_tz, @due_all_day, @completion_date, 
                                         @creation_date, @conference)";
             
-            if (minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = iOS9Select;
             }
-            if (minIOSVersion == "8")
+            if (minIOSVersion == MIN_IOS8_VERSION)
             {
                 sourceCmd.CommandText = iOS8Select;
             }
-            if (minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = iOS7Select;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = iOS6Select;
             }
-            if (minIOSVersion == "5")
+            if (minIOSVersion == MIN_IOS5_VERSION)
             {
                 sourceCmd.CommandText = iOS5Select;
             }
@@ -121,23 +121,23 @@ namespace BackupLibrary
             {
                 if (rdr.Read())
                 {
-                    if (minIOSVersion == "9")
+                    if (minIOSVersion == MIN_IOS9_VERSION)
                     {
                         targetCmd.CommandText = iOS9InsertInto;
                     }
-                    if (minIOSVersion == "8")
+                    if (minIOSVersion == MIN_IOS8_VERSION)
                     {
                         targetCmd.CommandText = iOS8InsertInto;
                     }
-                    if (minIOSVersion == "7")
+                    if (minIOSVersion == MIN_IOS7_VERSION)
                     {
                         targetCmd.CommandText = iOS7InsertInto;
                     }
-                    if (minIOSVersion == "6")
+                    if (minIOSVersion == MIN_IOS6_VERSION)
                     {
                         targetCmd.CommandText = iOS6InsertInto;
                     }
-                    if (minIOSVersion == "5")
+                    if (minIOSVersion == MIN_IOS5_VERSION)
                     {
                         targetCmd.CommandText = iOS5InsertInto;
                     }
@@ -186,7 +186,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@completion_date", DBNull.Value == rdr.GetValue(38) ? rdr.GetValue(38) : rdr.GetDouble(38));
                         targetCmd.Parameters.AddWithValue("@creation_date", DBNull.Value == rdr.GetValue(39) ? rdr.GetValue(39) : rdr.GetDouble(39));
                         targetCmd.Parameters.AddWithValue("@conference", rdr["conference"]);
-                        if (minIOSVersion != "5")
+                        if (minIOSVersion != MIN_IOS5_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@display_order", rdr["display_order"]);
                             targetCmd.Parameters.AddWithValue("@created_by_id", rdr["created_by_id"]);
@@ -199,16 +199,16 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@default_alarm_removed", rdr["default_alarm_removed"]);
                             targetCmd.Parameters.AddWithValue("@phantom_master", rdr["phantom_master"]);
                         }
-                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@participation_status_modified_date", DBNull.Value == rdr.GetValue(51) ? rdr.GetValue(51) : rdr.GetDouble(51));
-                            if (minIOSVersion == "8" || minIOSVersion == "9")
+                            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@calendar_scale", rdr["calendar_scale"]);
                                 targetCmd.Parameters.AddWithValue("@travel_time", rdr["travel_time"]);
                                 targetCmd.Parameters.AddWithValue("@travel_advisory_behavior", rdr["travel_advisory_behavior"]);
                                 targetCmd.Parameters.AddWithValue("@start_location_id", rdr["start_location_id"]);
-                                if (minIOSVersion == "8")
+                                if (minIOSVersion == MIN_IOS8_VERSION)
                                 {
                                     targetCmd.Parameters.AddWithValue("@suggestion_id", rdr["suggestion_id"]);
                                 }

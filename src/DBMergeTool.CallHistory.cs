@@ -17,7 +17,7 @@ namespace BackupLibrary
         private static void MergeCallHistoryRecords(List<int> sourceTableKeyList, SQLiteConnection sourceConn, SQLiteConnection targetConn, string minIosVersion, string sourceIOSVersion, string targetIOSVersion, string sourceBackupPath, string targetBackupPath)
         {
             #region 获取记录总数
-            if (new Version(sourceIOSVersion) >= new Version("8.0"))
+            if (new Version(sourceIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
             {
                 using (var cmd = new SQLiteCommand(sourceConn))
                 {
@@ -78,23 +78,23 @@ namespace BackupLibrary
                             string ios5InsertSql = @"insert into call( address, date, duration, flags, id, name, country_code, network_code) 
                                         values( @address, @date, @duration, @flags, @id, @name, @country_code, @network_code)";
                             #endregion
-                            if (new Version(sourceIOSVersion) >= new Version("8.0"))
+                            if (new Version(sourceIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                             {
                                 oldCmd.CommandText = ios8SelectSql;
                             }
-                            if (needUpgradeFrom == "7")
+                            if (needUpgradeFrom == MIN_IOS7_VERSION)
                             {
                                 oldCmd.CommandText = ios7SelectSql;
                             }
-                            if (needUpgradeFrom == "6")
+                            if (needUpgradeFrom == MIN_IOS6_VERSION)
                             {
                                 oldCmd.CommandText = ios6SelectSql;
                             }
-                            if (needUpgradeFrom == "5")
+                            if (needUpgradeFrom == MIN_IOS5_VERSION)
                             {
                                 oldCmd.CommandText = ios5SelectSql;
                             }
-                            if (new Version(sourceIOSVersion) >= new Version("8.0"))
+                            if (new Version(sourceIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                             {
                                 oldCmd.Parameters.AddWithValue("@z_pk", rowID);
                             }
@@ -106,9 +106,9 @@ namespace BackupLibrary
                             {
                                 while (oldReader.Read())
                                 {
-                                    if (new Version(sourceIOSVersion) >= new Version("8.0"))
+                                    if (new Version(sourceIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                                     {
-                                        if (new Version(targetIOSVersion) >= new Version("8.0"))//8.0->8.0
+                                        if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))//8.0->8.0
                                         {
                                             newCmd.CommandText = ios8InsertSql;
                                             newCmd.Parameters.AddWithValue("@Z_ENT", oldReader["Z_ENT"]);
@@ -148,15 +148,15 @@ namespace BackupLibrary
                                         }
                                         else//8.0->6.0
                                         {
-                                            if (needUpgradeTo == "7")
+                                            if (needUpgradeTo == MIN_IOS7_VERSION)
                                             {
                                                 newCmd.CommandText = ios7InsertSql;
                                             }
-                                            if (needUpgradeTo == "6")
+                                            if (needUpgradeTo == MIN_IOS6_VERSION)
                                             {
                                                 newCmd.CommandText = ios6InsertSql;
                                             }
-                                            if (needUpgradeTo == "5")
+                                            if (needUpgradeTo == MIN_IOS5_VERSION)
                                             {
                                                 newCmd.CommandText = ios5InsertSql;
                                             }
@@ -260,7 +260,7 @@ namespace BackupLibrary
                                                 }
                                                 newCmd.Parameters.AddWithValue("@read", oldReader["zread"]);
                                             }
-                                            if (needUpgradeTo == "7")
+                                            if (needUpgradeTo == MIN_IOS7_VERSION)
                                             {
                                                 newCmd.Parameters.AddWithValue("@answered", oldReader["zanswered"]);
                                             }
@@ -271,29 +271,29 @@ namespace BackupLibrary
                                         try
                                         {
                                             newCmd.CommandText = "select Z_ENT from Z_PRIMARYKEY where Z_NAME='CallRecord'";
-                                            object objZ_ENT = new Version(targetIOSVersion) >= new Version("8.0") ? newCmd.ExecuteScalar() : null;
+                                            object objZ_ENT = new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0") ? newCmd.ExecuteScalar() : null;
                                             //8.0
-                                            if (new Version(targetIOSVersion) >= new Version("8.0"))
+                                            if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                                             {
                                                 //iOS 5.0 or 6.0=>iOS 8.0 
                                                 newCmd.CommandText = @"insert into ZCALLRECORD(Z_ENT,Z_OPT, ZANSWERED,ZCALLTYPE,ZADDRESS,ZDATE,ZDURATION,ZNUMBER_AVAILABILITY,ZORIGINATED,ZISO_COUNTRY_CODE,ZLOCATION,ZFACE_TIME_DATA,ZNAME,ZREAD,ZUNIQUE_ID)
                                              values(@Z_ENT,@Z_OPT,@ZANSWERED,@ZCALLTYPE,@ZADDRESS,@ZDATE,@ZDURATION,@ZNUMBER_AVAILABILITY,@ZORIGINATED,@ZISO_COUNTRY_CODE,@ZLOCATION,@ZFACE_TIME_DATA,@ZNAME,@ZREAD,@ZUNIQUE_ID)";
                                             }
-                                            if (needUpgradeTo == "7")
+                                            if (needUpgradeTo == MIN_IOS7_VERSION)
                                             {
                                                 newCmd.CommandText = ios7InsertSql;
                                             }
-                                            if (needUpgradeTo == "6")
+                                            if (needUpgradeTo == MIN_IOS6_VERSION)
                                             {
                                                 newCmd.CommandText = ios6InsertSql;
                                             }
 
                                             //v5.0
-                                            if (needUpgradeTo == "5")
+                                            if (needUpgradeTo == MIN_IOS5_VERSION)
                                             {
                                                 newCmd.CommandText = ios5InsertSql;
                                             }
-                                            if (new Version(targetIOSVersion) >= new Version("8.0"))
+                                            if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                                             {
                                                 newCmd.Parameters.AddWithValue("@Z_ENT", objZ_ENT);
                                                 newCmd.Parameters.AddWithValue("@ZCALLTYPE", (oldReader["face_time_data"] == DBNull.Value ? 1 : 8));
@@ -398,7 +398,7 @@ namespace BackupLibrary
                                                         newCmd.Parameters.AddWithValue("@ZANSWERED", 0);
                                                     }
                                                 }
-                                                if (needUpgradeFrom == "6" || needUpgradeFrom == "7")
+                                                if (needUpgradeFrom == MIN_IOS6_VERSION || needUpgradeFrom == MIN_IOS7_VERSION)
                                                 {
                                                     if (Convert.ToInt32(oldReader["country_code"]) == 460)
                                                     {
@@ -521,14 +521,14 @@ namespace BackupLibrary
                                                 newCmd.Parameters.AddWithValue("@name", oldReader["name"]);
                                                 newCmd.Parameters.AddWithValue("@country_code", oldReader["country_code"]);
                                                 newCmd.Parameters.AddWithValue("@network_code", oldReader["network_code"]);
-                                                if (needUpgradeTo != "5")
+                                                if (needUpgradeTo != MIN_IOS5_VERSION)
                                                 {
                                                     newCmd.Parameters.AddWithValue("@read", oldReader["read"]);
                                                     newCmd.Parameters.AddWithValue("@assisted", oldReader["assisted"]);
                                                     newCmd.Parameters.AddWithValue("@face_time_data", oldReader["face_time_data"]);
                                                     newCmd.Parameters.AddWithValue("@originalAddress", oldReader["originalAddress"]);
                                                 }
-                                                if (needUpgradeTo == "7")
+                                                if (needUpgradeTo == MIN_IOS7_VERSION)
                                                 {
                                                     newCmd.Parameters.AddWithValue("@answered", oldReader["answered"]);
                                                 }
@@ -550,7 +550,7 @@ namespace BackupLibrary
                                         {
                                             int newID = Convert.ToInt32(objID);
                                             //target iOS verion is 8.0
-                                            if (new Version(targetIOSVersion) >= new Version("8.0"))
+                                            if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                                             {
                                                 try
                                                 {
@@ -580,7 +580,7 @@ namespace BackupLibrary
                     // Link merged calls to contacts if target iOs.version<8.0
                     //get contact id from by last four phone number like '%2431'
 
-                    if (new Version(targetIOSVersion) < new Version("8.0"))
+                    if (new Version(targetIOSVersion) < new Version(MIN_IOS8_VERSION + ".0"))
                     {
                         string connectionString = "Data Source=" + Path.Combine(targetBackupPath, CONTACT_DB_NAME) + ";Version=3;Foreign Keys=False;";
 

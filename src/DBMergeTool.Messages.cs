@@ -28,15 +28,15 @@ namespace BackupLibrary
                                       FROM chat where ROWID=@ROWID";
             string ios6SelectSql = @"SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle  
                                       FROM chat where ROWID=@ROWID";
-            if (minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = ios8_9SelectSql;
             }
-            if (minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = ios7SelectSql;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = ios6SelectSql;
             }
@@ -61,15 +61,15 @@ namespace BackupLibrary
                     {
                         //no chat
                         //Insert records to target db
-                        if (minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.CommandText = ios8_9InsertSql;
                         }
-                        if (minIOSVersion == "7")
+                        if (minIOSVersion == MIN_IOS7_VERSION)
                         {
                             targetCmd.CommandText = ios7InsertSql;
                         }
-                        if (minIOSVersion == "6")
+                        if (minIOSVersion == MIN_IOS6_VERSION)
                         {
                             targetCmd.CommandText = ios6InsertSql;
                         }
@@ -84,10 +84,10 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@account_login", reader["account_login"]);
                         targetCmd.Parameters.AddWithValue("@is_archived", reader["is_archived"]);
                         targetCmd.Parameters.AddWithValue("@last_addressed_handle", reader["last_addressed_handle"]);
-                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@display_name", reader["display_name"]);
-                            if (minIOSVersion == "8" || minIOSVersion == "9")
+                            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@group_id", reader["group_id"]);
                             }
@@ -228,12 +228,12 @@ namespace BackupLibrary
                                             @service, @account, @account_guid, @error, @date, @date_read, @date_delivered, @is_delivered, @is_finished,@is_emote, @is_from_me, @is_empty,
                                             @is_delayed, @is_auto_reply, @is_prepared, @is_read, @is_system_message, @is_sent, @has_dd_results, @is_service_message, @is_forward, @was_downgraded, 
                                             @is_archive, @cache_has_attachments, @cache_roomnames, @was_data_detected, @was_deduplicated)";
-            if (minIOSVersion=="8"||minIOSVersion=="9")
+            if (minIOSVersion==MIN_IOS8_VERSION||minIOSVersion==MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = ios8SelectSql;
                 targetCmd.CommandText = ios8InsertSql;
             }
-            if (minIOSVersion == "6" || minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS6_VERSION || minIOSVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = ios6_7SelectSql;
                 targetCmd.CommandText = ios6_7InsertSql;
@@ -293,7 +293,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@cache_roomnames",reader["cache_roomnames"]);
                         targetCmd.Parameters.AddWithValue("@was_data_detected", reader["was_data_detected"]);
                         targetCmd.Parameters.AddWithValue("@was_deduplicated", reader["was_deduplicated"]);
-                        if (minIOSVersion == "8" || minIOSVersion=="9")
+                        if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion==MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@is_audio_message",reader["is_audio_message"]);
                             targetCmd.Parameters.AddWithValue("@is_played", reader["is_played"]);
@@ -326,12 +326,12 @@ namespace BackupLibrary
                             {
                                 //not has message record,insert it to target db
                                 //insert records to target db
-                                if (minIOSVersion == "8" || minIOSVersion == "9")
+                                if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                                 {
                                     sourceCmd.CommandText = ios8SelectSql;
                                     targetCmd.CommandText = ios8InsertSql;
                                 }
-                                if (minIOSVersion == "6" || minIOSVersion == "7")
+                                if (minIOSVersion == MIN_IOS6_VERSION || minIOSVersion == MIN_IOS7_VERSION)
                                 {
                                     sourceCmd.CommandText = ios6_7SelectSql;
                                     targetCmd.CommandText = ios6_7InsertSql;
@@ -430,7 +430,7 @@ namespace BackupLibrary
                                 ModifyChatMessage(sourceDbCmd);
                                 foreach (int key in sourceTableKeyList)
                                 {
-                                    if (minIosVersion != "5")
+                                    if (minIosVersion != MIN_IOS5_VERSION)
                                     {
                                         try
                                         {

@@ -27,15 +27,15 @@ namespace BackupLibrary
             string commandText5 = @"insert into Calendar ( store_id, title, flags, color, color_is_display, type, supported_entity_types, external_id, external_mod_tag, external_id_tag, external_rep, display_order, UUID, shared_owner_name, shared_owner_email, sharing_status)
                                         values( @store_id, @title, @flags, @color, @color_is_display, @type, @supported_entity_types, 
                                         @external_id, @external_mod_tag, @external_id_tag, @external_rep, @display_order, @UUID, @shared_owner_name, @shared_owner_email, @sharing_status)";
-            if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sourceCommandText7_9;
             }
-            if (minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sourceCommandText6;
             }
-            if (minIOSVersion == "5")
+            if (minIOSVersion == MIN_IOS5_VERSION)
             {
                 sourceCmd.CommandText = sourceCommandText5;
             }
@@ -53,15 +53,15 @@ namespace BackupLibrary
                     }
                     else
                     {
-                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.CommandText = commandText7_9;
                         }
-                        if (minIOSVersion == "6")
+                        if (minIOSVersion == MIN_IOS6_VERSION)
                         {
                             targetCmd.CommandText = commandText6;
                         }
-                        if (minIOSVersion == "5")
+                        if (minIOSVersion == MIN_IOS5_VERSION)
                         {
                             targetCmd.CommandText = commandText5;
                         }
@@ -70,7 +70,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@title", reader["title"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
                         targetCmd.Parameters.AddWithValue("@color", reader["color"]);
-                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@symbolic_color_name", reader["symbolic_color_name"]);
                         }
@@ -86,7 +86,7 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@shared_owner_name", reader["shared_owner_name"]);
                         targetCmd.Parameters.AddWithValue("@shared_owner_email", reader["shared_owner_email"]);
                         targetCmd.Parameters.AddWithValue("@sharing_status", reader["sharing_status"]);
-                        if (minIOSVersion != "5")
+                        if (minIOSVersion != MIN_IOS5_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@sharing_invitation_response", reader["sharing_invitation_response"]);
                             targetCmd.Parameters.AddWithValue("@published_URL", reader["published_URL"]);
@@ -98,7 +98,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@owner_identity_id", reader["owner_identity_id"]);
                             targetCmd.Parameters.AddWithValue("@owner_identity_email", reader["owner_identity_email"]);
                         }
-                        if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                        if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@notes", reader["notes"]);
                             targetCmd.Parameters.AddWithValue("@bulk_requests", reader["bulk_requests"]);
@@ -132,15 +132,15 @@ namespace BackupLibrary
             string commandText5_6 = @"insert into store( name, default_alarm_offset, type, constraint_path, disabled, external_id, persistent_id, flags) 
                                      values( @name, @default_alarm_offset, @type, @constraint_path, @disabled, @external_id, @persistent_id, @flags)";
             Dictionary<int, int> sourceToTargetStoreIDs = new Dictionary<int, int>();       
-            if (minIosVersion == "8" || minIosVersion == "9")
+            if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sourceCommandText8_9;
             }
-            if (minIosVersion == "7")
+            if (minIosVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = sourceCommandText7;
             }
-            if (minIosVersion == "5" || minIosVersion == "6")
+            if (minIosVersion == MIN_IOS5_VERSION || minIosVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sourceCommandText5_6;
             }
@@ -157,15 +157,15 @@ namespace BackupLibrary
                     }
                     else
                     {
-                        if (minIosVersion == "8" || minIosVersion == "9")
+                        if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.CommandText = commandText8_9;
                         }
-                        if (minIosVersion == "7")
+                        if (minIosVersion == MIN_IOS7_VERSION)
                         {
                             targetCmd.CommandText = commandText7;
                         }
-                        if (minIosVersion == "5" || minIosVersion == "6")
+                        if (minIosVersion == MIN_IOS5_VERSION || minIosVersion == MIN_IOS6_VERSION)
                         {
                             targetCmd.CommandText = commandText5_6;
                         }
@@ -177,13 +177,13 @@ namespace BackupLibrary
                         targetCmd.Parameters.AddWithValue("@external_id", reader["external_id"]);
                         targetCmd.Parameters.AddWithValue("@persistent_id", reader["persistent_id"]);
                         targetCmd.Parameters.AddWithValue("@flags", reader["flags"]);
-                        if (minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9")
+                        if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                         {
                             targetCmd.Parameters.AddWithValue("@creator_bundle_id", reader["creator_bundle_id"]);
                             targetCmd.Parameters.AddWithValue("@creator_code_signing_identity", reader["creator_code_signing_identity"]);
                             targetCmd.Parameters.AddWithValue("@only_creator_can_modify", reader["only_creator_can_modify"]);
                             targetCmd.Parameters.AddWithValue("@external_mod_tag", reader["external_mod_tag"]);
-                            if (minIosVersion == "8" || minIosVersion == "9")
+                            if (minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
                             {
                                 targetCmd.Parameters.AddWithValue("@preferred_event_private_value", reader["preferred_event_private_value"]);
                                 targetCmd.Parameters.AddWithValue("@strictest_event_private_value", reader["strictest_event_private_value"]);
@@ -207,7 +207,7 @@ namespace BackupLibrary
         {
             bool is_upgradeDB_source = false;
             bool is_upgradeDB_target = false;
-            if (new Version(sIOSVersion) >= new Version("9.0"))
+            if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
             {
                 using (SQLiteCommand sourceQueryCmd=new SQLiteCommand(sourceConn))
                 {
@@ -217,7 +217,7 @@ namespace BackupLibrary
                 }
                 if(is_upgradeDB_source)
                 {
-                    if (new Version(tIOSVersion) >= new Version("9.0"))
+                    if (new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                     {                       
                         using (SQLiteCommand sourceQueryCmd = new SQLiteCommand(sourceConn))
                         {
@@ -279,7 +279,7 @@ namespace BackupLibrary
                 int localAccountID = 0, defaultfolderID = 0;
                 {
                     Dictionary<int, List<int>> attachmentImages = new Dictionary<int, List<int>>();
-                    if (new Version(tIOSVersion) >= new Version("9.0"))
+                    if (new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                     {
                             using (SQLiteCommand targetQueryCmd = new SQLiteCommand(targetConn))
                             {
@@ -351,9 +351,9 @@ namespace BackupLibrary
                     if (sourceTableKeyList != null)
                     {
                         LogMessager.WriteInfo("----Step----:Merge Note start");
-                        if (new Version(sIOSVersion) >= new Version("9.0") && is_upgradeDB_source)
+                        if (new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0") && is_upgradeDB_source)
                         {
-                            if (new Version(tIOSVersion) >= new Version("9.0"))
+                            if (new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                             {
                                 if (is_upgradeDB_target)
                                 {
@@ -378,7 +378,7 @@ namespace BackupLibrary
                         }
                         else
                         {
-                            if (new Version(tIOSVersion) >= new Version("9.0"))
+                            if (new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0"))
                             {
                                 if(is_upgradeDB_target)
                                 {
@@ -609,7 +609,7 @@ namespace BackupLibrary
             string version6InsertSql = @"insert into ZNOTE(Z_ENT, Z_OPT, ZCONTAINSCJK, ZCONTENTTYPE, ZDELETEDFLAG, ZEXTERNALFLAGS, ZEXTERNALSERVERINTID, ZINTEGERID, ZISBOOKKEEPINGENTRY, ZBODY, ZSTORE, ZCREATIONDATE, ZMODIFICATIONDATE, ZGUID, ZSERVERID, ZSUMMARY, ZTITLE)
                                         values((select Z_ENT from Z_PRIMARYKEY where Z_NAME='Note'), @Z_OPT, @ZCONTAINSCJK, @ZCONTENTTYPE, @ZDELETEDFLAG, @ZEXTERNALFLAGS, @ZEXTERNALSERVERINTID,
                                         @ZINTEGERID, @ZISBOOKKEEPINGENTRY, 0, @ZSTORE, @ZCREATIONDATE, @ZMODIFICATIONDATE, @ZGUID, @ZSERVERID, @ZSUMMARY, @ZTITLE )";
-            bool isVersion7_9 = minIosVersion == "7" || minIosVersion == "8" || minIosVersion == "9";
+            bool isVersion7_9 = minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION;
             sourceCmd.CommandText = isVersion7_9 ? version7_9_SelectSql : version6SelectSql;
             sourceCmd.Parameters.AddWithValue("@Z_PK", key);
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())

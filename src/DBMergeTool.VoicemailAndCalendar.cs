@@ -177,7 +177,7 @@ namespace BackupLibrary
                     using (SQLiteCommand targetCmd = new SQLiteCommand(targetConn))
                     {
                         //insert Identity Record
-                        if (minIosVersion != "5")
+                        if (minIosVersion != MIN_IOS5_VERSION)
                         {
                             InsertIdentityTable(sourceCmd, targetCmd);
                         }
@@ -193,7 +193,7 @@ namespace BackupLibrary
                             try
                             {
                                 int targetItemID = InsertCalendarItemRecord(item, sourceTargetCalendarIDs, sourceCmd, targetCmd, minIosVersion);
-                                if ((minIosVersion == "7") || (minIosVersion == "8") || (minIosVersion == "9"))
+                                if ((minIosVersion == MIN_IOS7_VERSION) || (minIosVersion == MIN_IOS8_VERSION) || (minIosVersion == MIN_IOS9_VERSION))
                                 {
                                     InsertScheduledTaskCacheRecord(item, targetItemID, sourceCmd, targetCmd);
                                 }
@@ -441,12 +441,12 @@ namespace BackupLibrary
             string alarm_ios6_ios8 = "insert into Alarm ( trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id, acknowledgedDate, default_alarm, orig_alarm_id)\r\n                                        values( @trigger_date, @trigger_interval, @type, @owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,\r\n                                        @UUID, @proximity, @disabled, @location_id, @acknowledgedDate, @default_alarm, @orig_alarm_id )";
             string alarm_ios5 = "insert into Alarm ( trigger_date, trigger_interval, type, owner_id, external_id, external_mod_tag, external_id_tag, external_rep, UUID, proximity, disabled, location_id)\r\n                                        values( @trigger_date, @trigger_interval, @type, @owner_id, @external_id, @external_mod_tag, @external_id_tag, @external_rep,\r\n                                        @UUID, @proximity, @disabled, @location_id)";
 
-            if (minIosVersion == "5")
+            if (minIosVersion == MIN_IOS5_VERSION)
             {
                 sourceCmd.CommandText = sql_ios5;
                 sourceCmd.Parameters.AddWithValue("@owner_id", item);
             }
-            else if (minIosVersion == "9")
+            else if (minIosVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sql_ios9_more;
             }
@@ -455,7 +455,7 @@ namespace BackupLibrary
                 sourceCmd.CommandText = sql_ios6_ios8;
                 sourceCmd.Parameters.AddWithValue("@owner_id", item);
             }
-            if ((sIOSVersion.Substring(0, 1) == "9"))
+            if ((sIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION))
             {
                 sourceCmd.CommandText = sql_ios9_more;
                 sourceCmd.Parameters.AddWithValue("@owner_id", item);
@@ -475,11 +475,11 @@ namespace BackupLibrary
             {
                 while (reader.Read())
                 {
-                    if (minIosVersion == "5")
+                    if (minIosVersion == MIN_IOS5_VERSION)
                     {
                         targetCmd.CommandText = alarm_ios5;
                     }
-                    else if (tIOSVersion.Substring(0, 1) == "9")
+                    else if (tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                     {
                         targetCmd.CommandText = alarm_ios9_more;
                     }
@@ -491,7 +491,7 @@ namespace BackupLibrary
                     targetCmd.Parameters.AddWithValue("@trigger_date", (DBNull.Value == reader.GetValue(1)) ? reader.GetValue(1) : reader.GetDouble(1));
                     targetCmd.Parameters.AddWithValue("@trigger_interval", reader["trigger_interval"]);
                     targetCmd.Parameters.AddWithValue("@type", reader["type"]);
-                    if (tIOSVersion.Substring(0, 1) == "9")
+                    if (tIOSVersion.Substring(0, 1) == MIN_IOS9_VERSION)
                     {
                         targetCmd.Parameters.AddWithValue("@calendar_owner_id", calendarID);
                         targetCmd.Parameters.AddWithValue("@calendaritem_owner_id", newItemID);
@@ -509,7 +509,7 @@ namespace BackupLibrary
                     targetCmd.Parameters.AddWithValue("@disabled", reader["disabled"]);
                     targetCmd.Parameters.AddWithValue("@location_id", reader["location_id"]);
                     //此表主要扩展IOS6以及以上部分
-                    if (minIosVersion != "5")
+                    if (minIosVersion != MIN_IOS5_VERSION)
                     {
                         int acknowledgedDateIndex = reader.GetOrdinal("acknowledgedDate");
                         targetCmd.Parameters.AddWithValue("@acknowledgedDate", (DBNull.Value == reader.GetValue(acknowledgedDateIndex)) ? reader.GetValue(acknowledgedDateIndex) : reader.GetDouble(acknowledgedDateIndex));
@@ -541,15 +541,15 @@ namespace BackupLibrary
             string sql_ios8_9 = "SELECT ROWID, title, address, latitude, longitude, address_book_id, radius,routing, item_owner_id, alarm_owner_id FROM Location where item_owner_id=@item_owner_id;";
             string sql_ios7 = "SELECT ROWID, title, address, latitude, longitude, address_book_id, radius, item_owner_id, alarm_owner_id FROM Location where item_owner_id=@item_owner_id;";
             string sql_ios5_ios6 = "SELECT ROWID, title, latitude, longitude, address_book_id, radius, item_owner_id, alarm_owner_id FROM Location where item_owner_id=@item_owner_id;";
-            if (minIOSVersion == "8" || minIOSVersion == "9")
+            if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
             {
                 sourceCmd.CommandText = sql_ios8_9;
             }
-            if (minIOSVersion == "7")
+            if (minIOSVersion == MIN_IOS7_VERSION)
             {
                 sourceCmd.CommandText = sql_ios7;
             }
-            if (minIOSVersion == "5" || minIOSVersion == "6")
+            if (minIOSVersion == MIN_IOS5_VERSION || minIOSVersion == MIN_IOS6_VERSION)
             {
                 sourceCmd.CommandText = sql_ios5_ios6;
             }
@@ -564,20 +564,20 @@ namespace BackupLibrary
                 if (reader.Read())
                 {
 
-                    if (minIOSVersion == "8" || minIOSVersion == "9")
+                    if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                     {
                         targetCmd.CommandText = location_ios8_9;
                     }
-                    if (minIOSVersion == "7")
+                    if (minIOSVersion == MIN_IOS7_VERSION)
                     {
                         targetCmd.CommandText = location_ios7;
                     }
-                    if (minIOSVersion == "5" || minIOSVersion == "6")
+                    if (minIOSVersion == MIN_IOS5_VERSION || minIOSVersion == MIN_IOS6_VERSION)
                     {
                         targetCmd.CommandText = location_ios5_ios6;
                     }
                     targetCmd.Parameters.AddWithValue("@title", reader["title"]);
-                    if (minIOSVersion == "7" || minIOSVersion == "8" || minIOSVersion == "9")
+                    if (minIOSVersion == MIN_IOS7_VERSION || minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                     {
                         targetCmd.Parameters.AddWithValue("@address", reader["address"]);
                     }
@@ -585,7 +585,7 @@ namespace BackupLibrary
                     targetCmd.Parameters.AddWithValue("@longitude", reader["longitude"]);
                     targetCmd.Parameters.AddWithValue("@address_book_id", reader["address_book_id"]);
                     targetCmd.Parameters.AddWithValue("@radius", reader["radius"]);
-                    if (minIOSVersion == "8" || minIOSVersion == "9")
+                    if (minIOSVersion == MIN_IOS8_VERSION || minIOSVersion == MIN_IOS9_VERSION)
                     {
                         targetCmd.Parameters.AddWithValue("@routing", reader["routing"]);
                     }
