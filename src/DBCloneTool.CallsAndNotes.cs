@@ -147,7 +147,7 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ROWID", rd["ROWID"]);
                             targetCmd.Parameters.AddWithValue("@address", rd["address"]);
 
-                            targetCmd.Parameters.AddWithValue("@date", 0 == rd.GetDouble(2) ? rd.GetDouble(2) : rd.GetDouble(2));
+                            targetCmd.Parameters.AddWithValue("@date", rd.GetDouble(2));
                             targetCmd.Parameters.AddWithValue("@duration", rd["duration"]);
                             targetCmd.Parameters.AddWithValue("@flags", rd["flags"]);
                             targetCmd.Parameters.AddWithValue("@id", rd["id"]);
