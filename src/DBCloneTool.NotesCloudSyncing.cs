@@ -83,19 +83,19 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ZPARENT", reader["ZPARENT"]);
                             targetCmd.Parameters.AddWithValue("@ZDURATION", reader["ZDURATION"]);
 
-                            double expoctedInt = 0;
+                            double dateValue = 0;
                             try
                             {
-                                expoctedInt = reader.IsDBNull(41) ? 0 : reader.GetDouble(41);
+                                dateValue = reader.IsDBNull(41) ? 0 : reader.GetDouble(41);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE", dateValue);
                             }
                             else
                             {
@@ -105,16 +105,16 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ZORIGINY", reader["ZORIGINY"]);
                             try
                             {
-                                expoctedInt = reader.IsDBNull(44) ? 0 : reader.GetDouble(44);
+                                dateValue = reader.IsDBNull(44) ? 0 : reader.GetDouble(44);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZPREVIEWUPDATEDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZPREVIEWUPDATEDATE", dateValue);
                             }
                             else
                             {
@@ -125,16 +125,16 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ZHEIGHT", reader["ZHEIGHT"]);
                             try
                             {
-                                expoctedInt = reader.IsDBNull(48) ? 0 : reader.GetDouble(48);
+                                dateValue = reader.IsDBNull(48) ? 0 : reader.GetDouble(48);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZMODIFIEDDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZMODIFIEDDATE", dateValue);
                             }
                             else
                             {
@@ -145,16 +145,16 @@ namespace BackupLibrary
                             targetCmd.Parameters.AddWithValue("@ZWIDTH", reader["ZWIDTH"]);
                             try
                             {
-                                expoctedInt = reader.IsDBNull(51) ? 0 : reader.GetDouble(51);
+                                dateValue = reader.IsDBNull(51) ? 0 : reader.GetDouble(51);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZSTATEMODIFICATIONDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZSTATEMODIFICATIONDATE", dateValue);
                             }
                             else
                             {
@@ -162,16 +162,16 @@ namespace BackupLibrary
                             }
                             try
                             {
-                                expoctedInt = reader.IsDBNull(52) ? 0 : reader.GetDouble(52);
+                                dateValue = reader.IsDBNull(52) ? 0 : reader.GetDouble(52);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATEATIMPORT", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATEATIMPORT", dateValue);
                             }
                             else
                             {
@@ -179,16 +179,16 @@ namespace BackupLibrary
                             }
                             try
                             {
-                                expoctedInt = reader.IsDBNull(53) ? 0 : reader.GetDouble(53);
+                                dateValue = reader.IsDBNull(53) ? 0 : reader.GetDouble(53);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZCREATIONDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZCREATIONDATE", dateValue);
                             }
                             else
                             {
@@ -197,16 +197,16 @@ namespace BackupLibrary
 
                             try
                             {
-                                expoctedInt = reader.IsDBNull(54) ? 0 : reader.GetDouble(54);
+                                dateValue = reader.IsDBNull(54) ? 0 : reader.GetDouble(54);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZFOLDERSMODIFICATIONDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZFOLDERSMODIFICATIONDATE", dateValue);
                             }
                             else
                             {
@@ -215,16 +215,16 @@ namespace BackupLibrary
 
                             try
                             {
-                                expoctedInt = reader.IsDBNull(55) ? 0 : reader.GetDouble(55);
+                                dateValue = reader.IsDBNull(55) ? 0 : reader.GetDouble(55);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZLEGACYMODIFICATIONDATEATIMPORT", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZLEGACYMODIFICATIONDATEATIMPORT", dateValue);
                             }
                             else
                             {
@@ -233,16 +233,16 @@ namespace BackupLibrary
 
                             try
                             {
-                                expoctedInt = reader.IsDBNull(56) ? 0 : reader.GetDouble(56);
+                                dateValue = reader.IsDBNull(56) ? 0 : reader.GetDouble(56);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE1", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE1", dateValue);
                             }
                             else
                             {
@@ -250,16 +250,16 @@ namespace BackupLibrary
                             }
                             try
                             {
-                                expoctedInt = reader.IsDBNull(57) ? 0 : reader.GetDouble(57);
+                                dateValue = reader.IsDBNull(57) ? 0 : reader.GetDouble(57);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZDATEFORLASTTITLEMODIFICATION", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZDATEFORLASTTITLEMODIFICATION", dateValue);
                             }
                             else
                             {
@@ -267,16 +267,16 @@ namespace BackupLibrary
                             }
                             try
                             {
-                                expoctedInt = reader.IsDBNull(58) ? 0 : reader.GetDouble(58);
+                                dateValue = reader.IsDBNull(58) ? 0 : reader.GetDouble(58);
                             }
                             catch
                             {
 
                             }
 
-                            if (expoctedInt > 0)
+                            if (dateValue > 0)
                             {
-                                targetCmd.Parameters.AddWithValue("@ZPARENTMODIFICATIONDATE", expoctedInt);
+                                targetCmd.Parameters.AddWithValue("@ZPARENTMODIFICATIONDATE", dateValue);
                             }
                             else
                             {
