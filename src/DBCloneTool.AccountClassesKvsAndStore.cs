@@ -10,30 +10,30 @@ namespace BackupLibrary
 
         private void TransferZ_4SYNCABLEDATACLASSESTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string selectSQLSystem = "SELECT Z_4SYNCABLETYPES, Z_7SYNCABLEDATACLASSES FROM Z_4SYNCABLEDATACLASSES";
-            string selectSQLcloud = "SELECT Z_4SYNCABLETYPES, Z_6SYNCABLEDATACLASSES FROM Z_4SYNCABLEDATACLASSES";
-            string insertSQLsystem = @"Insert into Z_4SYNCABLEDATACLASSES(Z_4SYNCABLETYPES, Z_7SYNCABLEDATACLASSES )
+            string selectSQLios9 = "SELECT Z_4SYNCABLETYPES, Z_7SYNCABLEDATACLASSES FROM Z_4SYNCABLEDATACLASSES";
+            string selectSQLios6_8 = "SELECT Z_4SYNCABLETYPES, Z_6SYNCABLEDATACLASSES FROM Z_4SYNCABLEDATACLASSES";
+            string insertSQLios9 = @"Insert into Z_4SYNCABLEDATACLASSES(Z_4SYNCABLETYPES, Z_7SYNCABLEDATACLASSES )
                                     values(@Z_4SYNCABLETYPES, @Z_7SYNCABLEDATACLASSES )";
-            string insertSQLcloud = @"Insert into Z_4SYNCABLEDATACLASSES(Z_4SYNCABLETYPES, Z_6SYNCABLEDATACLASSES )
+            string insertSQLios6_8 = @"Insert into Z_4SYNCABLEDATACLASSES(Z_4SYNCABLETYPES, Z_6SYNCABLEDATACLASSES )
                                     values(@Z_4SYNCABLETYPES, @Z_6SYNCABLEDATACLASSES )";
 
             ClearTable(targetCmd, "Z_4SYNCABLEDATACLASSES");
             if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                sourceCmd.CommandText = selectSQLSystem;
+                sourceCmd.CommandText = selectSQLios9;
             }
             else
             {
-                sourceCmd.CommandText = selectSQLcloud;
+                sourceCmd.CommandText = selectSQLios6_8;
             }
 
             if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                targetCmd.CommandText = insertSQLsystem;
+                targetCmd.CommandText = insertSQLios9;
             }
             else
             {
-                targetCmd.CommandText = insertSQLcloud;
+                targetCmd.CommandText = insertSQLios6_8;
             }
 
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
@@ -72,30 +72,30 @@ namespace BackupLibrary
 
         private void TransferZ_4SUPPORTEDDATACLASSESTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string selectSQLSystem = "SELECT Z_4SUPPORTEDTYPES, Z_7SUPPORTEDDATACLASSES FROM Z_4SUPPORTEDDATACLASSES";
-            string selectSQLcloud = "SELECT Z_4SUPPORTEDTYPES, Z_6SUPPORTEDDATACLASSES FROM Z_4SUPPORTEDDATACLASSES";
-            string insertSQLsystem = @"Insert into Z_4SUPPORTEDDATACLASSES(Z_4SUPPORTEDTYPES, Z_7SUPPORTEDDATACLASSES )
+            string selectSQLios9 = "SELECT Z_4SUPPORTEDTYPES, Z_7SUPPORTEDDATACLASSES FROM Z_4SUPPORTEDDATACLASSES";
+            string selectSQLios6_8 = "SELECT Z_4SUPPORTEDTYPES, Z_6SUPPORTEDDATACLASSES FROM Z_4SUPPORTEDDATACLASSES";
+            string insertSQLios9 = @"Insert into Z_4SUPPORTEDDATACLASSES(Z_4SUPPORTEDTYPES, Z_7SUPPORTEDDATACLASSES )
                                     values(@Z_4SUPPORTEDTYPES, @Z_7SUPPORTEDDATACLASSES )";
-            string insertSQLcloud = @"Insert into Z_4SUPPORTEDDATACLASSES(Z_4SUPPORTEDTYPES, Z_6SUPPORTEDDATACLASSES )
+            string insertSQLios6_8 = @"Insert into Z_4SUPPORTEDDATACLASSES(Z_4SUPPORTEDTYPES, Z_6SUPPORTEDDATACLASSES )
                                     values(@Z_4SUPPORTEDTYPES, @Z_6SUPPORTEDDATACLASSES )";
 
             ClearTable(targetCmd, "Z_4SUPPORTEDDATACLASSES");
             if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                sourceCmd.CommandText = selectSQLSystem;
+                sourceCmd.CommandText = selectSQLios9;
             }
             else
             {
-                sourceCmd.CommandText = selectSQLcloud;
+                sourceCmd.CommandText = selectSQLios6_8;
             }
 
             if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                targetCmd.CommandText = insertSQLsystem;
+                targetCmd.CommandText = insertSQLios9;
             }
             else
             {
-                targetCmd.CommandText = insertSQLcloud;
+                targetCmd.CommandText = insertSQLios6_8;
             }
 
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
@@ -134,30 +134,30 @@ namespace BackupLibrary
 
         private void TransferZ_2PROVISIONEDDATACLASSESTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string selectSQLSystem = "SELECT Z_2PROVISIONEDACCOUNTS, Z_7PROVISIONEDDATACLASSES FROM Z_2PROVISIONEDDATACLASSES";
-            string selectSQLcloud = "SELECT Z_2PROVISIONEDACCOUNTS, Z_6PROVISIONEDDATACLASSES FROM Z_2PROVISIONEDDATACLASSES";
-            string insertSQLsystem = @"Insert into Z_2PROVISIONEDDATACLASSES(Z_2PROVISIONEDACCOUNTS, Z_7PROVISIONEDDATACLASSES )
+            string selectSQLios9 = "SELECT Z_2PROVISIONEDACCOUNTS, Z_7PROVISIONEDDATACLASSES FROM Z_2PROVISIONEDDATACLASSES";
+            string selectSQLios6_8 = "SELECT Z_2PROVISIONEDACCOUNTS, Z_6PROVISIONEDDATACLASSES FROM Z_2PROVISIONEDDATACLASSES";
+            string insertSQLios9 = @"Insert into Z_2PROVISIONEDDATACLASSES(Z_2PROVISIONEDACCOUNTS, Z_7PROVISIONEDDATACLASSES )
                                     values(@Z_2PROVISIONEDACCOUNTS, @Z_7PROVISIONEDDATACLASSES )";
-            string insertSQLcloud = @"Insert into Z_2PROVISIONEDDATACLASSES(Z_2PROVISIONEDACCOUNTS, Z_6PROVISIONEDDATACLASSES )
+            string insertSQLios6_8 = @"Insert into Z_2PROVISIONEDDATACLASSES(Z_2PROVISIONEDACCOUNTS, Z_6PROVISIONEDDATACLASSES )
                                     values(@Z_2PROVISIONEDACCOUNTS, @Z_6PROVISIONEDDATACLASSES )";
 
             ClearTable(targetCmd, "Z_2PROVISIONEDDATACLASSES");
             if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                sourceCmd.CommandText = selectSQLSystem;
+                sourceCmd.CommandText = selectSQLios9;
             }
             else
             {
-                sourceCmd.CommandText = selectSQLcloud;
+                sourceCmd.CommandText = selectSQLios6_8;
             }
 
             if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                targetCmd.CommandText = insertSQLsystem;
+                targetCmd.CommandText = insertSQLios9;
             }
             else
             {
-                targetCmd.CommandText = insertSQLcloud;
+                targetCmd.CommandText = insertSQLios6_8;
             }
 
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
@@ -189,30 +189,30 @@ namespace BackupLibrary
 
         private void TransferZ_2ENABLEDDATACLASSESTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string selectSQLSystem = "SELECT Z_2ENABLEDACCOUNTS, Z_7ENABLEDDATACLASSES FROM Z_2ENABLEDDATACLASSES";
-            string selectSQLcloud = "SELECT Z_2ENABLEDACCOUNTS, Z_6ENABLEDDATACLASSES FROM Z_2ENABLEDDATACLASSES";
-            string insertSQLsystem = @"Insert into Z_2ENABLEDDATACLASSES(Z_2ENABLEDACCOUNTS, Z_7ENABLEDDATACLASSES )
+            string selectSQLios9 = "SELECT Z_2ENABLEDACCOUNTS, Z_7ENABLEDDATACLASSES FROM Z_2ENABLEDDATACLASSES";
+            string selectSQLios6_8 = "SELECT Z_2ENABLEDACCOUNTS, Z_6ENABLEDDATACLASSES FROM Z_2ENABLEDDATACLASSES";
+            string insertSQLios9 = @"Insert into Z_2ENABLEDDATACLASSES(Z_2ENABLEDACCOUNTS, Z_7ENABLEDDATACLASSES )
                                     values(@Z_2ENABLEDACCOUNTS, @Z_7ENABLEDDATACLASSES )";
-            string insertSQLcloud = @"Insert into Z_2ENABLEDDATACLASSES(Z_2ENABLEDACCOUNTS, Z_6ENABLEDDATACLASSES )
+            string insertSQLios6_8 = @"Insert into Z_2ENABLEDDATACLASSES(Z_2ENABLEDACCOUNTS, Z_6ENABLEDDATACLASSES )
                                     values(@Z_2ENABLEDACCOUNTS, @Z_6ENABLEDDATACLASSES )";
 
             ClearTable(targetCmd, "Z_2ENABLEDDATACLASSES");
             if ((new Version(sIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                sourceCmd.CommandText = selectSQLSystem;
+                sourceCmd.CommandText = selectSQLios9;
             }
             else
             {
-                sourceCmd.CommandText = selectSQLcloud;
+                sourceCmd.CommandText = selectSQLios6_8;
             }
 
             if ((new Version(tIOSVersion) >= new Version(MIN_IOS9_VERSION + ".0")))
             {
-                targetCmd.CommandText = insertSQLsystem;
+                targetCmd.CommandText = insertSQLios9;
             }
             else
             {
-                targetCmd.CommandText = insertSQLcloud;
+                targetCmd.CommandText = insertSQLios6_8;
             }
 
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
@@ -244,13 +244,13 @@ namespace BackupLibrary
 
         private void TransferZ_1OWNINGACCOUNTTYPESTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
-            string selectSQLSystem = "SELECT Z_1ACCESSKEYS, Z_4OWNINGACCOUNTTYPES FROM Z_1OWNINGACCOUNTTYPES;";
-            string insertSQLsystem = @"Insert into Z_1OWNINGACCOUNTTYPES(Z_1ACCESSKEYS, Z_4OWNINGACCOUNTTYPES )
+            string selectSQLios9 = "SELECT Z_1ACCESSKEYS, Z_4OWNINGACCOUNTTYPES FROM Z_1OWNINGACCOUNTTYPES;";
+            string insertSQLios9 = @"Insert into Z_1OWNINGACCOUNTTYPES(Z_1ACCESSKEYS, Z_4OWNINGACCOUNTTYPES )
                                     values(@Z_1ACCESSKEYS, @Z_4OWNINGACCOUNTTYPES )";
 
             ClearTable(targetCmd, "Z_1OWNINGACCOUNTTYPES");
-            sourceCmd.CommandText = selectSQLSystem;
-            targetCmd.CommandText = insertSQLsystem;
+            sourceCmd.CommandText = selectSQLios9;
+            targetCmd.CommandText = insertSQLios9;
 
             using (SQLiteDataReader reader = sourceCmd.ExecuteReader())
             {
