@@ -18,11 +18,11 @@ namespace BackupLibrary
         private void TransferChatTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd, string minIosVersion)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("-----Step-----:Clone Message DB handle table");
-            string sqlSourceII = "SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name FROM chat;";
-            string sqlSourceI = "SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle FROM chat;";
-            string sqlTargetII = @"insert into chat(ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name) 
+            string ios7_9SelectSql = "SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name FROM chat;";
+            string ios6SelectSql = "SELECT ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle FROM chat;";
+            string ios7_9InsertSql = @"insert into chat(ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle, display_name) 
                                                     values(@ROWID, @guid, @style, @state, @account_id, @properties, @chat_identifier, @service_name, @room_name, @account_login, @is_archived, @last_addressed_handle, @display_name)";
-            string sqlTargetI = @"insert into chat(ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle) 
+            string ios6InsertSql = @"insert into chat(ROWID, guid, style, state, account_id, properties, chat_identifier, service_name, room_name, account_login, is_archived, last_addressed_handle) 
                                                     values(@ROWID, @guid, @style, @state, @account_id, @properties, @chat_identifier, @service_name, @room_name, @account_login, @is_archived, @last_addressed_handle)";
             //Clear table before clone
             ClearTable(targetCmd, "chat");
@@ -30,13 +30,13 @@ namespace BackupLibrary
             ResetAutoIncrementValue(targetCmd, "chat", 0);
             if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
-                sourceCmd.CommandText = sqlSourceII;
-                targetCmd.CommandText = sqlTargetII;
+                sourceCmd.CommandText = ios7_9SelectSql;
+                targetCmd.CommandText = ios7_9InsertSql;
             }
             if (minIosVersion == MIN_IOS6_VERSION)
             {
-                sourceCmd.CommandText = sqlSourceI;
-                targetCmd.CommandText = sqlTargetI;
+                sourceCmd.CommandText = ios6SelectSql;
+                targetCmd.CommandText = ios6InsertSql;
             }
             //execute transfer
             using (SQLiteTransaction tsfTrans = targetCmd.Connection.BeginTransaction())
@@ -88,21 +88,21 @@ namespace BackupLibrary
 
             //Clear table before clone
             ClearTable(targetCmd, "attachment");
-            string sqlSourceII = "SELECT ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing, user_info, transfer_name, total_bytes FROM attachment;";
-            string sqlSourceI = "SELECT ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing FROM attachment;";
-            string sqlTargetII = @"Insert into attachment(ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing, user_info, transfer_name, total_bytes) 
+            string ios7_9SelectSql = "SELECT ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing, user_info, transfer_name, total_bytes FROM attachment;";
+            string ios6SelectSql = "SELECT ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing FROM attachment;";
+            string ios7_9InsertSql = @"Insert into attachment(ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing, user_info, transfer_name, total_bytes) 
                                                         values(@ROWID,@guid,@created_date,@start_date,@filename,@uti,@mime_type,@transfer_state,@is_outgoing,@user_info,@transfer_name,@total_bytes)";
-            string sqlTargetI = @"Insert into attachment(ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing) 
+            string ios6InsertSql = @"Insert into attachment(ROWID, guid, created_date, start_date, filename, uti, mime_type, transfer_state, is_outgoing) 
                                                         values(@ROWID,@guid,@created_date,@start_date,@filename,@uti,@mime_type,@transfer_state,@is_outgoing)";
             if (minIosVersion == MIN_IOS7_VERSION || minIosVersion == MIN_IOS8_VERSION || minIosVersion == MIN_IOS9_VERSION)
             {
-                sourceCmd.CommandText = sqlSourceII;
-                targetCmd.CommandText = sqlTargetII;
+                sourceCmd.CommandText = ios7_9SelectSql;
+                targetCmd.CommandText = ios7_9InsertSql;
             }
             if (minIosVersion == MIN_IOS6_VERSION)
             {
-                sourceCmd.CommandText = sqlSourceI;
-                targetCmd.CommandText = sqlTargetI;
+                sourceCmd.CommandText = ios6SelectSql;
+                targetCmd.CommandText = ios6InsertSql;
             }
             using (SQLiteTransaction tsfTrans = targetCmd.Connection.BeginTransaction())
             {
