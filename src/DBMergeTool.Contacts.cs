@@ -205,7 +205,7 @@ namespace BackupLibrary
         private static Dictionary<int, int> InsertABMultiValueEntryKeyTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             Dictionary<int, string> sourceRow_keystrPair = new Dictionary<int, string>();
-            Dictionary<int, int> targetRow_keystrPair = new Dictionary<int, int>();
+            Dictionary<int, int> sourceTargetIDs = new Dictionary<int, int>();
             sourceCmd.CommandText = "select rowid,value from ABMultiValueEntryKey";
             using (SQLiteDataReader drSourceData = sourceCmd.ExecuteReader())
             {
@@ -214,15 +214,15 @@ namespace BackupLibrary
                     sourceRow_keystrPair.Add(Convert.ToInt32(drSourceData["rowid"]), drSourceData["value"].ToString());
                 }
             }
-            object t_obj1, t_obj2;
+            object existingRowID, newRowID;
             foreach (KeyValuePair<int, string> kvp in sourceRow_keystrPair)
             {
                 targetCmd.CommandText = "select rowid from ABMultiValueEntryKey where value=@value";
                 targetCmd.Parameters.AddWithValue("@value", kvp.Value);
-                t_obj1 = targetCmd.ExecuteScalar();
-                if (t_obj1 != null)
+                existingRowID = targetCmd.ExecuteScalar();
+                if (existingRowID != null)
                 {
-                    targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj1));
+                    sourceTargetIDs.Add(kvp.Key, Convert.ToInt32(existingRowID));
                 }
                 else
                 {
@@ -231,20 +231,20 @@ namespace BackupLibrary
                     targetCmd.ExecuteNonQuery();
                     targetCmd.CommandText = "select rowid from ABMultiValueEntryKey where value=@value";
                     targetCmd.Parameters.AddWithValue("@value", kvp.Value);
-                    t_obj2 = targetCmd.ExecuteScalar();
-                    if (t_obj2 != null)
+                    newRowID = targetCmd.ExecuteScalar();
+                    if (newRowID != null)
                     {
-                        targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj2));
+                        sourceTargetIDs.Add(kvp.Key, Convert.ToInt32(newRowID));
                     }
                 }
             }
-            return targetRow_keystrPair;
+            return sourceTargetIDs;
         }
 
         private static Dictionary<int, int> InsertABMultiValueLabelTable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             Dictionary<int, string> sourceRow_keystrPair = new Dictionary<int, string>();
-            Dictionary<int, int> targetRow_keystrPair = new Dictionary<int, int>();
+            Dictionary<int, int> sourceTargetIDs = new Dictionary<int, int>();
             sourceCmd.CommandText = "select rowid,value from ABMultiValueLabel";
             using (SQLiteDataReader drSourceData = sourceCmd.ExecuteReader())
             {
@@ -253,15 +253,15 @@ namespace BackupLibrary
                     sourceRow_keystrPair.Add(Convert.ToInt32(drSourceData["rowid"]), drSourceData["value"].ToString());
                 }
             }
-            object t_obj1, t_obj2;
+            object existingRowID, newRowID;
             foreach (KeyValuePair<int, string> kvp in sourceRow_keystrPair)
             {
                 targetCmd.CommandText = "select rowid from ABMultiValueLabel where value=@value";
                 targetCmd.Parameters.AddWithValue("@value", kvp.Value);
-                t_obj1 = targetCmd.ExecuteScalar();
-                if (t_obj1 != null)
+                existingRowID = targetCmd.ExecuteScalar();
+                if (existingRowID != null)
                 {
-                    targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj1));
+                    sourceTargetIDs.Add(kvp.Key, Convert.ToInt32(existingRowID));
                 }
                 else
                 {
@@ -270,14 +270,14 @@ namespace BackupLibrary
                     targetCmd.ExecuteNonQuery();
                     targetCmd.CommandText = "select rowid from ABMultiValueLabel where value=@value";
                     targetCmd.Parameters.AddWithValue("@value", kvp.Value);
-                    t_obj2 = targetCmd.ExecuteScalar();
-                    if (t_obj2 != null)
+                    newRowID = targetCmd.ExecuteScalar();
+                    if (newRowID != null)
                     {
-                        targetRow_keystrPair.Add(kvp.Key, Convert.ToInt32(t_obj2));
+                        sourceTargetIDs.Add(kvp.Key, Convert.ToInt32(newRowID));
                     }
                 }
             }
-            return targetRow_keystrPair;
+            return sourceTargetIDs;
         }
 
         private static void TransferABPersonFullTextSearch_docsizeTable(int contactid, int targetRowid, bool isNew, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
@@ -757,11 +757,11 @@ namespace BackupLibrary
         /// <summary>
         /// 解析短信附件信息数据
         /// </summary>
-        private static Dictionary<string, object> AnalyzeAttachmentInfoData(object attchmentObj)
+        private static Dictionary<string, object> AnalyzeAttachmentInfoData(object attachmentObj)
         {
-            byte[] attchmentByte = (byte[])attchmentObj;
+            byte[] attachmentBytes = (byte[])attachmentObj;
             Dictionary<string, object> dicAttachment = new Dictionary<string, object>();
-            byte[] bt = new byte[1] { attchmentByte[66] };
+            byte[] bt = new byte[1] { attachmentBytes[66] };
             string tt = Encoding.ASCII.GetString(bt);
             byte[] head = null;
             int headLen = 0;
@@ -779,28 +779,28 @@ namespace BackupLibrary
             int m = 0;
             for (; m < headLen; m++)
             {
-                head[m] = attchmentByte[m];
+                head[m] = attachmentBytes[m];
             }
             dicAttachment.Add("head", head);
             //根据$分割记录
-            string Att = "";
+            string lastGuid = "";
             while (true)
             {
-                byte[] Stry = new byte[38];
+                byte[] guidBytes = new byte[38];
                 for (int i = 0; i < 38; i++)
                 {
-                    Stry[i] = attchmentByte[m];
+                    guidBytes[i] = attachmentBytes[m];
                     m++;
                 }
-                string t = Encoding.ASCII.GetString(Stry);
+                string t = Encoding.ASCII.GetString(guidBytes);
                 if (string.IsNullOrEmpty(t)) break;
                 t = t.Replace("$", "").Replace("?", "");
-                dicAttachment.Add(t, Stry);
-                Att = t;
+                dicAttachment.Add(t, guidBytes);
+                lastGuid = t;
                 //最后一条记录
-                if (m == attchmentByte.Length - 1)
+                if (m == attachmentBytes.Length - 1)
                 {
-                    byte[] fByte = new byte[1] { attchmentByte[m] };
+                    byte[] fByte = new byte[1] { attachmentBytes[m] };
                     dicAttachment.Add("f", fByte);
                     break;
                 }
@@ -809,10 +809,10 @@ namespace BackupLibrary
                     byte[] space = new byte[4];
                     for (int i = 0; i < 4; i++)
                     {
-                        space[i] = attchmentByte[m];
+                        space[i] = attachmentBytes[m];
                         m++;
                     }
-                    dicAttachment.Add("spac-" + Att, space);
+                    dicAttachment.Add("spac-" + lastGuid, space);
                 }
             }
             return dicAttachment;
