@@ -259,7 +259,7 @@ namespace BackupLibrary
         }
 
         /// <summary>
-        /// Transder ZICSERVERCHANGETOKEN table in sqlite
+        /// Transfer ZICSERVERCHANGETOKEN table in sqlite
         /// </summary>
         /// <param name="sourceCmd"></param>
         /// <param name="targetCmd"></param>

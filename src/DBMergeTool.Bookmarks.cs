@@ -64,7 +64,7 @@ namespace BackupLibrary
 
             #endregion
 
-            #region jduge title in root folder
+            #region judge title in root folder
 
             Dictionary<int, string> sourceFolderMap = new Dictionary<int, string>();
             Dictionary<int, string> targetFolderMap = new Dictionary<int, string>();

@@ -549,7 +549,7 @@ namespace BackupLibrary
                                         if (objID != null)
                                         {
                                             int newID = Convert.ToInt32(objID);
-                                            //target iOS verion is 8.0
+                                            //target iOS version is 8.0
                                             if (new Version(targetIOSVersion) >= new Version(MIN_IOS8_VERSION + ".0"))
                                             {
                                                 try

@@ -183,7 +183,7 @@ namespace BackupLibrary
                         }
                         //insert Store Record
                         Dictionary<int, int> sourceTargetStoreIDs = InsertStoreTable(sourceCmd, targetCmd, minIosVersion);
-                        //insert Calendar Recored
+                        //insert Calendar Record
                         Dictionary<int, int> sourceTargetCalendarIDs = InsertCalendarTable(sourceCmd, targetCmd, sourceTargetStoreIDs, minIosVersion);
                         //insert Category Record
                         Dictionary<int, int> sourceTargetCategoryIDs = InsertCategoryTable(sourceCmd, targetCmd);
