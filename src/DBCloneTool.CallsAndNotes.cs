@@ -405,7 +405,7 @@ namespace BackupLibrary
             {
                 try
                 {
-                    //第一步：找出向匹配的联系人
+                    //第一步：找出相匹配的联系人
                     using (SQLiteConnection contactConn = new SQLiteConnection(strContactConnectionString))
                     {
                         contactConn.Open();
