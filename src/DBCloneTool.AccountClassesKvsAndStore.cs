@@ -330,6 +330,7 @@ namespace BackupLibrary
                 {
                     sm.WriteInfo("----error----:Merge transfer system db error" + ex.StackTrace.ToString() + ex.Message);
                     tra.Rollback();
+                    throw;
                 }
             }
         }

@@ -335,6 +335,7 @@ namespace BackupLibrary
                         catch (Exception err)
                         {
                             LogMessager.WriteInfo("Clone larmTable error." + err.ToString());
+                            throw;
                         }
                     }
                 }

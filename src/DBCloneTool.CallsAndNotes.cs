@@ -51,7 +51,7 @@ namespace BackupLibrary
                         {
                             if (sIOSVersion == MIN_IOS9_VERSION)
                             {
-                                targetCmd.Parameters.AddWithValue("@address", System.Text.Encoding.Default.GetString(rd["ZADDRESS"] as byte[]));
+                                targetCmd.Parameters.AddWithValue("@address", rd["ZADDRESS"] is byte[] address ? System.Text.Encoding.Default.GetString(address) : rd["ZADDRESS"]);
                             }
                             else
                             {
@@ -167,7 +167,10 @@ namespace BackupLibrary
                                 targetCmd.ExecuteNonQuery();
                             }
                             catch (Exception ex)
-                            { }
+                            {
+                                ToolsHelper.SysLog.LogMessager.WriteInfo("Clone call table error." + ex.ToString());
+                                throw;
+                            }
                         }
                     }
                     tsTran.Commit();

@@ -247,6 +247,7 @@ namespace BackupLibrary
                             catch (IOException ex)
                             {
                                 ToolsHelper.SysLog.LogMessager.WriteInfo("copy message attachment fail:" + ex.StackTrace.ToString() + ex.Message);
+                                targetMbdbFiles.Remove(extractFile);
                             }
                         }
                     }
@@ -328,7 +329,7 @@ namespace BackupLibrary
                             string sourcePath = Path.Combine(sourceBackupPath, extractFile.key);
                             string targetPath = Path.Combine(targetBackupPath, extractFile.key);
                             //delete exist files
-                            if (File.Exists(targetPath))
+                            if (File.Exists(targetPath) && File.Exists(sourcePath))
                             {
                                 File.Delete(targetPath);
                             }
@@ -352,6 +353,7 @@ namespace BackupLibrary
                             catch (IOException ex)
                             {
                                 ToolsHelper.SysLog.LogMessager.WriteInfo("copy note attachment fail:" + ex.StackTrace.ToString() + ex.Message);
+                                targetMbdbFiles.Remove(extractFile);
                             }
 
                         }

@@ -9,7 +9,7 @@ namespace BackupLibrary
     {
         private int RemoveContactTrigger(SQLiteCommand targetCmd)
         {
-            int num = 0;
+            int num = -1;
             #region 删除触发器
             try
             {
@@ -20,7 +20,6 @@ namespace BackupLibrary
             }
             catch (Exception ex)
             {
-                num = -1;
                 LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
             }
             try
@@ -32,7 +31,6 @@ namespace BackupLibrary
             }
             catch (Exception ex)
             {
-                num = -1;
                 LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
             }
             try
@@ -44,7 +42,6 @@ namespace BackupLibrary
             }
             catch (Exception ex)
             {
-                num = -1;
                 LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
             }
             try
@@ -56,7 +53,6 @@ namespace BackupLibrary
             }
             catch (Exception ex)
             {
-                num = -1;
                 LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
             }
             try
@@ -68,7 +64,6 @@ namespace BackupLibrary
             }
             catch (Exception ex)
             {
-                num = -1;
                 LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
             }
             try
@@ -80,7 +75,6 @@ namespace BackupLibrary
             }
             catch (Exception ex)
             {
-                num = -1;
                 LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
             }
 
@@ -122,7 +116,7 @@ namespace BackupLibrary
                         LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
                     }
                 }
-                if (rel != -2)
+                if (rel != -1)
                 {
                     try
                     {
@@ -137,7 +131,7 @@ namespace BackupLibrary
                         LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
                     }
                 }
-                if (rel != -3)
+                if (rel != -1)
                 {
                     try
                     {
@@ -152,7 +146,7 @@ namespace BackupLibrary
                         LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
                     }
                 }
-                if (rel != -4)
+                if (rel != -1)
                 {
                     try
                     {
@@ -167,7 +161,7 @@ namespace BackupLibrary
                         LogMessager.Write(string.Format("StackTrace:{0}---Message:{1}", ex.StackTrace, ex.Message), LogMessager.LogMessageType.Error);
                     }
                 }
-                if (rel != -5)
+                if (rel != -1)
                 {
                     try
                     {

@@ -273,6 +273,7 @@ namespace BackupLibrary
             catch (Exception e)
             {
                 LogMessager.WriteInfo(e.ToString());
+                throw;
             }
         }
         private void TransferMETADATATable(SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
@@ -303,6 +304,7 @@ namespace BackupLibrary
             catch (Exception e)
             {
                 LogMessager.WriteInfo(e.ToString());
+                throw;
             }
 
         }
@@ -360,6 +362,7 @@ namespace BackupLibrary
             catch (Exception e)
             {
                 LogMessager.WriteInfo(e.ToString());
+                throw;
             }
 
         }
@@ -406,6 +409,7 @@ namespace BackupLibrary
             catch (Exception e)
             {
                 LogMessager.WriteInfo(e.ToString());
+                throw;
             }
 
         }

@@ -109,7 +109,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -129,7 +129,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -149,7 +149,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -166,7 +166,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -183,7 +183,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -201,7 +201,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -219,7 +219,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -237,7 +237,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -254,7 +254,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -271,7 +271,7 @@ namespace BackupLibrary
                             }
                             catch
                             {
-
+                                dateValue = 0;
                             }
 
                             if (dateValue > 0)
@@ -333,6 +333,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
 
         }
@@ -379,6 +380,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
         #endregion

@@ -49,6 +49,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -92,6 +93,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -134,6 +136,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -174,6 +177,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -215,6 +219,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -255,6 +260,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -296,6 +302,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
 
@@ -335,6 +342,7 @@ namespace BackupLibrary
             catch (Exception ex)
             {
                 ToolsHelper.SysLog.LogMessager.WriteInfo(ex.ToString());
+                throw;
             }
         }
         #endregion
@@ -401,7 +409,7 @@ namespace BackupLibrary
                                 targetCmd.Parameters.AddWithValue("@ZCREATIONDATE", DBNull.Value);
                             }
 
-                            try { date = sourceReader.IsDBNull(5) ? 0 : sourceReader.GetDouble(5); } catch { }
+                            try { date = sourceReader.IsDBNull(5) ? 0 : sourceReader.GetDouble(5); } catch { date = 0; }
                             if (date > 0)
                             {
                                 targetCmd.Parameters.AddWithValue("@ZMODIFICATIONDATE", date);
@@ -494,13 +502,15 @@ namespace BackupLibrary
         private void TransferAbove9ToZNOTEBODYRecords(int newNoteID, SQLiteCommand sourceCmd, SQLiteCommand targetCmd)
         {
             ToolsHelper.SysLog.LogMessager.WriteInfo("----Step----:Clone Note ZNOTEBODY table");
-            ClearTable(targetCmd, "ZNOTEBODY");
             
             targetCmd.CommandText = "select Z_ENT from Z_PRIMARYKEY where Z_NAME='NoteBody'";
             object zNotebody_ENT = targetCmd.ExecuteScalar();
-           
+            //the source note of this ZNOTE row
+            targetCmd.CommandText = "select ZGUID from ZNOTE where Z_PK=@z_pk";
+            targetCmd.Parameters.AddWithValue("@z_pk", newNoteID);
+            sourceCmd.Parameters.AddWithValue("@ZIDENTIFIER", targetCmd.ExecuteScalar());
 
-            sourceCmd.CommandText = "SELECT  Z_OPT,ZNOTEDATA,ZSNIPPET FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.ZNOTEDATA=noteData.Z_PK";
+            sourceCmd.CommandText = "SELECT  Z_OPT,ZNOTEDATA,ZSNIPPET FROM ZICCLOUDSYNCINGOBJECT as note,ZICNOTEDATA as noteData where note.ZNOTEDATA=noteData.Z_PK and note.ZIDENTIFIER=@ZIDENTIFIER";
             try
             {
                 //Insert into znotebody table

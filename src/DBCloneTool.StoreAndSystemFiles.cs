@@ -471,7 +471,7 @@ namespace BackupLibrary
                 if (toUpdatedDesiredIconRecord != null)
                 {
                     MBFileRecord sourceIconStateRecord = targetMBFileRecords.Find(new Predicate<MBFileRecord>(t => { return t.Domain == "HomeDomain" && t.Path.Contains("IconState.plist"); }));
-                    string sourceIconStateFile = Path.Combine(targetBackupPath, sourceIconStateRecord.key);
+                    string sourceIconStateFile = sourceIconStateRecord == null ? null : Path.Combine(targetBackupPath, sourceIconStateRecord.key);
                     if (File.Exists(sourceIconStateFile))
                     {
                         object sourceIconStateObj = PListReadWrite.readPlist(sourceIconStateFile);
@@ -596,6 +596,8 @@ namespace BackupLibrary
             catch (IOException ex)
             {
                 LogMessager.WriteInfo("move MBFile.mbdb fail" + ex.StackTrace.ToString() + ex.Message);
+                if (!File.Exists(mbFilePath))
+                    File.Move(oldMbFilePath, mbFilePath);
             }
         }
 

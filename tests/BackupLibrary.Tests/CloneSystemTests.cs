@@ -178,14 +178,18 @@ public class CloneSystemTests
         Assert.False(File.Exists(oldPhoto));
     }
 
-    [Fact]
-    public void DeviceRecords_LowToHigh_PutTheSourceNameAndSystemFilesInTheTarget()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // a source backup with neither icon state file
+    public void DeviceRecords_LowToHigh_PutTheSourceNameAndSystemFilesInTheTarget(bool sourceHasIconStates)
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
         foreach (var (folder, name) in new[] { (source, "source"), (target, "target") })
         {
             Backups.AddFile(folder, Backups.MobileGestalt, Bytes(Gestalt));
             Backups.AddFile(folder, Preferences, Bytes(name + " preferences"));
+            if (folder == source && !sourceHasIconStates)
+                continue;
             Backups.AddFile(folder, DesiredIconState, Bytes(name + " desired icons"));
             Backups.AddFile(folder, IconState, Bytes(name + " icons"));
         }
@@ -197,7 +201,7 @@ public class CloneSystemTests
         var values = (Dictionary<string, object>)PListReadWrite.readPlist(gestalt);
         Assert.Equal("Source iPhone", values["UserAssignedDeviceName"]);
         Assert.Equal(Hash(gestalt), Backups.Record(target, Backups.MobileGestalt).DataHash);
-        foreach (string record in new[] { Preferences, DesiredIconState, IconState })
+        foreach (string record in sourceHasIconStates ? new[] { Preferences, DesiredIconState, IconState } : new[] { Preferences })
         {
             string file = Path.Combine(target, Backups.Key(record));
             Assert.Equal(Hash(Path.Combine(source, Backups.Key(record))), Hash(file));
