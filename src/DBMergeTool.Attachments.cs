@@ -157,6 +157,7 @@ namespace BackupLibrary
                                     catch (IOException ex)
                                     {
                                         LogMessager.WriteInfo("copy message attachment fail:" + ex.StackTrace.ToString() + ex.Message);
+                                        targetMbFileRecords.Remove(mbFileRecord);
                                     }
                                 }
                             }
@@ -233,7 +234,7 @@ namespace BackupLibrary
                             {
                                 string sourcePath = Path.Combine(sourceBackupPath, mbFileRecord.key);
                                 string targetPath = Path.Combine(targetBackupPath, mbFileRecord.key);
-                                if (File.Exists(targetPath))
+                                if (File.Exists(targetPath) && File.Exists(sourcePath))
                                 {
                                     File.Delete(targetPath);
                                 }
@@ -258,6 +259,7 @@ namespace BackupLibrary
                                 catch (IOException ex)
                                 {
                                     LogMessager.WriteInfo("copy note attachment fail:" + ex.StackTrace.ToString() + ex.Message);
+                                    targetMbFileRecords.Remove(mbFileRecord);
                                 }
                             }
                         }
@@ -337,6 +339,8 @@ namespace BackupLibrary
             catch (IOException ex)
             {
                 LogMessager.WriteInfo("move MBFile.mbdb fail" + ex.StackTrace.ToString() + ex.Message);
+                if (!File.Exists(mbFilePath))
+                    File.Move(oldMbFilePath, mbFilePath);
             }
 
 

@@ -135,7 +135,7 @@ namespace BackupLibrary
                                             }
                                             else if (new Version(targetIOSVersion).Major == 8 && new Version(sourceIOSVersion).Major >= 9)
                                             {
-                                                newCmd.Parameters.AddWithValue("@ZADDRESS", Encoding.Default.GetString(oldReader["ZADDRESS"] as byte[]));
+                                                newCmd.Parameters.AddWithValue("@ZADDRESS", oldReader["ZADDRESS"] is byte[] address ? Encoding.Default.GetString(address) : oldReader["ZADDRESS"]);
                                             }
                                             else if (new Version(targetIOSVersion) >= new Version("9.0.0") && new Version(sourceIOSVersion).Major == 8)
                                             {
@@ -161,7 +161,7 @@ namespace BackupLibrary
                                                 newCmd.CommandText = ios5InsertSql;
                                             }
 
-                                            newCmd.Parameters.AddWithValue("@address", new Version(sourceIOSVersion).Major >= 9 ? Encoding.Default.GetString(oldReader["ZADDRESS"] as byte[]) : oldReader["ZADDRESS"]);
+                                            newCmd.Parameters.AddWithValue("@address", new Version(sourceIOSVersion).Major >= 9 && oldReader["ZADDRESS"] is byte[] address ? Encoding.Default.GetString(address) : oldReader["ZADDRESS"]);
                                             //date
                                             int zdateSeconds = Convert.ToInt32(oldReader.GetDouble(8));
                                             DateTime date = new DateTime(2001, 1, 1, 0, 0, 0);
@@ -491,6 +491,10 @@ namespace BackupLibrary
                                                     {
                                                         newCmd.Parameters.AddWithValue("@flags", 20);
                                                     }
+                                                    else
+                                                    {
+                                                        newCmd.Parameters.AddWithValue("@flags", oldReader["flags"]);
+                                                    }
                                                 }
                                                 else if (new Version(targetIOSVersion).Major > new Version(sourceIOSVersion).Major)
                                                 {
@@ -510,6 +514,10 @@ namespace BackupLibrary
                                                     else if (flags == 20)
                                                     {
                                                         newCmd.Parameters.AddWithValue("@flags", 16);
+                                                    }
+                                                    else
+                                                    {
+                                                        newCmd.Parameters.AddWithValue("@flags", oldReader["flags"]);
                                                     }
                                                 }
                                                 else

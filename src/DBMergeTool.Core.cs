@@ -52,6 +52,10 @@ namespace BackupLibrary
                 catch (Exception ex)
                 {
                     LogMessager.WriteInfo("MergeDBRecordsMethod Ocured Errow!" + string.Format("{0}，{1}", ex.StackTrace.ToString(), ex.Message));
+                    if (MergeDataResultEvent != null)
+                    {
+                        MergeDataResultEvent(tableType, false);
+                    }
                 }
 
             }

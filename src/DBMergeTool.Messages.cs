@@ -460,7 +460,8 @@ namespace BackupLibrary
                                         }
                                         catch (Exception e)
                                         {
-                                            Console.WriteLine("----------------------------error-----------------  merge    message   error:{0}", e.StackTrace.ToString() + e.Message);
+                                            LogMessager.WriteInfo("----------------------------error-----------------  merge    message   error:" + e.StackTrace.ToString() + e.Message);
+                                            throw;
                                         }
                                     }
                                 }
@@ -501,6 +502,7 @@ namespace BackupLibrary
                             catch (Exception ex)
                             {
                                 LogMessager.WriteInfo("insert message error in merge message:" + ex.StackTrace.ToString() + ex.Message);
+                                throw;
                             }
                         }
                     }

@@ -142,6 +142,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -160,6 +161,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -177,6 +179,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -192,6 +195,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -207,6 +211,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -222,6 +227,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -237,6 +243,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -252,6 +259,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -267,6 +275,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {
@@ -282,6 +291,7 @@ namespace BackupLibrary
                     }
                     catch
                     {
+                        dateValue = 0.0;
                     }
                     if (dateValue > 0.0)
                     {

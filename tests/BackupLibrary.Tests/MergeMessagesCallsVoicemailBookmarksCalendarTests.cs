@@ -162,16 +162,17 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
     }
 
     [Theory]
-    [InlineData("8.4", "6.1", "5|4")]
-    [InlineData("9.3", "7.1", "1|0")]
+    [InlineData("8.4", "6.1", "5|4|4")]
+    [InlineData("9.3", "7.1", "1|0|0")]
     public void Merge_CallHistory_FromIOS8Down_GivesEachCallItsDirection(string sourceVersion, string targetVersion, string flags)
     {
         string source = Backups.NewFolder(), target = Backups.NewFolder();
         string address = sourceVersion[0] == '9' ? "X'2B3135353530303032'" : "'+15550002'";
-        // an answered outgoing call and a missed incoming one
+        // an answered outgoing call, a missed incoming one and a missed one from a hidden number
         Backups.AddDb(source, Backups.CallHistory, CallRecords + $"""
             INSERT INTO ZCALLRECORD (Z_PK, Z_ENT, Z_OPT, ZANSWERED, ZCALLTYPE, ZORIGINATED, ZREAD, ZDATE, ZDURATION, ZADDRESS, ZISO_COUNTRY_CODE, ZNAME)
-            VALUES (1, 2, 1, 1, 1, 1, 1, 500000000.0, 60.0, {address}, 'us', ''), (2, 2, 1, 0, 1, 0, 1, 500000100.0, 0.0, {address}, 'us', '');
+            VALUES (1, 2, 1, 1, 1, 1, 1, 500000000.0, 60.0, {address}, 'us', ''), (2, 2, 1, 0, 1, 0, 1, 500000100.0, 0.0, {address}, 'us', ''),
+                (3, 2, 1, 0, 1, 0, 1, 500000200.0, 0.0, NULL, 'us', '');
             """);
         string calls = Backups.AddDb(target, Backups.OldCallHistory, Calls);
         Backups.AddDb(target, Backups.AddressBook, "CREATE TABLE ABMultiValue (UID INTEGER PRIMARY KEY, record_id, value);");
@@ -179,6 +180,23 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Assert.Equal(new[] { (BackupDataBaseEnum.CallHistory, true) }, Merge(source, target, sourceVersion, targetVersion, BackupDataBaseEnum.CallHistory));
 
         Assert.Equal(flags, string.Join("|", Rows(calls, "SELECT flags FROM call ORDER BY ROWID")));
+    }
+
+    [Fact]
+    public void Merge_CallHistory_FromIOS7Down_KeepsAFlagsValueItDoesNotConvert()
+    {
+        string source = Backups.NewFolder(), target = Backups.NewFolder();
+        // a call, then one still flagged as on iOS 6, from before the update to iOS 7
+        Backups.AddDb(source, Backups.OldCallHistory, Calls + """
+            INSERT INTO call (ROWID, address, date, duration, flags, id, name, country_code, network_code, read, assisted, originalAddress, answered)
+            VALUES (1, '+15550002', 1478307200, 60, 0, -1, 'Ann', 310, '00', 1, 0, '+15550002', 0), (2, '+15550005', 1478307300, 30, 5, -1, 'Bob', 310, '00', 1, 0, '+15550005', 0);
+            """);
+        string calls = Backups.AddDb(target, Backups.OldCallHistory, Calls);
+        Backups.AddDb(target, Backups.AddressBook, "CREATE TABLE ABMultiValue (UID INTEGER PRIMARY KEY, record_id, value);");
+
+        Assert.Equal(new[] { (BackupDataBaseEnum.CallHistory, true) }, Merge(source, target, "7.1", "6.1", BackupDataBaseEnum.CallHistory));
+
+        Assert.Equal(new[] { "+15550002|4", "+15550005|5" }, Rows(calls, "SELECT address, flags FROM call ORDER BY ROWID"));
     }
 
     [Fact]
@@ -205,9 +223,10 @@ public class MergeMessagesCallsVoicemailBookmarksCalendarTests
         Backups.AddDb(target, Backups.Calendar, CalendarSchema("9.3", "t"));
         string voicemail = Backups.AddDb(target, Backups.Voicemail, Voicemail);
 
-        var results = Merge(source, target, "9.3", "9.3", BackupDataBaseEnum.Calendar, BackupDataBaseEnum.VoiceMail);
+        // the merge has no KVS database: it is reported as failed too
+        var results = Merge(source, target, "9.3", "9.3", BackupDataBaseEnum.Calendar, BackupDataBaseEnum.KVS, BackupDataBaseEnum.VoiceMail);
 
-        Assert.Equal(new[] { (BackupDataBaseEnum.Calendar, false), (BackupDataBaseEnum.VoiceMail, true) }, results);
+        Assert.Equal(new[] { (BackupDataBaseEnum.Calendar, false), (BackupDataBaseEnum.KVS, false), (BackupDataBaseEnum.VoiceMail, true) }, results);
         Assert.Equal(new[] { "+15550003" }, Rows(voicemail, "SELECT sender FROM voicemail"));
     }
 

@@ -84,7 +84,9 @@ public class MergeNotesTests
             INSERT INTO Z_4PREVIEWIMAGES VALUES (5, 7);
             """);
         Backups.AddFile(source, NotesDomain + "|Media/M1/a.jpg", new byte[] { 1, 2, 3 });
-        Backups.AddFile(source, NotesDomain + "|Previews/P1.png", new byte[] { 4, 5 });
+        // the source's manifest lists P1's preview, but the file is missing: the target's file of that name stays
+        Backups.AddRecord(source, NotesDomain + "|Previews/P1.png");
+        Backups.AddFile(target, NotesDomain + "|Previews/P1.png", new byte[] { 4, 5 });
         string file = Backups.AddDb(target, Backups.NoteStore, NoteStore + "INSERT INTO ZICCLOUDSYNCINGOBJECT (Z_PK, Z_ENT, ZIDENTIFIER) VALUES (3, 9, 'G1');");
 
         Merge(source, target, "9.3", "9.3");
